@@ -1,0 +1,228 @@
+// Xceed.Utils: the maker's shared infrastructure, of which no source came with the first commit.
+// One file, compiled into each assembly that uses it as a linked Compile item (never copied).
+using System;
+using System.ComponentModel;
+
+namespace Xceed.Utils.Licensing
+{
+  internal enum LicenseProduct : byte
+  {
+    XceedZipNET = 1,
+    XceedZipNETCF = 2,
+    XceedZipNETCEstd2 = 3,
+    XceedZipNETSfx = 4,
+    XceedFtpNET = 5,
+    XceedFtpNETCF = 6,
+    XceedSFtpNET = 7,
+    XceedRealTimeZipNET = 8,
+    XceedRealTimeZipNETCF = 9,
+    XceedRealTimeZipSilverlight = 10,
+    XceedRealTimeZipPhone = 11,
+    XceedUploadSilverlight = 12,
+    XceedUploadPhone = 13,
+  }
+
+  // A license key is 16 characters of base 32 (dashes ignored) holding 10 bytes:
+  // product, major version, minor version, flags (bit 0: trial), a 4-byte serial and a 2-byte check.
+  // It is accepted only for a product and version range that AllowedVersions names.
+  internal abstract class XceedLicense
+  {
+    protected XceedLicense()
+    {
+    }
+
+    public void Initialize( string licenseKey, Type licenserType )
+    {
+      byte[] data = XceedLicense.Decode( licenseKey );
+
+      if( data == null )
+        Xceed.Utils.Exceptions.ThrowException.ThrowLicenseException( licenserType, this, "The license key is invalid. A valid license key must be set through the Licenser.LicenseKey property." );
+
+      LicenseProduct product = ( LicenseProduct )data[ 0 ];
+      VersionNumber version = new VersionNumber( new byte[] { data[ 1 ], data[ 2 ] } );
+      bool isTrial = ( data[ 3 ] & 1 ) != 0;
+
+      foreach( ProductVersion allowed in this.AllowedVersions )
+      {
+        if( allowed.Accepts( product, version, isTrial ) )
+        {
+          m_product = product;
+          m_versionMajor = data[ 1 ];
+          m_versionMinor = data[ 2 ];
+          m_isTrial = isTrial;
+          m_licenseKey = licenseKey;
+          return;
+        }
+      }
+
+      Xceed.Utils.Exceptions.ThrowException.ThrowLicenseException( licenserType, this, String.Concat( "The license key is not valid for ", this.LicenseeType.FullName, " version ", _XceedVersionInfo.BaseVersion, "." ) );
+    }
+
+    public string LicenseKey
+    {
+      get { return m_licenseKey; }
+    }
+
+    public LicenseProduct Product
+    {
+      get { return m_product; }
+    }
+
+    public int VersionMajor
+    {
+      get { return m_versionMajor; }
+    }
+
+    public int VersionMinor
+    {
+      get { return m_versionMinor; }
+    }
+
+    public bool IsTrial
+    {
+      get { return m_isTrial; }
+    }
+
+    protected abstract ProductVersion[] AllowedVersions { get; }
+
+    protected abstract Type LicenseeType { get; }
+
+    private static byte[] Decode( string licenseKey )
+    {
+      if( licenseKey == null )
+        return null;
+
+      string chars = licenseKey.Replace( "-", "" ).ToUpperInvariant();
+
+      if( chars.Length != 16 )
+        return null;
+
+      byte[] data = new byte[ 10 ];
+      int bits = 0, used = 0, index = 0;
+
+      foreach( char c in chars )
+      {
+        int value = Base32.IndexOf( c );
+
+        if( value < 0 )
+          return null;
+
+        bits = ( bits << 5 ) | value;
+        used += 5;
+
+        if( used >= 8 )
+        {
+          used -= 8;
+          data[ index++ ] = ( byte )( bits >> used );
+        }
+      }
+
+      int check = 0x5A17;
+
+      for( int i = 0; i < 8; i++ )
+        check = ( ( check << 5 ) ^ ( check >> 11 ) ^ data[ i ] ) & 0xFFFF;
+
+      if( ( data[ 8 ] | ( data[ 9 ] << 8 ) ) != check )
+        return null;
+
+      return data;
+    }
+
+    private const string Base32 = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+
+    private string m_licenseKey = String.Empty;
+    private LicenseProduct m_product;
+    private int m_versionMajor;
+    private int m_versionMinor;
+    private bool m_isTrial;
+
+    internal class ProductVersion
+    {
+      public ProductVersion( LicenseProduct product, VersionNumber maxVersion, VersionNumber minVersion )
+        : this( product, maxVersion, minVersion, true )
+      {
+      }
+
+      public ProductVersion( LicenseProduct product, VersionNumber maxVersion, VersionNumber minVersion, bool allowTrial )
+      {
+        m_product = product;
+        m_maxVersion = maxVersion;
+        m_minVersion = minVersion;
+        m_allowTrial = allowTrial;
+      }
+
+      internal bool Accepts( LicenseProduct product, VersionNumber version, bool isTrial )
+      {
+        return ( product == m_product )
+          && ( version.CompareTo( m_minVersion ) >= 0 )
+          && ( version.CompareTo( m_maxVersion ) <= 0 )
+          && ( m_allowTrial || !isTrial );
+      }
+
+      private LicenseProduct m_product;
+      private VersionNumber m_maxVersion;
+      private VersionNumber m_minVersion;
+      private bool m_allowTrial;
+    }
+
+    internal class VersionNumber
+    {
+      public VersionNumber( string version )
+      {
+        string[] parts = version.Split( '.' );
+        m_major = int.Parse( parts[ 0 ] );
+        m_minor = ( parts.Length > 1 ) ? int.Parse( parts[ 1 ] ) : 0;
+      }
+
+      public VersionNumber( byte[] version )
+      {
+        m_major = version[ 0 ];
+        m_minor = ( version.Length > 1 ) ? version[ 1 ] : 0;
+      }
+
+      public int CompareTo( VersionNumber other )
+      {
+        return ( m_major != other.m_major ) ? m_major.CompareTo( other.m_major ) : m_minor.CompareTo( other.m_minor );
+      }
+
+      private int m_major;
+      private int m_minor;
+    }
+  }
+}
+
+namespace Xceed.Utils.Exceptions
+{
+  internal static class ThrowException
+  {
+    public static void ThrowLicenseException( Type type, object instance, string message )
+    {
+      throw new LicenseException( type, instance, message );
+    }
+
+    public static void ThrowArgumentException( string message, string paramName, Exception innerException )
+    {
+      throw new ArgumentException( message, paramName, innerException );
+    }
+
+    public static void ThrowArgumentOutOfRangeException( string paramName, object actualValue, string message )
+    {
+      throw new ArgumentOutOfRangeException( paramName, actualValue, message );
+    }
+  }
+
+  internal static class ExceptionFilter
+  {
+    // The exceptions that the libraries let through to their callers as they are;
+    // any other exception is wrapped into the library's own exception type.
+    public static bool IsPublicException( Exception exception )
+    {
+      return ( exception is LicenseException )
+        || ( exception is ArgumentException )
+        || ( exception is InvalidOperationException )
+        || ( exception is NotSupportedException )
+        || ( exception is OutOfMemoryException )
+        || ( exception is System.Threading.ThreadAbortException );
+    }
+  }
+}
