@@ -488,7 +488,7 @@ namespace Xceed.Zip.Sfx
           WriteEncodedString( writer, ShareNameDialogString, m_writeUnicodeStrings, ref key );
           WriteEncodedString( writer, NetworkDialogString, m_writeUnicodeStrings, ref key );
 
-          if( Licenser.IsTrial )
+          if( Xceed.Zip.Licenser.IsTrial )
             WriteEncodedString( writer, TrialTitle, m_writeUnicodeStrings, ref key );
           else
             WriteEncodedString( writer, "", m_writeUnicodeStrings, ref key );
@@ -498,7 +498,7 @@ namespace Xceed.Zip.Sfx
           WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.ErrorCreatingFolder] ), m_writeUnicodeStrings, ref key );
           WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.Introduction] ), m_writeUnicodeStrings, ref key );
 
-          if( Licenser.IsTrial )
+          if( Xceed.Zip.Licenser.IsTrial )
             WriteEncodedString( writer, TrialMessage, m_writeUnicodeStrings, ref key );
           else
             WriteEncodedString( writer, "", m_writeUnicodeStrings, ref key );

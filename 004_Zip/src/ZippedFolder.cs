@@ -347,8 +347,8 @@ namespace Xceed.Zip
           using( var zipItemHandlerToken = m_zipHandler.GetItemToken( m_fullName ) )
           {
             return ( zipItemHandlerToken.ItemHandler.LanguageEncoding )
-                     ? TextEncoding.UTF8
-                     : TextEncoding.CP437;
+                     ? TextEncoding.Unicode
+                     : TextEncoding.Default;
           }
         }
         catch( Exception ex )
@@ -375,8 +375,8 @@ namespace Xceed.Zip
           using( var zipItemHandlerToken = m_zipHandler.GetItemToken( m_fullName ) )
           {
             return ( zipItemHandlerToken.ItemHandler.UnicodeOnNonASCIIOnly )
-                     ? UnicodeUsagePolicy.UseUnicodeOnNonASCIIOnly
-                     : UnicodeUsagePolicy.AlwaysUseUnicode;
+                     ? UnicodeUsagePolicy.NonASCIIOnly
+                     : UnicodeUsagePolicy.Always;
           }
         }
         catch( Exception ex )

@@ -83,7 +83,7 @@ namespace Xceed.Zip
       if( fullName.EndsWith( Xceed.Utils.Paths.Path.DirectorySeparatorString ) )
       {
         // Explicitly make the folder as being persisted at the time it's created on the file system.
-        m_folderPersistent = ( zipHandler.DefaultFolderPersistence != ZipFolderPersistence.NonPersistent );
+        m_folderPersistent = ( zipHandler.DefaultFolderPersistence != FolderPersistence.Transient );
       }
     }
 

@@ -1310,7 +1310,7 @@ namespace Xceed.Zip
               // Change the current working disk to the disk mnumber Zip64 End Header is on.
               if( m_endHeader.DiskNumber != m_endHeader.Zip64EndHeaderDiskNumber )
               {
-                spannedStream.ChangeDisk( m_endHeader.Zip64EndHeaderDiskNumber, DiskRequiredReason.Reading );
+                spannedStream.ChangeDisk( m_endHeader.Zip64EndHeaderDiskNumber, ( Xceed.Utils.Storage.DiskRequiredReason )DiskRequiredReason.Reading );
               }
 
               stream.Seek( m_endHeader.Zip64EndHeaderOffset, SeekOrigin.Begin );
@@ -1685,7 +1685,7 @@ namespace Xceed.Zip
           {
             for( uint iDisk = 0; iDisk < firstDiskWritten; iDisk++ )
             {
-              storage.ChangeDisk( session, iDisk, DiskRequiredReason.Renaming );
+              storage.ChangeDisk( session, iDisk, ( Xceed.Utils.Storage.DiskRequiredReason )DiskRequiredReason.Renaming );
               currentZipFile = storage.StorageFile;
 
               AbstractFile newFile = this.Handler.GetSplitFile( currentZipFile, this.LastDiskNumber, iDisk, this.Handler.SplitNameFormat );
@@ -1721,7 +1721,7 @@ namespace Xceed.Zip
             {
               try
               {
-                storage.ChangeDisk( session, iDisk, DiskRequiredReason.Deleting );
+                storage.ChangeDisk( session, iDisk, ( Xceed.Utils.Storage.DiskRequiredReason )DiskRequiredReason.Deleting );
 
                 currentZipFile = storage.StorageFile;
 

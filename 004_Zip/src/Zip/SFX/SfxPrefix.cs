@@ -14,13 +14,13 @@ namespace Xceed.Zip.Sfx
     //-----------
     public SfxPrefix()
     {
-      Licenser.VerifyLicense( FeatureID.Sfx );
+      Xceed.Zip.Licenser.VerifyLicense( Xceed.Zip.FeatureID.Sfx );
       m_sourceModule = new MemoryFile();
     }
 
     public SfxPrefix( AbstractFile sfxModule )
     {
-      Licenser.VerifyLicense( FeatureID.Sfx );
+      Xceed.Zip.Licenser.VerifyLicense( Xceed.Zip.FeatureID.Sfx );
 
       SetSourceModule( sfxModule );
     }
@@ -30,7 +30,7 @@ namespace Xceed.Zip.Sfx
       // used to make an internal constructor, which creates a SfxPrefix
       // from an already loaded stream.
 
-      Licenser.VerifyLicense( FeatureID.Sfx );
+      Xceed.Zip.Licenser.VerifyLicense( Xceed.Zip.FeatureID.Sfx );
 
       this.SetInternalSourceModule( storageFile );
     }

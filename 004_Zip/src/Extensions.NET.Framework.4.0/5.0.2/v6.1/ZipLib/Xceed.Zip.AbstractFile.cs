@@ -465,7 +465,7 @@ namespace Xceed.Zip
         {
           using( ZipItemHandlerToken itemToken = m_zipHandler.GetItemToken( m_fullName ) )
           {
-            return itemToken.ItemHandler.UnicodeOnNonASCIIOnly ? UnicodeUsagePolicy.NonASCII : UnicodeUsagePolicy.Always;
+            return itemToken.ItemHandler.UnicodeOnNonASCIIOnly ? UnicodeUsagePolicy.NonASCIIOnly : UnicodeUsagePolicy.Always;
           }
         }
         catch( Exception exception )

@@ -33,7 +33,7 @@ namespace Xceed.Zip
     private ZipVersionField m_versionNeeded  = ZipVersionField.VerRecent;
     private ZipGeneralBitFlags m_generalBitFlags          = ZipGeneralBitFlags.DescriptorHeader;
     
-    private ZipCompressionMethod m_compressionMethod      = ZipCompressionMethod.Store;
+    private ZipCompressionMethod m_compressionMethod      = ZipCompressionMethod.Stored;
 		
     private CompressionLevel m_compressionLevel = CompressionLevel.Normal;
 
@@ -967,8 +967,8 @@ namespace Xceed.Zip
     {
       switch( compressionMethod )
       {
-        case ZipCompressionMethod.Store:
-          return CompressionLevel.None;
+        case ZipCompressionMethod.Stored:
+          return CompressionLevel.NoCompression;
         case ZipCompressionMethod.Deflated:
         case ZipCompressionMethod.Deflated64:
           switch( generalBitFlags & ZipGeneralBitFlags.LowestCompLevel )

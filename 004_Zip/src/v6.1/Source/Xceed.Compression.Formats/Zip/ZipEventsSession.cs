@@ -45,7 +45,7 @@ namespace Xceed.Zip
       m_gatheringZipContentByteProgressionArgs = new ByteProgressionEventArgs( m_zipCurrentFileBytes, m_zipAllFilesBytes );
     }
 
-    public ZipEvents Events
+    public new ZipEvents Events
     {
       get
       {
