@@ -226,3 +226,291 @@ namespace Xceed.Utils.Exceptions
     }
   }
 }
+
+namespace Xceed.Utils.Files
+{
+  internal static class FileMatching
+  {
+    // Matches a name against a mask where '*' stands for any run of characters and '?' for any one character.
+    public static bool MatchName( string name, string mask, bool caseSensitive )
+    {
+      if( mask == "*.*" )
+        mask = "*";
+
+      int n = 0, m = 0, starMask = -1, starName = 0;
+
+      while( n < name.Length )
+      {
+        if( ( m < mask.Length ) && ( mask[ m ] == '*' ) )
+        {
+          starMask = m++;
+          starName = n;
+        }
+        else if( ( m < mask.Length ) && ( ( mask[ m ] == '?' ) || FileMatching.SameChar( mask[ m ], name[ n ], caseSensitive ) ) )
+        {
+          m++;
+          n++;
+        }
+        else if( starMask >= 0 )
+        {
+          m = starMask + 1;
+          n = ++starName;
+        }
+        else
+        {
+          return false;
+        }
+      }
+
+      while( ( m < mask.Length ) && ( mask[ m ] == '*' ) )
+        m++;
+
+      return ( m == mask.Length );
+    }
+
+    private static bool SameChar( char a, char b, bool caseSensitive )
+    {
+      return caseSensitive ? ( a == b ) : ( char.ToUpperInvariant( a ) == char.ToUpperInvariant( b ) );
+    }
+  }
+}
+
+namespace Xceed.Utils.Strings
+{
+  internal static class StringCheck
+  {
+    public static string ReplaceNull( this string value )
+    {
+      return value ?? string.Empty;
+    }
+  }
+}
+
+namespace Xceed.Utils.Streams
+{
+  using System.IO;
+
+  // Raised when a stream that notifies its owner is closed. The arguments may be a derived type.
+  internal delegate void ClosingStreamEventHandler( object sender, EventArgs e );
+
+  // A view of part of an inner stream: 'offset' is where the window starts in the inner stream,
+  // a negative 'length' leaves the window open to the end of the inner stream.
+  internal class WindowStream : Stream
+  {
+    public WindowStream( Stream innerStream )
+      : this( innerStream, innerStream.CanSeek ? innerStream.Position : 0, -1 )
+    {
+    }
+
+    public WindowStream( Stream innerStream, long offset )
+      : this( innerStream, offset, -1 )
+    {
+    }
+
+    public WindowStream( Stream innerStream, long offset, long length )
+    {
+      if( innerStream == null )
+        throw new ArgumentNullException( "innerStream" );
+
+      m_innerStream = innerStream;
+      m_offset = offset;
+      m_length = length;
+    }
+
+    public override bool CanRead
+    {
+      get { return m_innerStream.CanRead; }
+    }
+
+    public override bool CanWrite
+    {
+      get { return m_innerStream.CanWrite; }
+    }
+
+    public override bool CanSeek
+    {
+      get { return m_innerStream.CanSeek; }
+    }
+
+    public override long Length
+    {
+      get { return ( m_length < 0 ) ? m_innerStream.Length - m_offset : m_length; }
+    }
+
+    public override long Position
+    {
+      get { return m_position; }
+      set { this.Seek( value, SeekOrigin.Begin ); }
+    }
+
+    public override int Read( byte[] buffer, int offset, int count )
+    {
+      if( m_length >= 0 )
+        count = ( int )Math.Min( count, Math.Max( 0, m_length - m_position ) );
+
+      if( count == 0 )
+        return 0;
+
+      this.SyncInnerPosition();
+
+      int read = m_innerStream.Read( buffer, offset, count );
+      m_position += read;
+      return read;
+    }
+
+    public override void Write( byte[] buffer, int offset, int count )
+    {
+      this.SyncInnerPosition();
+
+      m_innerStream.Write( buffer, offset, count );
+      m_position += count;
+    }
+
+    public override long Seek( long offset, SeekOrigin origin )
+    {
+      if( !m_innerStream.CanSeek )
+        throw new NotSupportedException( "The inner stream does not support seeking." );
+
+      if( origin == SeekOrigin.Current )
+        offset += m_position;
+      else if( origin == SeekOrigin.End )
+        offset += this.Length;
+
+      if( offset < 0 )
+        throw new IOException( "An attempt was made to move the position before the beginning of the window." );
+
+      m_position = offset;
+      return m_position;
+    }
+
+    public override void SetLength( long value )
+    {
+      m_innerStream.SetLength( m_offset + value );
+
+      if( m_length >= 0 )
+        m_length = value;
+    }
+
+    public override void Flush()
+    {
+      m_innerStream.Flush();
+    }
+
+    protected override void Dispose( bool disposing )
+    {
+      if( disposing )
+        m_innerStream.Close();
+
+      base.Dispose( disposing );
+    }
+
+    private void SyncInnerPosition()
+    {
+      if( m_innerStream.CanSeek && ( m_innerStream.Position != m_offset + m_position ) )
+        m_innerStream.Position = m_offset + m_position;
+    }
+
+    private Stream m_innerStream;
+    private long m_offset;
+    private long m_length;
+    private long m_position;
+  }
+
+  // Hands reads or writes on to an inner stream that it does not own: closing it leaves
+  // the inner stream open and tells the owner through ClosingStream.
+  internal class MemoryHandlerStream : Stream
+  {
+    public MemoryHandlerStream( Stream innerStream, bool canRead, bool canWrite )
+    {
+      if( innerStream == null )
+        throw new ArgumentNullException( "innerStream" );
+
+      m_innerStream = innerStream;
+      m_canRead = canRead;
+      m_canWrite = canWrite;
+    }
+
+    public event ClosingStreamEventHandler ClosingStream;
+
+    public override bool CanRead
+    {
+      get { return m_canRead && !m_closed && m_innerStream.CanRead; }
+    }
+
+    public override bool CanWrite
+    {
+      get { return m_canWrite && !m_closed && m_innerStream.CanWrite; }
+    }
+
+    public override bool CanSeek
+    {
+      get { return !m_closed && m_innerStream.CanSeek; }
+    }
+
+    public override long Length
+    {
+      get { return m_innerStream.Length; }
+    }
+
+    public override long Position
+    {
+      get { return m_innerStream.Position; }
+      set { m_innerStream.Position = value; }
+    }
+
+    public override int Read( byte[] buffer, int offset, int count )
+    {
+      if( !this.CanRead )
+        throw new NotSupportedException( "The stream does not support reading." );
+
+      return m_innerStream.Read( buffer, offset, count );
+    }
+
+    public override void Write( byte[] buffer, int offset, int count )
+    {
+      if( !this.CanWrite )
+        throw new NotSupportedException( "The stream does not support writing." );
+
+      m_innerStream.Write( buffer, offset, count );
+    }
+
+    public override long Seek( long offset, SeekOrigin origin )
+    {
+      return m_innerStream.Seek( offset, origin );
+    }
+
+    public override void SetLength( long value )
+    {
+      if( !this.CanWrite )
+        throw new NotSupportedException( "The stream does not support writing." );
+
+      m_innerStream.SetLength( value );
+    }
+
+    public override void Flush()
+    {
+      if( m_canWrite && !m_closed )
+        m_innerStream.Flush();
+    }
+
+    protected override void Dispose( bool disposing )
+    {
+      if( !m_closed )
+      {
+        this.Flush();
+        m_closed = true;
+
+        ClosingStreamEventHandler handler = this.ClosingStream;
+        if( handler != null )
+          handler( this, EventArgs.Empty );
+      }
+
+      base.Dispose( disposing );
+    }
+
+    private Stream m_innerStream;
+    private bool m_canRead;
+    private bool m_canWrite;
+    private bool m_closed;
+  }
+}

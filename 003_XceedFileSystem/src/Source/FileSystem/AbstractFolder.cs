@@ -775,7 +775,7 @@ namespace Xceed.FileSystem
                 if (recursive == true)
                 {
                     var subFolder = item as AbstractFolder;
-                    if (Filter.IsItemMatchingAll(subFolder, FilterScope.Recurse, filters) == FilterResult.Include)
+                    if (Filter.IsItemMatchingAll(subFolder, FilterScope.Recurse, filters) != FilterResult.Reject)
                     {
                         result.AddRange(subFolder.DoGetFiles(session, true, filters));
                     }
@@ -801,7 +801,7 @@ namespace Xceed.FileSystem
 
                     if (recursive == true)
                     {
-                        if (Filter.IsItemMatchingAll(folder, FilterScope.Recurse, filters) == FilterResult.Include)
+                        if (Filter.IsItemMatchingAll(folder, FilterScope.Recurse, filters) != FilterResult.Reject)
                             foldersFromThisItem.AddRange(folder.DoGetFolders(session, true, filters));
                     }
                 }
@@ -879,7 +879,7 @@ namespace Xceed.FileSystem
                     {
                         if (recursive == true)
                         {
-                            if (Filter.IsItemMatchingAll(childItem, FilterScope.Recurse, filters) == FilterResult.Include)
+                            if (Filter.IsItemMatchingAll(childItem, FilterScope.Recurse, filters) != FilterResult.Reject)
                             {
                                 if (destination != null)
                                 {

@@ -34,7 +34,7 @@ namespace Xceed.FileSystem
 
       folderName = folderName.TrimEnd();
 
-      if( folderName.IndexOfAny( IsolatedFolder.InvalidChars ) != -1 )
+      if( folderName.IndexOfAny( this.InvalidChars ) != -1 )
       {
         throw new ArgumentException( "The folder name contains invalid characters.", "folderName" );
       }
@@ -66,8 +66,8 @@ namespace Xceed.FileSystem
         IsolatedStorageFile store = IsolatedFolder.m_domainStore;
         FileSystemItem[] children;
 
-        string[] fileNames = store.GetFileNames( this.FullName + "*" );
-        string[] folderNames = store.GetDirectoryNames( this.FullName + "*" );
+        string[] fileNames = store.GetFileNames( this.FullName.TrimStart( Path.DirectorySeparatorChar ) + "*" );
+        string[] folderNames = store.GetDirectoryNames( this.FullName.TrimStart( Path.DirectorySeparatorChar ) + "*" );
 
         children = new FileSystemItem[ folderNames.Length + fileNames.Length ];
 
@@ -263,7 +263,7 @@ namespace Xceed.FileSystem
         try
         {
           string folderName = this.FullName.TrimEnd( Path.DirectorySeparatorChar );
-          return ( IsolatedFolder.m_domainStore.GetDirectoryNames( folderName ).Length != 0 );
+          return ( IsolatedFolder.m_domainStore.GetDirectoryNames( folderName.TrimStart( Path.DirectorySeparatorChar ) ).Length != 0 );
         }
         catch( DirectoryNotFoundException )
         {

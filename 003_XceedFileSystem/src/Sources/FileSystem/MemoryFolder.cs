@@ -112,7 +112,7 @@ namespace Xceed.FileSystem
 
           // ok, we're trying to convert a memory folder FullName into an actual memory folder
 
-          handler = handler.GetFolder( value );
+          handler = handler.Parent.GetFolder( value );
         }
 
         m_folderName = handler.FullName.Substring( m_root.FullName.Length );

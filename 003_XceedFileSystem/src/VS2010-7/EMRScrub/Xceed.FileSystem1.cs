@@ -248,7 +248,7 @@ namespace Xceed.FileSystem
             {
                 try
                 {
-                    return IsolatedFolder.m_domainStore.GetFileNames(FullName).Length != 0;
+                    return IsolatedFolder.m_domainStore.GetFileNames(FullName.TrimStart(Path.DirectorySeparatorChar)).Length != 0;
                 }
                 catch(DirectoryNotFoundException)
                 {

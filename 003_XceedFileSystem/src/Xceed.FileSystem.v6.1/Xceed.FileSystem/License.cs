@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Remoting.Lifetime;
 using Xceed.Utils.Licensing;
 
 namespace Xceed.FileSystem
