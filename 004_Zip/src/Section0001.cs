@@ -86,28 +86,28 @@ namespace Xceed.Zip.Sfx
     {
       // these are required to make the class Finalizable (and avoid creation
       // of an intermediate class with a public finalizer)
-      m_executeAfter.Changed -= new ChangedEventHandler( this.MemberChanged );
-      m_extensionsToAssociate.Changed -= new ChangedEventHandler( this.MemberChanged );
-      m_filesToCopy.Changed -= new ChangedEventHandler( this.MemberChanged );
-      m_dllsToRegister.Changed -= new ChangedEventHandler( this.MemberChanged );
-      m_registryKeys.Changed -= new ChangedEventHandler( this.MemberChanged );
-      m_buttonCaptions.Changed -= new ChangedEventHandler( this.MemberChanged );
-      m_dialogMessages.Changed -= new ChangedEventHandler( this.MemberChanged );
-      m_dialogStrings.Changed -= new ChangedEventHandler( this.MemberChanged );
-      m_programGroup.Changed -= new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_executeAfter ).Changed -= new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_extensionsToAssociate ).Changed -= new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_filesToCopy ).Changed -= new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_dllsToRegister ).Changed -= new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_registryKeys ).Changed -= new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_buttonCaptions ).Changed -= new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_dialogMessages ).Changed -= new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_dialogStrings ).Changed -= new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_programGroup ).Changed -= new ChangedEventHandler( this.MemberChanged );
     }
 
     private void Init()
     {
-      m_executeAfter.Changed += new ChangedEventHandler( this.MemberChanged );
-      m_extensionsToAssociate.Changed += new ChangedEventHandler( this.MemberChanged );
-      m_filesToCopy.Changed += new ChangedEventHandler( this.MemberChanged );
-      m_dllsToRegister.Changed += new ChangedEventHandler( this.MemberChanged );
-      m_registryKeys.Changed += new ChangedEventHandler( this.MemberChanged );
-      m_buttonCaptions.Changed += new ChangedEventHandler( this.MemberChanged );
-      m_dialogMessages.Changed += new ChangedEventHandler( this.MemberChanged );
-      m_dialogStrings.Changed += new ChangedEventHandler( this.MemberChanged );
-      m_programGroup.Changed += new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_executeAfter ).Changed += new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_extensionsToAssociate ).Changed += new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_filesToCopy ).Changed += new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_dllsToRegister ).Changed += new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_registryKeys ).Changed += new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_buttonCaptions ).Changed += new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_dialogMessages ).Changed += new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_dialogStrings ).Changed += new ChangedEventHandler( this.MemberChanged );
+      ( ( INotifyChanges )m_programGroup ).Changed += new ChangedEventHandler( this.MemberChanged );
     }
     #endregion
 
@@ -402,14 +402,14 @@ namespace Xceed.Zip.Sfx
           // this key is used for encoding/decoding the strings
           ushort key = 0x3C96;
 
-          WriteEncodedBoolean( writer, ( m_dialogMessages[DialogMessages.DestinationFolder].Length > 0 ), ref key );
-          WriteEncodedBoolean( writer, ( m_dialogMessages[DialogMessages.Progress].Length > 0 ), ref key );
-          WriteEncodedBoolean( writer, ( m_dialogMessages[DialogMessages.Password].Length > 0 ), ref key );
-          WriteEncodedBoolean( writer, ( m_dialogMessages[DialogMessages.CreateFolder].Length > 0 ), ref key );
-          WriteEncodedBoolean( writer, ( m_dialogMessages[DialogMessages.Success].Length > 0 ), ref key );
-          WriteEncodedBoolean( writer, ( m_dialogMessages[DialogMessages.Error].Length > 0 ), ref key );
-          WriteEncodedBoolean( writer, ( m_dialogMessages[DialogMessages.ErrorCreatingFolder].Length > 0 ), ref key );
-          WriteEncodedBoolean( writer, ( m_dialogMessages[DialogMessages.Introduction].Length > 0 ), ref key );
+          WriteEncodedBoolean( writer, ( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.DestinationFolder].Length > 0 ), ref key );
+          WriteEncodedBoolean( writer, ( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Progress].Length > 0 ), ref key );
+          WriteEncodedBoolean( writer, ( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Password].Length > 0 ), ref key );
+          WriteEncodedBoolean( writer, ( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.CreateFolder].Length > 0 ), ref key );
+          WriteEncodedBoolean( writer, ( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Success].Length > 0 ), ref key );
+          WriteEncodedBoolean( writer, ( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Error].Length > 0 ), ref key );
+          WriteEncodedBoolean( writer, ( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.ErrorCreatingFolder].Length > 0 ), ref key );
+          WriteEncodedBoolean( writer, ( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Introduction].Length > 0 ), ref key );
 
           for( int i = 0; i <= 10; i++ )
             WriteEncodedString( writer, m_buttonCaptions[(Buttons)i], m_writeUnicodeStrings, ref key );
@@ -473,18 +473,18 @@ namespace Xceed.Zip.Sfx
 
           WriteEncodedString( writer, ReplaceNewVariables( beforeExecute ), m_writeUnicodeStrings, ref key );
 
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.DestinationFolder] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.Password] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.InsertLastDisk] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.InsertDisk] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.AbortUnzip] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.CreateFolder] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.Overwrite] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.Progress] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.DestinationFolder] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Password] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.InsertLastDisk] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.InsertDisk] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.AbortUnzip] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.CreateFolder] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Overwrite] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Progress] ), m_writeUnicodeStrings, ref key );
 
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogStrings[DialogStrings.ProgressBar] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogStrings[DialogStrings.Title] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogStrings[DialogStrings.CurrentFolder] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.ProgressBar] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.Title] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.CurrentFolder] ), m_writeUnicodeStrings, ref key );
           WriteEncodedString( writer, ShareNameDialogString, m_writeUnicodeStrings, ref key );
           WriteEncodedString( writer, NetworkDialogString, m_writeUnicodeStrings, ref key );
 
@@ -493,10 +493,10 @@ namespace Xceed.Zip.Sfx
           else
             WriteEncodedString( writer, "", m_writeUnicodeStrings, ref key );
 
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.Success] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.Error] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.ErrorCreatingFolder] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.Introduction] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Success] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Error] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.ErrorCreatingFolder] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Introduction] ), m_writeUnicodeStrings, ref key );
 
           if( Licenser.IsTrial )
             WriteEncodedString( writer, TrialMessage, m_writeUnicodeStrings, ref key );
@@ -529,8 +529,8 @@ namespace Xceed.Zip.Sfx
           WriteEncodedString( writer, ReplaceNewVariables( extensions ), m_writeUnicodeStrings, ref key );
           WriteEncodedBoolean( writer, m_deleteUnzippedFiles, ref key );
 
-          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[DialogMessages.License] ), m_writeUnicodeStrings, ref key );
-          WriteEncodedBoolean( writer, ( m_dialogMessages[DialogMessages.License].Length > 0 ), ref key );
+          WriteEncodedString( writer, ReplaceNewVariables( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.License] ), m_writeUnicodeStrings, ref key );
+          WriteEncodedBoolean( writer, ( m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.License].Length > 0 ), ref key );
 
           WriteEncodedString( writer, m_buttonCaptions[Buttons.Agree], m_writeUnicodeStrings, ref key );
           WriteEncodedString( writer, m_buttonCaptions[Buttons.Refuse], m_writeUnicodeStrings, ref key );
@@ -739,47 +739,47 @@ namespace Xceed.Zip.Sfx
 
         // prompt for destination folder
         encodedString = ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.DestinationFolder] = ReplaceOldVariables( encodedString, false );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.DestinationFolder] = ReplaceOldVariables( encodedString, false );
 
         // prompt for password
         encodedString = ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.Password] = ReplaceOldVariables( encodedString, false );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Password] = ReplaceOldVariables( encodedString, false );
 
         // last disk
         encodedString = ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.InsertLastDisk] = ReplaceOldVariables( encodedString, false );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.InsertLastDisk] = ReplaceOldVariables( encodedString, false );
 
         // next disk
         encodedString = ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.InsertDisk] = ReplaceOldVariables( encodedString, true );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.InsertDisk] = ReplaceOldVariables( encodedString, true );
 
         // abort
         encodedString = ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.AbortUnzip] = ReplaceOldVariables( encodedString, false );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.AbortUnzip] = ReplaceOldVariables( encodedString, false );
 
         // create folder
         encodedString = ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.CreateFolder] = ReplaceOldVariables( encodedString, false );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.CreateFolder] = ReplaceOldVariables( encodedString, false );
 
         // overwrite
         encodedString = ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.Overwrite] = ReplaceOldVariables( encodedString, false );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Overwrite] = ReplaceOldVariables( encodedString, false );
 
         // progress
         encodedString = ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.Progress] = ReplaceOldVariables( encodedString, false );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Progress] = ReplaceOldVariables( encodedString, false );
 
         // progress bar
         encodedString = ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key );
-        m_dialogStrings[DialogStrings.ProgressBar] = ReplaceOldVariables( encodedString, false );
+        m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.ProgressBar] = ReplaceOldVariables( encodedString, false );
 
         // title
         encodedString = ReadEncodedString( reader, MaximumTitleSize, readUnicodeStrings, ref key );
-        m_dialogStrings[DialogStrings.Title] = ReplaceOldVariables( encodedString, false );
+        m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.Title] = ReplaceOldVariables( encodedString, false );
 
         // current folder
         encodedString = ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key );
-        m_dialogStrings[DialogStrings.CurrentFolder] = ReplaceOldVariables( encodedString, false );
+        m_dialogStrings[Xceed.Zip.Sfx.DialogStrings.CurrentFolder] = ReplaceOldVariables( encodedString, false );
 
         ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key ); // obsolete shareNameDialogString
         ReadEncodedString( reader, MaximumStringSize, readUnicodeStrings, ref key ); // obsolete networkDialogString
@@ -789,18 +789,18 @@ namespace Xceed.Zip.Sfx
 
         // success message
         encodedString = ReadEncodedString( reader, MaximumMessageSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.Success] = ReplaceOldVariables( encodedString, false );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Success] = ReplaceOldVariables( encodedString, false );
 
         // error message
         encodedString = ReadEncodedString( reader, MaximumMessageSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.Error] = ReplaceOldVariables( encodedString, true );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Error] = ReplaceOldVariables( encodedString, true );
 
         encodedString = ReadEncodedString( reader, MaximumMessageSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.ErrorCreatingFolder] = ReplaceOldVariables( encodedString, false );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.ErrorCreatingFolder] = ReplaceOldVariables( encodedString, false );
 
         // introduction message
         encodedString = ReadEncodedString( reader, MaximumMessageSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.Introduction] = ReplaceOldVariables( encodedString, false );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.Introduction] = ReplaceOldVariables( encodedString, false );
 
         // trial message
         m_trialMessage = ReadEncodedString( reader, MaximumMessageSize, readUnicodeStrings, ref key );
@@ -839,7 +839,7 @@ namespace Xceed.Zip.Sfx
         m_deleteUnzippedFiles = ReadEncodedBoolean( reader, ref key );
 
         encodedString = ReadEncodedString( reader, MaximumLicenseSize, readUnicodeStrings, ref key );
-        m_dialogMessages[DialogMessages.License] = ReplaceOldVariables( encodedString, false );
+        m_dialogMessages[Xceed.Zip.Sfx.DialogMessages.License] = ReplaceOldVariables( encodedString, false );
         ReadEncodedBoolean( reader, ref key ); //show license dialog
 
         m_buttonCaptions[Buttons.Agree] = ReadEncodedString( reader, MaximumCaptionSize, readUnicodeStrings, ref key );

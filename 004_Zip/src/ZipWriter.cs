@@ -395,8 +395,8 @@ namespace Xceed.Zip.ReaderWriter
       }
     }
 
-    private CompressionMethod m_compressionMethod = CompressionMethod.Deflate64;
-    private CompressionLevel m_compressionLevel = CompressionLevel.Level6;
+    private CompressionMethod m_compressionMethod = CompressionMethod.Deflated64;
+    private CompressionLevel m_compressionLevel = CompressionLevel.Normal;
     private EncryptionMethod m_encryptionMethod = EncryptionMethod.Compatible;
 
     /// <summary>
@@ -417,7 +417,7 @@ namespace Xceed.Zip.ReaderWriter
         m_currentItemInfo.Encrypted = false;
         m_currentItemInfo.HasDescriptorHeader = false;
         m_currentItemInfo.CompressionMethod = ZipCompressionMethod.Stored;
-        m_currentItemInfo.CompressionLevel = CompressionLevel.Level6;
+        m_currentItemInfo.CompressionLevel = CompressionLevel.Normal;
         m_currentItemInfo.Crc32 = 0;
         m_currentItemInfo.CompressedSizeUnsigned = 0;
         m_currentItemInfo.UncompressedSizeUnsigned = 0;
@@ -501,7 +501,7 @@ namespace Xceed.Zip.ReaderWriter
         if( !m_allowUncompressedData )
         {
           compressionMethod = CompressionMethod.Stored;
-          compressionLevel = CompressionLevel.Level0;
+          compressionLevel = CompressionLevel.NoCompression;
         }
       }
 
@@ -538,13 +538,13 @@ namespace Xceed.Zip.ReaderWriter
       {
         currentItemInfo.Encrypted = true;
       }
-      currentItemInfo.EncryptionMethod = m_encryptionMethod;
+      currentItemInfo.EncryptionMethod = encryptionMethod;
 
       currentItemInfo.UseUnsafeCompressionMethodVersions = useUnsafeCompressionMethodVersions;
 
       switch( compressionMethod )
       {
-        case CompressionMethod.BurrowsWheeler:
+        case CompressionMethod.BWT:
           currentItemInfo.CompressionMethod = ZipCompressionMethod.BWT;
           break;
 
@@ -552,20 +552,20 @@ namespace Xceed.Zip.ReaderWriter
           currentItemInfo.CompressionMethod = ZipCompressionMethod.BZip2;
           break;
 
-        case CompressionMethod.Deflate:
+        case CompressionMethod.Deflated:
           currentItemInfo.CompressionMethod = ZipCompressionMethod.Deflated;
           break;
 
-        case CompressionMethod.Deflate64:
+        case CompressionMethod.Deflated64:
           currentItemInfo.CompressionMethod = ZipCompressionMethod.Deflated64;
           break;
 
-        case CompressionMethod.Lzma:
+        case CompressionMethod.LZMA:
           currentItemInfo.CompressionMethod = ZipCompressionMethod.LZMA;
           currentItemInfo.UsesLZMAEndOfStreamMarker = true;
           break;
 
-        case CompressionMethod.Ppmd:
+        case CompressionMethod.PPMd:
           currentItemInfo.CompressionMethod = ZipCompressionMethod.PPMd;
           break;
 
@@ -894,8 +894,8 @@ namespace Xceed.Zip.ReaderWriter
       public bool CanBeProcessed()
       {
         return (
-          ( m_zipItemLocalHeader.CompressionMethod == CompressionMethod.Deflate ) ||
-          ( m_zipItemLocalHeader.CompressionMethod == CompressionMethod.Deflate64 ) );
+          ( m_zipItemLocalHeader.CompressionMethod == CompressionMethod.Deflated ) ||
+          ( m_zipItemLocalHeader.CompressionMethod == CompressionMethod.Deflated64 ) );
       }
 
       public void Setup( Stream outputStream )
@@ -1063,7 +1063,7 @@ namespace Xceed.Zip.ReaderWriter
       }
 
       //Now that we have layed down the underlying encryption stream, cascade a new compression stream on it
-      if( compressionMethod == CompressionMethod.Lzma )
+      if( compressionMethod == CompressionMethod.LZMA )
       {
         compressedStream = new CompressedStream( itemStream, CompressorFactory.CreateLzmaCompressor( compressionLevel, Xceed.Compression.LZMA.LZMAHeaderType.RawBytes ) );
       }

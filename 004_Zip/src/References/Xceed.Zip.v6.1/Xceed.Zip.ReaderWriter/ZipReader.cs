@@ -541,7 +541,7 @@ namespace Xceed.Zip.ReaderWriter
 
       ZipSignatureType signatureType = ZipSignatureType.CentralHeader;
       ZipEndHeader zipEndHeader = new ZipEndHeader();
-      ReaderWriterItemInfo itemInfo = new ReaderWriterItemInfo( null );
+      ReaderWriterItemInfo itemInfo = new ReaderWriterItemInfo( ( ExtraHeaderList )null );
 
       while( this.m_zipReaderState != ZipReaderState.IDLE )
       {
@@ -640,7 +640,7 @@ namespace Xceed.Zip.ReaderWriter
 
         case ZipCompressionMethod.LZMA:
           {
-            compMethod = CompressionMethod.Lzma;
+            compMethod = CompressionMethod.LZMA;
             break;
           }
 
@@ -828,7 +828,7 @@ namespace Xceed.Zip.ReaderWriter
 
         // While the compression method is LZMA, we need to create the decompressor with the correct information about the size of the
         // item.
-        if( compMethod == CompressionMethod.Lzma )
+        if( compMethod == CompressionMethod.LZMA )
         {
           ulong compressedFileSize;
           ulong unCompressedFileSize;
