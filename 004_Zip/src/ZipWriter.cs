@@ -538,7 +538,7 @@ namespace Xceed.Zip.ReaderWriter
       {
         currentItemInfo.Encrypted = true;
       }
-      currentItemInfo.EncryptionMethod = m_encryptionMethod;
+      currentItemInfo.EncryptionMethod = encryptionMethod;
 
       currentItemInfo.UseUnsafeCompressionMethodVersions = useUnsafeCompressionMethodVersions;
 
