@@ -44,7 +44,7 @@ namespace Xceed.Zip {
                 returnValue = ((QuickZipItem[])(Array.ConvertAll(QuickZip.mg_quickZipCompression.GetFolderContents(zipArchive, recursive, fileMasks), new Converter<Xceed.FileSystem.Quick.AbstractQuickActionItem, QuickZipItem>(ConvertToQuickZipItem))));
             }
             catch (Xceed.FileSystem.FileSystemException fsEx) {
-                throw new QuickZipException("An error occurred while removing files from the zip file.", fsEx);
+                throw new QuickZipException("An error occurred while listing the contents of the zip file.", fsEx);
             }
             if ((returnValue == null)) {
                 returnValue = new QuickZipItem[0];

@@ -32,6 +32,11 @@ namespace Xceed.FileSystem
 
   public class FileSystemIOException : FileSystemException
   {
+    public FileSystemIOException( string message )
+      : base( message )
+    {
+    }
+
     public FileSystemIOException( FileSystemItem item, Exception inner )
       : base( "An I/O error occurred while processing the item.", item, inner )
     {

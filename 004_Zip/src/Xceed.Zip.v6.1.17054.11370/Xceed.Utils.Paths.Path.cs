@@ -59,7 +59,7 @@ namespace Xceed.Utils.Paths
       return ( directoryName );
     }
 
-    public static string GetFileNameSimple( string path )
+    public static string GetFileNameSimple( this string path )
     {
       if( string.IsNullOrEmpty( path ) == true )
         return ( string.Empty );

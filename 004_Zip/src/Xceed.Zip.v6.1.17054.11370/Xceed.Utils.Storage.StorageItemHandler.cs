@@ -402,7 +402,7 @@ namespace Xceed.Utils.Storage
 
         notifyWriteStream = new NotifyStream( writeStream, state );
         notifyWriteStream.WritingToStream += this.NotifyStream_WritingToStream;
-        notifyWriteStream.ClosingStream += this.NotifyStream_ClosingWriteStream;
+        notifyWriteStream.ClosingStream += ( sender, e ) => this.NotifyStream_ClosingWriteStream( sender, ( NotifyStreamArgs )e );
 
         return notifyWriteStream;
       }
@@ -432,7 +432,7 @@ namespace Xceed.Utils.Storage
 
           notifyWriteStream = new NotifyStream( writeStream, state );
           notifyWriteStream.WritingToStream += this.NotifyStream_WritingToStream;
-          notifyWriteStream.ClosingStream += this.NotifyStream_ClosingWriteStream;
+          notifyWriteStream.ClosingStream += ( sender, e ) => this.NotifyStream_ClosingWriteStream( sender, ( NotifyStreamArgs )e );
           return notifyWriteStream;
         }
         catch

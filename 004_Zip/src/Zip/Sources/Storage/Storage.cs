@@ -367,7 +367,7 @@ namespace Xceed.Utils.Storage
               {
                 Transient = true
               };
-            notifyStream.ClosingStream += NotifyStream_ClosingReadStream;
+            notifyStream.ClosingStream += ( sender, e ) => NotifyStream_ClosingReadStream( sender, ( NotifyStreamArgs )e );
 
             return new WindowStream( notifyStream, offset, dataSize );
           }
@@ -585,7 +585,7 @@ namespace Xceed.Utils.Storage
               Transient = true
             };
           notifyStream.WritingToStream += NotifyStream_WritingToStream;
-          notifyStream.ClosingStream += NotifyStream_ClosingWriteStream;
+          notifyStream.ClosingStream += ( sender, e ) => NotifyStream_ClosingWriteStream( sender, ( NotifyStreamArgs )e );
 
           Handler.AddReference();
 
