@@ -144,7 +144,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
           if( action != BZActions.BZ_FLUSH ) return BZReturnValue.BZ_SEQUENCE_ERROR;
           if( s.avail_in_expect != s.strm.avail_in ) return BZReturnValue.BZ_SEQUENCE_ERROR;
           progress = handle_compress( ref strm );
-          if( progress && ( s.avail_in_expect > 0 || !isempty_RL( ref s ) ||
+          if( ( s.avail_in_expect > 0 || !isempty_RL( ref s ) ||
                s.state_out_pos < s.numZ ) ) return BZReturnValue.BZ_FLUSH_OK;
           s.mode = BZCompressionMode.BZ_M_RUNNING;
           return BZReturnValue.BZ_RUN_OK;
