@@ -31,10 +31,12 @@ namespace Xceed.Zip
     NonASCIIOnly = 1
   }
 
+  // Transient is the default: a folder the zip file does not name (the root, a parent implied
+  // by an item's path) is not written; one that is created or read is marked Persistent.
   public enum FolderPersistence
   {
-    Persistent = 0,
-    Transient = 1
+    Transient = 0,
+    Persistent = 1
   }
 
   [Flags]
