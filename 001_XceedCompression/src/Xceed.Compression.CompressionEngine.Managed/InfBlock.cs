@@ -232,7 +232,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
                             r = ReturnCode.Z_INTERNAL_ERROR;
 
-                            LEAVE(b, k, n, p, q, s, z, r);
+                            return LEAVE(b, k, n, p, q, s, z, r);
 
                         }
                         catch (System.ArgumentException)
@@ -241,7 +241,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
                             r = ReturnCode.Z_INTERNAL_ERROR;
 
-                            LEAVE(b, k, n, p, q, s, z, r);
+                            return LEAVE(b, k, n, p, q, s, z, r);
 
                         }
                         catch (System.Exception)
@@ -250,7 +250,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
                             r = ReturnCode.Z_INTERNAL_ERROR;
 
-                            LEAVE(b, k, n, p, q, s, z, r);
+                            return LEAVE(b, k, n, p, q, s, z, r);
 
                         }
 

@@ -80,7 +80,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
       max_lookahead = 258;
       if (((XInflate.internal_state)z.state).compMethod == InfTrees.DEFLATE64)
-        max_lookahead = 65535;
+        max_lookahead = 65538;
 
       // do until not enough input or output space for fast loop
       do 
@@ -260,7 +260,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
       max_lookahead = 258;
       if (((XInflate.internal_state)z.state).compMethod == InfTrees.DEFLATE64)
-        max_lookahead = 65535;
+        max_lookahead = 65538;
 
       // copy input/output information to locals (UPDATE macro restores)
       InfBlock.LOAD(ref p, ref n, ref b, ref k, ref q, ref m, z, s);
