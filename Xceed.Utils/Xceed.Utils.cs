@@ -302,8 +302,9 @@ namespace Xceed.Utils.Streams
     {
     }
 
-    public WindowStream( Stream innerStream, long offset )
-      : this( innerStream, offset, -1 )
+    // A window of 'length' bytes from the inner stream's current position (ZipReader's use).
+    public WindowStream( Stream innerStream, long length )
+      : this( innerStream, innerStream.CanSeek ? innerStream.Position : 0, length )
     {
     }
 
