@@ -88,7 +88,9 @@ namespace Xceed.FileSystem.Windows
         return null;
 
       string fileName = Path.GetFileName( path );
-      return path.Substring( 0, path.Length - fileName.Length ).TrimEnd( new char[] { '\\', '/' } );
+      string directoryName = path.Substring( 0, path.Length - fileName.Length );
+      // A root keeps its separator: "C:\" is the drive's root, "C:" its current folder.
+      return ( directoryName.Length > Win32Path.GetPathRoot( path ).Length ) ? directoryName.TrimEnd( new char[] { '\\', '/' } ) : directoryName;
     }
 
     private static string GetPathRootInternal( string path, bool checkForInvalidChars )

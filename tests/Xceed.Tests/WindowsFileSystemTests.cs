@@ -1,0 +1,138 @@
+using System.Text;
+using Xceed.FileSystem;
+using Xceed.FileSystem.Windows;
+using Xunit;
+
+namespace Xceed.Tests;
+
+// Xceed.FileSystem.Windows runs here on the kernel32 stand-in (stubs/kernel32), which maps
+// \\?\ long paths and drive paths onto POSIX ones.
+public class WindowsFileSystemTests : Licensed, IDisposable
+{
+  private readonly string m_temp = Path.Combine( Path.GetTempPath(), "xwfs_" + Guid.NewGuid().ToString( "N" ) );
+
+  public WindowsFileSystemTests()
+  {
+    Directory.CreateDirectory( m_temp );
+  }
+
+  public void Dispose()
+  {
+    foreach( string file in Directory.GetFiles( m_temp, "*", SearchOption.AllDirectories ) )
+      File.SetAttributes( file, FileAttributes.Normal );
+
+    Directory.Delete( m_temp, true );
+  }
+
+  [Fact]
+  public void FolderTreeIsCreatedWrittenListedAndDeleted()
+  {
+    AbstractFolder tree = new WindowsDiskFolder( m_temp ).CreateFolder( "tree" );
+    Write( tree.CreateFile( "a.txt", false ), "alpha" );
+    Write( tree.CreateFile( "sub/b.txt", false ), "beta" );
+    tree.CreateFolder( "sub/empty" );
+
+    Assert.Equal( "beta", File.ReadAllText( Path.Combine( m_temp, "tree", "sub", "b.txt" ) ) );
+    Assert.Equal( "alpha", Read( new WindowsDiskFile( Path.Combine( m_temp, "tree", "a.txt" ) ) ) );
+    Assert.Equal( new[] { "a.txt", "b.txt" }, tree.GetFiles( true ).Select( f => f.Name ).OrderBy( n => n ) );
+    Assert.Equal( new[] { "empty", "sub" }, tree.GetFolders( true ).Select( f => f.Name ).OrderBy( n => n ) );
+    Assert.Equal( 5, tree.GetFile( "a.txt" ).Size );
+
+    tree.Delete();
+
+    Assert.False( tree.Exists );
+    Assert.False( Directory.Exists( Path.Combine( m_temp, "tree" ) ) );
+  }
+
+  [Fact]
+  public void TreeCopiesThroughMemoryAndBackAndItemsMoveWithTheirAttributesAndTimes()
+  {
+    AbstractFolder source = new WindowsDiskFolder( m_temp ).CreateFolder( "source" );
+    AbstractFile a = source.CreateFile( "a.txt", false );
+    Write( a, "alpha" );
+    Write( source.CreateFile( "sub/b.txt", false ), "beta" );
+    DateTime time = new DateTime( 2001, 2, 3, 4, 5, 6, DateTimeKind.Local );
+    a.LastWriteDateTime = time;
+    a.Attributes = FileAttributes.ReadOnly;
+
+    AbstractFile reread = new WindowsDiskFile( a.FullName );
+    Assert.Equal( time, reread.LastWriteDateTime );
+    Assert.Equal( FileAttributes.ReadOnly, reread.Attributes & FileAttributes.ReadOnly );
+
+    MemoryFolder memory = new MemoryFolder( "wfs" + Guid.NewGuid().ToString( "N" ), "/" );
+    source.CopyFilesTo( memory, true, false );
+    Assert.Equal( "beta", Encoding.UTF8.GetString( ( ( MemoryFile )memory.GetFile( "sub/b.txt" ) ).ToArray() ) );
+
+    AbstractFolder back = new WindowsDiskFolder( Path.Combine( m_temp, "back" ) );
+    memory.CopyFilesTo( back, true, false );
+    AbstractFile copied = back.GetFile( "a.txt" );
+    Assert.Equal( "alpha", Read( copied ) );
+    Assert.Equal( "beta", File.ReadAllText( Path.Combine( m_temp, "back", "sub", "b.txt" ) ) );
+    Assert.Equal( time, copied.LastWriteDateTime );
+    Assert.Equal( FileAttributes.ReadOnly, copied.Attributes & FileAttributes.ReadOnly );
+
+    back.GetFile( "sub/b.txt" ).MoveTo( back, false );
+    AbstractFolder moved = back.GetFolder( "sub" );
+    moved.Name = "renamed";
+
+    Assert.Equal( "beta", File.ReadAllText( Path.Combine( m_temp, "back", "b.txt" ) ) );
+    Assert.True( Directory.Exists( Path.Combine( m_temp, "back", "renamed" ) ) );
+    Assert.False( Directory.Exists( Path.Combine( m_temp, "back", "sub" ) ) );
+  }
+
+  [Fact]
+  public void PathLongerThan260CharactersWorksEndToEnd()
+  {
+    string deep = m_temp;
+    for( int i = 0; i < 5; i++ )
+      deep = Path.Combine( deep, new string( ( char )( 'a' + i ), 60 ) );
+
+    AbstractFolder folder = new WindowsDiskFolder( deep );
+    folder.Create();
+    AbstractFile file = folder.CreateFile( "long.txt", false );
+    Write( file, "deep" );
+
+    Assert.True( file.FullName.Length > 260 );
+    Assert.Equal( Path.Combine( deep, "long.txt" ), file.FullName );
+    Assert.Equal( "deep", Read( new WindowsDiskFile( file.FullName ) ) );
+    Assert.Equal( new[] { file.FullName }, new WindowsDiskFolder( m_temp ).GetFiles( true ).Select( f => f.FullName ) );
+
+    new WindowsDiskFolder( Path.Combine( m_temp, "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa" ) ).Delete();
+    Assert.Empty( Directory.GetFileSystemEntries( m_temp ) );
+  }
+
+  [Fact]
+  public void ItemsAtTheTopHaveTheRootAsParent()
+  {
+    // Drive paths map onto the POSIX root: C:\tmp is /tmp, whose parent is the root, not "C:".
+    string top = m_temp.Split( '/' )[ 1 ];
+
+    Assert.Equal( "/", new WindowsDiskFolder( @"C:\" + top ).ParentFolder.FullName );
+    Assert.Equal( "/", new WindowsDiskFile( @"C:\" + top + ".txt" ).ParentFolder.FullName );
+  }
+
+  [Fact]
+  public void MissingFileGivesItemDoesNotExist()
+  {
+    AbstractFile missing = new WindowsDiskFile( Path.Combine( m_temp, "missing.txt" ) );
+
+    Assert.False( missing.Exists );
+    Assert.Throws<ItemDoesNotExistException>( () => missing.OpenRead() );
+    Assert.Throws<ItemDoesNotExistException>( () => missing.Delete() );
+  }
+
+  private static void Write( AbstractFile file, string text )
+  {
+    using( Stream stream = file.OpenWrite( true ) )
+    {
+      byte[] bytes = Encoding.UTF8.GetBytes( text );
+      stream.Write( bytes, 0, bytes.Length );
+    }
+  }
+
+  private static string Read( AbstractFile file )
+  {
+    using( StreamReader reader = new StreamReader( file.OpenRead() ) )
+      return reader.ReadToEnd();
+  }
+}
