@@ -261,33 +261,27 @@ static void ToAttributeData( const struct stat *info, FILE_ATTRIBUTE_DATA *data 
   data->sizeLow = S_ISDIR( info->st_mode ) ? 0 : ( DWORD )info->st_size;
 }
 
-DWORD GetFileAttributesW( const WCHAR *fileName )
+/* stat() of a Windows path; on failure errno holds the Win32 error. */
+static int StatPath( const WCHAR *fileName, struct stat *info )
 {
   char *path = ToPosix( fileName );
-  struct stat info;
-  int result = stat( path, &info );
+  int result = stat( path, info );
   int error = errno;
   free( path );
+  return ( result == 0 ) ? 1 : Fail( Win32Error( error ) );
+}
 
-  if( result != 0 )
-  {
-    Fail( Win32Error( error ) );
-    return 0xFFFFFFFFu;
-  }
-
-  return ToAttributes( &info );
+DWORD GetFileAttributesW( const WCHAR *fileName )
+{
+  struct stat info;
+  return StatPath( fileName, &info ) ? ToAttributes( &info ) : 0xFFFFFFFFu;
 }
 
 int GetFileAttributesExW( const WCHAR *fileName, int infoLevel, FILE_ATTRIBUTE_DATA *data )
 {
-  char *path = ToPosix( fileName );
   struct stat info;
-  int result = stat( path, &info );
-  int error = errno;
-  free( path );
-
-  if( result != 0 )
-    return Fail( Win32Error( error ) );
+  if( !StatPath( fileName, &info ) )
+    return 0;
 
   ToAttributeData( &info, data );
   return 1;

@@ -63,18 +63,24 @@ namespace Xceed.Utils.Win32
       public long LastWriteTime;
       public uint FileSizeHigh;
       public uint FileSizeLow;
+
+      public Win32FindData ToWin32FindData()
+      {
+        Win32FindData data = new Win32FindData();
+        data.FileAttributes = this.FileAttributes;
+        data.CreationTime = DateTime.FromFileTimeUtc( this.CreationTime );
+        data.LastAccessTime = DateTime.FromFileTimeUtc( this.LastAccessTime );
+        data.LastWriteTime = DateTime.FromFileTimeUtc( this.LastWriteTime );
+        data.FileSize = ( ( long )this.FileSizeHigh << 32 ) | this.FileSizeLow;
+        return data;
+      }
     }
 
-    // WIN32_FIND_DATAW
+    // WIN32_FIND_DATAW: it starts as WIN32_FILE_ATTRIBUTE_DATA does.
     [StructLayout( LayoutKind.Sequential, Pack = 4, CharSet = CharSet.Unicode )]
     internal struct FindData
     {
-      public FileAttributes FileAttributes;
-      public long CreationTime;
-      public long LastAccessTime;
-      public long LastWriteTime;
-      public uint FileSizeHigh;
-      public uint FileSizeLow;
+      public FileAttributeData Data;
       public uint Reserved0;
       public uint Reserved1;
       [MarshalAs( UnmanagedType.ByValTStr, SizeConst = 260 )]
@@ -84,13 +90,8 @@ namespace Xceed.Utils.Win32
 
       public Win32FindData ToWin32FindData()
       {
-        Win32FindData data = new Win32FindData();
-        data.FileAttributes = this.FileAttributes;
+        Win32FindData data = this.Data.ToWin32FindData();
         data.ReparsePointTags = this.Reserved0;
-        data.CreationTime = DateTime.FromFileTimeUtc( this.CreationTime );
-        data.LastAccessTime = DateTime.FromFileTimeUtc( this.LastAccessTime );
-        data.LastWriteTime = DateTime.FromFileTimeUtc( this.LastWriteTime );
-        data.FileSize = ( ( long )this.FileSizeHigh << 32 ) | this.FileSizeLow;
         data.FileName = this.FileName;
         data.Alternate = this.AlternateFileName;
         return data;

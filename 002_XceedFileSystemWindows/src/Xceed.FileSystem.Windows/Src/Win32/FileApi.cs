@@ -70,17 +70,10 @@ namespace Xceed.FileSystem.Windows
     public static bool TryGetFileAttributesEx( string path, out Win32FileAttributeData data )
     {
       Kernel32.FileAttributeData attributeData;
-      data = new Win32FileAttributeData();
+      bool found = Kernel32.GetFileAttributesEx( path, GET_FILEEX_INFO_LEVELS.GetFileExInfoStandard, out attributeData );
 
-      if( !Kernel32.GetFileAttributesEx( path, GET_FILEEX_INFO_LEVELS.GetFileExInfoStandard, out attributeData ) )
-        return false;
-
-      data.FileAttributes = attributeData.FileAttributes;
-      data.CreationTime = DateTime.FromFileTimeUtc( attributeData.CreationTime );
-      data.LastAccessTime = DateTime.FromFileTimeUtc( attributeData.LastAccessTime );
-      data.LastWriteTime = DateTime.FromFileTimeUtc( attributeData.LastWriteTime );
-      data.FileSize = ( ( long )attributeData.FileSizeHigh << 32 ) | attributeData.FileSizeLow;
-      return true;
+      data = found ? new Win32FileAttributeData( attributeData.ToWin32FindData() ) : new Win32FileAttributeData();
+      return found;
     }
 
     public static void MoveFileWithProgress( string source, string destination, MoveFileFlags flags, CopyProgressRoutine progressRoutine, object data )
