@@ -323,5 +323,10 @@ public class FileSystemTests : Licensed, IDisposable
     Assert.Equal( '\0', Assert.IsType<InvalidCharacterInPathException>( fromFolder.InnerException ).InvalidChar );
     ArgumentException fromFile = Assert.Throws<ArgumentException>( () => new DiskFile( m_temp + "/bad\0name.txt" ) );
     Assert.IsType<InvalidCharacterInPathException>( fromFile.InnerException );
+
+    // The default path-exception handler answers Retry with the invalid character replaced.
+    FileSystemEvents events = new FileSystemEvents();
+    events.PathException += DiskFile.DefaultDiskItemPathExceptionHandler;
+    Assert.Equal( "bad_name.txt", new DiskFile( events, null, m_temp + "/bad\0name.txt" ).Name );
   }
 }
