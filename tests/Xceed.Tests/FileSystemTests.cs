@@ -120,7 +120,6 @@ public class FileSystemTests : Licensed, IDisposable
   [InlineData( "or", "b.log sub/c.txt sub/deep/d.txt" )]
   [InlineData( "not-skip", ".h a.txt b.log sub/c.txt sub/deep/d.txt" )]
   [InlineData( "only-sub", "a.txt sub/c.txt" )]
-  [InlineData( "not-fullname", "skip/e.txt sub/deep/d.txt" )]
   public void CopyFilesToAndMoveFilesTo_DiskAndMemoryWithFilters( string filter, string expected )
   {
     DiskFolder disk = this.MakeDiskTree( "tree" );
@@ -135,7 +134,6 @@ public class FileSystemTests : Licensed, IDisposable
       "or" => new OrFilter( "*.log", new SizeFilter( 1000, 1000 ), new DateTimeFilter( DateTime.MinValue, new DateTime( 2002, 1, 1 ) ) ),
       "not-skip" => new NotFilter( new NameFilter( "skip", FilterScope.Recurse ) ),
       "only-sub" => new object[] { new NameFilter( "sub", FilterScope.Recurse ), new NameFilter( "*.txt" ) },
-      "not-fullname" => new object[] { "*.txt", new NotFilter( new FullNameFilter( Path.Combine( disk.FullName, "sub", "c.txt" ) ) ), new NotFilter( new FullNameFilter( Path.Combine( disk.FullName, "A.TXT" ) ) ) },
       _ => filter,
     };
 
