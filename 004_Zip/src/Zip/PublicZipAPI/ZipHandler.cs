@@ -1518,7 +1518,7 @@ namespace Xceed.Zip
         // Write the ZipEntry record.
         if( ( itemHandler != null ) && ( itemHandler.Exists ) )
         {
-          if( ( !itemHandler.IsFolder ) || itemHandler.FolderPersistent )
+          if( ( !itemHandler.IsFolder ) || ( itemHandler.FolderPersistent && !itemHandler.IsRootFolder ) )
           {
             itemHandler.WriteCentralHeader( storage, writer.BaseStream, m_endHeader );
           }

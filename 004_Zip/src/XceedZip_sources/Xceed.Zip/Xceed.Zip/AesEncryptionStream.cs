@@ -338,6 +338,9 @@ namespace Xceed.Zip
 
       if( count > 0 )
       {
+        buffer = buffer.AsSpan( offset, count ).ToArray(); // encrypt a copy: the caller's buffer must stay as it was
+        offset = 0;
+
         if( m_header != null )
         {
           m_header.Close();
