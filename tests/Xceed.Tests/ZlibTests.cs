@@ -88,6 +88,8 @@ public class ZlibTests : Licensed
   [InlineData( CompressionMethod.Deflated64, Level.Lowest )]
   [InlineData( CompressionMethod.Deflated64, Level.Normal )]
   [InlineData( CompressionMethod.Deflated64, Level.Highest )]
+  [InlineData( CompressionMethod.Deflated + 1000, Level.Normal )]
+  [InlineData( CompressionMethod.LZMA, Level.Normal )]
   public void RoundTripOverSeveralWrites( CompressionMethod method, Level level )
   {
     byte[] data = MixedData();

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Xceed.Compression.LZMA;
 
 namespace Xceed.Compression
 {
@@ -102,6 +103,10 @@ namespace Xceed.Compression
           return new ZLibCompressor( m_method, m_level );
         case CompressionMethod.Deflated:
           return new ZLibCompressor( m_method, m_level );
+        case CompressionMethod.Deflated + 1000:
+          return new ManagedDeflateCompressorUnsafe( m_level );
+        case CompressionMethod.LZMA:
+          return CompressorFactory.CreateLzmaCompressor( m_level, LZMAHeaderType.Zip );
         default:
           throw new NotSupportedException( "Compressing with the " + m_method + " method is not supported." );
       }
@@ -116,6 +121,10 @@ namespace Xceed.Compression
           return new ZLibDecompressor( m_method );
         case CompressionMethod.Deflated:
           return new ZLibDecompressor( m_method );
+        case CompressionMethod.Deflated + 1000:
+          return new ManagedDeflateDecompressorUnsafe();
+        case CompressionMethod.LZMA:
+          return DecompressorFactory.CreateLzmaDecompressor( LZMAHeaderType.Zip );
         default:
           throw new NotSupportedException( "Decompressing the " + m_method + " method is not supported." );
       }
