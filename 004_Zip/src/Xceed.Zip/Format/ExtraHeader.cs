@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using Xceed.Utils.Streams;
 
 namespace Xceed.Zip
 {
@@ -523,7 +522,7 @@ namespace Xceed.Zip
       // The field no longer belongs to the name when the name was changed by a tool that did not know it.
       if( transientData.RawFileName != null )
       {
-        int crc32 = ChecksumStream.CalculateCrc32( transientData.RawFileName, 0, transientData.RawFileName.Length, 0 );
+        int crc32 = Xceed.Compression.ChecksumStream.CalculateCrc32( transientData.RawFileName, 0, transientData.RawFileName.Length, 0 );
 
         if( crc32 != BitConverter.ToInt32( data, offset + 1 ) )
           return false;
@@ -549,7 +548,7 @@ namespace Xceed.Zip
       writer.Write( this.Signature );
       writer.Write( size );
       writer.Write( ( byte )0x01 );
-      writer.Write( ChecksumStream.CalculateCrc32( transientData.RawFileName, 0, transientData.RawFileName.Length, 0 ) );
+      writer.Write( Xceed.Compression.ChecksumStream.CalculateCrc32( transientData.RawFileName, 0, transientData.RawFileName.Length, 0 ) );
       writer.Write( nameBuffer );
 
       return ( short )( size + 4 );

@@ -1105,7 +1105,7 @@ namespace Xceed.Zip
         {
           if( textData.FileCommentCrc32 != 0 )
           {
-            int rawfileCommentCrc32 = Xceed.Utils.Streams.ChecksumStream.CalculateCrc32( textData.RawFileComment, 0, textData.RawFileComment.Length, 0 );
+            int rawfileCommentCrc32 = Xceed.Compression.ChecksumStream.CalculateCrc32( textData.RawFileComment, 0, textData.RawFileComment.Length, 0 );
 
             if( rawfileCommentCrc32 != ( int )textData.FileCommentCrc32 )
               this.FileComment = textEncoding.GetString( rawFileComment, 0, (int)rawFileComment.Length );

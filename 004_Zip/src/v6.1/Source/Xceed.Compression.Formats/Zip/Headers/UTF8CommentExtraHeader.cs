@@ -95,7 +95,7 @@ namespace Xceed.Zip
       // The CRC-32 is confirming whether the current "Unicode comment" data belongs to the right "original comment data". 
       // In case the "Unicode file comment" information was not converted into its corresponding ASCII "original file comment data", 
       // it would not be possible to detect whether the stored "Unicode comment" is out-of-sync.
-      uint crc32Comment = unchecked( ( uint )ChecksumStream.CalculateCrc32( transientData.RawFileComment, 0, transientData.RawFileComment.Length, 0 ) );
+      uint crc32Comment = unchecked( ( uint )Xceed.Compression.ChecksumStream.CalculateCrc32( transientData.RawFileComment, 0, transientData.RawFileComment.Length, 0 ) );
       writer.Write( crc32Comment );
 
       if( commentSize > 0 )

@@ -1,0 +1,292 @@
+using System.Text;
+using Xceed.Compression;
+using Xceed.FileSystem;
+using Xceed.Zip;
+using Xunit;
+using SysZip = System.IO.Compression;
+
+namespace Xceed.Tests;
+
+// Xceed.Zip: a zip file as a folder (ZipArchive, ZippedFolder, ZippedFile), checked against System.IO.Compression.
+public class ZipArchiveTests : Licensed, IDisposable
+{
+  private readonly string m_temp = Path.Combine( Path.GetTempPath(), "xzip-" + Guid.NewGuid().ToString( "N" ) );
+
+  public ZipArchiveTests()
+  {
+    Directory.CreateDirectory( m_temp );
+  }
+
+  public void Dispose()
+  {
+    Directory.Delete( m_temp, true );
+  }
+
+  private string TempPath( string name )
+  {
+    return Path.Combine( m_temp, name );
+  }
+
+  private static void Write( AbstractFile file, byte[] data )
+  {
+    using( Stream stream = file.CreateWrite() )
+      stream.Write( data, 0, data.Length );
+  }
+
+  private static byte[] Read( AbstractFile file )
+  {
+    using( Stream stream = file.OpenRead() )
+    using( MemoryStream memory = new MemoryStream() )
+    {
+      stream.CopyTo( memory );
+      return memory.ToArray();
+    }
+  }
+
+  private static byte[] Data( int size, int seed )
+  {
+    byte[] data = new byte[ size ];
+    Random random = new Random( seed );
+    for( int i = 0; i < size; i++ )
+      data[ i ] = ( byte )( ( i % 97 ) < 60 ? 'a' + ( i % 7 ) : random.Next( 256 ) );
+    return data;
+  }
+
+  private Dictionary<string, byte[]> MakeSourceTree()
+  {
+    var files = new Dictionary<string, byte[]>
+    {
+      [ "a.txt" ] = Data( 1000, 1 ),
+      [ "b.bin" ] = Data( 70000, 2 ),
+      [ "sub/c.txt" ] = Data( 10, 3 ),
+      [ "sub/deep/d.txt" ] = Data( 0, 4 ),
+      [ "sub/skip.log" ] = Data( 50, 5 ),
+    };
+
+    foreach( var pair in files )
+    {
+      string path = TempPath( Path.Combine( "src", pair.Key ) );
+      Directory.CreateDirectory( Path.GetDirectoryName( path ) );
+      File.WriteAllBytes( path, pair.Value );
+    }
+
+    return files;
+  }
+
+  [Fact]
+  public void CopyFilesToZipArchiveMakesAZipThatSystemIOCompressionReads()
+  {
+    var files = MakeSourceTree();
+    string zipPath = TempPath( "create.zip" );
+
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    new DiskFolder( TempPath( "src" ) ).CopyFilesTo( archive, true, true, "*.txt|*.bin" );
+
+    using( SysZip.ZipArchive zip = SysZip.ZipFile.OpenRead( zipPath ) )
+    {
+      var entries = zip.Entries.Where( e => !e.FullName.EndsWith( "/" ) ).ToDictionary( e => e.FullName );
+      Assert.Equal( files.Keys.Where( k => !k.EndsWith( ".log" ) ).OrderBy( k => k ), entries.Keys.OrderBy( k => k ) );
+
+      foreach( var entry in entries.Values )
+      {
+        using( Stream stream = entry.Open() )
+        using( MemoryStream memory = new MemoryStream() )
+        {
+          stream.CopyTo( memory );
+          Assert.Equal( files[ entry.FullName ], memory.ToArray() );
+        }
+      }
+    }
+  }
+
+  [Fact]
+  public void ZipWrittenBySystemIOCompressionIsListedAndExtracted()
+  {
+    var files = MakeSourceTree();
+    string zipPath = TempPath( "read.zip" );
+    DateTime stamp = new DateTime( 2020, 5, 17, 10, 30, 20 );
+
+    using( SysZip.ZipArchive zip = SysZip.ZipFile.Open( zipPath, SysZip.ZipArchiveMode.Create ) )
+    {
+      foreach( var pair in files )
+      {
+        var entry = zip.CreateEntry( pair.Key );
+        entry.LastWriteTime = stamp;
+        using( Stream stream = entry.Open() )
+          stream.Write( pair.Value, 0, pair.Value.Length );
+      }
+    }
+
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+
+    AbstractFile[] zipped = archive.GetFiles( true );
+    Assert.Equal( files.Keys.Select( k => "/" + k ).OrderBy( k => k ), zipped.Select( f => f.FullName.Replace( '\\', '/' ) ).OrderBy( k => k ) );
+    Assert.Equal( new[] { "deep", "sub" }, archive.GetFolders( true ).Select( f => f.Name ).OrderBy( n => n ) );
+
+    foreach( AbstractFile file in zipped )
+    {
+      byte[] expected = files[ file.FullName.Replace( '\\', '/' ).TrimStart( '/' ) ];
+      Assert.Equal( expected.Length, file.Size );
+      Assert.Equal( stamp, file.LastWriteDateTime );
+      Assert.Equal( expected, Read( file ) );
+    }
+
+    DiskFolder disk = new DiskFolder( TempPath( "out" ) );
+    MemoryFolder memory = new MemoryFolder();
+    archive.CopyFilesTo( disk, true, true );
+    archive.CopyFilesTo( memory, true, true );
+
+    foreach( var pair in files )
+    {
+      Assert.Equal( pair.Value, File.ReadAllBytes( TempPath( Path.Combine( "out", pair.Key ) ) ) );
+      Assert.Equal( pair.Value, Read( memory.GetFile( pair.Key ) ) );
+    }
+  }
+
+  private static Dictionary<string, byte[]> ReadWithSystemIOCompression( string zipPath )
+  {
+    using( SysZip.ZipArchive zip = SysZip.ZipFile.OpenRead( zipPath ) )
+    {
+      var result = new Dictionary<string, byte[]>();
+      foreach( var entry in zip.Entries.Where( e => !e.FullName.EndsWith( "/" ) ) )
+      {
+        using( Stream stream = entry.Open() )
+        using( MemoryStream memory = new MemoryStream() )
+        {
+          stream.CopyTo( memory );
+          result.Add( entry.FullName, memory.ToArray() );
+        }
+      }
+      return result;
+    }
+  }
+
+  [Fact]
+  public void UpdatesAddDeleteMoveAndRenameItemsAndBatchIntoOneRewrite()
+  {
+    string zipPath = TempPath( "update.zip" );
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    Write( archive.GetFile( "keep.txt" ), Data( 100, 1 ) );
+    Write( archive.GetFile( "gone.txt" ), Data( 100, 2 ) );
+    Write( archive.GetFolder( "dir" ).GetFile( "moved.txt" ), Data( 100, 3 ) );
+    Write( archive.GetFile( "renamed.txt" ), Data( 100, 4 ) );
+
+    // Inside a batch the changes are kept by the archive and EndUpdate writes them.
+    archive.BeginUpdate();
+    Write( archive.GetFile( "added.txt" ), Data( 5000, 5 ) );
+    archive.GetFile( "gone.txt" ).Delete();
+    archive.GetFolder( "dir" ).GetFile( "moved.txt" ).MoveTo( archive.GetFolder( "other" ), true );
+    archive.GetFile( "renamed.txt" ).Name = "new name.txt";
+    archive.EndUpdate();
+
+    var entries = ReadWithSystemIOCompression( zipPath );
+    Assert.Equal( new[] { "added.txt", "keep.txt", "new name.txt", "other/moved.txt" }, entries.Keys.OrderBy( k => k ) );
+    Assert.Equal( Data( 100, 3 ), entries[ "other/moved.txt" ] );
+    Assert.Equal( Data( 5000, 5 ), entries[ "added.txt" ] );
+
+    ZipArchive reopened = new ZipArchive( new DiskFile( zipPath ) );
+    using( new AutoBatchUpdate( reopened ) )
+    {
+      reopened.GetFile( "keep.txt" ).CopyTo( reopened.GetFolder( "other" ), true );
+      reopened.GetFile( "added.txt" ).Delete();
+    }
+
+    Assert.Equal( new[] { "/keep.txt", "/new name.txt", "/other/keep.txt", "/other/moved.txt" },
+      new ZipArchive( new DiskFile( zipPath ) ).GetFiles( true ).Select( f => f.FullName.Replace( '\\', '/' ) ).OrderBy( n => n ) );
+  }
+
+  [Theory]
+  [InlineData( TextEncoding.Default, UnicodeUsagePolicy.Always, ExtraHeaders.Unicode )]
+  [InlineData( TextEncoding.Default, UnicodeUsagePolicy.NonASCIIOnly, ExtraHeaders.Unicode )]
+  [InlineData( TextEncoding.Default, UnicodeUsagePolicy.NonASCIIOnly, ExtraHeaders.None )]
+  [InlineData( TextEncoding.Unicode, UnicodeUsagePolicy.Always, ExtraHeaders.None )]
+  [InlineData( TextEncoding.Unicode, UnicodeUsagePolicy.NonASCIIOnly, ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp )]
+  public void CommentsAndNonAsciiNamesReadBackAfterReopening( TextEncoding encoding, UnicodeUsagePolicy policy, ExtraHeaders extraHeaders )
+  {
+    string zipPath = TempPath( "text.zip" );
+    const string name = "Ünïcødé ζήτα 名前.txt";
+    const string comment = "Commentaire du fichier: été ✓";
+
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    archive.DefaultTextEncoding = encoding;
+    archive.DefaultUnicodeUsagePolicy = policy;
+    using( new AutoBatchUpdate( archive ) )
+    {
+      ZippedFile file = ( ZippedFile )archive.GetFile( name );
+      Write( file, Data( 300, 7 ) );
+      file.ExtraHeaders = extraHeaders;
+      file.Comment = comment;
+      Write( archive.GetFile( "plain.txt" ), Data( 3, 8 ) );
+      archive.Comment = "Archive comment";
+    }
+
+    ZipArchive reopened = new ZipArchive( new DiskFile( zipPath ) );
+    Assert.Equal( "Archive comment", reopened.Comment );
+    ZippedFile read = ( ZippedFile )reopened.GetFile( name );
+    Assert.True( read.Exists );
+    Assert.Equal( comment, read.Comment );
+    Assert.Equal( Data( 300, 7 ), Read( read ) );
+    Assert.Equal( extraHeaders & ( ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp ), read.ExtraHeaders & ( ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp ) );
+
+    // With the UTF-8 flag, any other zip reader finds the name too.
+    if( encoding == TextEncoding.Unicode )
+      Assert.Contains( name, ReadWithSystemIOCompression( zipPath ).Keys );
+  }
+
+  [Fact]
+  public void ZipEventsReportProgressAndItemExceptionsCanBeIgnored()
+  {
+    MakeSourceTree();
+    string zipPath = TempPath( "events.zip" );
+    var building = new List<string>();
+    var reading = new List<string>();
+    long bytes = 0;
+
+    ZipEvents events = new ZipEvents();
+    events.BuildingZipItemProgression += ( sender, e ) => { if( e.CurrentItem != null ) building.Add( e.CurrentItem.FullName ); };
+    events.BuildingZipByteProgression += ( sender, e ) => bytes = Math.Max( bytes, e.AllFilesBytes.Processed );
+    events.ReadingZipItemProgression += ( sender, e ) => { if( e.CurrentItem != null ) reading.Add( e.CurrentItem.FullName ); };
+
+    ZipArchive archive = new ZipArchive( events, null, new DiskFile( zipPath ) );
+    new DiskFolder( TempPath( "src" ) ).CopyFilesTo( events, null, archive, true, true );
+    // The item events name the zip file being built or read, once per item.
+    Assert.Equal( Enumerable.Repeat( zipPath, 5 ), building );
+    Assert.True( bytes > 0 );
+
+    new ZipArchive( events, null, new DiskFile( zipPath ) ).GetFiles( true );
+    Assert.NotEmpty( reading );
+    Assert.All( reading, name => Assert.Equal( zipPath, name ) );
+
+    // Copying over an existing file without replacing it raises ItemException; Ignore skips that file.
+    var failed = new List<string>();
+    events.ItemException += ( sender, e ) => { failed.Add( e.CurrentItem.Name ); e.Action = ItemExceptionAction.Ignore; };
+    new DiskFolder( TempPath( "src" ) ).CopyFilesTo( events, null, archive, true, false );
+    Assert.Contains( "a.txt", failed );
+  }
+
+  [Fact]
+  public void NotAZipCorruptDataAndMissingItemsRaiseTheirExceptions()
+  {
+    string notZip = TempPath( "not.zip" );
+    File.WriteAllBytes( notZip, Data( 5000, 9 ) );
+    Assert.Throws<InvalidZipStructureException>( () => new ZipArchive( new DiskFile( notZip ) ).GetFiles( true ) );
+
+    string zipPath = TempPath( "crc.zip" );
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    ZippedFile file = ( ZippedFile )archive.GetFile( "data.bin" );
+    file.Create();
+    using( Stream stream = file.OpenWrite( true, CompressionMethod.Stored, CompressionLevel.NoCompression, "" ) )
+      stream.Write( Data( 1000, 10 ), 0, 1000 );
+
+    // Flip one byte of the stored data: the item now fails its CRC check when read.
+    byte[] bytes = File.ReadAllBytes( zipPath );
+    int offset = 30 + "data.bin".Length + BitConverter.ToUInt16( bytes, 28 ) + 500;
+    bytes[ offset ] ^= 0xff;
+    File.WriteAllBytes( zipPath, bytes );
+
+    ZippedFile corrupt = ( ZippedFile )new ZipArchive( new DiskFile( zipPath ) ).GetFile( "data.bin" );
+    Assert.ThrowsAny<Exception>( () => Read( corrupt ) );
+
+    Assert.Throws<ItemDoesNotExistException>( () => Read( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "missing.txt" ) ) );
+  }
+}
