@@ -23,6 +23,53 @@ public class PPMdTests : Licensed
   }
 
   [Theory]
+  [InlineData( 50, 8, ModelRestorationMethod.Restart )]
+  [InlineData( 1, 16, ModelRestorationMethod.CutOff )]
+  [InlineData( 2, 6, ModelRestorationMethod.Freeze )]
+  public void CompressorOutputReadsBackThroughCompressedStream( int allocatorSize, byte modelOrder, ModelRestorationMethod method )
+  {
+    byte[] data = MakeData( 600000 );
+    MemoryStream zipped = new MemoryStream();
+    ManagedPPMdCompressor.WritePPMdZipHeader( zipped, allocatorSize, modelOrder, method );
+    using( ManagedPPMdCompressor compressor = new ManagedPPMdCompressor( allocatorSize, modelOrder, method ) )
+    {
+      for( int offset = 0; offset < data.Length; offset += 100000 )
+      {
+        int length = compressor.Compress( data, offset, 100000, offset + 100000 >= data.Length, out byte[] compressed );
+        zipped.Write( compressed, 0, length );
+      }
+    }
+
+    zipped.Write( new byte[] { 1, 2, 3 } );
+    zipped.Position = 0;
+    using CompressedStream stream = new CompressedStream( zipped, CompressionMethod.PPMd, CompressionLevel.Normal );
+    Assert.Equal( data, ReadAll( stream ) );
+    Assert.Equal( -3, stream.RemainingOffset );
+  }
+
+  [Theory]
+  [InlineData( CompressionLevel.Lowest )]
+  [InlineData( CompressionLevel.Highest )]
+  public void CompressedStreamRoundTripsAtLevel( CompressionLevel level )
+  {
+    byte[] data = MakeData( 100000 );
+    ManagedPPMdCompressor.ComputePPMdOptions( level, out int allocatorSize, out byte modelOrder, out _ );
+    MemoryStream zipped = new MemoryStream();
+    using( CompressedStream stream = new CompressedStream( zipped, CompressionMethod.PPMd, level ) { Transient = true } )
+    {
+      stream.Write( data, 0, 60000 );
+      stream.Write( data, 60000, 40000 );
+    }
+
+    byte[] header = zipped.ToArray().Take( 2 ).ToArray();
+    Assert.Equal( modelOrder - 1, header[ 0 ] & 0x0F );
+    Assert.Equal( allocatorSize - 1, ( header[ 0 ] >> 4 ) | ( ( header[ 1 ] & 0x0F ) << 4 ) );
+    zipped.Position = 0;
+    using CompressedStream reader = new CompressedStream( zipped, CompressionMethod.PPMd, level );
+    Assert.Equal( data, ReadAll( reader ) );
+  }
+
+  [Theory]
   [InlineData( 0, 8, "allocatorSize" )]
   [InlineData( 257, 8, "allocatorSize" )]
   [InlineData( 50, 1, "modelOrder" )]

@@ -102,6 +102,14 @@ namespace Xceed.Compression
           return new ZLibCompressor( m_method, m_level );
         case CompressionMethod.Deflated:
           return new ZLibCompressor( m_method, m_level );
+        case CompressionMethod.PPMd:
+        {
+          int allocatorSize; Byte modelOrder; PPMd.ModelRestorationMethod method;
+          ManagedPPMdCompressor.ComputePPMdOptions( m_level, out allocatorSize, out modelOrder, out method );
+          ManagedPPMdCompressor compressor = new ManagedPPMdCompressor( allocatorSize, modelOrder, method );
+          ManagedPPMdCompressor.WritePPMdZipHeader( m_innerStream, allocatorSize, modelOrder, method );
+          return compressor;
+        }
         default:
           throw new NotSupportedException( "Compressing with the " + m_method + " method is not supported." );
       }
@@ -116,6 +124,8 @@ namespace Xceed.Compression
           return new ZLibDecompressor( m_method );
         case CompressionMethod.Deflated:
           return new ZLibDecompressor( m_method );
+        case CompressionMethod.PPMd:
+          return new ManagedPPMdDecompressor();
         default:
           throw new NotSupportedException( "Decompressing the " + m_method + " method is not supported." );
       }
