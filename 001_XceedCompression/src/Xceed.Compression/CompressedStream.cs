@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Xceed.Compression.LZMA;
 
 namespace Xceed.Compression
 {
@@ -102,6 +103,10 @@ namespace Xceed.Compression
           return new ZLibCompressor( m_method, m_level );
         case CompressionMethod.Deflated:
           return new ZLibCompressor( m_method, m_level );
+        case CompressionMethod.Deflated + 1000:
+          return new ManagedDeflateCompressorUnsafe( m_level );
+        case CompressionMethod.LZMA:
+          return CompressorFactory.CreateLzmaCompressor( m_level, LZMAHeaderType.Zip );
         case CompressionMethod.PPMd:
         {
           int allocatorSize; Byte modelOrder; PPMd.ModelRestorationMethod method;
@@ -124,6 +129,10 @@ namespace Xceed.Compression
           return new ZLibDecompressor( m_method );
         case CompressionMethod.Deflated:
           return new ZLibDecompressor( m_method );
+        case CompressionMethod.Deflated + 1000:
+          return new ManagedDeflateDecompressorUnsafe();
+        case CompressionMethod.LZMA:
+          return DecompressorFactory.CreateLzmaDecompressor( LZMAHeaderType.Zip );
         case CompressionMethod.PPMd:
           return new ManagedPPMdDecompressor();
         default:
