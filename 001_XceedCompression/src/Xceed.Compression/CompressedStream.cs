@@ -107,6 +107,9 @@ namespace Xceed.Compression
           return new ManagedDeflateCompressorUnsafe( m_level );
         case CompressionMethod.LZMA:
           return CompressorFactory.CreateLzmaCompressor( m_level, LZMAHeaderType.Zip );
+        case CompressionMethod.BZip2:
+        case CompressionMethod.BWT:
+          return new BZip2Compressor( m_method, m_level );
         default:
           throw new NotSupportedException( "Compressing with the " + m_method + " method is not supported." );
       }
@@ -125,6 +128,9 @@ namespace Xceed.Compression
           return new ManagedDeflateDecompressorUnsafe();
         case CompressionMethod.LZMA:
           return DecompressorFactory.CreateLzmaDecompressor( LZMAHeaderType.Zip );
+        case CompressionMethod.BZip2:
+        case CompressionMethod.BWT:
+          return new BZip2Decompressor( m_method );
         default:
           throw new NotSupportedException( "Decompressing the " + m_method + " method is not supported." );
       }
