@@ -110,6 +110,14 @@ namespace Xceed.Compression
         case CompressionMethod.BZip2:
         case CompressionMethod.BWT:
           return new BZip2Compressor( m_method, m_level );
+        case CompressionMethod.PPMd:
+        {
+          int allocatorSize; Byte modelOrder; PPMd.ModelRestorationMethod method;
+          ManagedPPMdCompressor.ComputePPMdOptions( m_level, out allocatorSize, out modelOrder, out method );
+          ManagedPPMdCompressor compressor = new ManagedPPMdCompressor( allocatorSize, modelOrder, method );
+          ManagedPPMdCompressor.WritePPMdZipHeader( m_innerStream, allocatorSize, modelOrder, method );
+          return compressor;
+        }
         default:
           throw new NotSupportedException( "Compressing with the " + m_method + " method is not supported." );
       }
@@ -131,6 +139,8 @@ namespace Xceed.Compression
         case CompressionMethod.BZip2:
         case CompressionMethod.BWT:
           return new BZip2Decompressor( m_method );
+        case CompressionMethod.PPMd:
+          return new ManagedPPMdDecompressor();
         default:
           throw new NotSupportedException( "Decompressing the " + m_method + " method is not supported." );
       }
