@@ -107,6 +107,9 @@ namespace Xceed.Compression
           return new ManagedDeflateCompressorUnsafe( m_level );
         case CompressionMethod.LZMA:
           return CompressorFactory.CreateLzmaCompressor( m_level, LZMAHeaderType.Zip );
+        case CompressionMethod.BZip2:
+        case CompressionMethod.BWT:
+          return new BZip2Compressor( m_method, m_level );
         case CompressionMethod.PPMd:
         {
           int allocatorSize; Byte modelOrder; PPMd.ModelRestorationMethod method;
@@ -133,6 +136,9 @@ namespace Xceed.Compression
           return new ManagedDeflateDecompressorUnsafe();
         case CompressionMethod.LZMA:
           return DecompressorFactory.CreateLzmaDecompressor( LZMAHeaderType.Zip );
+        case CompressionMethod.BZip2:
+        case CompressionMethod.BWT:
+          return new BZip2Decompressor( m_method );
         case CompressionMethod.PPMd:
           return new ManagedPPMdDecompressor();
         default:
