@@ -267,6 +267,10 @@ namespace Xceed.Compression
         }
         finally
         {
+          foreach( object coder in new object[] { m_compressor, m_decompressor } )
+            if( coder is IDisposable )
+              ( ( IDisposable )coder ).Dispose();
+
           if( !m_transient )
             m_innerStream.Dispose();
 
