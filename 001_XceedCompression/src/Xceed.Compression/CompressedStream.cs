@@ -107,6 +107,14 @@ namespace Xceed.Compression
           return new ManagedDeflateCompressorUnsafe( m_level );
         case CompressionMethod.LZMA:
           return CompressorFactory.CreateLzmaCompressor( m_level, LZMAHeaderType.Zip );
+        case CompressionMethod.PPMd:
+        {
+          int allocatorSize; Byte modelOrder; PPMd.ModelRestorationMethod method;
+          ManagedPPMdCompressor.ComputePPMdOptions( m_level, out allocatorSize, out modelOrder, out method );
+          ManagedPPMdCompressor compressor = new ManagedPPMdCompressor( allocatorSize, modelOrder, method );
+          ManagedPPMdCompressor.WritePPMdZipHeader( m_innerStream, allocatorSize, modelOrder, method );
+          return compressor;
+        }
         default:
           throw new NotSupportedException( "Compressing with the " + m_method + " method is not supported." );
       }
@@ -125,6 +133,8 @@ namespace Xceed.Compression
           return new ManagedDeflateDecompressorUnsafe();
         case CompressionMethod.LZMA:
           return DecompressorFactory.CreateLzmaDecompressor( LZMAHeaderType.Zip );
+        case CompressionMethod.PPMd:
+          return new ManagedPPMdDecompressor();
         default:
           throw new NotSupportedException( "Decompressing the " + m_method + " method is not supported." );
       }
