@@ -44,15 +44,5 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
       return r;
     }
-
-    internal static ReturnCode inflateEnd( z_stream_s z )
-    {
-      if( z == null || z.state == null )
-        return ReturnCode.Z_STREAM_ERROR;
-
-      InfBlock.inflate_blocks_free( ref ( ( internal_state )z.state ).blocks, ref z );
-      z.state = null;
-      return ReturnCode.Z_OK;
-    }
   }
 }
