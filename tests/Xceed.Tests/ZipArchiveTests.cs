@@ -289,4 +289,41 @@ public class ZipArchiveTests : Licensed, IDisposable
 
     Assert.Throws<ItemDoesNotExistException>( () => Read( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "missing.txt" ) ) );
   }
+
+  [Theory]
+  [InlineData( CompressionMethod.Stored )]
+  [InlineData( CompressionMethod.Deflated )]
+  [InlineData( CompressionMethod.Deflated64 )]
+  [InlineData( CompressionMethod.BZip2 )]
+  [InlineData( CompressionMethod.BWT )]
+  [InlineData( CompressionMethod.PPMd )]
+  [InlineData( CompressionMethod.LZMA )]
+  public void EachCompressionMethodWritesItemsThatReadBack( CompressionMethod method )
+  {
+    string zipPath = TempPath( "method.zip" );
+    byte[] data = Data( 100000, 11 );
+
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    archive.DefaultCompressionMethod = method;
+    using( new AutoBatchUpdate( archive ) )
+    {
+      Write( archive.GetFile( "default.bin" ), data );
+
+      ZippedFile file = ( ZippedFile )archive.GetFile( "explicit.bin" );
+      file.Create();
+      using( Stream stream = file.OpenWrite( true, method, CompressionLevel.Highest, "" ) )
+        stream.Write( data, 0, data.Length );
+    }
+
+    ZipArchive reopened = new ZipArchive( new DiskFile( zipPath ) );
+    foreach( string name in new[] { "default.bin", "explicit.bin" } )
+    {
+      ZippedFile file = ( ZippedFile )reopened.GetFile( name );
+      Assert.Equal( method, file.CompressionMethod );
+      Assert.Equal( data, Read( file ) );
+    }
+
+    if( method == CompressionMethod.Stored || method == CompressionMethod.Deflated )
+      Assert.All( ReadWithSystemIOCompression( zipPath ).Values, bytes => Assert.Equal( data, bytes ) );
+  }
 }
