@@ -285,7 +285,7 @@ public class ZipArchiveTests : Licensed, IDisposable
     File.WriteAllBytes( zipPath, bytes );
 
     ZippedFile corrupt = ( ZippedFile )new ZipArchive( new DiskFile( zipPath ) ).GetFile( "data.bin" );
-    Assert.ThrowsAny<Exception>( () => Read( corrupt ) );
+    Assert.Throws<CompressionException>( () => Read( corrupt ) );
 
     Assert.Throws<ItemDoesNotExistException>( () => Read( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "missing.txt" ) ) );
   }
