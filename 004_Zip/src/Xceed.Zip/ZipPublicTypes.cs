@@ -25,10 +25,11 @@ namespace Xceed.Zip
     Unicode = 1
   }
 
+  // NonASCIIOnly is the default: names and comments made only of ASCII characters get no Unicode field.
   public enum UnicodeUsagePolicy
   {
-    Always = 0,
-    NonASCIIOnly = 1
+    NonASCIIOnly = 0,
+    Always = 1
   }
 
   // Transient is the default: a folder the zip file does not name (the root, a parent implied
