@@ -1,0 +1,164 @@
+using Xceed.FileSystem;
+using Xceed.Zip;
+using Xunit;
+
+namespace Xceed.Tests;
+
+// Split and spanned zip archives: parts named by each SplitNameFormat, updating a split archive,
+// and spanning with the DiskRequired event.
+public class ZipSplitTests : Licensed, IDisposable
+{
+  private const int SplitSize = 64 * 1024;
+
+  private readonly string m_temp = Path.Combine( Path.GetTempPath(), "xzs-" + Guid.NewGuid().ToString( "N" ) );
+
+  public ZipSplitTests()
+  {
+    Directory.CreateDirectory( Path.Combine( m_temp, "out" ) );
+  }
+
+  public void Dispose()
+  {
+    Directory.Delete( m_temp, true );
+  }
+
+  private string Out( string name )
+  {
+    return Path.Combine( m_temp, "out", name );
+  }
+
+  // Random (incompressible) data: about four times the split size in all.
+  private Dictionary<string, byte[]> MakeTree()
+  {
+    Random random = new Random( 7 );
+    Dictionary<string, byte[]> files = new Dictionary<string, byte[]>
+    {
+      { "a.bin", new byte[ 150000 ] },
+      { "sub/b.bin", new byte[ 100000 ] },
+      { "sub/c.txt", System.Text.Encoding.ASCII.GetBytes( "a small file" ) },
+    };
+
+    foreach( KeyValuePair<string, byte[]> file in files )
+    {
+      if( file.Value.Length > 1000 )
+        random.NextBytes( file.Value );
+
+      string path = Path.Combine( m_temp, "src", file.Key );
+      Directory.CreateDirectory( Path.GetDirectoryName( path ) );
+      File.WriteAllBytes( path, file.Value );
+    }
+
+    return files;
+  }
+
+  private string[] Parts()
+  {
+    return Directory.GetFiles( Path.Combine( m_temp, "out" ) ).Select( Path.GetFileName ).OrderBy( n => n, StringComparer.Ordinal ).ToArray();
+  }
+
+  private static void AssertContents( ZipArchive archive, Dictionary<string, byte[]> files, FileSystemEvents events )
+  {
+    AbstractFile[] items = archive.GetFiles( true );
+    Assert.Equal( files.Keys.Select( k => "/" + k ).OrderBy( k => k, StringComparer.Ordinal ), items.Select( i => i.FullName ).OrderBy( k => k, StringComparer.Ordinal ) );
+
+    foreach( ZippedFile item in items )
+    {
+      using( Stream stream = item.OpenRead( events, null, string.Empty ) )
+      using( MemoryStream memory = new MemoryStream() )
+      {
+        stream.CopyTo( memory );
+        Assert.Equal( files[ item.FullName.Substring( 1 ) ], memory.ToArray() );
+      }
+    }
+  }
+
+  [Theory]
+  [InlineData( SplitNameFormat.PkZip, "split.zip", new[] { "split.zip", "split.zip.z01", "split.zip.z02", "split.zip.z03" } )]
+  [InlineData( SplitNameFormat.WinZip, "split.zip", new[] { "split.z01", "split.z02", "split.z03", "split.zip" } )]
+  [InlineData( SplitNameFormat.XceedZipActiveX, "split.z04", new[] { "split.z02", "split.z03", "split.z04", "split.zip" } )]
+  public void SplitSize_EachNameFormat_NamesThePartsAndReopensFromTheLastPart( SplitNameFormat format, string lastPart, string[] parts )
+  {
+    Dictionary<string, byte[]> files = this.MakeTree();
+
+    ZipArchive archive = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
+    archive.SplitSize = SplitSize;
+    archive.SplitNameFormat = format;
+    new DiskFolder( Path.Combine( m_temp, "src" ) ).CopyFilesTo( archive, true, true );
+
+    Assert.Equal( parts, this.Parts() );
+    Assert.All( parts, p => Assert.True( new FileInfo( this.Out( p ) ).Length <= SplitSize ) );
+
+    AssertContents( new ZipArchive( new DiskFile( this.Out( lastPart ) ) ), files, FileSystemEvents.Empty );
+  }
+
+  [Fact]
+  public void UpdatingASplitArchive_RewritesThePartsAndReopensWhole()
+  {
+    Dictionary<string, byte[]> files = this.MakeTree();
+
+    ZipArchive archive = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
+    archive.SplitSize = SplitSize;
+    archive.SplitNameFormat = SplitNameFormat.WinZip;
+    new DiskFolder( Path.Combine( m_temp, "src" ) ).CopyFilesTo( archive, true, true );
+    Assert.Equal( new[] { "split.z01", "split.z02", "split.z03", "split.zip" }, this.Parts() );
+
+    byte[] added = new byte[ 90000 ];
+    new Random( 3 ).NextBytes( added );
+    File.WriteAllBytes( Path.Combine( m_temp, "d.bin" ), added );
+    files.Add( "d.bin", added );
+
+    ZipArchive reopened = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
+    reopened.SplitSize = SplitSize;
+    reopened.SplitNameFormat = SplitNameFormat.WinZip;
+    new DiskFile( Path.Combine( m_temp, "d.bin" ) ).CopyTo( reopened, true );
+
+    Assert.Equal( new[] { "split.z01", "split.z02", "split.z03", "split.z04", "split.z05", "split.zip" }, this.Parts() );
+    AssertContents( new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) ), files, FileSystemEvents.Empty );
+  }
+
+  [Fact]
+  public void AllowSpanning_DiskRequiredPointsAtEachPart_WrittenAndReadBackAcrossTheParts()
+  {
+    Dictionary<string, byte[]> files = this.MakeTree();
+    List<string> requests = new List<string>();
+
+    ZipEvents events = new ZipEvents();
+    events.DiskRequired += ( sender, e ) =>
+    {
+      requests.Add( e.Reason + " " + e.DiskNumber + " " + e.Action );
+      e.ZipFile = new DiskFile( this.Out( "span." + e.DiskNumber ) );
+      e.Action = DiskRequiredAction.Continue;
+    };
+
+    ZipArchive archive = new ZipArchive( events, null, new DiskFile( this.Out( "span.zip" ) ) );
+    archive.AllowSpanning = true;
+    archive.SplitSize = SplitSize;
+    new DiskFolder( Path.Combine( m_temp, "src" ) ).CopyFilesTo( events, null, archive, true, true );
+
+    // The first disks are asked with Continue as the default answer, the next ones with Fail.
+    Assert.Equal( new[] { "Updating 1 Continue", "Updating 2 Continue", "Updating 3 Fail", "Updating 4 Fail" }, requests );
+    Assert.Equal( new[] { "span.1", "span.2", "span.3", "span.4" }, this.Parts() );
+
+    requests.Clear();
+    AssertContents( new ZipArchive( events, null, new DiskFile( this.Out( "span.4" ) ) ), files, events );
+    Assert.NotEmpty( requests );
+    Assert.All( requests, r => Assert.StartsWith( "Reading ", r ) );
+    Assert.Contains( "Reading 1 Fail", requests );
+  }
+
+  [Fact]
+  public void DiskRequiredAnsweredWithFail_EndsTheOperationWithZipIOException()
+  {
+    this.MakeTree();
+
+    ZipEvents events = new ZipEvents();
+    events.DiskRequired += ( sender, e ) => e.Action = DiskRequiredAction.Fail;
+
+    ZipArchive archive = new ZipArchive( events, null, new DiskFile( this.Out( "span.zip" ) ) );
+    archive.AllowSpanning = true;
+    archive.SplitSize = SplitSize;
+
+    Assert.Throws<ZipIOException>( () => new DiskFolder( Path.Combine( m_temp, "src" ) ).CopyFilesTo( events, null, archive, true, true ) );
+    Assert.False( File.Exists( this.Out( "span.zip" ) ) );
+  }
+}
