@@ -155,6 +155,7 @@ public class ZipSplitTests : Licensed, IDisposable
     events.DiskRequired += ( sender, e ) => e.Action = DiskRequiredAction.Fail;
 
     ZipArchive archive = new ZipArchive( events, null, new DiskFile( this.Out( "span.zip" ) ) );
+    archive.TempFolder = new DiskFolder( m_temp ); // the disks written before the failure stay there
     archive.AllowSpanning = true;
     archive.SplitSize = SplitSize;
 
