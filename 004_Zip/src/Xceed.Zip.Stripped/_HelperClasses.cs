@@ -795,7 +795,7 @@ namespace Xceed.Zip
       }
 
       // Let the compression know the final expected size...
-      if( sourceFileHint != null )
+      if( ( sourceFileHint != null ) && !openStorageStreamOnly )
       {
         try
         {

@@ -76,6 +76,12 @@ namespace Xceed.Zip
       set { m_zipHandler.DefaultFolderPersistence = value; }
     }
 
+    public ZipMultiThreadManager MultiThreadManager
+    {
+      get { return m_zipHandler.MultiThreadManager; }
+      set { m_zipHandler.MultiThreadManager = value; }
+    }
+
     public long SplitSize
     {
       get { return checked( ( long )m_zipHandler.SplitSize ); }

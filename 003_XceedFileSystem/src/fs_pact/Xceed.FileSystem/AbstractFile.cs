@@ -704,6 +704,12 @@ namespace Xceed.FileSystem
       {
         this.m_sourceFile.DoCopyToLoop( this.SessionInternal, this.m_destination, this.ReplaceExistingFilesInternal, this.m_sourceStream,
           this.m_destinationFile, this.m_destinationStream, this.m_created, this.m_buffer, this.m_bufferOffset, this.m_bufferSize, false, out exception );
+
+        if( exception == null )
+        {
+          this.m_destinationStream.Close();
+          this.m_destinationStream = null;
+        }
       }
 
       public override void Complete( Exception exception )
@@ -721,19 +727,17 @@ namespace Xceed.FileSystem
           FileShare share = this.m_destinationFile.GetAutomaticWriteFileShare();
 
           if( this.m_destinationFile.Exists )
-            this.m_destinationStream = this.m_destinationFile.OpenWrite( this.SessionInternal.Events, this.SessionInternal.UserData, this.ReplaceExistingFilesInternal, this.m_sourceFile, share, FileOptions.None, true, null );
+            return this.m_destinationFile.OpenWrite( this.SessionInternal.Events, this.SessionInternal.UserData, this.ReplaceExistingFilesInternal, this.m_sourceFile, share, FileOptions.None, true, null );
           else
           {
-            this.m_destinationStream = this.m_destinationFile.CreateWrite( this.SessionInternal.Events, this.SessionInternal.UserData, this.m_sourceFile, share, FileOptions.None, true, null );
             this.m_created = true;
+            return this.m_destinationFile.CreateWrite( this.SessionInternal.Events, this.SessionInternal.UserData, this.m_sourceFile, share, FileOptions.None, true, null );
           }
         }
         finally
         {
           this.SessionInternal.Events.EndSubOperation();
         }
-
-        return ( this.m_destinationStream );
       }
 
       #endregion FileMultiThreadItem Members

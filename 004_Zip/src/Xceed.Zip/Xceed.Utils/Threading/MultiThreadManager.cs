@@ -164,7 +164,7 @@ namespace Xceed.Utils.Threading
 
     public void ProcessItems(bool wait)
     {
-      while ( !m_items.IsEmpty || threadIndices.Count > 0 )
+      while ( !m_items.IsEmpty || threadIndices.Count > 0 || mtItemIndex < refs.Refs.Count )
       {
         if( !m_items.IsEmpty && threadIndices.Count < NumThreadsInternal )
         {
@@ -198,7 +198,7 @@ namespace Xceed.Utils.Threading
                 info.OutStreamSpec.Init();
 
                 info.CompressEvent.Set();
-                info.UpdateIndex = itemIndex;
+                info.UpdateIndex = ( uint )( refs.Refs.Count - 1 );
                 compressingCompletedEvents.Add( info.CompressionCompletedEvent );
                 threadIndices.Add( startThreadIndex );
 
