@@ -730,8 +730,9 @@ namespace Xceed.FileSystem
             return this.m_destinationFile.OpenWrite( this.SessionInternal.Events, this.SessionInternal.UserData, this.ReplaceExistingFilesInternal, this.m_sourceFile, share, FileOptions.None, true, null );
           else
           {
+            Stream destinationStream = this.m_destinationFile.CreateWrite( this.SessionInternal.Events, this.SessionInternal.UserData, this.m_sourceFile, share, FileOptions.None, true, null );
             this.m_created = true;
-            return this.m_destinationFile.CreateWrite( this.SessionInternal.Events, this.SessionInternal.UserData, this.m_sourceFile, share, FileOptions.None, true, null );
+            return destinationStream;
           }
         }
         finally
