@@ -107,6 +107,17 @@ namespace Xceed.Compression
           return new ManagedDeflateCompressorUnsafe( m_level );
         case CompressionMethod.LZMA:
           return CompressorFactory.CreateLzmaCompressor( m_level, LZMAHeaderType.Zip );
+        case CompressionMethod.BZip2:
+        case CompressionMethod.BWT:
+          return new BZip2Compressor( m_method, m_level );
+        case CompressionMethod.PPMd:
+        {
+          int allocatorSize; Byte modelOrder; PPMd.ModelRestorationMethod method;
+          ManagedPPMdCompressor.ComputePPMdOptions( m_level, out allocatorSize, out modelOrder, out method );
+          ManagedPPMdCompressor compressor = new ManagedPPMdCompressor( allocatorSize, modelOrder, method );
+          ManagedPPMdCompressor.WritePPMdZipHeader( m_innerStream, allocatorSize, modelOrder, method );
+          return compressor;
+        }
         default:
           throw new NotSupportedException( "Compressing with the " + m_method + " method is not supported." );
       }
@@ -125,6 +136,11 @@ namespace Xceed.Compression
           return new ManagedDeflateDecompressorUnsafe();
         case CompressionMethod.LZMA:
           return DecompressorFactory.CreateLzmaDecompressor( LZMAHeaderType.Zip );
+        case CompressionMethod.BZip2:
+        case CompressionMethod.BWT:
+          return new BZip2Decompressor( m_method );
+        case CompressionMethod.PPMd:
+          return new ManagedPPMdDecompressor();
         default:
           throw new NotSupportedException( "Decompressing the " + m_method + " method is not supported." );
       }
@@ -267,6 +283,10 @@ namespace Xceed.Compression
         }
         finally
         {
+          foreach( object coder in new object[] { m_compressor, m_decompressor } )
+            if( coder is IDisposable )
+              ( ( IDisposable )coder ).Dispose();
+
           if( !m_transient )
             m_innerStream.Dispose();
 

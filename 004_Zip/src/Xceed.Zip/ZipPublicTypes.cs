@@ -25,16 +25,19 @@ namespace Xceed.Zip
     Unicode = 1
   }
 
+  // NonASCIIOnly is the default: names and comments made only of ASCII characters get no Unicode field.
   public enum UnicodeUsagePolicy
   {
-    Always = 0,
-    NonASCIIOnly = 1
+    NonASCIIOnly = 0,
+    Always = 1
   }
 
+  // Transient is the default: a folder the zip file does not name (the root, a parent implied
+  // by an item's path) is not written; one that is created or read is marked Persistent.
   public enum FolderPersistence
   {
-    Persistent = 0,
-    Transient = 1
+    Transient = 0,
+    Persistent = 1
   }
 
   [Flags]
