@@ -480,11 +480,9 @@ namespace Xceed.Utils.Streams
       return m_innerStream.Seek( offset, origin );
     }
 
+    // Also on a read stream: XceedSfxPrefix cuts a module's configuration off the stream it reads.
     public override void SetLength( long value )
     {
-      if( !this.CanWrite )
-        throw new NotSupportedException( "The stream does not support writing." );
-
       m_innerStream.SetLength( value );
     }
 
