@@ -1,7 +1,7 @@
-using System.Text;
 using Xceed.FileSystem;
 using Xceed.FileSystem.Windows;
 using Xunit;
+using static Xceed.Tests.FileSystemTests;
 
 namespace Xceed.Tests;
 
@@ -61,7 +61,7 @@ public class WindowsFileSystemTests : Licensed, IDisposable
 
     MemoryFolder memory = new MemoryFolder( "wfs" + Guid.NewGuid().ToString( "N" ), "/" );
     source.CopyFilesTo( memory, true, false );
-    Assert.Equal( "beta", Encoding.UTF8.GetString( ( ( MemoryFile )memory.GetFile( "sub/b.txt" ) ).ToArray() ) );
+    Assert.Equal( "beta", Read( memory.GetFile( "sub/b.txt" ) ) );
 
     AbstractFolder back = new WindowsDiskFolder( Path.Combine( m_temp, "back" ) );
     memory.CopyFilesTo( back, true, false );
@@ -119,20 +119,5 @@ public class WindowsFileSystemTests : Licensed, IDisposable
     Assert.False( missing.Exists );
     Assert.Throws<ItemDoesNotExistException>( () => missing.OpenRead() );
     Assert.Throws<ItemDoesNotExistException>( () => missing.Delete() );
-  }
-
-  private static void Write( AbstractFile file, string text )
-  {
-    using( Stream stream = file.OpenWrite( true ) )
-    {
-      byte[] bytes = Encoding.UTF8.GetBytes( text );
-      stream.Write( bytes, 0, bytes.Length );
-    }
-  }
-
-  private static string Read( AbstractFile file )
-  {
-    using( StreamReader reader = new StreamReader( file.OpenRead() ) )
-      return reader.ReadToEnd();
   }
 }
