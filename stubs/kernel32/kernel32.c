@@ -261,14 +261,19 @@ static void ToAttributeData( const struct stat *info, FILE_ATTRIBUTE_DATA *data 
   data->sizeLow = S_ISDIR( info->st_mode ) ? 0 : ( DWORD )info->st_size;
 }
 
+/* Frees the path a POSIX call was given and answers as Win32 does: 1, or 0 with the Win32 error in errno. */
+static int Done( int result, char *path )
+{
+  int error = errno;
+  free( path );
+  return ( result == 0 ) ? 1 : Fail( Win32Error( error ) );
+}
+
 /* stat() of a Windows path; on failure errno holds the Win32 error. */
 static int StatPath( const WCHAR *fileName, struct stat *info )
 {
   char *path = ToPosix( fileName );
-  int result = stat( path, info );
-  int error = errno;
-  free( path );
-  return ( result == 0 ) ? 1 : Fail( Win32Error( error ) );
+  return Done( stat( path, info ), path );
 }
 
 DWORD GetFileAttributesW( const WCHAR *fileName )
@@ -300,9 +305,7 @@ int SetFileAttributesW( const WCHAR *fileName, DWORD attributes )
     result = chmod( path, mode );
   }
 
-  int error = errno;
-  free( path );
-  return ( result == 0 ) ? 1 : Fail( Win32Error( error ) );
+  return Done( result, path );
 }
 
 DWORD GetFullPathNameW( const WCHAR *fileName, DWORD bufferLength, WCHAR *buffer, WCHAR **filePart )
@@ -518,10 +521,7 @@ int MoveFileWithProgressW( const WCHAR *existingFileName, const WCHAR *newFileNa
 int DeleteFileW( const WCHAR *fileName )
 {
   char *path = ToPosix( fileName );
-  int result = unlink( path );
-  int error = errno;
-  free( path );
-  return ( result == 0 ) ? 1 : Fail( Win32Error( error ) );
+  return Done( unlink( path ), path );
 }
 
 int CreateDirectoryW( const WCHAR *pathName, void *security )
@@ -536,8 +536,5 @@ int CreateDirectoryW( const WCHAR *pathName, void *security )
 int RemoveDirectoryW( const WCHAR *pathName )
 {
   char *path = ToPosix( pathName );
-  int result = rmdir( path );
-  int error = errno;
-  free( path );
-  return ( result == 0 ) ? 1 : Fail( Win32Error( error ) );
+  return Done( rmdir( path ), path );
 }
