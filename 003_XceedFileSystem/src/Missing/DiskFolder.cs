@@ -231,10 +231,7 @@ namespace Xceed.FileSystem
 
       set
       {
-        m_info.Refresh();
-        if( !m_info.Exists )
-          throw new ItemDoesNotExistException( this );
-
+        this.EnsureExists();
         m_info.Attributes = value | FileAttributes.Directory;
       }
     }
@@ -249,10 +246,7 @@ namespace Xceed.FileSystem
 
       set
       {
-        m_info.Refresh();
-        if( !m_info.Exists )
-          throw new ItemDoesNotExistException( this );
-
+        this.EnsureExists();
         m_info.CreationTime = value;
       }
     }
@@ -267,10 +261,7 @@ namespace Xceed.FileSystem
 
       set
       {
-        m_info.Refresh();
-        if( !m_info.Exists )
-          throw new ItemDoesNotExistException( this );
-
+        this.EnsureExists();
         m_info.LastWriteTime = value;
       }
     }
@@ -285,10 +276,7 @@ namespace Xceed.FileSystem
 
       set
       {
-        m_info.Refresh();
-        if( !m_info.Exists )
-          throw new ItemDoesNotExistException( this );
-
+        this.EnsureExists();
         m_info.LastAccessTime = value;
       }
     }
@@ -351,9 +339,7 @@ namespace Xceed.FileSystem
 
     protected internal override void DoDelete( FileSystemEventsSession session )
     {
-      m_info.Refresh();
-      if( !m_info.Exists )
-        throw new ItemDoesNotExistException( this );
+      this.EnsureExists();
 
       if( ( m_info.Attributes & FileAttributes.ReadOnly ) == FileAttributes.ReadOnly )
         throw new ItemIsReadOnlyException( this );
@@ -424,6 +410,13 @@ namespace Xceed.FileSystem
     }
 
     #endregion
+
+    private void EnsureExists()
+    {
+      m_info.Refresh();
+      if( !m_info.Exists )
+        throw new ItemDoesNotExistException( this );
+    }
 
     private void SetDirectoryInfo( IDirectoryInfo info )
     {
