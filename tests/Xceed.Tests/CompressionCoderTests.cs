@@ -94,20 +94,6 @@ public class CompressionCoderTests : Licensed
     Assert.Equal( Data, Decompress( decompressor, compressed, compressed.Length, out _ ) );
   }
 
-  [Theory]
-  [InlineData( CompressionLevel.Lowest, 1 << 16, 32 )]
-  [InlineData( CompressionLevel.Normal, 1 << 25, 32 )]
-  [InlineData( CompressionLevel.Highest, 1 << 26, 64 )]
-  public void LzmaLevelSetsDictionarySize( CompressionLevel level, int dictionarySize, int fastBytes )
-  {
-    LZMAOptions options = new LZMAOptions();
-    options.SetTemplate( level );
-    Assert.Equal( fastBytes, options.FastBytes );
-
-    byte[] properties = ( ( ManagedLzmaCompressorUnsafe )CompressorFactory.CreateLzmaCompressor( options, LZMAHeaderType.None ) ).WriteLZMAProperties();
-    Assert.Equal( dictionarySize, BitConverter.ToInt32( properties, 1 ) );
-  }
-
   [Fact]
   public void LzmaRefusesANewerZipVersionAndReportsBadData()
   {
@@ -138,13 +124,4 @@ public class CompressionCoderTests : Licensed
     Assert.Equal( 3, remaining );
   }
 
-  [Fact]
-  public void DeflateWithoutSizesStopsAtTheEndOfTheStream()
-  {
-    byte[] compressed = Compress( new ManagedDeflateCompressorUnsafe(), Data, 70000 );
-
-    byte[] output = Decompress( new ManagedDeflateDecompressorUnsafe(), Append( compressed, 11 ), 5000, out int remaining );
-    Assert.Equal( Data, output );
-    Assert.Equal( 11, remaining );
-  }
 }

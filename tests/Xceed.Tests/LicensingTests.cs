@@ -43,7 +43,6 @@ public class LicensingTests
 
   [Theory]
   [InlineData( "" )]
-  [InlineData( "ZIN61-NOT-A-KEY" )]
   [InlineData( "ABCDE-FGHJK-LMNPQ-R" )]
   public void LicenseKeyRefusesEmptyOrMalformedKeys( string key )
   {

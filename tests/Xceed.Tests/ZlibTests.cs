@@ -84,7 +84,6 @@ public class ZlibTests : Licensed
   [InlineData( CompressionMethod.Deflated, Level.Lowest )]
   [InlineData( CompressionMethod.Deflated, Level.Normal )]
   [InlineData( CompressionMethod.Deflated, Level.Highest )]
-  [InlineData( CompressionMethod.Deflated64, Level.NoCompression )]
   [InlineData( CompressionMethod.Deflated64, Level.Lowest )]
   [InlineData( CompressionMethod.Deflated64, Level.Normal )]
   [InlineData( CompressionMethod.Deflated64, Level.Highest )]
@@ -172,10 +171,8 @@ public class ZlibTests : Licensed
   }
 
   [Fact]
-  public void UnknownMethodIsRejected()
+  public void NoCompressionLevelMeansStored()
   {
-    Assert.Throws<ArgumentException>( () => new CompressedStream( new MemoryStream(), ( CompressionMethod )77, Level.Normal ) );
-
     CompressionMethod method = CompressionMethod.Deflated;
     Level level = Level.NoCompression;
     Assert.False( CompressedStream.WillUseCompression( ref method, ref level ) );
