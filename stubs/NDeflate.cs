@@ -32,7 +32,7 @@ namespace Xceed.Compression.SevenZip.Cpp.Compress.NCompress.NDeflate.NEncoder
 
     private const UInt32 kLevel = 15;
 
-    private int m_level = 6;
+    private int m_level;
     private DeflateStream m_stream;
   }
 }

@@ -42,8 +42,8 @@ namespace Xceed.Compression.NCompress.NLzma
     private const UInt32 kDictionarySize = 1;
     private const UInt32 kNumFastBytes = 8;
 
-    private int m_dictionarySize = 1 << 22;
-    private int m_numFastBytes = 32;
+    private int m_dictionarySize;
+    private int m_numFastBytes;
     private LzmaStream m_stream;
   }
 

@@ -24,12 +24,14 @@ namespace Xceed.Compression.PPMd
 
     public void InitializeEncode( Byte modelOrder, ModelRestorationMethod method )
     {
-      Initialize( modelOrder, method );
+      MemoryStream header = new MemoryStream( 2 );
+      ManagedPPMdCompressor.WritePPMdZipHeader( header, m_allocatorSize, modelOrder, method );
+      m_properties = new PpmdProperties( header.ToArray() );
     }
 
     public void InitializeDecode( Byte modelOrder, ModelRestorationMethod method )
     {
-      Initialize( modelOrder, method );
+      InitializeEncode( modelOrder, method );
     }
 
     // Encodes the bytes given into output; endOfData writes the end marker.
@@ -72,13 +74,6 @@ namespace Xceed.Compression.PPMd
     {
       m_encoder = null;
       m_sink = null;
-    }
-
-    private void Initialize( Byte modelOrder, ModelRestorationMethod method )
-    {
-      MemoryStream header = new MemoryStream( 2 );
-      ManagedPPMdCompressor.WritePPMdZipHeader( header, m_allocatorSize, modelOrder, method );
-      m_properties = new PpmdProperties( header.ToArray() );
     }
 
     private int m_allocatorSize;

@@ -17,12 +17,6 @@ namespace Xceed.Compression
   {
     public ChecksumStream( Stream inner, ChecksumType type )
     {
-      if( inner == null )
-        throw new ArgumentNullException( "inner" );
-
-      if( type != ChecksumType.CRC32 )
-        throw new ArgumentException( "The checksum type is unknown.", "type" );
-
       m_innerStream = inner;
     }
 

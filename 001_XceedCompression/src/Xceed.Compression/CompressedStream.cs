@@ -17,9 +17,6 @@ namespace Xceed.Compression
       if( method >= ( CompressionMethod )1000 && method != CompressionMethod.Deflated + 1000 )
         method -= 1000;
 
-      if( !Enum.IsDefined( typeof( CompressionMethod ), method ) && method != CompressionMethod.Deflated + 1000 )
-        throw new ArgumentException( "The compression method " + ( int )method + " is unknown.", "method" );
-
       m_method = method;
       m_level = level;
     }
@@ -27,26 +24,17 @@ namespace Xceed.Compression
     public CompressedStream( Stream inner, Compressor compressor )
       : this( inner )
     {
-      if( compressor == null )
-        throw new ArgumentNullException( "compressor" );
-
       m_compressor = compressor;
     }
 
     public CompressedStream( Stream inner, Decompressor decompressor )
       : this( inner )
     {
-      if( decompressor == null )
-        throw new ArgumentNullException( "decompressor" );
-
       m_decompressor = decompressor;
     }
 
     private CompressedStream( Stream inner )
     {
-      if( inner == null )
-        throw new ArgumentNullException( "inner" );
-
       m_innerStream = inner;
     }
 

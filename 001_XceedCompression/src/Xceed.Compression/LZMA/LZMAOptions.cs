@@ -21,13 +21,11 @@ namespace Xceed.Compression.LZMA
     public int DictionarySize
     {
       get { return m_dictionarySize; }
-      set { m_dictionarySize = value; }
     }
 
     public int FastBytes
     {
       get { return m_fastBytes; }
-      set { m_fastBytes = value; }
     }
 
     private int m_dictionarySize;
