@@ -44,6 +44,13 @@ namespace Xceed.Zip
     {
       return new ItemHeader.TransientData();
     }
+
+    protected override void ResetObject( ItemHeader.TransientData textData )
+    {
+      // The header writers only ever set these flags: clear what the last item left.
+      textData.FileNameContainsNonASCII = false;
+      textData.FileCommentContainsNonASCII = false;
+    }
   }
 
   internal sealed class ZipItemHandler : StorageItemHandler
