@@ -28,12 +28,6 @@ namespace Xceed.Zip
       set { m_zipHandler.DefaultCompressionMethod = value; }
     }
 
-    public CompressionLevel DefaultCompressionLevel
-    {
-      get { return m_zipHandler.DefaultCompressionLevel; }
-      set { m_zipHandler.DefaultCompressionLevel = value; }
-    }
-
     public string DefaultEncryptionPassword
     {
       get { return m_zipHandler.DefaultEncryptionPassword; }
@@ -70,12 +64,6 @@ namespace Xceed.Zip
       set { m_zipHandler.DefaultDefaultUnicodeUsagePolicy = value; }
     }
 
-    public FolderPersistence DefaultFolderPersistence
-    {
-      get { return m_zipHandler.DefaultFolderPersistence; }
-      set { m_zipHandler.DefaultFolderPersistence = value; }
-    }
-
     public ZipMultiThreadManager MultiThreadManager
     {
       get { return m_zipHandler.MultiThreadManager; }
@@ -110,16 +98,6 @@ namespace Xceed.Zip
     {
       get { return m_zipHandler.TempFolder; }
       set { m_zipHandler.TempFolder = value; }
-    }
-
-    public int FileCount
-    {
-      get { return m_zipHandler.FileCount; }
-    }
-
-    public int FolderCount
-    {
-      get { return m_zipHandler.FolderCount; }
     }
 
     #region IBatchUpdateable

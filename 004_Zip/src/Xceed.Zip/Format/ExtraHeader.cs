@@ -77,9 +77,6 @@ namespace Xceed.Zip
 
     public void Add( ExtraHeader header )
     {
-      if( header == null )
-        throw new ArgumentNullException( "header" );
-
       m_list.Add( header );
     }
 
