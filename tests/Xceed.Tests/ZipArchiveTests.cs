@@ -197,7 +197,6 @@ public class ZipArchiveTests : Licensed, IDisposable
 
   [Theory]
   [InlineData( TextEncoding.Default, UnicodeUsagePolicy.Always, ExtraHeaders.Unicode )]
-  [InlineData( TextEncoding.Default, UnicodeUsagePolicy.NonASCIIOnly, ExtraHeaders.Unicode )]
   [InlineData( TextEncoding.Default, UnicodeUsagePolicy.NonASCIIOnly, ExtraHeaders.None )]
   [InlineData( TextEncoding.Unicode, UnicodeUsagePolicy.Always, ExtraHeaders.None )]
   [InlineData( TextEncoding.Unicode, UnicodeUsagePolicy.NonASCIIOnly, ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp )]

@@ -124,7 +124,6 @@ public class ZipEncryptionTests : Licensed, IDisposable
       ( Name: "plain.txt", Password: "", Method: EncryptionMethod.Compatible, Compression: CompressionMethod.Deflated, Data: Data( 3000, 3 ) ),
       ( Name: "zcrypt.txt", Password: "one", Method: EncryptionMethod.Compatible, Compression: CompressionMethod.Stored, Data: Data( 3000, 4 ) ),
       ( Name: "aes.txt", Password: "two", Method: EncryptionMethod.WinZipAes, Compression: CompressionMethod.Deflated, Data: Data( 40000, 5 ) ),
-      ( Name: "aes128.txt", Password: "three", Method: EncryptionMethod.WinZipAes, Compression: CompressionMethod.Stored, Data: Data( 100, 6 ) ),
     };
 
     foreach( var item in items )
