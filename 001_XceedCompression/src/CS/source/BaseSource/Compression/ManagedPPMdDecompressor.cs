@@ -14,11 +14,6 @@ namespace Xceed.Compression
       Licenser.VerifyLicense( FeatureID.PPMd );
     }
 
-    ~ManagedPPMdDecompressor()
-    {
-      Dispose( false );
-    }
-
     protected override long OnDecoding()
     {
       Byte[] header = new Byte[ 2 ];
@@ -41,15 +36,6 @@ namespace Xceed.Compression
     protected override long GetProcessedSize()
     {
       return m_model.GetInputProcessedSize();
-    }
-
-    protected override void Dispose( bool disposing )
-    {
-      if( disposing && ( m_model != null ) )
-        m_model.Dispose();
-
-      m_model = null;
-      base.Dispose( disposing );
     }
 
     private Model m_model;
