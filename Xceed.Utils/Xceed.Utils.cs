@@ -310,9 +310,6 @@ namespace Xceed.Utils.Streams
 
     public WindowStream( Stream innerStream, long offset, long length )
     {
-      if( innerStream == null )
-        throw new ArgumentNullException( "innerStream" );
-
       m_innerStream = innerStream;
       m_offset = offset;
       m_length = length;
@@ -423,9 +420,6 @@ namespace Xceed.Utils.Streams
   {
     public MemoryHandlerStream( Stream innerStream, bool canRead, bool canWrite )
     {
-      if( innerStream == null )
-        throw new ArgumentNullException( "innerStream" );
-
       m_innerStream = innerStream;
       m_canRead = canRead;
       m_canWrite = canWrite;
