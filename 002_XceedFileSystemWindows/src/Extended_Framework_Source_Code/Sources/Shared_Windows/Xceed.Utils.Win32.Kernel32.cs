@@ -5,10 +5,9 @@ using Microsoft.Win32.SafeHandles;
 
 namespace Xceed.Utils.Win32
 {
+  // The callback reason of a CopyProgressRoutine; no caller reads its values.
   internal enum CopyProgressCallbackReason : uint
   {
-    ChunkFinished = 0x00000000,
-    StreamSwitch = 0x00000001
   }
 
   [Flags]
