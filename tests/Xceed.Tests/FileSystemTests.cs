@@ -4,13 +4,12 @@ using Xunit;
 
 namespace Xceed.Tests;
 
-// Xceed.FileSystem: disk, memory, isolated-storage and stream items, copies between them with
-// filters, and the events of a copy. Each test works under its own temporary folder.
-public class FileSystemTests : Licensed, IDisposable
+// A temporary folder for each test, removed with all it holds; reading and writing files as text.
+public abstract class TempFolderTests : Licensed, IDisposable
 {
-  private readonly string m_temp = Path.Combine( Path.GetTempPath(), "xfs-" + Guid.NewGuid().ToString( "N" ) );
+  protected readonly string m_temp = Path.Combine( Path.GetTempPath(), "xfs-" + Guid.NewGuid().ToString( "N" ) );
 
-  public FileSystemTests()
+  protected TempFolderTests()
   {
     Directory.CreateDirectory( m_temp );
   }
@@ -23,7 +22,7 @@ public class FileSystemTests : Licensed, IDisposable
     Directory.Delete( m_temp, true );
   }
 
-  internal static void Write( AbstractFile file, string text )
+  protected static void Write( AbstractFile file, string text )
   {
     using( Stream stream = file.Exists ? file.OpenWrite( true ) : file.CreateWrite() )
     {
@@ -32,13 +31,18 @@ public class FileSystemTests : Licensed, IDisposable
     }
   }
 
-  internal static string Read( AbstractFile file )
+  protected static string Read( AbstractFile file )
   {
     using( Stream stream = file.OpenRead() )
     using( StreamReader reader = new StreamReader( stream ) )
       return reader.ReadToEnd();
   }
+}
 
+// Xceed.FileSystem: disk, memory, isolated-storage and stream items, copies between them with
+// filters, and the events of a copy.
+public class FileSystemTests : TempFolderTests
+{
   private static string[] Names( IEnumerable<FileSystemItem> items, AbstractFolder root )
   {
     return items.Select( i => i.FullName.Substring( root.FullName.Length ).TrimStart( '/' ).TrimEnd( '/' ) ).OrderBy( n => n, StringComparer.Ordinal ).ToArray();

@@ -1,29 +1,13 @@
 using Xceed.FileSystem;
 using Xceed.FileSystem.Windows;
 using Xunit;
-using static Xceed.Tests.FileSystemTests;
 
 namespace Xceed.Tests;
 
 // Xceed.FileSystem.Windows runs here on the kernel32 stand-in (stubs/kernel32), which maps
 // \\?\ long paths and drive paths onto POSIX ones.
-public class WindowsFileSystemTests : Licensed, IDisposable
+public class WindowsFileSystemTests : TempFolderTests
 {
-  private readonly string m_temp = Path.Combine( Path.GetTempPath(), "xwfs_" + Guid.NewGuid().ToString( "N" ) );
-
-  public WindowsFileSystemTests()
-  {
-    Directory.CreateDirectory( m_temp );
-  }
-
-  public void Dispose()
-  {
-    foreach( string file in Directory.GetFiles( m_temp, "*", SearchOption.AllDirectories ) )
-      File.SetAttributes( file, FileAttributes.Normal );
-
-    Directory.Delete( m_temp, true );
-  }
-
   [Fact]
   public void FolderTreeIsCreatedWrittenListedAndDeleted()
   {
