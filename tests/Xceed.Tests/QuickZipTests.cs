@@ -5,10 +5,8 @@ using Xunit;
 namespace Xceed.Tests;
 
 // Xceed.Zip.QuickZip: zip, list, unzip and remove in one call over file names and masks.
-public class QuickZipTests : Licensed, IDisposable
+public class QuickZipTests : TempFolderTests
 {
-  private readonly string m_temp = Path.Combine( Path.GetTempPath(), "xqz-" + Guid.NewGuid().ToString( "N" ) );
-
   public QuickZipTests()
   {
     foreach( string name in new[] { "one/a.txt", "one/b.dat", "one/sub/c.txt", "two/d.txt", "two/e.log" } )
@@ -17,11 +15,6 @@ public class QuickZipTests : Licensed, IDisposable
       Directory.CreateDirectory( Path.GetDirectoryName( path ) );
       File.WriteAllText( path, "content of " + name + new string( 'x', name.Length * 1000 ) );
     }
-  }
-
-  public void Dispose()
-  {
-    Directory.Delete( m_temp, true );
   }
 
   private string P( string name )

@@ -8,20 +8,8 @@ using SysZip = System.IO.Compression;
 namespace Xceed.Tests;
 
 // Xceed.Zip: a zip file as a folder (ZipArchive, ZippedFolder, ZippedFile), checked against System.IO.Compression.
-public class ZipArchiveTests : Licensed, IDisposable
+public class ZipArchiveTests : TempFolderTests
 {
-  private readonly string m_temp = Path.Combine( Path.GetTempPath(), "xzip-" + Guid.NewGuid().ToString( "N" ) );
-
-  public ZipArchiveTests()
-  {
-    Directory.CreateDirectory( m_temp );
-  }
-
-  public void Dispose()
-  {
-    Directory.Delete( m_temp, true );
-  }
-
   private string TempPath( string name )
   {
     return Path.Combine( m_temp, name );
@@ -33,7 +21,7 @@ public class ZipArchiveTests : Licensed, IDisposable
       stream.Write( data, 0, data.Length );
   }
 
-  private static byte[] Read( AbstractFile file )
+  private static byte[] ReadBytes( AbstractFile file )
   {
     using( Stream stream = file.OpenRead() )
     using( MemoryStream memory = new MemoryStream() )
@@ -128,7 +116,7 @@ public class ZipArchiveTests : Licensed, IDisposable
       byte[] expected = files[ file.FullName.Replace( '\\', '/' ).TrimStart( '/' ) ];
       Assert.Equal( expected.Length, file.Size );
       Assert.Equal( stamp, file.LastWriteDateTime );
-      Assert.Equal( expected, Read( file ) );
+      Assert.Equal( expected, ReadBytes( file ) );
     }
 
     DiskFolder disk = new DiskFolder( TempPath( "out" ) );
@@ -139,7 +127,7 @@ public class ZipArchiveTests : Licensed, IDisposable
     foreach( var pair in files )
     {
       Assert.Equal( pair.Value, File.ReadAllBytes( TempPath( Path.Combine( "out", pair.Key ) ) ) );
-      Assert.Equal( pair.Value, Read( memory.GetFile( pair.Key ) ) );
+      Assert.Equal( pair.Value, ReadBytes( memory.GetFile( pair.Key ) ) );
     }
   }
 
@@ -224,7 +212,7 @@ public class ZipArchiveTests : Licensed, IDisposable
     ZippedFile read = ( ZippedFile )reopened.GetFile( name );
     Assert.True( read.Exists );
     Assert.Equal( comment, read.Comment );
-    Assert.Equal( Data( 300, 7 ), Read( read ) );
+    Assert.Equal( Data( 300, 7 ), ReadBytes( read ) );
     Assert.Equal( extraHeaders & ( ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp ), read.ExtraHeaders & ( ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp ) );
 
     // With the UTF-8 flag, any other zip reader finds the name too.
@@ -284,9 +272,9 @@ public class ZipArchiveTests : Licensed, IDisposable
     File.WriteAllBytes( zipPath, bytes );
 
     ZippedFile corrupt = ( ZippedFile )new ZipArchive( new DiskFile( zipPath ) ).GetFile( "data.bin" );
-    Assert.Throws<CompressionException>( () => Read( corrupt ) );
+    Assert.Throws<CompressionException>( () => ReadBytes( corrupt ) );
 
-    Assert.Throws<ItemDoesNotExistException>( () => Read( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "missing.txt" ) ) );
+    Assert.Throws<ItemDoesNotExistException>( () => ReadBytes( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "missing.txt" ) ) );
   }
 
   [Theory]
@@ -319,7 +307,7 @@ public class ZipArchiveTests : Licensed, IDisposable
     {
       ZippedFile file = ( ZippedFile )reopened.GetFile( name );
       Assert.Equal( method, file.CompressionMethod );
-      Assert.Equal( data, Read( file ) );
+      Assert.Equal( data, ReadBytes( file ) );
     }
 
     if( method == CompressionMethod.Stored || method == CompressionMethod.Deflated )

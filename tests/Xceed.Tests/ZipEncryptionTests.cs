@@ -10,20 +10,8 @@ namespace Xceed.Tests;
 
 // Encrypted zip items: the traditional PKWARE encryption (Compatible) and WinZip AES, written and
 // read through ZipArchive and ZippedFile, and checked against SharpCompress.
-public class ZipEncryptionTests : Licensed, IDisposable
+public class ZipEncryptionTests : TempFolderTests
 {
-  private readonly string m_temp = Path.Combine( Path.GetTempPath(), "xze-" + Guid.NewGuid().ToString( "N" ) );
-
-  public ZipEncryptionTests()
-  {
-    Directory.CreateDirectory( m_temp );
-  }
-
-  public void Dispose()
-  {
-    Directory.Delete( m_temp, true );
-  }
-
   private static byte[] Data( int size, int seed )
   {
     byte[] data = new byte[ size ];

@@ -6,20 +6,13 @@ namespace Xceed.Tests;
 
 // Split and spanned zip archives: parts named by each SplitNameFormat, updating a split archive,
 // and spanning with the DiskRequired event.
-public class ZipSplitTests : Licensed, IDisposable
+public class ZipSplitTests : TempFolderTests
 {
   private const int SplitSize = 64 * 1024;
-
-  private readonly string m_temp = Path.Combine( Path.GetTempPath(), "xzs-" + Guid.NewGuid().ToString( "N" ) );
 
   public ZipSplitTests()
   {
     Directory.CreateDirectory( Path.Combine( m_temp, "out" ) );
-  }
-
-  public void Dispose()
-  {
-    Directory.Delete( m_temp, true );
   }
 
   private string Out( string name )
