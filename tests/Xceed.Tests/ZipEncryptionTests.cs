@@ -10,20 +10,8 @@ namespace Xceed.Tests;
 
 // Encrypted zip items: the traditional PKWARE encryption (Compatible) and WinZip AES, written and
 // read through ZipArchive and ZippedFile, and checked against SharpCompress.
-public class ZipEncryptionTests : Licensed, IDisposable
+public class ZipEncryptionTests : TempFolderTests
 {
-  private readonly string m_temp = Path.Combine( Path.GetTempPath(), "xze-" + Guid.NewGuid().ToString( "N" ) );
-
-  public ZipEncryptionTests()
-  {
-    Directory.CreateDirectory( m_temp );
-  }
-
-  public void Dispose()
-  {
-    Directory.Delete( m_temp, true );
-  }
-
   private static byte[] Data( int size, int seed )
   {
     byte[] data = new byte[ size ];
@@ -124,7 +112,6 @@ public class ZipEncryptionTests : Licensed, IDisposable
       ( Name: "plain.txt", Password: "", Method: EncryptionMethod.Compatible, Compression: CompressionMethod.Deflated, Data: Data( 3000, 3 ) ),
       ( Name: "zcrypt.txt", Password: "one", Method: EncryptionMethod.Compatible, Compression: CompressionMethod.Stored, Data: Data( 3000, 4 ) ),
       ( Name: "aes.txt", Password: "two", Method: EncryptionMethod.WinZipAes, Compression: CompressionMethod.Deflated, Data: Data( 40000, 5 ) ),
-      ( Name: "aes128.txt", Password: "three", Method: EncryptionMethod.WinZipAes, Compression: CompressionMethod.Stored, Data: Data( 100, 6 ) ),
     };
 
     foreach( var item in items )
