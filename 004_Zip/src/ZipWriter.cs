@@ -901,7 +901,12 @@ namespace Xceed.Zip.ReaderWriter
       public void Setup( Stream outputStream )
       {
         m_zipWriter.PrepareCompressionParameters( m_zipItemLocalHeader, out m_currentZipItemLocalHeader, out m_compressionMethod, out m_compressionLevel, out m_encryptionMethod, out m_encryptionPassword, out m_currentItemInfo, out m_compressedSize, out m_uncompressedSize );
-        m_zipWriter.InitializeZipWriter( m_currentItemInfo, outputStream, m_compressionMethod, m_compressionLevel, m_encryptionPassword, out m_compressedStream, out m_checksumStream, out m_zipWriterStream );
+        // Without a thread's buffer (sequential mode), the item is written straight into the zip file.
+        Stream destination = ( outputStream == null ) ? this.OpenPhysicalDestination() : outputStream;
+        m_zipWriter.InitializeZipWriter( m_currentItemInfo, destination, m_compressionMethod, m_compressionLevel, m_encryptionPassword, out m_compressedStream, out m_checksumStream, out m_zipWriterStream );
+
+        if( outputStream == null )
+          m_zipWriter.m_checksumStream = m_checksumStream;
       }
 
       public void Process( out Exception exception )

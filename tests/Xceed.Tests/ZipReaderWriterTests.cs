@@ -202,10 +202,11 @@ public class ZipReaderWriterTests : Licensed
     Assert.Equal( new[] { "zcrypt.txt", "aes.txt" }, asked );
   }
 
+  // BZip2 items are not handed to a thread: they are written in sequential mode, after the items before them.
   [Fact]
   public void QueueItemOnSeveralThreadsGivesTheSameItemsAsOneThread()
   {
-    var items = Enumerable.Range( 0, 12 ).Select( i => ( name: "item" + i + ".txt", method: i % 2 == 0 ? CompressionMethod.Deflated : CompressionMethod.Deflated64, data: Data( i, 20000 + i * 15000 ) ) ).ToArray();
+    var items = Enumerable.Range( 0, 12 ).Select( i => ( name: "item" + i + ".txt", method: i % 3 == 2 ? CompressionMethod.BZip2 : i % 2 == 0 ? CompressionMethod.Deflated : CompressionMethod.Deflated64, data: Data( i, 20000 + i * 15000 ) ) ).ToArray();
     byte[] single = Write( items );
 
     var output = new MemoryStream();

@@ -166,7 +166,10 @@ namespace Xceed.Utils.Threading
     {
       while ( !m_items.IsEmpty || threadIndices.Count > 0 || mtItemIndex < refs.Refs.Count )
       {
-        if( !m_items.IsEmpty && threadIndices.Count < NumThreadsInternal )
+        // An item processed in sequential mode waits until the items before it are written.
+        IMultiThreadItem next;
+        if( !m_items.IsEmpty && threadIndices.Count < NumThreadsInternal
+          && ( ( m_items.TryPeek( out next ) && next.CanBeProcessed() ) || ( threadIndices.Count == 0 && mtItemIndex == refs.Refs.Count ) ) )
         {
           IMultiThreadItem item;
           int startThreadIndex;
