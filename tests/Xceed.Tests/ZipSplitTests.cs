@@ -109,6 +109,24 @@ public class ZipSplitTests : TempFolderTests
     AssertContents( new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) ), files, FileSystemEvents.Empty );
   }
 
+  // Reading an item that runs over several parts must let go of the parts, or the next update cannot rewrite them.
+  [Fact]
+  public void ReadingAcrossParts_ThenUpdating_RewritesTheParts()
+  {
+    Dictionary<string, byte[]> files = this.MakeTree();
+
+    ZipArchive archive = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
+    archive.SplitSize = SplitSize;
+    archive.SplitNameFormat = SplitNameFormat.WinZip;
+    new DiskFolder( Path.Combine( m_temp, "src" ) ).CopyFilesTo( archive, true, true );
+
+    AssertContents( archive, files, FileSystemEvents.Empty );
+    archive.GetFile( "sub/c.txt" ).Delete();
+    files.Remove( "sub/c.txt" );
+
+    AssertContents( new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) ), files, FileSystemEvents.Empty );
+  }
+
   [Fact]
   public void AllowSpanning_DiskRequiredPointsAtEachPart_WrittenAndReadBackAcrossTheParts()
   {

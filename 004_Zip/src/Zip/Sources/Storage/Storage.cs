@@ -1697,6 +1697,9 @@ namespace Xceed.Utils.Storage
           else
           {
             storageStream.Close();
+
+            // A read that went on to the next disks holds that disk's file.
+            ( PassThroughStream.Find<ISpannedStream>( ( ( NotifyStream )sender ).InnerStream ) as Stream )?.Close();
           }
 
           m_busyReadStreams--;
