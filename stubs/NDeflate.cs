@@ -25,14 +25,22 @@ namespace Xceed.Compression.SevenZip.Cpp.Compress.NCompress.NDeflate.NEncoder
         m_stream = new DeflateStream( outStream, new ZLibCompressionOptions() { CompressionLevel = m_level }, true );
 
       m_stream.Write( buffer, offset, count );
+      m_written |= ( count > 0 );
 
       if( endOfData )
+      {
         m_stream.Dispose();
+
+        // DeflateStream writes nothing when given nothing: 7-Zip's encoder writes an empty final block.
+        if( !m_written )
+          outStream.Write( new Byte[] { 0x03, 0x00 }, 0, 2 );
+      }
     }
 
     private const UInt32 kLevel = 15;
 
     private int m_level;
+    private bool m_written;
     private DeflateStream m_stream;
   }
 }

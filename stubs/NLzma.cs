@@ -56,6 +56,13 @@ namespace Xceed.Compression.NCompress.NLzma
 
     public void Code( Stream inStream, Stream outStream, Int64 inSize, Int64 outSize )
     {
+      // LzmaStream refuses a known input size when the output is known to be empty: nothing to decode.
+      if( ( outSize == 0 ) && ( inSize >= 0 ) )
+      {
+        m_processedSize = ( UInt64 )inSize;
+        return;
+      }
+
       using( LzmaStream stream = new LzmaStream( m_properties, inStream, inSize, outSize ) )
       {
         stream.CopyTo( outStream );

@@ -41,6 +41,7 @@ public class BZip2Tests : Licensed
   }
 
   [Theory]
+  [InlineData( CompressionLevel.NoCompression )]
   [InlineData( CompressionLevel.Lowest )]
   [InlineData( CompressionLevel.Highest )]
   public void BZip2RoundTripsOverSeveralWrites( CompressionLevel level )
@@ -48,7 +49,7 @@ public class BZip2Tests : Licensed
     byte[] data = Sample();
     byte[] compressed = Compress( data, CompressionMethod.BZip2, level );
 
-    Assert.Equal( "BZh" + ( int )level, Encoding.ASCII.GetString( compressed, 0, 4 ) );
+    Assert.Equal( "BZh" + Math.Max( 1, ( int )level ), Encoding.ASCII.GetString( compressed, 0, 4 ) );
     Assert.True( compressed.Length < data.Length / 2 );
     Assert.Equal( data, Decompress( compressed, CompressionMethod.BZip2 ) );
   }

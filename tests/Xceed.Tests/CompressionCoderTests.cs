@@ -124,4 +124,15 @@ public class CompressionCoderTests : Licensed
     Assert.Equal( 3, remaining );
   }
 
+  [Fact]
+  public void CodersRoundTripEmptyData()
+  {
+    byte[] lzma = Compress( CompressorFactory.CreateLzmaCompressor( CompressionLevel.Normal, LZMAHeaderType.Zip ), new byte[ 0 ], 1 );
+    Assert.Empty( Decompress( DecompressorFactory.CreateLzmaDecompressor( lzma.Length, 0, LZMAHeaderType.Zip ), Append( lzma, 2 ), 4096, out int remaining ) );
+    Assert.Equal( 2, remaining );
+
+    byte[] deflate = Compress( new ManagedDeflateCompressorUnsafe(), new byte[ 0 ], 1 );
+    Assert.Empty( Decompress( new ManagedDeflateDecompressorUnsafe(), deflate, 4096, out _ ) );
+  }
+
 }

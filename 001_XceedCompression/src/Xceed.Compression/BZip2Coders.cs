@@ -10,8 +10,8 @@ namespace Xceed.Compression
     {
       Licenser.VerifyLicense( FeatureID.BWT_BZip2 );
 
-      // The level is the block size in units of 100,000 bytes.
-      BZLib.BZReturnValue result = BZLib.BZ2_bzCompressInit( ref m_stream, ( int )level, 0, 0, ( char )( method == CompressionMethod.BWT ? 1 : 0 ) );
+      // The level is the block size in units of 100,000 bytes (NoCompression takes the smallest).
+      BZLib.BZReturnValue result = BZLib.BZ2_bzCompressInit( ref m_stream, Math.Max( 1, ( int )level ), 0, 0, ( char )( method == CompressionMethod.BWT ? 1 : 0 ) );
 
       if( result != BZLib.BZReturnValue.BZ_OK )
         throw new CompressionException( "The compression engine could not be initialized (" + result + ")." );
