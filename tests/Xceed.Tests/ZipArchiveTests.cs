@@ -204,11 +204,11 @@ public class ZipArchiveTests : TempFolderTests
       file.ExtraHeaders = extraHeaders;
       file.Comment = comment;
       Write( archive.GetFile( "plain.txt" ), Data( 3, 8 ) );
-      archive.Comment = "Archive comment";
+      archive.Comment = "Archive comment: été";
     }
 
     ZipArchive reopened = new ZipArchive( new DiskFile( zipPath ) );
-    Assert.Equal( "Archive comment", reopened.Comment );
+    Assert.Equal( "Archive comment: été", reopened.Comment );
     ZippedFile read = ( ZippedFile )reopened.GetFile( name );
     Assert.True( read.Exists );
     Assert.Equal( comment, read.Comment );

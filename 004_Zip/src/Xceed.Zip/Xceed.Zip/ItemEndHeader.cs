@@ -125,7 +125,7 @@ namespace Xceed.Zip
         if( value.Length > 65535 )
           throw new System.ArgumentException( "The zip comment can not exceed 65535 characters." );
 
-        m_zipCommentLength = (ushort)value.Length;
+        m_zipCommentLength = (ushort)System.Text.Encoding.Default.GetByteCount( value );
         m_zipComment = value;
       }
     }
