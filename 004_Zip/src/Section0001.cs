@@ -638,7 +638,7 @@ namespace Xceed.Zip.Sfx
             ref key );
 
         // modify default password
-        ReadEncodedString( reader, MaximumPasswordSize, readUnicodeStrings, ref key );
+        m_defaultPassword = ReadEncodedString( reader, MaximumPasswordSize, readUnicodeStrings, ref key );
 
         // what to do with existing files
         ushort existingAction = ReadEncodedWord( reader, ref key );
@@ -711,6 +711,12 @@ namespace Xceed.Zip.Sfx
                         }
 
                         value = splitSpecial[2].Substring( 1, splitSpecial[2].Length - 2 );
+                      }
+                      else if( splitSpecial[2].StartsWith( "X\"" ) && splitSpecial[2].EndsWith( "\"" ) )
+                      {
+                        // binary value, as written: X"\xHHH\xHHH..."
+                        string[] hexBytes = splitSpecial[2].Substring( 2, splitSpecial[2].Length - 3 ).Split( new string[] { "\\x" }, StringSplitOptions.RemoveEmptyEntries );
+                        value = Array.ConvertAll( hexBytes, hexByte => Convert.ToByte( hexByte, 16 ) );
                       }
                       else
                       {

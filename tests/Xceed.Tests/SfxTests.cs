@@ -99,6 +99,7 @@ public class SfxTests : Licensed, IDisposable
     sfx.DllsToRegister.Add( "<SystemFolder>\\example.dll" );
     sfx.RegistryKeys.Add( "HKEY_CURRENT_USER\\Software\\Example", "Path", "<DestinationFolder>" );
     sfx.RegistryKeys.Add( "HKEY_CURRENT_USER\\Software\\Example", "Runs", 3 );
+    sfx.RegistryKeys.Add( "HKEY_CURRENT_USER\\Software\\Example", "Data", new byte[] { 1, 0, 255 } );
     sfx.ProgramGroup.Title = "Example";
     sfx.ProgramGroup.Items.Add( "Read me", "<DestinationFolder>\\readme.txt" );
     sfx.ExtensionsToAssociate.Add( ".exm", "<DestinationFolder>\\setup.exe", "Example file" );
@@ -123,11 +124,12 @@ public class SfxTests : Licensed, IDisposable
     Assert.Equal( "&Go", read.ButtonCaptions[ Buttons.Ok ] );
     Assert.Equal( "&Yes, I agree", read.ButtonCaptions[ Buttons.Agree ] );
     Assert.Equal( "<ProgramFilesFolder>\\Example", read.DefaultDestinationFolder );
+    Assert.Equal( "secret", read.DefaultPassword );
     Assert.Equal( ExistingFileBehavior.Overwrite, read.ExistingFileBehavior );
     Assert.Equal( new[] { "<DestinationFolder>\\setup.exe" }, read.ExecuteAfter.Cast<string>() );
     Assert.Equal( "<WindowsFolder>\\readme.txt", Assert.Single( read.FilesToCopy.Cast<FileCopy>() ).DestinationFileName );
     Assert.Equal( new[] { "<SystemFolder>\\example.dll" }, read.DllsToRegister.Cast<string>() );
-    Assert.Equal( new object[] { "<DestinationFolder>", 3 }, read.RegistryKeys.Cast<RegistryKey>().Select( k => k.Value ) );
+    Assert.Equal( new object[] { "<DestinationFolder>", 3, new byte[] { 1, 0, 255 } }, read.RegistryKeys.Cast<RegistryKey>().Select( k => k.Value ) );
     Assert.Equal( "Example", read.ProgramGroup.Title );
     Assert.Equal( "Read me", Assert.Single( read.ProgramGroup.Items.Cast<ProgramGroupItem>() ).Description );
     Assert.Equal( "Example file", Assert.Single( read.ExtensionsToAssociate.Cast<ExtensionAssociation>() ).Description );
