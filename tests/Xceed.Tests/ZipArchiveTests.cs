@@ -313,4 +313,65 @@ public class ZipArchiveTests : TempFolderTests
     if( method == CompressionMethod.Stored || method == CompressionMethod.Deflated )
       Assert.All( ReadWithSystemIOCompression( zipPath ).Values, bytes => Assert.Equal( data, bytes ) );
   }
+
+  // An update in place that writes a shorter central directory (here without the Zip64 records another tool
+  // wrote) must not leave the old end records behind it.
+  [Fact]
+  public void UpdateInPlaceOfAZip64ArchiveDropsTheOldEndRecords()
+  {
+    string zipPath = TempPath( "zip64.zip" );
+    byte[] data = Data( 500, 9 );
+    uint crc = ChecksumStream.CalculateCrc32( data, 0, data.Length, 0u );
+
+    using( BinaryWriter w = new BinaryWriter( File.Create( zipPath ) ) )
+    {
+      // Stored item "a" with its sizes in a Zip64 extra field, in the local and the central header.
+      foreach( bool central in new[] { false, true } )
+      {
+        w.Write( central ? 0x02014b50u : 0x04034b50u );
+        if( central )
+          w.Write( ( ushort )45 );
+        w.Write( new ushort[] { 45, 0, 0, 0, 0x21 }.SelectMany( BitConverter.GetBytes ).ToArray() );
+        w.Write( crc );
+        w.Write( ulong.MaxValue );
+        w.Write( new ushort[] { 1, 20 }.SelectMany( BitConverter.GetBytes ).ToArray() );
+        if( central )
+          w.Write( new byte[ 14 ] );
+        w.Write( ( byte )'a' );
+        w.Write( ( ushort )1 );
+        w.Write( ( ushort )16 );
+        w.Write( ( ulong )data.Length );
+        w.Write( ( ulong )data.Length );
+        if( !central )
+          w.Write( data );
+      }
+
+      long centralOffset = 30 + 1 + 20 + data.Length;
+      long zip64EndOffset = w.BaseStream.Position;
+      w.Write( 0x06064b50u );
+      w.Write( 44ul );
+      w.Write( ( ushort )45 );
+      w.Write( ( ushort )45 );
+      w.Write( 0ul );
+      w.Write( 1ul );
+      w.Write( 1ul );
+      w.Write( ( ulong )( zip64EndOffset - centralOffset ) );
+      w.Write( ( ulong )centralOffset );
+      w.Write( 0x07064b50u );
+      w.Write( 0u );
+      w.Write( ( ulong )zip64EndOffset );
+      w.Write( 1u );
+      w.Write( 0x06054b50u );
+      w.Write( 0u );
+      w.Write( uint.MaxValue );
+      w.Write( ulong.MaxValue );
+      w.Write( ( ushort )0 );
+    }
+
+    Assert.Equal( data, ReadBytes( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "a" ) ) );
+    new ZipArchive( new DiskFile( zipPath ) ).GetFile( "a" ).Name = "b";
+
+    Assert.Equal( data, ReadBytes( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "b" ) ) );
+    Assert.Equal( data, ReadWithSystemIOCompression( zipPath )[ "b" ] );
+  }
 }

@@ -323,6 +323,10 @@ namespace Xceed.Zip
         storage = this;
 
       this.ZipHandler.Flush( session, storage, stream, spannedStream );
+
+      // Updated in place, the file may still hold the end of a longer central directory.
+      if( stream.CanSeek )
+        stream.SetLength( stream.Position );
     }
 
     protected override StorageItem CreateItem()
