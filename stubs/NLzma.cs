@@ -63,7 +63,8 @@ namespace Xceed.Compression.NCompress.NLzma
         return;
       }
 
-      using( LzmaStream stream = new LzmaStream( m_properties, inStream, inSize, outSize ) )
+      // As 7-Zip's decoder, a known output size ends the decoding: the input size may count bytes that are not data (an encryption header).
+      using( LzmaStream stream = new LzmaStream( m_properties, inStream, ( outSize < 0 ) ? inSize : -1, outSize ) )
       {
         stream.CopyTo( outStream );
         m_processedSize = ( UInt64 )inStream.Position;

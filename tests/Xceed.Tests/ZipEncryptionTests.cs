@@ -112,6 +112,7 @@ public class ZipEncryptionTests : TempFolderTests
       ( Name: "plain.txt", Password: "", Method: EncryptionMethod.Compatible, Compression: CompressionMethod.Deflated, Data: Data( 3000, 3 ) ),
       ( Name: "zcrypt.txt", Password: "one", Method: EncryptionMethod.Compatible, Compression: CompressionMethod.Stored, Data: Data( 3000, 4 ) ),
       ( Name: "aes.txt", Password: "two", Method: EncryptionMethod.WinZipAes, Compression: CompressionMethod.Deflated, Data: Data( 40000, 5 ) ),
+      ( Name: "lzma.txt", Password: "three", Method: EncryptionMethod.Compatible, Compression: CompressionMethod.LZMA, Data: Data( 2000, 6 ) ),
     };
 
     foreach( var item in items )
