@@ -127,6 +127,27 @@ public class ZipSplitTests : TempFolderTests
     AssertContents( new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) ), files, FileSystemEvents.Empty );
   }
 
+  // Joining deletes the old parts before the one new disk 0 takes the main file's place: asking for disk 0 must not fail.
+  [Fact]
+  public void SplitSizeZero_JoinsASplitArchiveIntoOneFile()
+  {
+    Dictionary<string, byte[]> files = this.MakeTree();
+
+    ZipArchive archive = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
+    archive.SplitSize = SplitSize;
+    archive.SplitNameFormat = SplitNameFormat.WinZip;
+    new DiskFolder( Path.Combine( m_temp, "src" ) ).CopyFilesTo( archive, true, true );
+
+    archive = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
+    archive.SplitSize = 0;
+    archive.SplitNameFormat = SplitNameFormat.None;
+    archive.GetFile( "sub/c.txt" ).Delete();
+    files.Remove( "sub/c.txt" );
+
+    Assert.Equal( new[] { "split.zip" }, this.Parts() );
+    AssertContents( new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) ), files, FileSystemEvents.Empty );
+  }
+
   [Fact]
   public void AllowSpanning_DiskRequiredPointsAtEachPart_WrittenAndReadBackAcrossTheParts()
   {

@@ -805,7 +805,7 @@ namespace Xceed.Zip
       // action = Continue, if:
       //          - a split name format is used
       //          - or the disk change is for updating the first disk
-      if( splitNameFormat != SplitNameFormat.None || ( reason == DiskRequiredReason.Updating && ( storage.CurrentDiskNumber == 0 || !storage.HaveCurrentDiskNumber ) ) )
+      if( splitNameFormat != SplitNameFormat.None || ( reason == DiskRequiredReason.Updating && ( diskNumber == 0 || storage.CurrentDiskNumber == 0 || !storage.HaveCurrentDiskNumber ) ) )
       {
         action = DiskRequiredAction.Continue;
       }
