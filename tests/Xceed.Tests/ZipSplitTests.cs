@@ -128,24 +128,27 @@ public class ZipSplitTests : TempFolderTests
   }
 
   // Joining deletes the old parts before the one new disk 0 takes the main file's place: asking for disk 0 must not fail.
-  [Fact]
-  public void SplitSizeZero_JoinsASplitArchiveIntoOneFile()
+  // (The main file of XceedZipActiveX parts is the last part, deleted through another DiskFile before the move.)
+  [Theory]
+  [InlineData( SplitNameFormat.WinZip, "split.zip" )]
+  [InlineData( SplitNameFormat.XceedZipActiveX, "split.z04" )]
+  public void SplitSizeZero_JoinsASplitArchiveIntoOneFile( SplitNameFormat format, string mainFile )
   {
     Dictionary<string, byte[]> files = this.MakeTree();
 
     ZipArchive archive = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
     archive.SplitSize = SplitSize;
-    archive.SplitNameFormat = SplitNameFormat.WinZip;
+    archive.SplitNameFormat = format;
     new DiskFolder( Path.Combine( m_temp, "src" ) ).CopyFilesTo( archive, true, true );
 
-    archive = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
+    archive = new ZipArchive( new DiskFile( this.Out( mainFile ) ) );
     archive.SplitSize = 0;
     archive.SplitNameFormat = SplitNameFormat.None;
     archive.GetFile( "sub/c.txt" ).Delete();
     files.Remove( "sub/c.txt" );
 
-    Assert.Equal( new[] { "split.zip" }, this.Parts() );
-    AssertContents( new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) ), files, FileSystemEvents.Empty );
+    Assert.Equal( new[] { mainFile }, this.Parts() );
+    AssertContents( new ZipArchive( new DiskFile( this.Out( mainFile ) ) ), files, FileSystemEvents.Empty );
   }
 
   [Fact]

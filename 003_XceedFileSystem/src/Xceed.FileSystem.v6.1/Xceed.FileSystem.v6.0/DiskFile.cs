@@ -571,6 +571,7 @@ namespace Xceed.FileSystem
 
     protected override void DoRefresh( FileSystemEventsSession session )
     {
+      m_info.Refresh();
       m_knowsAttributes = false;
       m_knowsCreationTime = false;
       m_knowsLastWriteTime = false;

@@ -120,6 +120,9 @@ namespace Xceed.Utils.Storage
       {
         storage.ChangeDisk( session, pair.DiskNumber, DiskRequiredReason.Updating );
         pair.MatchingFile = storage.StorageFile;
+
+        // The old disk may have been deleted through another instance of the same file.
+        pair.MatchingFile.Refresh();
       }
 
       pair.WritingFile.MoveTo( pair.MatchingFile, true );
