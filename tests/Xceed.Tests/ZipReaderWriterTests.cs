@@ -160,6 +160,25 @@ public class ZipReaderWriterTests : Licensed
     }
   }
 
+  [Theory]
+  [InlineData( CompressionMethod.LZMA )]
+  [InlineData( CompressionMethod.PPMd )]
+  public void ReaderReadsItemsOfUnknownSizeFollowedByMoreThanTheSlidingWindow( CompressionMethod method )
+  {
+    // With no sizes before the data, the decoder must stop at the end of its data, not at the end of the input.
+    var noise = new byte[ 1500000 ];
+    new Random( 8 ).NextBytes( noise );
+    var items = new (string name, CompressionMethod method, byte[] data)[]
+    {
+      ( "small", method, Data( 9, 20000 ) ),
+      ( "noise.bin", CompressionMethod.Deflated, noise ),
+      ( "large", method, noise[ ..560000 ] ),
+      ( "tail.bin", CompressionMethod.Deflated, noise ),
+    };
+
+    Assert.Equal( items.ToDictionary( i => i.name, i => i.data ), ReadAll( Write( items ) ) );
+  }
+
   private static byte[] WriteEncrypted()
   {
     var output = new MemoryStream();

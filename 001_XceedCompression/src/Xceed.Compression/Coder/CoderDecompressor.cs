@@ -7,6 +7,9 @@ namespace Xceed.Compression.Coder
   // Runs a coder under the push API of Decompressor. The input is kept until endOfData, or until the
   // known compressed size is reached; the coder then decodes it at once and endOfData is set. `remaining`
   // counts the last bytes given that follow the compressed stream (all of them once the stream has ended).
+  // With no known size, the coder also tries what is kept each time it grew by PartialStep: when it ends
+  // (its end marker) without reading past the bytes kept, the stream has ended there, so a reader of
+  // streamed data need not step back over all the data that follows.
   public abstract class CoderDecompressor : Decompressor, IDisposable
   {
     protected CoderDecompressor( long compressedSize, long uncompressedSize )
@@ -43,14 +46,17 @@ namespace Xceed.Compression.Coder
       inputStream.Position = inputStream.Length;
       inputStream.Write( buffer, offset, count );
 
-      if( !endOfData && ( ( m_compressedSize < 0 ) || ( inputStream.Length < m_compressedSize ) ) )
+      bool partial = !endOfData && ( m_compressedSize < 0 );
+
+      if( partial ? ( inputStream.Length - m_triedLength < PartialStep ) : ( !endOfData && ( inputStream.Length < m_compressedSize ) ) )
         return 0;
 
       inputStream.Position = 0;
       long headerSize = OnDecoding();
       long inSize = ( m_compressedSize < 0 ) ? -1 : m_compressedSize - headerSize;
       long available = inputStream.Length - headerSize;
-      MemoryStream source = new MemoryStream( inputStream.GetBuffer(), ( int )headerSize, ( int )( ( inSize < 0 ) ? available : Math.Min( inSize, available ) ), false );
+      int sourceSize = ( int )( ( inSize < 0 ) ? available : Math.Min( inSize, available ) );
+      MemoryStream source = partial ? new PartialInputStream( inputStream.GetBuffer(), ( int )headerSize, sourceSize ) : new MemoryStream( inputStream.GetBuffer(), ( int )headerSize, sourceSize, false );
       MemoryStream output = new MemoryStream();
 
       try
@@ -59,6 +65,13 @@ namespace Xceed.Compression.Coder
       }
       catch( Exception exception )
       {
+        // The coder needs more than what is kept so far.
+        if( partial )
+        {
+          m_triedLength = inputStream.Length;
+          return 0;
+        }
+
         if( ExceptionFilter.IsPublicException( exception ) )
           throw;
 
@@ -114,10 +127,38 @@ namespace Xceed.Compression.Coder
       }
     }
 
+    // The bytes kept when the end is not known: reading past them throws.
+    private class PartialInputStream : MemoryStream
+    {
+      public PartialInputStream( Byte[] buffer, int index, int count )
+        : base( buffer, index, count, false )
+      {
+      }
+
+      public override int Read( Byte[] buffer, int offset, int count )
+      {
+        if( ( count > 0 ) && ( Position >= Length ) )
+          throw new EndOfStreamException();
+
+        return base.Read( buffer, offset, count );
+      }
+
+      public override int ReadByte()
+      {
+        if( Position >= Length )
+          throw new EndOfStreamException();
+
+        return base.ReadByte();
+      }
+    }
+
+    private const int PartialStep = 0x80000;
+
     private long m_compressedSize;
     private long m_uncompressedSize;
     private CoderInputStream m_inputStream;
     private object m_decoder;
     private bool m_decoded;
+    private long m_triedLength;
   }
 }
