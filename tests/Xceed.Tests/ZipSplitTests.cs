@@ -151,6 +151,26 @@ public class ZipSplitTests : TempFolderTests
     AssertContents( new ZipArchive( new DiskFile( this.Out( mainFile ) ) ), files, FileSystemEvents.Empty );
   }
 
+  // Only the ending changes, yet an archive being split is not updated in place (that wrote a stray part).
+  [Fact]
+  public void CommentOfASplitArchive_RewritesTheParts()
+  {
+    byte[] data = new byte[ 100000 ];
+    new Random( 5 ).NextBytes( data );
+
+    ZipArchive archive = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
+    archive.SplitSize = SplitSize;
+    archive.SplitNameFormat = SplitNameFormat.WinZip;
+    using( Stream stream = archive.GetFile( "a.bin" ).CreateWrite() )
+      stream.Write( data, 0, data.Length );
+    archive.Comment = "split comment";
+
+    Assert.Equal( new[] { "split.z01", "split.zip" }, this.Parts() );
+    ZipArchive reopened = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
+    Assert.Equal( "split comment", reopened.Comment );
+    AssertContents( reopened, new Dictionary<string, byte[]> { { "a.bin", data } }, FileSystemEvents.Empty );
+  }
+
   [Fact]
   public void AllowSpanning_DiskRequiredPointsAtEachPart_WrittenAndReadBackAcrossTheParts()
   {

@@ -468,6 +468,11 @@ namespace Xceed.Utils.Storage
               break;
           }
         }
+        else
+        {
+          // Only the ending changes (the zip comment): not in place while splitting or spanning, as for items.
+          m_canUpdateInPlace &= ( this.IsSplittingOrSpanning == false );
+        }
 
         Handler.RequiresUpdate();
       }
