@@ -152,6 +152,7 @@ public class ZipSplitTests : TempFolderTests
   }
 
   // Only the ending changes, yet an archive being split is not updated in place (that wrote a stray part).
+  // Asking whether the item exists writes the empty archive and reads it back first.
   [Fact]
   public void CommentOfASplitArchive_RewritesTheParts()
   {
@@ -161,6 +162,7 @@ public class ZipSplitTests : TempFolderTests
     ZipArchive archive = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
     archive.SplitSize = SplitSize;
     archive.SplitNameFormat = SplitNameFormat.WinZip;
+    Assert.False( archive.GetFile( "a.bin" ).Exists );
     using( Stream stream = archive.GetFile( "a.bin" ).CreateWrite() )
       stream.Write( data, 0, data.Length );
     archive.Comment = "split comment";
@@ -169,6 +171,10 @@ public class ZipSplitTests : TempFolderTests
     ZipArchive reopened = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
     Assert.Equal( "split comment", reopened.Comment );
     AssertContents( reopened, new Dictionary<string, byte[]> { { "a.bin", data } }, FileSystemEvents.Empty );
+
+    // No stray bytes (once the start of the empty archive's end header, kept as a prefix) before the first local header.
+    byte[] head = File.ReadAllBytes( this.Out( "split.z01" ) );
+    Assert.Equal( 0x04034b50u, BitConverter.ToUInt32( head, ( BitConverter.ToUInt32( head, 0 ) == 0x08074b50u ) ? 4 : 0 ) );
   }
 
   [Fact]

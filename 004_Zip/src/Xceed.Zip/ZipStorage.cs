@@ -58,7 +58,7 @@ namespace Xceed.Zip
       try
       {
         zipReadItemsSession.FirstHeaderDisk = endHeader.DiskNumber;
-        zipReadItemsSession.FirstHeaderOffset = endHeader.Offset;
+        zipReadItemsSession.FirstHeaderOffset = endHeader.Offset - 4; // Offset is read past the end header's signature.
 
         // read the root
         ZipItemHandler rootItemHandler = (ZipItemHandler)zipHandler.GetItem( Path.DirectorySeparatorString, true );
