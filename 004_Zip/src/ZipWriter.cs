@@ -527,6 +527,10 @@ namespace Xceed.Zip.ReaderWriter
         currentItemInfo.CompressedSizeUnsigned = val = ( ulong ) ( zipItemLocalHeader.UncompressedSize ?? 0 );
         currentItemInfo.UncompressedSizeUnsigned = ( ulong ) val;
 
+        // The compressed size counts the encryption header (and the AES authentication code) written with the data.
+        if( ( zipItemLocalHeader.UncompressedSize != null ) && !String.IsNullOrEmpty( encryptionPassword ) )
+          currentItemInfo.CompressedSizeUnsigned += ( encryptionMethod == EncryptionMethod.WinZipAes ) ? ( ulong )( currentItemInfo.EncryptionStrength / 16 + 2 + AesEncryptionStream.AuthenticationCodeLength ) : ZCryptStream.HeaderLength;
+
         zipItemLocalHeader.UncompressedSize = null;
       }
 

@@ -169,6 +169,12 @@ public class ZipReaderWriterTests : Licensed
       writer.WriteItemData( Items[ 1 ].data );
       writer.WriteItemLocalHeader( new ZipItemLocalHeader( "aes.txt", CompressionMethod.Deflated, CompressionLevel.Normal, EncryptionMethod.WinZipAes, "second" ) );
       writer.WriteItemData( Items[ 2 ].data );
+      // Stored items of known size: the local header's compressed size counts the encryption overhead.
+      foreach( var ( name, method, password ) in new[] { ( "stored-zcrypt.txt", EncryptionMethod.Compatible, "first" ), ( "stored-aes.txt", EncryptionMethod.WinZipAes, "second" ) } )
+      {
+        writer.WriteItemLocalHeader( new ZipItemLocalHeader( name, CompressionMethod.Stored, CompressionLevel.Normal, method, password ) { UncompressedSize = Items[ 0 ].data.Length } );
+        writer.WriteItemData( Items[ 0 ].data );
+      }
       writer.CloseZipFile();
     }
     return output.ToArray();
@@ -193,13 +199,15 @@ public class ZipReaderWriterTests : Licensed
     reader.InvalidPassword += ( sender, e ) =>
     {
       asked.Add( e.ZipItemLocalHeader.FileName.TrimStart( '/', '\\' ) );
-      e.NewPassword = asked.Count == 1 ? "first" : "second";
+      e.NewPassword = asked[ ^1 ].Contains( "aes" ) ? "second" : "first";
     };
 
     var read = ReadAll( zip, reader: reader );
     Assert.Equal( Items[ 1 ].data, read[ "zcrypt.txt" ] );
     Assert.Equal( Items[ 2 ].data, read[ "aes.txt" ] );
-    Assert.Equal( new[] { "zcrypt.txt", "aes.txt" }, asked );
+    Assert.Equal( Items[ 0 ].data, read[ "stored-zcrypt.txt" ] );
+    Assert.Equal( Items[ 0 ].data, read[ "stored-aes.txt" ] );
+    Assert.Equal( new[] { "zcrypt.txt", "aes.txt", "stored-zcrypt.txt", "stored-aes.txt" }, asked );
   }
 
   // BZip2 items are not handed to a thread: they are written in sequential mode, after the items before them.
