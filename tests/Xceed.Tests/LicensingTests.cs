@@ -41,6 +41,12 @@ public class LicensingTests
     WithoutRecords( () => Assert.Throws<LicenseException>( () => CompressorFactory.CreateLzmaCompressor() ) );
   }
 
+  [Fact]
+  public void CompressedStreamRefusedWithoutLicenceWhateverTheMethod()
+  {
+    WithoutRecords( () => Assert.Throws<LicenseException>( () => new CompressedStream( new MemoryStream(), CompressionMethod.Stored, CompressionLevel.Normal ) ) );
+  }
+
   [Theory]
   [InlineData( "" )]
   [InlineData( "ABCDE-FGHJK-LMNPQ-R" )]

@@ -277,6 +277,23 @@ public class ZipArchiveTests : TempFolderTests
     Assert.Throws<ItemDoesNotExistException>( () => ReadBytes( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "missing.txt" ) ) );
   }
 
+  // An unknown compression method is refused when the item is opened for writing, not when it is closed.
+  [Fact]
+  public void UnknownCompressionMethodIsRefusedAtOpenWriteAndTheArchiveStaysWhole()
+  {
+    string zipPath = TempPath( "unknown.zip" );
+    byte[] data = Data( 300000, 12 );
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    Write( archive.GetFile( "keep.bin" ), data );
+
+    archive.DefaultCompressionMethod = ( CompressionMethod )77;
+    Assert.Throws<ArgumentException>( () => Write( archive.GetFile( "new.bin" ), data ) );
+
+    var entries = ReadWithSystemIOCompression( zipPath );
+    Assert.Equal( data, entries[ "keep.bin" ] );
+    Assert.Equal( data, ReadBytes( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "keep.bin" ) ) );
+  }
+
   [Theory]
   [InlineData( CompressionMethod.Stored )]
   [InlineData( CompressionMethod.Deflated )]

@@ -17,6 +17,9 @@ namespace Xceed.Compression
       if( method >= ( CompressionMethod )1000 && method != CompressionMethod.Deflated + 1000 )
         method -= 1000;
 
+      if( !Enum.IsDefined( typeof( CompressionMethod ), method ) && method != CompressionMethod.Deflated + 1000 )
+        throw new ArgumentException( "The compression method " + ( int )method + " is unknown.", "method" );
+
       m_method = method;
       m_level = level;
     }
@@ -35,6 +38,7 @@ namespace Xceed.Compression
 
     private CompressedStream( Stream inner )
     {
+      Licenser.VerifyLicense();
       m_innerStream = inner;
     }
 
