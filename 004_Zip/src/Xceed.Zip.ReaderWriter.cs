@@ -129,7 +129,7 @@ namespace Xceed.Zip.ReaderWriter
                 if( value.Length > 65535 )
                     throw new ArgumentException( "The zip comment can not exceed 65535 characters." );
 
-                m_zipCommentLength = checked( ( ushort )value.Length );
+                m_zipCommentLength = checked( ( ushort )System.Text.Encoding.Default.GetByteCount( value ) );
                 m_zipComment = value;
             }
         }

@@ -83,11 +83,11 @@ public class ZipReaderWriterTests : Licensed
   [Fact]
   public void WriterToForwardOnlyStreamOpensInZipArchiveAndSystemIOCompression()
   {
-    byte[] zip = Write( Items, "the archive comment" );
+    byte[] zip = Write( Items, "the archive comment: été" );
 
     using( var sio = new SioZipArchive( new MemoryStream( zip ), SioZipArchiveMode.Read ) )
     {
-      Assert.Equal( "the archive comment", sio.Comment );
+      Assert.Equal( "the archive comment: été", sio.Comment );
       Assert.Equal( Items.Select( i => i.name ), sio.Entries.Select( e => e.FullName ) );
       foreach( var item in Items.Where( i => i.method <= CompressionMethod.Deflated64 ) )
       {
@@ -158,6 +158,22 @@ public class ZipReaderWriterTests : Licensed
     {
       File.Delete( path );
     }
+  }
+
+  // A Stored item written with its size keeps it in the local header, where a forward-only reader finds its end.
+  [Fact]
+  public void StoredItemWrittenWithItsSizeReadsBackAndOneWithoutIsRefused()
+  {
+    var output = new MemoryStream();
+    using( var writer = new ZipWriter( new ForwardOnlyStream( output ) ) )
+    {
+      writer.WriteItemLocalHeader( new ZipItemLocalHeader( "stored.bin", CompressionMethod.Stored, CompressionLevel.Normal ) { UncompressedSize = Items[ 0 ].data.Length } );
+      writer.WriteItemData( Items[ 0 ].data );
+      writer.CloseZipFile();
+    }
+
+    Assert.Equal( Items[ 0 ].data, ReadAll( output.ToArray() )[ "stored.bin" ] );
+    Assert.Throws<ZipReaderException>( () => ReadAll( Write( Items.Take( 1 ) ) ) );
   }
 
   [Theory]

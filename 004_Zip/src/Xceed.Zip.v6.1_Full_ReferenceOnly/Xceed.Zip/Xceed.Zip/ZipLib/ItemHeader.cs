@@ -1499,7 +1499,7 @@ namespace Xceed.Zip
 
       uint compressedSize = 0;
       uint uncompressed = 0;
-      if( !this.HasDescriptorHeader || this.Encrypted )
+      if( !this.HasDescriptorHeader || this.Encrypted || this.CompressionMethod == ZipCompressionMethod.Stored )
       {
         compressedSize = SafeUInt32( this.CompressedSize );
         uncompressed = SafeUInt32( this.UncompressedSize );
