@@ -257,7 +257,7 @@ namespace Xceed.Zip
                 item.ExtraHeaders.Add( new UnicodeExtraHeader() );
 
                 // Force a full save, as there is now some extra data.
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                item.ExtraHeadersChanged();
               }
             }
             else
@@ -267,7 +267,7 @@ namespace Xceed.Zip
                 item.ExtraHeaders.Remove( header );
 
                 // Force a full save, as there is now some less extra data.
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                item.ExtraHeadersChanged();
               }
             }
 
@@ -280,7 +280,7 @@ namespace Xceed.Zip
                 item.ExtraHeaders.Add( new FileTimesExtraHeader() );
 
                 // Force a full save, as there is now some extra data.
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                item.ExtraHeadersChanged();
               }
             }
             else
@@ -290,7 +290,7 @@ namespace Xceed.Zip
                 item.ExtraHeaders.Remove( header );
 
                 // Force a full save, as there is now some less extra data.
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                item.ExtraHeadersChanged();
               }
             }
 
@@ -303,7 +303,7 @@ namespace Xceed.Zip
                 item.ExtraHeaders.Add( new ExtendedTimeStampExtraHeader() );
 
                 // Force a full save, as there is now some extra data.
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                item.ExtraHeadersChanged();
               }
             }
             else
@@ -313,7 +313,7 @@ namespace Xceed.Zip
                 item.ExtraHeaders.Remove( header );
 
                 // Force a full save, as there is now some less extra data.
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                item.ExtraHeadersChanged();
               }
             }
           }

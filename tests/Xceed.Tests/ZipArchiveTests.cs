@@ -221,6 +221,31 @@ public class ZipArchiveTests : TempFolderTests
   }
 
   [Fact]
+  public void ExtraHeadersSetOnANewItemInABatchAndOnAnItemAlreadyInTheArchiveAreKept()
+  {
+    string zipPath = TempPath( "extra.zip" );
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    Write( archive.GetFile( "keep.txt" ), Data( 100, 1 ) );
+    Write( archive.GetFile( "old.txt" ), Data( 100, 2 ) );
+
+    // The new item's header grows after it was written: it was updated in place over the data, and the archive was lost.
+    archive.BeginUpdate();
+    Write( archive.GetFile( "new.txt" ), Data( 100, 3 ) );
+    ( ( ZippedFile )archive.GetFile( "new.txt" ) ).ExtraHeaders = ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp;
+    archive.EndUpdate();
+
+    // Outside a batch, on an item read from the archive, the change was dropped.
+    ( ( ZippedFile )new ZipArchive( new DiskFile( zipPath ) ).GetFile( "old.txt" ) ).ExtraHeaders = ExtraHeaders.None;
+
+    ZipArchive reopened = new ZipArchive( new DiskFile( zipPath ) );
+    Assert.Equal( ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp, ( ( ZippedFile )reopened.GetFile( "new.txt" ) ).ExtraHeaders );
+    Assert.Equal( ExtraHeaders.None, ( ( ZippedFile )reopened.GetFile( "old.txt" ) ).ExtraHeaders );
+    var entries = ReadWithSystemIOCompression( zipPath );
+    Assert.Equal( new[] { "keep.txt", "new.txt", "old.txt" }, entries.Keys.OrderBy( k => k ) );
+    Assert.Equal( Data( 100, 1 ), entries[ "keep.txt" ] );
+  }
+
+  [Fact]
   public void ZipEventsReportProgressAndItemExceptionsCanBeIgnored()
   {
     MakeSourceTree();

@@ -719,6 +719,13 @@ namespace Xceed.Zip
       }
     }
 
+    // After an extra header is added or removed: the header's size is no longer known, and the item is rewritten.
+    public void ExtraHeadersChanged()
+    {
+      m_header.KnowsHeaderSize = false;
+      RequiresUpdate();
+    }
+
     public bool LanguageEncoding
     {
       get

@@ -370,7 +370,7 @@ namespace Xceed.Zip
               if( unicodeHeader == null )
               {
                 itemHandler.ExtraHeaders.Add( new UnicodeExtraHeader() );
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                itemHandler.ExtraHeadersChanged();
               }
             }
             else
@@ -378,7 +378,7 @@ namespace Xceed.Zip
               if( unicodeHeader != null )
               {
                 itemHandler.ExtraHeaders.Remove( unicodeHeader );
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                itemHandler.ExtraHeadersChanged();
               }
             }
 
@@ -388,7 +388,7 @@ namespace Xceed.Zip
               if( fileTimesHeader == null )
               {
                 itemHandler.ExtraHeaders.Add( new FileTimesExtraHeader() );
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                itemHandler.ExtraHeadersChanged();
               }
             }
             else
@@ -396,7 +396,7 @@ namespace Xceed.Zip
               if( fileTimesHeader != null )
               {
                 itemHandler.ExtraHeaders.Remove( fileTimesHeader );
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                itemHandler.ExtraHeadersChanged();
               }
             }
 
@@ -406,7 +406,7 @@ namespace Xceed.Zip
               if( extendedTimeStampHeader == null )
               {
                 itemHandler.ExtraHeaders.Add( new ExtendedTimeStampExtraHeader() );
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                itemHandler.ExtraHeadersChanged();
 
               }
             }
@@ -415,7 +415,7 @@ namespace Xceed.Zip
               if( extendedTimeStampHeader != null )
               {
                 itemHandler.ExtraHeaders.Remove( extendedTimeStampHeader );
-                m_zipHandler.Dirty = Dirtiness.Dirty;
+                itemHandler.ExtraHeadersChanged();
               }
             }
           }
