@@ -246,6 +246,25 @@ public class ZipArchiveTests : TempFolderTests
   }
 
   [Fact]
+  public void CreationAndLastAccessDatesSetOnAZippedFileReadBackAfterReopening()
+  {
+    string zipPath = TempPath( "dates.zip" );
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    ZippedFile file = ( ZippedFile )archive.GetFile( "dates.txt" );
+    Write( file, Data( 100, 1 ) );
+
+    // FileTimes holds both dates; ExtendedTimeStamp grows with each, so the header is no longer updated in place.
+    file.ExtraHeaders = ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp;
+    file.CreationDateTime = new DateTime( 2018, 3, 4, 5, 6, 8 );
+    file.LastAccessDateTime = new DateTime( 2019, 1, 2, 3, 4, 6 );
+
+    AbstractFile read = new ZipArchive( new DiskFile( zipPath ) ).GetFile( "dates.txt" );
+    Assert.Equal( new DateTime( 2018, 3, 4, 5, 6, 8 ), read.CreationDateTime );
+    Assert.Equal( new DateTime( 2019, 1, 2, 3, 4, 6 ), read.LastAccessDateTime );
+    Assert.Equal( Data( 100, 1 ), ReadBytes( read ) );
+  }
+
+  [Fact]
   public void ZipEventsReportProgressAndItemExceptionsCanBeIgnored()
   {
     MakeSourceTree();

@@ -360,6 +360,7 @@ namespace Xceed.Zip
         if( m_header.CreationDateTime != value )
         {
           m_header.CreationDateTime = value;
+          m_header.HasCreationDateTime = true;
 
           if( this.IsFolder )
           {
@@ -514,6 +515,7 @@ namespace Xceed.Zip
         if( m_header.LastAccessedDateTime != value )
         {
           m_header.LastAccessedDateTime = value;
+          m_header.HasLastAccessDateTime = true;
 
           if( this.IsFolder )
           {

@@ -866,6 +866,8 @@ namespace Xceed.Zip
           m_flags |= MaskHasLastAccessDateTime;
         else
           m_flags &= ~MaskHasLastAccessDateTime;
+
+        this.KnowsHeaderSize = false;
       }
     }
     
@@ -882,6 +884,8 @@ namespace Xceed.Zip
           m_flags |= MaskHasCreationDateTime;
         else
           m_flags &= ~MaskHasCreationDateTime;
+
+        this.KnowsHeaderSize = false;
       }
     }
     
