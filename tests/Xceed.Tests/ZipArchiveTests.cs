@@ -221,6 +221,50 @@ public class ZipArchiveTests : TempFolderTests
   }
 
   [Fact]
+  public void ExtraHeadersSetOnANewItemInABatchAndOnAnItemAlreadyInTheArchiveAreKept()
+  {
+    string zipPath = TempPath( "extra.zip" );
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    Write( archive.GetFile( "keep.txt" ), Data( 100, 1 ) );
+    Write( archive.GetFile( "old.txt" ), Data( 100, 2 ) );
+
+    // The new item's header grows after it was written: it was updated in place over the data, and the archive was lost.
+    archive.BeginUpdate();
+    Write( archive.GetFile( "new.txt" ), Data( 100, 3 ) );
+    ( ( ZippedFile )archive.GetFile( "new.txt" ) ).ExtraHeaders = ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp;
+    archive.EndUpdate();
+
+    // Outside a batch, on an item read from the archive, the change was dropped.
+    ( ( ZippedFile )new ZipArchive( new DiskFile( zipPath ) ).GetFile( "old.txt" ) ).ExtraHeaders = ExtraHeaders.None;
+
+    ZipArchive reopened = new ZipArchive( new DiskFile( zipPath ) );
+    Assert.Equal( ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp, ( ( ZippedFile )reopened.GetFile( "new.txt" ) ).ExtraHeaders );
+    Assert.Equal( ExtraHeaders.None, ( ( ZippedFile )reopened.GetFile( "old.txt" ) ).ExtraHeaders );
+    var entries = ReadWithSystemIOCompression( zipPath );
+    Assert.Equal( new[] { "keep.txt", "new.txt", "old.txt" }, entries.Keys.OrderBy( k => k ) );
+    Assert.Equal( Data( 100, 1 ), entries[ "keep.txt" ] );
+  }
+
+  [Fact]
+  public void CreationAndLastAccessDatesSetOnAZippedFileReadBackAfterReopening()
+  {
+    string zipPath = TempPath( "dates.zip" );
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    ZippedFile file = ( ZippedFile )archive.GetFile( "dates.txt" );
+    Write( file, Data( 100, 1 ) );
+
+    // FileTimes holds both dates; ExtendedTimeStamp grows with each, so the header is no longer updated in place.
+    file.ExtraHeaders = ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp;
+    file.CreationDateTime = new DateTime( 2018, 3, 4, 5, 6, 8 );
+    file.LastAccessDateTime = new DateTime( 2019, 1, 2, 3, 4, 6 );
+
+    AbstractFile read = new ZipArchive( new DiskFile( zipPath ) ).GetFile( "dates.txt" );
+    Assert.Equal( new DateTime( 2018, 3, 4, 5, 6, 8 ), read.CreationDateTime );
+    Assert.Equal( new DateTime( 2019, 1, 2, 3, 4, 6 ), read.LastAccessDateTime );
+    Assert.Equal( Data( 100, 1 ), ReadBytes( read ) );
+  }
+
+  [Fact]
   public void ZipEventsReportProgressAndItemExceptionsCanBeIgnored()
   {
     MakeSourceTree();

@@ -360,6 +360,7 @@ namespace Xceed.Zip
         if( m_header.CreationDateTime != value )
         {
           m_header.CreationDateTime = value;
+          m_header.HasCreationDateTime = true;
 
           if( this.IsFolder )
           {
@@ -514,6 +515,7 @@ namespace Xceed.Zip
         if( m_header.LastAccessedDateTime != value )
         {
           m_header.LastAccessedDateTime = value;
+          m_header.HasLastAccessDateTime = true;
 
           if( this.IsFolder )
           {
@@ -717,6 +719,13 @@ namespace Xceed.Zip
       {
         return m_header.ExtraHeaders;
       }
+    }
+
+    // After an extra header is added or removed: the header's size is no longer known, and the item is rewritten.
+    public void ExtraHeadersChanged()
+    {
+      m_header.KnowsHeaderSize = false;
+      RequiresUpdate();
     }
 
     public bool LanguageEncoding
