@@ -246,7 +246,7 @@ public class ZipArchiveTests : TempFolderTests
   }
 
   [Fact]
-  public void CreationAndLastAccessDatesSetOnAZippedFileReadBackAfterReopening()
+  public void DatesSetOnAZippedFileReadBackAfterReopening()
   {
     string zipPath = TempPath( "dates.zip" );
     ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
@@ -257,10 +257,12 @@ public class ZipArchiveTests : TempFolderTests
     file.ExtraHeaders = ExtraHeaders.FileTimes | ExtraHeaders.ExtendedTimeStamp;
     file.CreationDateTime = new DateTime( 2018, 3, 4, 5, 6, 8 );
     file.LastAccessDateTime = new DateTime( 2019, 1, 2, 3, 4, 6 );
+    file.LastWriteDateTime = new DateTime( 2017, 2, 3, 4, 5, 6 );
 
     AbstractFile read = new ZipArchive( new DiskFile( zipPath ) ).GetFile( "dates.txt" );
     Assert.Equal( new DateTime( 2018, 3, 4, 5, 6, 8 ), read.CreationDateTime );
     Assert.Equal( new DateTime( 2019, 1, 2, 3, 4, 6 ), read.LastAccessDateTime );
+    Assert.Equal( new DateTime( 2017, 2, 3, 4, 5, 6 ), read.LastWriteDateTime );
     Assert.Equal( Data( 100, 1 ), ReadBytes( read ) );
   }
 

@@ -421,6 +421,8 @@ namespace Xceed.Zip
           // Folders with a non default date must be explicitly persisted.
           this.FolderPersistent = true;
         }
+
+        RequiresUpdate();
       }
     }
 
