@@ -5,7 +5,7 @@
  * assemblies, where the .NET runtime's ordinary probing finds it for "kernel32.dll".
  *
  * Paths come in as UTF-16 and are mapped onto POSIX paths:
- *   - a "\\?\UNC\" prefix becomes "//" and a "\\?\" prefix is dropped;
+ *   - a "\\?\UNC\" prefix becomes "//" and a "\\?\" prefix is dropped (alone, it is the root);
  *   - '\' and '/' are both separators ('/' is kept, as System.IO.Path uses it here);
  *   - a drive "X:" is dropped, so every drive is the POSIX root: C:\tmp\a -> /tmp/a,
  *     \\server\share\a -> //server/share/a (i.e. /server/share/a).
@@ -214,7 +214,7 @@ static char *ToPosix( const WCHAR *path )
     start[ 0 ] = start[ 1 ] = '\\';
   }
   else if( strncmp( start, "\\\\?\\", 4 ) == 0 )
-    start += 4;
+    start += ( start[ 4 ] == 0 ) ? 3 : 4;
 
   if( ( ( start[ 0 ] | 0x20 ) >= 'a' && ( start[ 0 ] | 0x20 ) <= 'z' ) && start[ 1 ] == ':' )
   {

@@ -96,6 +96,16 @@ public class WindowsFileSystemTests : TempFolderTests
   }
 
   [Fact]
+  public void RootListsLikeAnyOtherFolder()
+  {
+    string top = m_temp.Split( '/' )[ 1 ];
+    AbstractFolder root = new WindowsDiskFolder( @"C:\" + top ).ParentFolder;
+
+    Assert.Equal( new DiskFolder( "/" ).GetFolders( false ).Select( f => f.FullName ).OrderBy( n => n ), root.GetFolders( false ).Select( f => f.FullName ).OrderBy( n => n ) );
+    Assert.Equal( new DiskFolder( "/" ).GetFiles( false ).Select( f => f.FullName ).OrderBy( n => n ), new WindowsDiskFolder( "/" ).GetFiles( false ).Select( f => f.FullName ).OrderBy( n => n ) );
+  }
+
+  [Fact]
   public void MissingFileGivesItemDoesNotExist()
   {
     AbstractFile missing = new WindowsDiskFile( Path.Combine( m_temp, "missing.txt" ) );
