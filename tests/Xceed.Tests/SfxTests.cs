@@ -20,7 +20,7 @@ public class SfxTests : Licensed, IDisposable
     Directory.Delete( m_folder, true );
   }
 
-  // stubs/sfx holds the stand-in module: the signature and version XceedSfxPrefix looks for.
+  // stubs/sfx holds the stand-in module: a placeholder icon image, and the signature and version XceedSfxPrefix looks for.
   private static string StandInModule()
   {
     string folder = AppContext.BaseDirectory;
@@ -104,7 +104,6 @@ public class SfxTests : Licensed, IDisposable
     sfx.ProgramGroup.Items.Add( "Read me", "<DestinationFolder>\\readme.txt" );
     sfx.ExtensionsToAssociate.Add( ".exm", "<DestinationFolder>\\setup.exe", "Example file" );
     sfx.DeleteUnzippedFiles = true;
-    sfx.Icon = MakeIcon( 32 );
 
     string zipPath = Path.Combine( m_folder, "example.exe" );
     var archive = new ZipArchive( new DiskFile( zipPath ) );
@@ -134,6 +133,33 @@ public class SfxTests : Licensed, IDisposable
     Assert.Equal( "Read me", Assert.Single( read.ProgramGroup.Items.Cast<ProgramGroupItem>() ).Description );
     Assert.Equal( "Example file", Assert.Single( read.ExtensionsToAssociate.Cast<ExtensionAssociation>() ).Description );
     Assert.True( read.DeleteUnzippedFiles );
+  }
+
+  [Fact]
+  public void IconIsWrittenOverTheModulesIconImageAndArchiveReadsBack()
+  {
+    byte[] module = File.ReadAllBytes( StandInModule() );
+    var sfx = new XceedSfxPrefix( new DiskFile( StandInModule() ) );
+    sfx.DialogStrings[ DialogStrings.Title ] = "Setup with an icon";
+    sfx.Icon = MakeIcon( 32 );
+
+    // As the .ico file holds it: a 22-byte directory, the 24 bytes of bitmap header the module's image
+    // is found by, then the 720 bytes written over the module's.
+    var saved = new MemoryStream();
+    sfx.Icon.Save( saved );
+    byte[] icon = saved.ToArray();
+    byte[] expected = ( byte[] )module.Clone();
+    Array.Copy( icon, 46, expected, module.AsSpan().IndexOf( icon.AsSpan( 22, 24 ) ) + 24, 720 );
+
+    string zipPath = Path.Combine( m_folder, "icon.exe" );
+    var archive = new ZipArchive( new DiskFile( zipPath ) );
+    archive.SfxPrefix = sfx;
+    this.AddItems( archive );
+
+    Assert.Equal( expected, File.ReadAllBytes( zipPath ).Take( module.Length ) );
+    AssertItemsExtract( zipPath );
+    var read = Assert.IsType<XceedSfxPrefix>( Reopen( zipPath ).SfxPrefix );
+    Assert.Equal( "Setup with an icon", read.DialogStrings[ DialogStrings.Title ] );
   }
 
   [Fact]
