@@ -126,7 +126,7 @@ namespace Xceed.Zip.ReaderWriter
 
             set
             {
-                if( value.Length > 65535 )
+                if( System.Text.Encoding.Default.GetByteCount( value ) > 65535 )
                     throw new ArgumentException( "The zip comment can not exceed 65535 characters." );
 
                 m_zipCommentLength = checked( ( ushort )System.Text.Encoding.Default.GetByteCount( value ) );

@@ -221,6 +221,22 @@ public class ZipArchiveTests : TempFolderTests
   }
 
   [Fact]
+  public void ArchiveCommentOverTheZipLimitInBytesIsRefusedAndTheArchiveStaysWhole()
+  {
+    string zipPath = TempPath( "long comment.zip" );
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    Write( archive.GetFile( "keep.txt" ), Data( 100, 1 ) );
+    archive.Comment = "short";
+
+    // 30000 characters, but 90000 bytes once encoded: the length field wrapped and the end record was lost.
+    Assert.Throws<ArgumentException>( () => archive.Comment = new string( '€', 30000 ) );
+
+    ZipArchive reopened = new ZipArchive( new DiskFile( zipPath ) );
+    Assert.Equal( "short", reopened.Comment );
+    Assert.Equal( Data( 100, 1 ), ReadBytes( reopened.GetFile( "keep.txt" ) ) );
+  }
+
+  [Fact]
   public void ExtraHeadersSetOnANewItemInABatchAndOnAnItemAlreadyInTheArchiveAreKept()
   {
     string zipPath = TempPath( "extra.zip" );

@@ -122,7 +122,7 @@ namespace Xceed.Zip
 
       set
       {
-        if( value.Length > 65535 )
+        if( System.Text.Encoding.Default.GetByteCount( value ) > 65535 )
           throw new System.ArgumentException( "The zip comment can not exceed 65535 characters." );
 
         m_zipCommentLength = (ushort)System.Text.Encoding.Default.GetByteCount( value );
