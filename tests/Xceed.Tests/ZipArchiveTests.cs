@@ -121,7 +121,8 @@ public class ZipArchiveTests : TempFolderTests
 
     DiskFolder disk = new DiskFolder( TempPath( "out" ) );
     MemoryFolder memory = new MemoryFolder();
-    archive.CopyFilesTo( disk, true, true );
+    // Into a folder that does not exist yet: the archive, a root folder, was refused as the source of its properties.
+    archive.CopyItemsTo( disk, true, true );
     archive.CopyFilesTo( memory, true, true );
 
     foreach( var pair in files )

@@ -627,6 +627,10 @@ namespace Xceed.FileSystem
                     events.EndSubOperation();
                 }
 
+                // A root folder has no properties of its own to apply, and ApplyPropertiesTo refuses it.
+                if (this.IsRoot)
+                    return;
+
                 events.BeginSubOperation();
                 try
                 {
