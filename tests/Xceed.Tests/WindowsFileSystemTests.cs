@@ -55,7 +55,10 @@ public class WindowsFileSystemTests : TempFolderTests
     Assert.Equal( time, copied.LastWriteDateTime );
     Assert.Equal( FileAttributes.ReadOnly, copied.Attributes & FileAttributes.ReadOnly );
 
-    back.GetFile( "sub/b.txt" ).MoveTo( back, false );
+    AbstractFile b = back.GetFile( "sub/b.txt" );
+    b.MoveTo( back, false );
+    // The moved source pointed at the destination: it still existed, and deleting it deleted the moved file.
+    Assert.False( b.Exists );
     AbstractFolder moved = back.GetFolder( "sub" );
     moved.Name = "renamed";
 

@@ -215,7 +215,6 @@ namespace Xceed.FileSystem.Windows
       destName = Win32Path.GetLongPath( destName );
 
       Win32FileApi.MoveFileWithProgress( this.LongPath, destName, moveFlags, null, null );
-      m_longPath = Win32Path.GetLongPath( destName, out m_path );
       this.Refresh();
     }
 
