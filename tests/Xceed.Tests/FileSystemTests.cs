@@ -210,10 +210,12 @@ public class FileSystemTests : TempFolderTests
       folder.Create();
       Assert.True( folder.Exists );
 
-      Write( folder.CreateFile( "f.txt", false ), "isolated" );
+      AbstractFile file = folder.CreateFile( "f.txt", false );
+      Write( file, "isolated" );
       folder.CreateFolder( "inner" );
       Assert.Equal( "isolated", Read( new IsolatedFile( name + "/f.txt" ) ) );
-      Assert.Equal( 8, folder.GetFile( "f.txt" ).Size );
+      // The written file's size was the one it had when created: 0.
+      Assert.Equal( 8, file.Size );
       Assert.Equal( new[] { "f.txt", "inner" }, folder.GetItems( false ).Select( i => i.Name ).OrderBy( n => n ).ToArray() );
 
       folder.GetFile( "f.txt" ).Delete();

@@ -61,6 +61,7 @@ namespace Xceed.FileSystem
                 if(!Exists)
                     throw new ItemDoesNotExistException(this);
 
+                this.RefreshSize();
                 return m_size;
             }
         }
