@@ -302,6 +302,45 @@ public class FileSystemTests : TempFolderTests
     Assert.Throws<ItemAlreadyExistsException>( () => source.CopyFilesTo( target, true, false ) );
   }
 
+  // A destination that fails once when its data passes a limit, as a full disk would.
+  private class FailsOnceStream : MemoryStream
+  {
+    public bool Failed;
+
+    public override void Write( byte[] buffer, int offset, int count )
+    {
+      if( !Failed && Length + count > 140000 )
+      {
+        Failed = true;
+        throw new IOException( "disk full" );
+      }
+      base.Write( buffer, offset, count );
+    }
+  }
+
+  [Fact]
+  public void ACopyThatFailsMidwayIsRetriedWholeWithItsByteCounts()
+  {
+    MemoryFolder source = new MemoryFolder( "RTY" + Guid.NewGuid().ToString( "N" ), "/" );
+    Write( source.CreateFile( "big.txt", false ), new string( 'x', 200000 ) );
+    FailsOnceStream stream = new FailsOnceStream();
+
+    FileSystemEvents events = new FileSystemEvents();
+    long bytesProcessed = 0, currentProcessed = 0;
+    events.ByteProgression += ( s, e ) => { bytesProcessed = e.AllFilesBytes.Processed; currentProcessed = e.CurrentFileBytes.Processed; };
+    int answers = 0;
+    events.ItemException += ( s, e ) => e.Action = answers++ == 0 ? ItemExceptionAction.Retry : ItemExceptionAction.Abort;
+
+    // The failed pass left the source open, so the retry failed in its turn; and the current file's count was not undone.
+    source.GetFile( "big.txt" ).CopyTo( events, null, new StreamFile( stream, "big.txt" ), true );
+
+    Assert.True( stream.Failed );
+    Assert.Equal( 200000, stream.ToArray().Length );
+    Assert.Equal( 200000, bytesProcessed );
+    Assert.Equal( 200000, currentProcessed );
+    Assert.Equal( 200000, Read( source.GetFile( "big.txt" ) ).Length );
+  }
+
   [Fact]
   public void ErrorPaths_MissingSourceExistingItemAndInvalidCharacters()
   {

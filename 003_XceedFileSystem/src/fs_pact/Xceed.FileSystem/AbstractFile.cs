@@ -393,7 +393,16 @@ namespace Xceed.FileSystem
       this.DoCopyToSetup( session, destination, replaceExistingFiles, null, out sourceStream, out destinationFile, out destinationStream, out created, out buffer, out bufferOffset, out bufferSize );
 
       Exception exception;
-      this.DoCopyToLoop( session, destination, replaceExistingFiles, sourceStream, destinationFile, destinationStream, created, buffer, bufferOffset, bufferSize, true, out exception );
+      try
+      {
+        this.DoCopyToLoop( session, destination, replaceExistingFiles, sourceStream, destinationFile, destinationStream, created, buffer, bufferOffset, bufferSize, true, out exception );
+      }
+      catch
+      {
+        // Close the streams and remove a destination that was created, as on any failed copy.
+        this.DoCopyToComplete( session, destination, replaceExistingFiles, sourceStream, destinationFile, destinationStream, created, false, null );
+        throw;
+      }
       this.DoCopyToComplete( session, destination, replaceExistingFiles, sourceStream, destinationFile, destinationStream, created, ( exception == null ), exception );
     }
 
