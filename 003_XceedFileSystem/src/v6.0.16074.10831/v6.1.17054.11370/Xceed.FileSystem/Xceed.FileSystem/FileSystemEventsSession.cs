@@ -320,6 +320,7 @@ namespace Xceed.FileSystem
         checked
         {
           m_allFilesBytes.Processed    -= m_currentFileBytes.Processed;
+          m_currentFileBytes.Processed = 0;
         }
       }
     }
