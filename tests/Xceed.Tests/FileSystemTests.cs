@@ -123,6 +123,8 @@ public class FileSystemTests : TempFolderTests
   [InlineData( "or", "b.log sub/c.txt sub/deep/d.txt" )]
   [InlineData( "not-skip", ".h a.txt b.log sub/c.txt sub/deep/d.txt" )]
   [InlineData( "only-sub", "a.txt sub/c.txt" )]
+  [InlineData( "and-only-sub", "a.txt sub/c.txt" )]
+  [InlineData( "or-only-sub", "b.log sub/c.txt" )]
   public void CopyFilesToAndMoveFilesTo_DiskAndMemoryWithFilters( string filter, string expected )
   {
     DiskFolder disk = this.MakeDiskTree( "tree" );
@@ -137,6 +139,9 @@ public class FileSystemTests : TempFolderTests
       "or" => new OrFilter( "*.log", new SizeFilter( 1000, 1000 ), new DateTimeFilter( DateTime.MinValue, new DateTime( 2002, 1, 1 ) ) ),
       "not-skip" => new NotFilter( new NameFilter( "skip", FilterScope.Recurse ) ),
       "only-sub" => new object[] { new NameFilter( "sub", FilterScope.Recurse ), new NameFilter( "*.txt" ) },
+      // Combined, each filter keeps its scope: the folder name was matched against the files (And), and a size against the folders (Or).
+      "and-only-sub" => new AndFilter( new NameFilter( "sub", FilterScope.Recurse ), "*.txt" ),
+      "or-only-sub" => new OrFilter( new NameFilter( "sub", FilterScope.Recurse ), "*.log", new SizeFilter( 1000, 1000 ) ),
       _ => filter,
     };
 

@@ -284,7 +284,13 @@ namespace Xceed.FileSystem
 
         public override bool IsItemMatching(FileSystemItem item)
         {
-            return IsItemMatchingAll(item, Scope, m_filters) != FilterResult.Reject;
+            return IsItemMatchingAll(item, m_filters);
+        }
+
+        // Each filter answers within its own scope, as in a list of filters.
+        public override FilterResult IsItemMatching(FileSystemItem item, FilterScope applicableScope)
+        {
+            return IsItemMatchingAll(item, applicableScope, m_filters);
         }
     }
 
@@ -682,7 +688,13 @@ namespace Xceed.FileSystem
             if(item == null)
                 throw new ArgumentNullException("item");
 
-            return IsItemMatchingOne(item, Scope, m_filters) != FilterResult.Reject;
+            return IsItemMatchingOne(item, m_filters);
+        }
+
+        // Each filter answers within its own scope.
+        public override FilterResult IsItemMatching(FileSystemItem item, FilterScope applicableScope)
+        {
+            return IsItemMatchingOne(item, applicableScope, m_filters);
         }
     }
 
