@@ -953,7 +953,7 @@ namespace Xceed.Zip.Sfx
       ushort length;
 
       if( !writeAsUnicode )
-        length = (ushort)value.Length;
+        length = (ushort)System.Text.Encoding.Default.GetByteCount( value );
       else
         length = (ushort)( value.Length * 2 );
 

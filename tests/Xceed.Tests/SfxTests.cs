@@ -86,7 +86,8 @@ public class SfxTests : Licensed, IDisposable
     byte[] module = File.ReadAllBytes( StandInModule() );
     var sfx = new XceedSfxPrefix( new DiskFile( StandInModule() ) );
     sfx.DialogStrings[ DialogStrings.Title ] = "Setup of the example";
-    sfx.DialogMessages[ DialogMessages.Introduction ] = "This installs the example.";
+    // Not ASCII: the length written was in characters, and its last bytes were lost.
+    sfx.DialogMessages[ DialogMessages.Introduction ] = "This installs the example: été.";
     sfx.DialogMessages[ DialogMessages.Error ] = "Failed with error <ErrorNumber>.";
     sfx.DialogMessages[ DialogMessages.License ] = "Do you agree?";
     sfx.ButtonCaptions[ Buttons.Ok ] = "&Go";
@@ -117,7 +118,7 @@ public class SfxTests : Licensed, IDisposable
 
     var read = Assert.IsType<XceedSfxPrefix>( Reopen( zipPath ).SfxPrefix );
     Assert.Equal( "Setup of the example", read.DialogStrings[ DialogStrings.Title ] );
-    Assert.Equal( "This installs the example.", read.DialogMessages[ DialogMessages.Introduction ] );
+    Assert.Equal( "This installs the example: été.", read.DialogMessages[ DialogMessages.Introduction ] );
     Assert.Equal( "Failed with error <ErrorNumber>.", read.DialogMessages[ DialogMessages.Error ] );
     Assert.Equal( "Do you agree?", read.DialogMessages[ DialogMessages.License ] );
     Assert.Equal( "&Go", read.ButtonCaptions[ Buttons.Ok ] );
