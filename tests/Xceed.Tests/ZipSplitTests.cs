@@ -175,6 +175,15 @@ public class ZipSplitTests : TempFolderTests
     // No stray bytes (once the start of the empty archive's end header, kept as a prefix) before the first local header.
     byte[] head = File.ReadAllBytes( this.Out( "split.z01" ) );
     Assert.Equal( 0x04034b50u, BitConverter.ToUInt32( head, ( BitConverter.ToUInt32( head, 0 ) == 0x08074b50u ) ? 4 : 0 ) );
+
+    // Joined by a comment change alone: the ending was updated in place in the last part, and the parts stayed.
+    reopened.SplitSize = 0;
+    reopened.SplitNameFormat = SplitNameFormat.None;
+    reopened.Comment = "joined";
+    Assert.Equal( new[] { "split.zip" }, this.Parts() );
+    reopened = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
+    Assert.Equal( "joined", reopened.Comment );
+    AssertContents( reopened, new Dictionary<string, byte[]> { { "a.bin", data } }, FileSystemEvents.Empty );
   }
 
   [Fact]

@@ -470,8 +470,8 @@ namespace Xceed.Utils.Storage
         }
         else
         {
-          // Only the ending changes (the zip comment): not in place while splitting or spanning, as for items.
-          m_canUpdateInPlace &= ( this.IsSplittingOrSpanning == false );
+          // Only the ending changes (the zip comment): not in place in a split or spanned archive, or while splitting or spanning, as for items.
+          m_canUpdateInPlace &= ( this.IsSplitOrSpanned == false && this.IsSplittingOrSpanning == false );
         }
 
         Handler.RequiresUpdate();
