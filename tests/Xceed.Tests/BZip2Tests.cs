@@ -83,6 +83,14 @@ public class BZip2Tests : Licensed
     Assert.Throws<CompressionException>( () => Decompress( compressed, CompressionMethod.BZip2 ) );
   }
 
+  // Runs of 255 bytes 0xFB encode as five bytes 0xFB: the whole 10000-byte block is one byte value.
+  [Fact]
+  public void BZip2RoundTripsABlockOfOneRepeatedByte()
+  {
+    byte[] data = Enumerable.Repeat( ( byte )0xFB, 255 * 2000 ).ToArray();
+    Assert.Equal( data, Decompress( Compress( data, CompressionMethod.BZip2, CompressionLevel.Lowest ), CompressionMethod.BZip2 ) );
+  }
+
   [Theory]
   [InlineData( 0.5, "BZ_DATA_ERROR" )]
   [InlineData( 0.0, "BZ_DATA_ERROR_MAGIC" )]

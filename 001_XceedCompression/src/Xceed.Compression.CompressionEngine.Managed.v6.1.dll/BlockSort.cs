@@ -1094,7 +1094,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 						j--;
 					}
 				}
-				BZLibCommon.AssertH(copyStart[ss] - 1 == copyEnd[ss], 1007);
+				BZLibCommon.AssertH(copyStart[ss] - 1 == copyEnd[ss] || (copyStart[ss] == 0 && copyEnd[ss] == nblock - 1), 1007);
 				j = 0;
 				while (j <= 255)
 				{
