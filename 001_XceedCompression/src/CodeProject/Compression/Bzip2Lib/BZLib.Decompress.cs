@@ -65,7 +65,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
           {
             CRCTable.BZ_FINALISE_CRC( ref s.calculatedBlockCRC );
             if( s.verbosity >= 3 )
-              BZLibCommon.VPrintf( " {0x{0:x}, 0x{1:x}}", s.storedBlockCRC, s.calculatedBlockCRC );
+              BZLibCommon.VPrintf( " {{0x{0:x}, 0x{1:x}}}", s.storedBlockCRC, s.calculatedBlockCRC );
             if( s.verbosity >= 2 ) BZLibCommon.VPrintf( "]" );
             if( s.bSmallSig == 0 && s.calculatedBlockCRC != s.storedBlockCRC ) return BZReturnValue.BZ_DATA_ERROR;
             s.calculatedCombinedCRC = ( s.calculatedCombinedCRC << 1 ) | ( s.calculatedCombinedCRC >> 31 );
