@@ -89,7 +89,7 @@ namespace Xceed.FileSystem.Windows
         Win32FileApi.CreateFile(
           this.LongPath,
           ExtendedFileAccess.ReadData | ExtendedFileAccess.WriteData | ExtendedFileAccess.ReadAttributes | ExtendedFileAccess.WriteAttributes,
-          FileShare.Write | FileShare.Delete,
+          FileShare.Read | FileShare.Write | FileShare.Delete,
           FileMode.Open,
           ExtendedFileAttributes.Normal );
     }
