@@ -162,6 +162,11 @@ public class FileSystemTests : TempFolderTests
     Assert.Empty( memory.GetFiles( true ) );
     Assert.Equal( copied, Names( back.GetFiles( true ), back ) );
     Assert.Equal( Read( disk.GetFile( last ) ), File.ReadAllText( Path.Combine( back.FullName, last ) ) );
+
+    // A move from the tree takes the files the copy took, and leaves the folders a Recurse filter rejects.
+    AbstractFolder moved = new DiskFolder( m_temp ).CreateFolder( "moved" );
+    disk.MoveFilesTo( moved, true, false, filters );
+    Assert.Equal( copied, Names( moved.GetFiles( true ), moved ) );
   }
 
   [Fact]

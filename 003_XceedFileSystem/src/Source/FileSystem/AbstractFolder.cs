@@ -924,6 +924,9 @@ namespace Xceed.FileSystem
                     {
                         if (recursive == true)
                         {
+                            if (Filter.IsItemMatchingAll(childItem, FilterScope.Recurse, filters) == FilterResult.Reject)
+                                continue;
+
                             if (destination != null)
                             {
                                 string childName = childItem.Name;
