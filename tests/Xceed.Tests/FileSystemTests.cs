@@ -226,6 +226,11 @@ public class FileSystemTests : TempFolderTests
       Assert.Equal( "isolated", Read( new IsolatedFile( name + "/f.txt" ) ) );
       // The written file's size was the one it had when created: 0.
       Assert.Equal( 8, file.Size );
+      // Open elsewhere for reading the size is still read; open for writing (no sharing) it cannot be, which is an error, not -1.
+      using( Stream reading = file.OpenRead() )
+        Assert.Equal( 8, file.Size );
+      using( Stream writing = file.OpenWrite( false ) )
+        Assert.Throws<FileSystemIOException>( () => file.Size );
       Assert.Equal( new[] { "f.txt", "inner" }, folder.GetItems( false ).Select( i => i.Name ).OrderBy( n => n ).ToArray() );
 
       folder.GetFile( "f.txt" ).Delete();

@@ -375,14 +375,15 @@ namespace Xceed.FileSystem
             {
                 IsolatedStorageFile file = IsolatedFolder.m_domainStore;
 
-                using(IsolatedStorageFileStream iss = new IsolatedStorageFileStream(FullName, FileMode.Open, file))
+                using(IsolatedStorageFileStream iss = new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, file))
                 {
                     m_size = iss.Length;
                 }
             }
-            catch
+            catch(Exception ex)
             {
                 m_size = -1;
+                throw new FileSystemIOException("The size of the file item could not be read.", this, ex);
             }
         }
     }
