@@ -262,6 +262,20 @@ public class FileSystemTests : TempFolderTests
 
     file.CopyTo( new DiskFolder( m_temp ), false );
     Assert.Equal( data, File.ReadAllBytes( Path.Combine( m_temp, "data.bin" ) ) );
+
+    // From a forward-only stream, whose size is unknown, every byte copied is reported, the last buffer's too.
+    long reported = 0;
+    FileSystemEvents events = new FileSystemEvents();
+    events.ByteProgression += ( s, e ) => reported = e.AllFilesBytes.Processed;
+    new StreamFile( new ForwardOnlyStream( data ), "forward.bin" ).CopyTo( events, null, new DiskFolder( m_temp ), false );
+    Assert.Equal( data.Length, reported );
+  }
+
+  // A stream that only goes forward, as a network stream does.
+  private class ForwardOnlyStream : MemoryStream
+  {
+    public ForwardOnlyStream( byte[] data ) : base( data ) { }
+    public override bool CanSeek => false;
   }
 
   [Fact]

@@ -502,7 +502,7 @@ namespace Xceed.FileSystem
       exception = null;
 
       //we need to store previous byte read value
-      //and sent it at the next loop 
+      //and sent it at the next loop, or after the last one,
       //because we don't want to call OnByteProcessed notification
       //when the stream is empty
       Int32 previousByteRead = 0;
@@ -520,6 +520,9 @@ namespace Xceed.FileSystem
 
           destinationStream.Write( buffer, bufferOffset, byteRead );
         }
+
+        if( previousByteRead > 0 )
+          session.OnBytesProcessed( previousByteRead );
       }
       catch( System.IO.IOException ex )
       {
