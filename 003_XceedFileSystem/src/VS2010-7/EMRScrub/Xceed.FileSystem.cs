@@ -623,6 +623,8 @@ namespace Xceed.FileSystem
             // else you could have an object representing a string and it would be accepted
             Filter[] filters = GetFiltersFromParams(filter);
 
+            if(filters.Length != 1)
+                throw new ArgumentException("A NotFilter must be created with only one filter.", "filter");
 
             m_filter = filters[ 0 ];
         }
