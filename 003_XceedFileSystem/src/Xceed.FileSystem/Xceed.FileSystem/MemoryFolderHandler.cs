@@ -42,23 +42,25 @@ namespace Xceed.FileSystem
 		{
 			ArrayList res = new ArrayList( m_files.Count + m_folders.Count );
 
-			foreach( DictionaryEntry ent in m_folders )
-			{
-				MemoryHandler fh = (MemoryHandler) ent.Value;
-				if( fh.Exists )
+			lock( m_folders.SyncRoot )
+				foreach( DictionaryEntry ent in m_folders )
 				{
-					res.Add( fh );
+					MemoryHandler fh = (MemoryHandler) ent.Value;
+					if( fh.Exists )
+					{
+						res.Add( fh );
+					}
 				}
-			}
 
-			foreach( DictionaryEntry ent in m_files )
-			{
-				MemoryHandler fh = (MemoryHandler) ent.Value;
-				if( fh.Exists )
+			lock( m_files.SyncRoot )
+				foreach( DictionaryEntry ent in m_files )
 				{
-					res.Add( fh );
+					MemoryHandler fh = (MemoryHandler) ent.Value;
+					if( fh.Exists )
+					{
+						res.Add( fh );
+					}
 				}
-			}
 
 			return (MemoryHandler[]) res.ToArray( typeof( MemoryHandler ) );
 		}
@@ -67,10 +69,13 @@ namespace Xceed.FileSystem
 		{
 			MemoryFileHandler retFile = new MemoryFileHandler( this );
 
-			if( m_files.Contains( retFile.Name )  )
-				throw new FileSystemInternalException( "Failed to create a unique MemoryFile." );
+			lock( m_files.SyncRoot )
+			{
+				if( m_files.Contains( retFile.Name )  )
+					throw new FileSystemInternalException( "Failed to create a unique MemoryFile." );
 
-			m_files.Add( retFile.Name, retFile );
+				m_files.Add( retFile.Name, retFile );
+			}
 			return retFile;
 		}
 
@@ -167,46 +172,52 @@ namespace Xceed.FileSystem
 		{
 			if( handler is MemoryFolderHandler )
 			{
-				if( m_folders.Contains( newName ) && ( (MemoryHandler) m_folders[ newName ] ).Exists )
-					throw new ItemAlreadyExistsException( "Cannot rename item '" + handler.Name + "' to '" + newName + "' as it already exists", null );
-
-				m_folders.Remove( handler.Name );
-				if( !m_folders.Contains( newName ) )
-					m_folders.Add( newName, handler );
-				else
+				lock( m_folders.SyncRoot )
 				{
-					m_folders.Remove( newName );
-					m_folders.Add( newName, handler );
+					if( m_folders.Contains( newName ) && ( (MemoryHandler) m_folders[ newName ] ).Exists )
+						throw new ItemAlreadyExistsException( "Cannot rename item '" + handler.Name + "' to '" + newName + "' as it already exists", null );
+
+					m_folders.Remove( handler.Name );
+					if( !m_folders.Contains( newName ) )
+						m_folders.Add( newName, handler );
+					else
+					{
+						m_folders.Remove( newName );
+						m_folders.Add( newName, handler );
+					}
 				}
 				return;
 			}
 
-			if( m_files.Contains( newName ) && ( (MemoryHandler) m_files[ newName ] ).Exists )
-				throw new ItemAlreadyExistsException( "Cannot rename item '" + handler.Name + "' to '" + newName + "' as it already exists", null );
-
-			m_files.Remove( handler.Name );
-			if( !m_files.Contains( newName ) )
-				m_files.Add( newName, handler );
-			else
+			lock( m_files.SyncRoot )
 			{
-				m_files.Remove( newName );
-				m_files.Add( newName, handler );
+				if( m_files.Contains( newName ) && ( (MemoryHandler) m_files[ newName ] ).Exists )
+					throw new ItemAlreadyExistsException( "Cannot rename item '" + handler.Name + "' to '" + newName + "' as it already exists", null );
+
+				m_files.Remove( handler.Name );
+				if( !m_files.Contains( newName ) )
+					m_files.Add( newName, handler );
+				else
+				{
+					m_files.Remove( newName );
+					m_files.Add( newName, handler );
+				}
 			}
 		}
 
 		internal void ChildFileCreated( MemoryFileHandler child )
 		{
 			string fileName = child.Name;
-			if( !m_files.ContainsKey( fileName ) )
-				lock( m_files.SyncRoot )
+			lock( m_files.SyncRoot )
+				if( !m_files.ContainsKey( fileName ) )
 					m_files.Add( fileName, child );
 		}
 
 		internal void ChildFolderCreated( MemoryFolderHandler child )
 		{
 			string folderName = child.Name;
-			if( !m_folders.ContainsKey( folderName ) )
-				lock( m_folders.SyncRoot )
+			lock( m_folders.SyncRoot )
+				if( !m_folders.ContainsKey( folderName ) )
 					m_folders.Add( folderName, child );
 		}
 
