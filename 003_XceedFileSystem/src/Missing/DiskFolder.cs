@@ -403,7 +403,8 @@ namespace Xceed.FileSystem
       path = path.Replace( Xceed.Utils.Paths.Path.AltDirectorySeparatorChar, Xceed.Utils.Paths.Path.DirectorySeparatorChar );
 
       // A path that starts with one separator is relative to the root folder.
-      if( path.StartsWith( Xceed.Utils.Paths.Path.DirectorySeparatorString ) )
+      if( path.StartsWith( Xceed.Utils.Paths.Path.DirectorySeparatorString )
+        && !path.StartsWith( Xceed.Utils.Paths.Path.DirectorySeparatorString + Xceed.Utils.Paths.Path.DirectorySeparatorString ) )
         return false;
 
       return StringCheck.ReplaceNull( this.Path.GetPathRoot( path ) ).Length != 0;

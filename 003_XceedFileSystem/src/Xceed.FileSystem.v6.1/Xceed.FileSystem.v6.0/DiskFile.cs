@@ -769,7 +769,8 @@ namespace Xceed.FileSystem
       path = path.Replace( Xceed.Utils.Paths.Path.AltDirectorySeparatorChar, Xceed.Utils.Paths.Path.DirectorySeparatorChar );
 
       // This test must be first because we don't want to allow only one separator at the begining of the path.
-      if( path.StartsWith( Xceed.Utils.Paths.Path.DirectorySeparatorString ) )
+      if( path.StartsWith( Xceed.Utils.Paths.Path.DirectorySeparatorString )
+        && !path.StartsWith( Xceed.Utils.Paths.Path.DirectorySeparatorString + Xceed.Utils.Paths.Path.DirectorySeparatorString ) )
         return false;
 
       try
