@@ -162,6 +162,11 @@ public class FileSystemTests : TempFolderTests
     Assert.Empty( memory.GetFiles( true ) );
     Assert.Equal( copied, Names( back.GetFiles( true ), back ) );
     Assert.Equal( Read( disk.GetFile( last ) ), File.ReadAllText( Path.Combine( back.FullName, last ) ) );
+
+    // A move from the tree takes the files the copy took, and leaves the folders a Recurse filter rejects.
+    AbstractFolder moved = new DiskFolder( m_temp ).CreateFolder( "moved" );
+    disk.MoveFilesTo( moved, true, false, filters );
+    Assert.Equal( copied, Names( moved.GetFiles( true ), moved ) );
   }
 
   [Fact]
@@ -221,6 +226,11 @@ public class FileSystemTests : TempFolderTests
       Assert.Equal( "isolated", Read( new IsolatedFile( name + "/f.txt" ) ) );
       // The written file's size was the one it had when created: 0.
       Assert.Equal( 8, file.Size );
+      // Open elsewhere for reading the size is still read; open for writing (no sharing) it cannot be, which is an error, not -1.
+      using( Stream reading = file.OpenRead() )
+        Assert.Equal( 8, file.Size );
+      using( Stream writing = file.OpenWrite( false ) )
+        Assert.Throws<FileSystemIOException>( () => file.Size );
       Assert.Equal( new[] { "f.txt", "inner" }, folder.GetItems( false ).Select( i => i.Name ).OrderBy( n => n ).ToArray() );
 
       folder.GetFile( "f.txt" ).Delete();
@@ -252,6 +262,20 @@ public class FileSystemTests : TempFolderTests
 
     file.CopyTo( new DiskFolder( m_temp ), false );
     Assert.Equal( data, File.ReadAllBytes( Path.Combine( m_temp, "data.bin" ) ) );
+
+    // From a forward-only stream, whose size is unknown, every byte copied is reported, the last buffer's too.
+    long reported = 0;
+    FileSystemEvents events = new FileSystemEvents();
+    events.ByteProgression += ( s, e ) => reported = e.AllFilesBytes.Processed;
+    new StreamFile( new ForwardOnlyStream( data ), "forward.bin" ).CopyTo( events, null, new DiskFolder( m_temp ), false );
+    Assert.Equal( data.Length, reported );
+  }
+
+  // A stream that only goes forward, as a network stream does.
+  private class ForwardOnlyStream : MemoryStream
+  {
+    public ForwardOnlyStream( byte[] data ) : base( data ) { }
+    public override bool CanSeek => false;
   }
 
   [Fact]
