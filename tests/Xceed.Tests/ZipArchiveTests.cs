@@ -340,6 +340,20 @@ public class ZipArchiveTests : TempFolderTests
     Assert.Throws<ItemDoesNotExistException>( () => ReadBytes( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "missing.txt" ) ) );
   }
 
+  // A zip file open for reading elsewhere cannot be read: listing it fails rather than showing an empty archive.
+  [Fact]
+  public void ZipFileThatIsOpenElsewhereIsNotListedAsEmpty()
+  {
+    string zipPath = TempPath( "busy.zip" );
+    Write( new ZipArchive( new DiskFile( zipPath ) ).GetFile( "a.txt" ), Data( 1000, 11 ) );
+    AbstractFile memory = new MemoryFolder( "BUSY" + Guid.NewGuid().ToString( "N" ), "/" ).GetFile( "busy.zip" );
+    Write( memory, File.ReadAllBytes( zipPath ) );
+
+    using( Stream reader = memory.OpenRead() )
+      Assert.Throws<FileSystemNotSupportedException>( () => new ZipArchive( memory ).GetFiles( true ) );
+    Assert.Equal( "a.txt", Assert.Single( new ZipArchive( memory ).GetFiles( true ) ).Name );
+  }
+
   // An unknown compression method is refused when the item is opened for writing, not when it is closed.
   [Fact]
   public void UnknownCompressionMethodIsRefusedAtOpenWriteAndTheArchiveStaysWhole()

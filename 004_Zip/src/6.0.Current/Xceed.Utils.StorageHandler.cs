@@ -639,7 +639,10 @@ namespace Xceed.Utils.Storage
               }
               catch
               {
-                //  'stream' will still be null after these operations
+                //  'stream' will still be null after these operations, for a file of unknown size
+                //  that cannot be read (a write-only stream); one that holds bytes is not empty
+                if( m_mainFile.Size > 0 )
+                  throw;
               }
             }
           }

@@ -931,7 +931,16 @@ namespace Xceed.Zip
 
         mg_zipHandlerTable.Add( hashKey, zipHandler1 );
 
-        zipHandler1.Refresh( session );
+        try
+        {
+          zipHandler1.Refresh( session );
+        }
+        catch
+        {
+          // A zip file that could not be read is not kept as an empty one: the next caller reads it again.
+          mg_zipHandlerTable.Remove( hashKey );
+          throw;
+        }
 
         return zipHandler1;
       }
