@@ -444,7 +444,7 @@ namespace Xceed.Utils.Storage
         }
       }
 
-      if( m_rebuilding )
+      if( finalRelease && m_rebuilding )
       {
         if( session == null )
           session = FileSystemEvents.Empty.CreateSession( this, null );
