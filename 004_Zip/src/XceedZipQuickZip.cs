@@ -7,9 +7,12 @@ namespace Xceed.Zip {
     
     public static class QuickZip {
         
+        // Per thread: the callbacks and the abort of each call stay with the thread that made it.
+        [ThreadStatic]
         private static Xceed.FileSystem.MultipleItemListFolder mg_multipleItemListFolder;
         
-        private static QuickZipCompression mg_quickZipCompression = new QuickZipCompression();
+        [ThreadStatic]
+        private static QuickZipCompression mg_quickZipCompression;
         
         public delegate void ByteProgressionCallback(string currentItemName, long currentItemBytesProcessed, long currentItemTotalBytes, byte currentItemPercent, long allFilesBytesProcessed, long allFilesTotalBytes, byte allFilesPercent, object userParams);
         
@@ -26,6 +29,7 @@ namespace Xceed.Zip {
         }
         
         public static QuickZipItem[] GetZipContents(string zipFileName, string decryptionPassword, bool recursive, params string[] fileMasks) {
+            QuickZip.mg_quickZipCompression = (QuickZip.mg_quickZipCompression ?? new QuickZipCompression());
             QuickZip.mg_quickZipCompression.ResetUserData();
             QuickZipItem[] returnValue = null;
             try {
@@ -105,6 +109,7 @@ namespace Xceed.Zip {
         }
         
         public static void Zip(string zipFileName, string encryptionPassword, EncryptionMethod encryptionMethod, CompressionMethod compressionMethod, bool replaceExistingFiles, bool recursive, bool preservePaths, long splitSize, SplitNameFormat splitNameFormat, XceedSfxPrefix sfx, DiskRequiredCallback diskRequiredCallback, ByteProgressionCallback byteProgressionCallback, ItemProgressionCallback itemProgressionCallback, object userParams, params string[] filesToZip) {
+            QuickZip.mg_quickZipCompression = (QuickZip.mg_quickZipCompression ?? new QuickZipCompression());
             QuickZip.mg_quickZipCompression.ResetUserData();
             ZipArchive zipArchive = null;
             ZipEvents zipEvents = null;
@@ -198,6 +203,7 @@ namespace Xceed.Zip {
         }
         
         public static void Unzip(string zipFileName, string destinationFolder, string decryptionPassword, bool replaceExistingFiles, bool recursive, bool preservePaths, DiskRequiredCallback diskRequiredCallback, ByteProgressionCallback byteProgressionCallback, ItemProgressionCallback itemProgressionCallback, object userParams, params string[] filesToUnzip) {
+            QuickZip.mg_quickZipCompression = (QuickZip.mg_quickZipCompression ?? new QuickZipCompression());
             QuickZip.mg_quickZipCompression.ResetUserData();
             try {
                 if ((zipFileName == null)) {

@@ -104,6 +104,40 @@ public class QuickZipTests : TempFolderTests
     Assert.False( File.Exists( aborted ) );
   }
 
+  // A second thread's call while the first waits in its callback: the first call's later callbacks still go to it.
+  [Fact]
+  public void ProgressCallbacksStayWithTheirCallWhileAnotherThreadZips()
+  {
+    var calls = new List<string>();
+    var inFirst = new ManualResetEventSlim();
+    var goOn = new ManualResetEventSlim();
+    var thread = new Thread( () =>
+    {
+      try
+      {
+        QuickZip.Zip( P( "first.zip" ), "", EncryptionMethod.Compatible, false, true, true, 0, SplitNameFormat.None, null, null, null,
+          ( string name, long processed, long total, byte percent, ref bool abort, object user ) =>
+          {
+            lock( calls ) calls.Add( "first" );
+            if( !inFirst.IsSet ) { inFirst.Set(); goOn.Wait(); }
+          },
+          null, P( "one/*" ) );
+      }
+      finally { inFirst.Set(); }
+    } );
+    thread.Start();
+    inFirst.Wait();
+    QuickZip.Zip( P( "second.zip" ), "", EncryptionMethod.Compatible, false, true, true, 0, SplitNameFormat.None, null, null, null,
+      ( string name, long processed, long total, byte percent, ref bool abort, object user ) => { lock( calls ) calls.Add( "second" ); },
+      null, P( "two/d.txt" ) );
+    goOn.Set();
+    thread.Join();
+
+    Assert.Equal( "first", calls.Last() );
+    Assert.True( calls.Count( c => c == "first" ) > 1 );
+    Assert.Equal( 3, Names( P( "first.zip" ), true ).Length );
+  }
+
   [Theory]
   [InlineData( EncryptionMethod.Compatible, CompressionMethod.Deflated )]
   [InlineData( EncryptionMethod.WinZipAes, CompressionMethod.BZip2 )]
