@@ -95,7 +95,10 @@ public class SfxTests : Licensed, IDisposable
     sfx.DefaultDestinationFolder = "<ProgramFilesFolder>\\Example";
     sfx.DefaultPassword = "secret";
     sfx.ExistingFileBehavior = ExistingFileBehavior.Overwrite;
+    // A lock taken on a list's SyncRoot is the one taken after the list grows.
+    object syncRoot = ( ( System.Collections.ICollection )sfx.ExecuteAfter ).SyncRoot;
     sfx.ExecuteAfter.Add( "<DestinationFolder>\\setup.exe" );
+    Assert.Same( syncRoot, ( ( System.Collections.ICollection )sfx.ExecuteAfter ).SyncRoot );
     sfx.FilesToCopy.Add( "readme.txt", "<WindowsFolder>\\readme.txt" );
     sfx.DllsToRegister.Add( "<SystemFolder>\\example.dll" );
     sfx.RegistryKeys.Add( "HKEY_CURRENT_USER\\Software\\Example", "Path", "<DestinationFolder>" );

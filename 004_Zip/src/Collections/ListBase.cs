@@ -536,7 +536,7 @@ namespace Xceed.Utils.Collections
     {
       get
       {
-        return this.m_array.SyncRoot;
+        return this;
       }
     }
 
