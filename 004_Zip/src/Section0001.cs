@@ -195,11 +195,7 @@ namespace Xceed.Zip.Sfx
       }
       set
       {
-        if( m_icon != null )
-        {
-          m_icon.Dispose();
-          m_icon = null;
-        }
+        Icon oldIcon = m_icon;
 
         if( value == null )
           m_icon = null;
@@ -222,6 +218,11 @@ namespace Xceed.Zip.Sfx
             stream.Close();
           }
         }
+
+        // the old icon is disposed once the new one is in place, as it may be the one assigned
+        if( oldIcon != null )
+          oldIcon.Dispose();
+
         this.OnChanged();
       }
     }
@@ -288,6 +289,7 @@ namespace Xceed.Zip.Sfx
       set
       {
         m_writeUnicodeStrings = value;
+        this.OnChanged();
       }
     }
     #endregion
