@@ -373,7 +373,10 @@ namespace Xceed.Utils.Storage
           }
           catch( Exception ex )
           {
-            readStream.Close();
+            if( readStream != null )
+              readStream.Close();
+            else
+              storageStream.Close();
             throw new Exception( "Storage.OpenRead(): When attempting to prepare the opened stream for reading.", ex );
           }
         }
@@ -538,6 +541,8 @@ namespace Xceed.Utils.Storage
           }
           catch
           {
+            if( storageStream != null )
+              storageStream.Close();
             storageStream = null;
           }
         }
