@@ -1028,14 +1028,8 @@ namespace Xceed.Zip.ReaderWriter
 
       // The underlying stream is only flushed, since it may still be
       // needed by the caller once the archive has been written.
-      try
-      {
-        if( m_innerStream != null )
-          m_innerStream.Flush();
-      }
-      catch
-      {
-      }
+      if( m_innerStream != null )
+        m_innerStream.Flush();
     }
 
     internal void InitializeZipWriter( ReaderWriterItemInfo itemInfo )
