@@ -427,6 +427,7 @@ namespace Xceed.Utils.Storage
       }
 
       m_storage.ChangeDisk( m_session, diskNumber, reason );
+      m_splitSize = m_storage.SplitSize;
 
       if( m_writing )
       {
