@@ -1003,15 +1003,15 @@ namespace Xceed.Zip
         generalBitFlags &= ~ZipGeneralBitFlags.LowestCompLevel;
 
         if( compressionLevel >= CompressionLevel.Highest )
-          generalBitFlags = ZipGeneralBitFlags.MaxCompLevel;
+          generalBitFlags |= ZipGeneralBitFlags.MaxCompLevel;
         else if( compressionLevel < CompressionLevel.Highest
           && compressionLevel >= CompressionLevel.Normal )
-          generalBitFlags = ZipGeneralBitFlags.NormalCompLevel;
+          generalBitFlags |= ZipGeneralBitFlags.NormalCompLevel;
         else if( compressionLevel < CompressionLevel.Normal
           && compressionLevel > CompressionLevel.Lowest )
-          generalBitFlags = ZipGeneralBitFlags.LowCompLevel;
+          generalBitFlags |= ZipGeneralBitFlags.LowCompLevel;
         else
-          generalBitFlags = ZipGeneralBitFlags.LowestCompLevel;
+          generalBitFlags |= ZipGeneralBitFlags.LowestCompLevel;
       }
 
       return generalBitFlags;
@@ -1442,7 +1442,7 @@ namespace Xceed.Zip
       byte[] rawFileName = encoding.GetBytes( textData.FileNameArray );
       textData.RawFileName = rawFileName;
 
-      this.GeneralBitFlags |= ItemHeader.ToZipGeneralBitFlags( this.GeneralBitFlags, this.CompressionLevel, this.CompressionMethod );
+      this.GeneralBitFlags = ItemHeader.ToZipGeneralBitFlags( this.GeneralBitFlags, this.CompressionLevel, this.CompressionMethod );
 
       if( !nonStandardEncodingUsed )
         this.LanguageEncoding = false;
