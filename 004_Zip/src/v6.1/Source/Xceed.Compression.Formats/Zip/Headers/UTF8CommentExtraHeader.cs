@@ -85,7 +85,7 @@ namespace Xceed.Zip
       short size = 5;
 
       byte[] commentBuffer = Encoding.UTF8.GetBytes( transientData.FileCommentArray );
-      short commentSize = unchecked( ( short )Math.Min( commentBuffer.Length, 32767 ) );
+      short commentSize = unchecked( ( short )Math.Min( commentBuffer.Length, 32767 - size ) );
       size += commentSize;
 
       writer.Write( size );
@@ -99,7 +99,7 @@ namespace Xceed.Zip
       writer.Write( crc32Comment );
 
       if( commentSize > 0 )
-        writer.Write( commentBuffer );
+        writer.Write( commentBuffer, 0, commentSize );
 
       return size;
     }
