@@ -409,16 +409,16 @@ namespace Xceed.Utils.Storage
 
       this.Handler.AddReference();
 
-      if( createWrite )
-      {
-        m_exists = true;
-        this.OnCreated( createWrite );
-      }
-
-      storage = this.RequiresUpdate( !createWrite );
-
       try
       {
+        if( createWrite )
+        {
+          m_exists = true;
+          this.OnCreated( createWrite );
+        }
+
+        storage = this.RequiresUpdate( !createWrite );
+
         storageStream = storage.OpenWrite( session, this.Item, createWrite );
         m_openForWriting = true;
 
