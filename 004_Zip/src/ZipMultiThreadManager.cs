@@ -35,7 +35,9 @@ namespace Xceed.Zip
 
         protected virtual void Dispose( bool explicitDispose )
         {
-            m_multiThreadManager.Dispose();
+            // The inner manager finalizes itself.
+            if( explicitDispose )
+                m_multiThreadManager.Dispose();
         }
 
         #region Interface IMultiThreadManager Implementation
