@@ -196,7 +196,15 @@ namespace Xceed.Utils.Storage
       int index = checked( ( int )( diskNumber - m_firstDisk ) );
 
       if( index < m_pairs.Count )
+      {
+        for( int i = index; i < m_pairs.Count; i++ )
+        {
+          if( m_pairs[ i ].WritingFile.Exists )
+            m_pairs[ i ].WritingFile.Delete();
+        }
+
         m_pairs.RemoveRange( index, m_pairs.Count - index );
+      }
 
       FilePair pair = new FilePair( diskNumber, this.WorkingFolder.CreateTempFile() );
 
