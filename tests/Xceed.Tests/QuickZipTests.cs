@@ -111,6 +111,7 @@ public class QuickZipTests : TempFolderTests
     var calls = new List<string>();
     var inFirst = new ManualResetEventSlim();
     var goOn = new ManualResetEventSlim();
+    Exception failure = null;
     var thread = new Thread( () =>
     {
       try
@@ -123,6 +124,7 @@ public class QuickZipTests : TempFolderTests
           },
           null, P( "one/*" ) );
       }
+      catch( Exception e ) { failure = e; }
       finally { inFirst.Set(); }
     } );
     thread.Start();
@@ -133,6 +135,7 @@ public class QuickZipTests : TempFolderTests
     goOn.Set();
     thread.Join();
 
+    Assert.Null( failure );
     Assert.Equal( "first", calls.Last() );
     Assert.True( calls.Count( c => c == "first" ) > 1 );
     Assert.Equal( 3, Names( P( "first.zip" ), true ).Length );
