@@ -444,7 +444,7 @@ namespace Xceed.Utils.Storage
         }
       }
 
-      if( m_rebuilding )
+      if( finalRelease && m_rebuilding )
       {
         if( session == null )
           session = FileSystemEvents.Empty.CreateSession( this, null );
@@ -639,7 +639,10 @@ namespace Xceed.Utils.Storage
               }
               catch
               {
-                //  'stream' will still be null after these operations
+                //  'stream' will still be null after these operations, for a file of unknown size
+                //  that cannot be read (a write-only stream); one that holds bytes is not empty
+                if( m_mainFile.Size > 0 )
+                  throw;
               }
             }
           }
