@@ -370,59 +370,54 @@ namespace Xceed.Zip
     {
       if( m_disposed == false )
       {
-        m_disposed = true;
-
         if( disposing == true )
         {
-          try
+          if( m_computeAuthenticationCode == true )
           {
-            if( m_computeAuthenticationCode == true )
+            if( m_footerStream != null )
             {
-              if( m_footerStream != null )
+              byte[] footerData = new byte[ m_footerStream.ReservedFooter ];
+
+              m_footerStream.GetFooter( footerData, 0 );
+
+              m_hmacSha1.TransformFinalBlock( new byte[ 0 ], 0, 0 );
+              byte[] authenticationCode = m_hmacSha1.Hash;
+
+              if( authenticationCode.Length < footerData.Length )
+                throw new Xceed.FileSystem.FileSystemInternalException( "Unexpected HMACSHA1 authentication value length." );
+
+              for( int i = 0; i < footerData.Length; i++ )
               {
-                byte[] footerData = new byte[ m_footerStream.ReservedFooter ];
-
-                m_footerStream.GetFooter( footerData, 0 );
-
+                if( authenticationCode[ i ] != footerData[ i ] )
+                  throw new ZipIOException( "The calculated authentication value does not match the reported value." );
+              }
+            }
+            else
+            {
+              if( m_header == null )
+              {
                 m_hmacSha1.TransformFinalBlock( new byte[ 0 ], 0, 0 );
                 byte[] authenticationCode = m_hmacSha1.Hash;
 
-                if( authenticationCode.Length < footerData.Length )
+                if( authenticationCode.Length < AuthenticationCodeLength )
                   throw new Xceed.FileSystem.FileSystemInternalException( "Unexpected HMACSHA1 authentication value length." );
 
-                for( int i = 0; i < footerData.Length; i++ )
-                {
-                  if( authenticationCode[ i ] != footerData[ i ] )
-                    throw new ZipIOException( "The calculated authentication value does not match the reported value." );
-                }
+                m_innerStream.Write( authenticationCode, 0, AuthenticationCodeLength );
               }
-              else
-              {
-                if( m_header == null )
-                {
-                  m_hmacSha1.TransformFinalBlock( new byte[ 0 ], 0, 0 );
-                  byte[] authenticationCode = m_hmacSha1.Hash;
-
-                  if( authenticationCode.Length < AuthenticationCodeLength )
-                    throw new Xceed.FileSystem.FileSystemInternalException( "Unexpected HMACSHA1 authentication value length." );
-
-                  m_innerStream.Write( authenticationCode, 0, AuthenticationCodeLength );
-                }
-              }
-
-              m_hmacSha1.Clear();
             }
+
+            m_hmacSha1.Clear();
           }
-          finally
-          {
-            m_innerStream.Close();
-            m_rijndael.Dispose();
-          }
+
+          m_innerStream.Close();
+          m_rijndael.Dispose();
         }
 
         m_innerStream = null;
         m_rijndael = null;
         m_hmacSha1 = null;
+
+        m_disposed = true;
       }
     }
 
