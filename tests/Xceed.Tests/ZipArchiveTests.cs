@@ -184,6 +184,27 @@ public class ZipArchiveTests : TempFolderTests
       new ZipArchive( new DiskFile( zipPath ) ).GetFiles( true ).Select( f => f.FullName.Replace( '\\', '/' ) ).OrderBy( n => n ) );
   }
 
+  // A list of items moves whole: every other item was skipped, so one item of one or three never moved.
+  [Theory]
+  [InlineData( 1 )]
+  [InlineData( 3 )]
+  public void MultipleItemListFolderMovesEachItemOfTheList( int count )
+  {
+    string zipPath = TempPath( "list.zip" );
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    var items = new List<FileSystemItem>();
+    for( int i = 0; i < count; i++ )
+    {
+      Write( archive.GetFile( "f" + i + ".txt" ), Data( 100, i ) );
+      items.Add( archive.GetFile( "f" + i + ".txt" ) );
+    }
+
+    new MultipleItemListFolder( items, false ).MoveFilesTo( new DiskFolder( TempPath( "moved" ) ), true, true );
+
+    Assert.Equal( items.Select( i => i.Name ), Directory.GetFiles( TempPath( "moved" ) ).Select( Path.GetFileName ).OrderBy( n => n ) );
+    Assert.Empty( new ZipArchive( new DiskFile( zipPath ) ).GetFiles( true ) );
+  }
+
   [Theory]
   [InlineData( TextEncoding.Default, UnicodeUsagePolicy.Always, ExtraHeaders.Unicode )]
   [InlineData( TextEncoding.Default, UnicodeUsagePolicy.NonASCIIOnly, ExtraHeaders.None )]

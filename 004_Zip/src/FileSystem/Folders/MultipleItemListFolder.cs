@@ -297,7 +297,10 @@ namespace Xceed.FileSystem
       if( m_abortCurrentOperation )
         m_abortCurrentOperation = false;
 
-      return firstItemPair.target;
+      if( firstItemPair != null )
+        return firstItemPair.target;
+
+      throw new FileSystemInternalException( "The firstItemPair is null in ListCopyTo" );
     }
 
     protected override void ListCreate( FileSystemEventsSession session )
@@ -350,12 +353,10 @@ namespace Xceed.FileSystem
         itemPair = session.GetNextItemPair( true );
         if( itemPair != null )
         {
-          firstItemPair = itemPair;
-          itemPair = session.GetNextItemPair( true );
-          ListMoveToCore( session, itemPair, replaceExistingFiles );
+          if( firstItemPair == null )
+            firstItemPair = itemPair;
 
-          if( itemPair == null )
-            break;
+          ListMoveToCore( session, itemPair, replaceExistingFiles );
         }
         else
         {
