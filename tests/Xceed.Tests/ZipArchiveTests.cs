@@ -333,6 +333,17 @@ public class ZipArchiveTests : TempFolderTests
     events.ItemException += ( sender, e ) => { failed.Add( e.CurrentItem.Name ); e.Action = ItemExceptionAction.Ignore; };
     new DiskFolder( TempPath( "src" ) ).CopyFilesTo( events, null, archive, true, false );
     Assert.Contains( "a.txt", failed );
+
+    // Rewriting the archive in a batch counts the items moved in the item total, not their bytes.
+    var totals = new List<long>();
+    events.BuildingZipItemProgression += ( sender, e ) => totals.Add( e.AllItems.Total );
+    using( new AutoBatchUpdate( archive, events, null ) )
+    {
+      Write( archive.GetFile( "new.txt" ), Data( 100, 6 ) );
+      archive.GetFile( "a.txt" ).Delete();
+    }
+    Assert.NotEmpty( totals );
+    Assert.All( totals, total => Assert.InRange( total, 1, 100 ) );
   }
 
   [Fact]

@@ -533,15 +533,15 @@ namespace Xceed.Zip
       {
         long itemCount = zipSession.ZipAllItems.Total;
         long byteCount = zipSession.ZipAllFileBytes.Total;
-        ZipStorage.CalculateMoveTotals( this, ref byteCount, ref itemCount );
+        ZipStorage.CalculateMoveTotals( this, ref itemCount, ref byteCount );
 
         foreach( Storage slave in this.Slaves )
         {
-          ZipStorage.CalculateMoveTotals( slave, ref byteCount, ref itemCount );
+          ZipStorage.CalculateMoveTotals( slave, ref itemCount, ref byteCount );
         }
 
-        zipSession.InitializeTotalItems( byteCount );
-        zipSession.InitializeTotalBytes( itemCount );
+        zipSession.InitializeTotalItems( itemCount );
+        zipSession.InitializeTotalBytes( byteCount );
       }
 
       base.MoveItems( session, destStream, destStorage );
@@ -594,15 +594,15 @@ namespace Xceed.Zip
       {
         long itemCount = zipSession.ZipAllItems.Total;
         long byteCount = zipSession.ZipAllFileBytes.Total;
-        ZipStorage.CalculateUpdateTotals( this, ref byteCount, ref itemCount );
+        ZipStorage.CalculateUpdateTotals( this, ref itemCount, ref byteCount );
 
         foreach( Storage slave in this.Slaves )
         {
-          ZipStorage.CalculateMoveTotals( slave, ref byteCount, ref itemCount );
+          ZipStorage.CalculateMoveTotals( slave, ref itemCount, ref byteCount );
         }
 
-        zipSession.InitializeTotalItems( byteCount );
-        zipSession.InitializeTotalBytes( itemCount );
+        zipSession.InitializeTotalItems( itemCount );
+        zipSession.InitializeTotalBytes( byteCount );
       }
 
       base.UpdateItems( session, destStream );
