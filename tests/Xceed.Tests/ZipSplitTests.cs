@@ -84,6 +84,31 @@ public class ZipSplitTests : TempFolderTests
     AssertContents( new ZipArchive( new DiskFile( this.Out( lastPart ) ) ), files, FileSystemEvents.Empty );
   }
 
+  // Central headers running over to the last part are counted there: the ending gave the count of all headers as the last part's.
+  [Fact]
+  public void SplitSize_CentralHeadersOverTwoParts_TheEndingCountsThoseOfTheLastPart()
+  {
+    Directory.CreateDirectory( Path.Combine( m_temp, "src" ) );
+    byte[] big = new byte[ 61000 ];
+    new Random( 5 ).NextBytes( big );
+    File.WriteAllBytes( Path.Combine( m_temp, "src", "big.bin" ), big );
+    for( int i = 0; i < 40; i++ )
+      File.WriteAllText( Path.Combine( m_temp, "src", "small" + i + ".txt" ), "small" );
+
+    ZipArchive archive = new ZipArchive( new DiskFile( this.Out( "split.zip" ) ) );
+    archive.SplitSize = SplitSize;
+    archive.SplitNameFormat = SplitNameFormat.WinZip;
+    new DiskFolder( Path.Combine( m_temp, "src" ) ).CopyFilesTo( archive, true, true );
+
+    Assert.Equal( new[] { "split.z01", "split.zip" }, this.Parts() );
+    byte[] last = File.ReadAllBytes( this.Out( "split.zip" ) );
+    int ending = Enumerable.Range( 0, last.Length - 21 ).Last( i => BitConverter.ToUInt32( last, i ) == 0x06054b50 );
+    int headers = Enumerable.Range( 0, last.Length - 3 ).Count( i => BitConverter.ToUInt32( last, i ) == 0x02014b50 );
+    Assert.InRange( headers, 1, 40 );
+    Assert.Equal( headers, BitConverter.ToUInt16( last, ending + 8 ) );
+    Assert.Equal( 41, BitConverter.ToUInt16( last, ending + 10 ) );
+  }
+
   [Fact]
   public void UpdatingASplitArchive_RewritesThePartsAndReopensWhole()
   {

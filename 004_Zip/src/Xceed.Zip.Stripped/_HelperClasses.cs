@@ -865,9 +865,9 @@ namespace Xceed.Zip
 
       int bytesWritten = 0;
 
-      long position = m_header.WriteCentralHeader( stream, out bytesWritten );
-
       uint previousCentralHeaderDiskNumber = storage.CurrentDiskNumber;
+
+      long position = m_header.WriteCentralHeader( stream, out bytesWritten );
 
       if( endHeader.CentralHeadersTotal == 0 )
       {
