@@ -665,7 +665,7 @@ namespace Xceed.Zip.ReaderWriter
           {
             string name = null;
 
-            name = Enum.GetName( typeof( CompressionMethod ), itemInfo.CompressionMethod );
+            name = Enum.GetName( typeof( ZipCompressionMethod ), itemInfo.CompressionMethod );
 
             throw new ZipReaderException( string.Format( "Compression method '{0}' is not supported by '{1}'", name ?? itemInfo.CompressionMethod.ToString(), this.GetType() ) );
           }
