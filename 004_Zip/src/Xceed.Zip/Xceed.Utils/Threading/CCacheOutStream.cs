@@ -68,7 +68,7 @@ namespace Xceed.Utils.Threading
         res = StreamUtils.WriteStream(_stream, _cache, (int)offs, chunkSize);
         if (res != MyWindows.S_OK)
         {
-          return res;
+          throw new IOException("The cached data could not be written to the stream.");
         }
 
         _phyPos += chunkSize;
