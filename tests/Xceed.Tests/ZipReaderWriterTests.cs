@@ -291,6 +291,10 @@ public class ZipReaderWriterTests : Licensed
 
       Assert.Equal( 16, contents[ 0 ].Count );
       Assert.Equal( contents[ 0 ], contents[ 1 ] );
+
+      // Two threads of the most memory need more than one array holds: the manager takes fewer blocks instead of throwing.
+      using( var large = new ZipMultiThreadManager( 2, 1 << 30 ) )
+        Assert.Equal( 2, large.NumThreads );
     }
     finally
     {

@@ -21,7 +21,18 @@ namespace Xceed.Utils.Threading
 				return false;
 			}
 			
-      _data = new byte[requiredSize];
+      try
+      {
+        _data = new byte[requiredSize];
+      }
+      catch (OutOfMemoryException)
+      {
+        return false;
+      }
+      catch (OverflowException)
+      {
+        return false;
+      }
 			if (_data == null)
 			{
 				return false;
