@@ -292,6 +292,15 @@ public class ZipReaderWriterTests : Licensed
       Assert.Equal( 16, contents[ 0 ].Count );
       Assert.Equal( contents[ 0 ], contents[ 1 ] );
 
+      // A list of items copied with the manager is written whole too: the queued items were never processed.
+      string listPath = Path.Combine( folder, "list.zip" );
+      var listArchive = new ZipArchive( new DiskFile( listPath ) );
+      using var listManager = new ZipMultiThreadManager( 2 );
+      listArchive.MultiThreadManager = listManager;
+      var files = Directory.GetFiles( Path.Combine( folder, "source" ) ).Select( f => ( FileSystemItem )new DiskFile( f ) ).ToList();
+      new MultipleItemListFolder( files, false ).CopyFilesTo( listArchive, false, true );
+      Assert.Equal( contents[ 0 ].Where( pair => !pair.Key.Contains( '/' ) ).ToDictionary(), ReadAll( File.ReadAllBytes( listPath ) ) );
+
       // Two threads of the most memory need more than one array holds: the manager takes fewer blocks instead of throwing.
       using( var large = new ZipMultiThreadManager( 2, 1 << 30 ) )
         Assert.Equal( 2, large.NumThreads );

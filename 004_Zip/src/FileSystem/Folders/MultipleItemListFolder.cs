@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Xceed.FileSystem.Threading;
 
 namespace Xceed.FileSystem
 {
@@ -293,6 +294,10 @@ namespace Xceed.FileSystem
           break;
         }
       }
+
+      IMultiThreadManager manager = session.MultiThreadManager;
+      if( manager != null )
+        manager.ProcessItems( true );
 
       if( m_abortCurrentOperation )
         m_abortCurrentOperation = false;
