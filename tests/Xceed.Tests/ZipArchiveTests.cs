@@ -184,6 +184,27 @@ public class ZipArchiveTests : TempFolderTests
       new ZipArchive( new DiskFile( zipPath ) ).GetFiles( true ).Select( f => f.FullName.Replace( '\\', '/' ) ).OrderBy( n => n ) );
   }
 
+  // A list of items moves whole: every other item was skipped, so one item of one or three never moved.
+  [Theory]
+  [InlineData( 1 )]
+  [InlineData( 3 )]
+  public void MultipleItemListFolderMovesEachItemOfTheList( int count )
+  {
+    string zipPath = TempPath( "list.zip" );
+    ZipArchive archive = new ZipArchive( new DiskFile( zipPath ) );
+    var items = new List<FileSystemItem>();
+    for( int i = 0; i < count; i++ )
+    {
+      Write( archive.GetFile( "f" + i + ".txt" ), Data( 100, i ) );
+      items.Add( archive.GetFile( "f" + i + ".txt" ) );
+    }
+
+    new MultipleItemListFolder( items, false ).MoveFilesTo( new DiskFolder( TempPath( "moved" ) ), true, true );
+
+    Assert.Equal( items.Select( i => i.Name ), Directory.GetFiles( TempPath( "moved" ) ).Select( Path.GetFileName ).OrderBy( n => n ) );
+    Assert.Empty( new ZipArchive( new DiskFile( zipPath ) ).GetFiles( true ) );
+  }
+
   [Theory]
   [InlineData( TextEncoding.Default, UnicodeUsagePolicy.Always, ExtraHeaders.Unicode )]
   [InlineData( TextEncoding.Default, UnicodeUsagePolicy.NonASCIIOnly, ExtraHeaders.None )]
@@ -312,6 +333,17 @@ public class ZipArchiveTests : TempFolderTests
     events.ItemException += ( sender, e ) => { failed.Add( e.CurrentItem.Name ); e.Action = ItemExceptionAction.Ignore; };
     new DiskFolder( TempPath( "src" ) ).CopyFilesTo( events, null, archive, true, false );
     Assert.Contains( "a.txt", failed );
+
+    // Rewriting the archive in a batch counts the items moved in the item total, not their bytes.
+    var totals = new List<long>();
+    events.BuildingZipItemProgression += ( sender, e ) => totals.Add( e.AllItems.Total );
+    using( new AutoBatchUpdate( archive, events, null ) )
+    {
+      Write( archive.GetFile( "new.txt" ), Data( 100, 6 ) );
+      archive.GetFile( "a.txt" ).Delete();
+    }
+    Assert.NotEmpty( totals );
+    Assert.All( totals, total => Assert.InRange( total, 1, 100 ) );
   }
 
   [Fact]

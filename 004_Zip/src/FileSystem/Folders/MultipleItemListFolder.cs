@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Xceed.FileSystem.Threading;
 
 namespace Xceed.FileSystem
 {
@@ -294,10 +295,17 @@ namespace Xceed.FileSystem
         }
       }
 
+      IMultiThreadManager manager = session.MultiThreadManager;
+      if( manager != null )
+        manager.ProcessItems( true );
+
       if( m_abortCurrentOperation )
         m_abortCurrentOperation = false;
 
-      return firstItemPair.target;
+      if( firstItemPair != null )
+        return firstItemPair.target;
+
+      throw new FileSystemInternalException( "The firstItemPair is null in ListCopyTo" );
     }
 
     protected override void ListCreate( FileSystemEventsSession session )
@@ -350,12 +358,10 @@ namespace Xceed.FileSystem
         itemPair = session.GetNextItemPair( true );
         if( itemPair != null )
         {
-          firstItemPair = itemPair;
-          itemPair = session.GetNextItemPair( true );
-          ListMoveToCore( session, itemPair, replaceExistingFiles );
+          if( firstItemPair == null )
+            firstItemPair = itemPair;
 
-          if( itemPair == null )
-            break;
+          ListMoveToCore( session, itemPair, replaceExistingFiles );
         }
         else
         {
