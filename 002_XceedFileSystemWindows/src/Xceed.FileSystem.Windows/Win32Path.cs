@@ -164,16 +164,16 @@ namespace Xceed.FileSystem.Windows
           path = path.Substring( 1 );
       }
 
-      int nextDirSep = 0;
-      while( nextDirSep < path.Length )
+      int nameStart = 0;
+      while( nameStart < path.Length )
       {
-        int previousSep = Win32Path.GetNextSeparatorIndex( path, nextDirSep );
-        int fileNameLength = previousSep - nextDirSep;
+        int nextSeparator = Win32Path.GetNextSeparatorIndex( path, nameStart );
+        int fileNameLength = nextSeparator - nameStart;
         if( fileNameLength == 0 )
           throw new ArgumentException( "Invalid path format" );
 
-        Win32Path.CheckInvalidFileChar( path.Substring( nextDirSep, fileNameLength ) );
-        nextDirSep = previousSep + 1;
+        Win32Path.CheckInvalidFileChar( path.Substring( nameStart, fileNameLength ) );
+        nameStart = nextSeparator + 1;
       }
     }
 
