@@ -142,7 +142,7 @@ namespace Xceed.FileSystem.Windows
 
       Converter<Win32FileSystemInfo, T> converter = delegate( Win32FileSystemInfo d )
       {
-        return ( T )( object )d;
+        return ( T )d;
       };
 
       return Array.ConvertAll( infos.ToArray(), converter );

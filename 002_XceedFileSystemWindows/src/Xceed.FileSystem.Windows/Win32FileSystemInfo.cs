@@ -189,7 +189,7 @@ namespace Xceed.FileSystem.Windows
         using( var handle = Win32FileApi.FindFirstFile( m_longPath, out data ) )
         {
           if( data.HasValue )
-            tags = ( ReparsePointTags )( int )data.Value.ReparsePointTags;
+            tags = ( ReparsePointTags )data.Value.ReparsePointTags;
         }
 
         return tags;
