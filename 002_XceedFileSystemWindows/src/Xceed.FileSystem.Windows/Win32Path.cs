@@ -150,9 +150,7 @@ namespace Xceed.FileSystem.Windows
       normalized = Win32Path.TrimLongPathPrefixes( normalized );
 
       // The provided path could be unnormalized, then, we need to remove the same number of chars the previous function removed.
-      int index = path.Length - normalized.Length;
-
-      return path.Substring( index );
+      return path.Substring( path.Length - normalized.Length );
     }
 
     private static void CheckInvalidPathChars( string path, bool rootRemoved )
