@@ -34,9 +34,9 @@ namespace Xceed.FileSystem.Windows
     {
       get
       {
-        var result = Kernel32.GetFileAttributes( this.LongPath );
-        if( m_exists = ( result != ( FileAttributes )( -1 ) ) ) // Ensure that the file/directory really exist
-          m_data.FileAttributes = result;
+        var attributes = Kernel32.GetFileAttributes( this.LongPath );
+        if( m_exists = ( attributes != ( FileAttributes )( -1 ) ) ) // Ensure that the file/directory really exist
+          m_data.FileAttributes = attributes;
 
         return m_exists;
       }
