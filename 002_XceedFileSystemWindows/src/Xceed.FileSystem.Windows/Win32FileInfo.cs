@@ -69,7 +69,7 @@ namespace Xceed.FileSystem.Windows
     {
       return new FileStream(
         Win32FileApi.CreateFile( this.LongPath, access, share, mode ),
-        access ); ;
+        access );
     }
 
     public FileStream Open( FileMode mode, FileAccess access, FileShare share, Int32 bufferSize, FileOptions fileOptions )
