@@ -114,14 +114,14 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
     internal static UInt32 GET_LL( ref DState s, UInt32 i )
     {
-      uint retVal = (uint)s.ll16[ (int)i ];
+      uint retVal = s.ll16[ (int)i ];
 
       return ( retVal | ( GET_LL4( ref s, i ) << 16 ) );
     }
 
     private static UInt32 GET_LL4( ref DState s, UInt32 i )
     {
-      uint retVal = (uint)s.ll4[ i >> 1 ];
+      uint retVal = s.ll4[ i >> 1 ];
 
       return ( ( retVal >> ( ( ( int )i << 2 ) & 0x4 ) ) & 0xF );
     }
@@ -190,7 +190,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
             return;
           if( s.state_out_len != 0 )
           {
-            s.strm.next_out[ s.strm.next_out_index ] = ( byte )s.state_out_ch;
+            s.strm.next_out[ s.strm.next_out_index ] = s.state_out_ch;
             CRCTable.BZ_UPDATE_CRC( ref s.calculatedBlockCRC, s.state_out_ch );
             s.state_out_len--;
             s.strm.next_out_index++;
@@ -242,7 +242,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
           RandTable.BZ_RAND_UPD_MASK( ref s );
           k1 ^= (byte)RandTable.BZ_RAND_MASK( ref s );
           s.nblock_used++;
-          s.state_out_len = (Int32)k1 + 4;
+          s.state_out_len = k1 + 4;
           BZ_GET_FAST( ref s, ref s.k0 ); 
           RandTable.BZ_RAND_UPD_MASK( ref s);
           s.k0 ^= (byte)RandTable.BZ_RAND_MASK( ref s );
@@ -260,8 +260,8 @@ namespace Xceed.Compression.CompressionEngine.Managed
         uint c_tPos = s.tPos;
         byte[] c_next_out = s.strm.next_out;
         uint c_next_out_index = s.strm.next_out_index;
-        uint c_avail_out = (uint)s.strm.avail_out;
-        uint ro_blockSize100k = (uint)s.strm.avail_out;
+        uint c_avail_out = s.strm.avail_out;
+        uint ro_blockSize100k = s.strm.avail_out;
 
         int c_save_nblock_pp = s.save_nblock + 1;
         bool stop = false;
@@ -344,7 +344,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
           c_nblock_used++;
         }
 
-        s.strm.total_out += (uint)(ro_blockSize100k - c_avail_out) ;
+        s.strm.total_out += ro_blockSize100k - c_avail_out;
 
         s.calculatedBlockCRC = c_calculatedBlockCRC;
         s.state_out_ch = c_state_out_ch;
@@ -437,7 +437,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
           RandTable.BZ_RAND_UPD_MASK( ref s );
           k1 ^= (byte)RandTable.BZ_RAND_MASK( ref s );
           s.nblock_used++;
-          s.state_out_len = (Int32)k1 + 4;
+          s.state_out_len = k1 + 4;
           BZ_GET_SMALL( ref s, ref s.k0 );
           RandTable.BZ_RAND_UPD_MASK( ref s);
           s.k0 ^= (byte)RandTable.BZ_RAND_MASK( ref s );
@@ -493,7 +493,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
           BZ_GET_SMALL( ref s, ref k1 ); 
           s.nblock_used++;
-          s.state_out_len = (Int32)k1 + 4;
+          s.state_out_len = k1 + 4;
           BZ_GET_SMALL( ref s, ref s.k0 ); 
           s.nblock_used++;
         }

@@ -322,7 +322,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			}
 			for (int i = 0; i < nblock; i++)
 			{
-				ftab[(int)eclass8.ReadByte(i)]++;
+				ftab[eclass8.ReadByte(i)]++;
 			}
 			for (int i = 0; i < 256; i++)
 			{
@@ -912,26 +912,26 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			{
 				ftab[i] = 0U;
 			}
-			int j = (int)block.ReadByte(0) << 8;
+			int j = block.ReadByte(0) << 8;
 			for (i = nblock - 1; i >= 3; i -= 4)
 			{
 				block.WriteUInt16(i + quadrantPos, 0);
-				j = (j >> 8 | (int)block.ReadByte(i) << 8);
+				j = (j >> 8 | block.ReadByte(i) << 8);
 				ftab[j]++;
 				block.WriteUInt16(i - 1 + quadrantPos, 0);
-				j = (j >> 8 | (int)block.ReadByte(i - 1) << 8);
+				j = (j >> 8 | block.ReadByte(i - 1) << 8);
 				ftab[j]++;
 				block.WriteUInt16(i - 2 + quadrantPos, 0);
-				j = (j >> 8 | (int)block.ReadByte(i - 2) << 8);
+				j = (j >> 8 | block.ReadByte(i - 2) << 8);
 				ftab[j]++;
 				block.WriteUInt16(i - 3 + quadrantPos, 0);
-				j = (j >> 8 | (int)block.ReadByte(i - 3) << 8);
+				j = (j >> 8 | block.ReadByte(i - 3) << 8);
 				ftab[j]++;
 			}
 			while (i >= 0)
 			{
 				block.WriteUInt16(i + quadrantPos, 0);
-				j = (j >> 8 | (int)block.ReadByte(i) << 8);
+				j = (j >> 8 | block.ReadByte(i) << 8);
 				ftab[j]++;
 				i--;
 			}
@@ -948,31 +948,31 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			{
 				ftab[i] += ftab[i - 1];
 			}
-			ushort s = (ushort)((int)block.ReadByte(0) << 8);
+			ushort s = (ushort)(block.ReadByte(0) << 8);
 			for (i = nblock - 1; i >= 3; i -= 4)
 			{
-				s = (ushort)((int)(s >> 8) | (int)block.ReadByte(i) << 8);
-				j = (int)(ftab[(int)s] - 1U);
-				ftab[(int)s] = (uint)j;
+				s = (ushort)(s >> 8 | block.ReadByte(i) << 8);
+				j = (int)(ftab[s] - 1U);
+				ftab[s] = (uint)j;
 				ptr[j] = (uint)i;
-				s = (ushort)((int)(s >> 8) | (int)block.ReadByte(i - 1) << 8);
-				j = (int)(ftab[(int)s] - 1U);
-				ftab[(int)s] = (uint)j;
+				s = (ushort)(s >> 8 | block.ReadByte(i - 1) << 8);
+				j = (int)(ftab[s] - 1U);
+				ftab[s] = (uint)j;
 				ptr[j] = (uint)(i - 1);
-				s = (ushort)((int)(s >> 8) | (int)block.ReadByte(i - 2) << 8);
-				j = (int)(ftab[(int)s] - 1U);
-				ftab[(int)s] = (uint)j;
+				s = (ushort)(s >> 8 | block.ReadByte(i - 2) << 8);
+				j = (int)(ftab[s] - 1U);
+				ftab[s] = (uint)j;
 				ptr[j] = (uint)(i - 2);
-				s = (ushort)((int)(s >> 8) | (int)block.ReadByte(i - 3) << 8);
-				j = (int)(ftab[(int)s] - 1U);
-				ftab[(int)s] = (uint)j;
+				s = (ushort)(s >> 8 | block.ReadByte(i - 3) << 8);
+				j = (int)(ftab[s] - 1U);
+				ftab[s] = (uint)j;
 				ptr[j] = (uint)(i - 3);
 			}
 			while (i >= 0)
 			{
-				s = (ushort)((int)(s >> 8) | (int)block.ReadByte(i) << 8);
-				j = (int)(ftab[(int)s] - 1U);
-				ftab[(int)s] = (uint)j;
+				s = (ushort)(s >> 8 | block.ReadByte(i) << 8);
+				j = (int)(ftab[s] - 1U);
+				ftab[s] = (uint)j;
 				ptr[j] = (uint)i;
 				i--;
 			}
@@ -1177,7 +1177,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					{
 						budgetInit - budget,
 						nblock,
-						(float)(budgetInit - budget) / ((float)((nblock != 0) ? nblock : 1))
+						(budgetInit - budget) / ((float)((nblock != 0) ? nblock : 1))
 					});
 				}
 				if (budget < 0)

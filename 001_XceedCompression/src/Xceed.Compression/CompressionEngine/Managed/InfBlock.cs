@@ -181,7 +181,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
                             return LEAVE(b, k, n, p, q, s, z, r);
                         }
-                        s.left = (uint)(b & 65535);
+                        s.left = b & 65535;
 
                         k = b = 0;			// dump bits
 
@@ -338,7 +338,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
                             l = s.tb[b & inflate_mask[t]];
 
-                            t = (uint)l.bits;
+                            t = l.bits;
                             c = l._base;
 
                             if (c < 16)
@@ -350,7 +350,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
                             else
                             {
                                 // c == 16..18
-                                i = (uint)(c == 18 ? 7 : c - 14);
+                                i = c == 18 ? 7 : c - 14;
                                 j = (uint)(c == 18 ? 11 : 3);
 
                                 if (!NEEDBITS(t + i, ref k, ref b, ref n, ref p, q, s, z, ref r))
@@ -374,7 +374,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
                                     return LEAVE(b, k, n, p, q, s, z, r);
                                 }
-                                c = (uint)(c == 16 ? s.blens[i - 1] : 0);
+                                c = c == 16 ? s.blens[i - 1] : 0;
                                 do
                                 {
                                     h = j - 1;
@@ -405,7 +405,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
                             s.treetype = 0;
 
-                            rs = InfTrees.inflate_trees_dynamic(((XInflate.internal_state)z.state).compMethod, (uint)(257 + (tbl & 0x1f)), (uint)(1 + ((tbl >> 5) & 0x1f)), ref s.blens, ref bl, ref bd, ref hufts, ref dhufts, ref s.hufts, z);
+                            rs = InfTrees.inflate_trees_dynamic(((XInflate.internal_state)z.state).compMethod, 257 + (tbl & 0x1f), 1 + ((tbl >> 5) & 0x1f), ref s.blens, ref bl, ref bd, ref hufts, ref dhufts, ref s.hufts, z);
 
                             if (rs != ReturnCode.Z_OK)
                             {
@@ -547,7 +547,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
         {
             p = z.next_in_index; n = z.avail_in;
             b = s.bitb; k = s.bitk;
-            q = s.write; m = (uint)(q < s.read ? s.read - q - 1 : s.end - q);
+            q = s.write; m = q < s.read ? s.read - q - 1 : s.end - q;
         }
 
         internal static void UPDATE(inflate_blocks_state s, z_stream_s z, uint b, uint k, uint n, uint p, uint q)
@@ -625,7 +625,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
             if (q == s.end && s.read != 0)
             {
                 q = 0;
-                m = (uint)(q < s.read ? s.read - q - 1 : s.end - q);
+                m = q < s.read ? s.read - q - 1 : s.end - q;
             }
         }
 
@@ -634,7 +634,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
             s.write = q;
             r = inflate_flush(s, z, r);
             q = s.write;
-            m = (uint)(q < s.read ? s.read - q - 1 : s.end - q);
+            m = q < s.read ? s.read - q - 1 : s.end - q;
         }
 
         internal static ReturnCode inflate_flush(inflate_blocks_state s, z_stream_s z, ReturnCode r)
@@ -646,7 +646,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
             p = z.next_out_index;
             q = s.read;
 
-            n = (uint)((q <= s.write ? s.write : s.end) - q);
+            n = (q <= s.write ? s.write : s.end) - q;
 
             if (n > z.avail_out)
                 n = z.avail_out;
@@ -671,7 +671,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
                 if (s.write == s.end)
                     s.write = 0;
 
-                n = (uint)(s.write - q);
+                n = s.write - q;
 
                 if (n > z.avail_out)
                     n = z.avail_out;

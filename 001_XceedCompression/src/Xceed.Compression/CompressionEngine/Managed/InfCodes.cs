@@ -87,7 +87,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
       {			// assume called with (max_lookahead) output and 10 input
         // get literal/length code
         InfBlock.GRABBITS(15, ref k, ref b, ref n, ref p, z);  // max bits for literal/length code
-        tp_ndx = tl_ndx + (((uint)b) & ml);
+        tp_ndx = tl_ndx + (b & ml);
         tp = tl;
         e = tp[tp_ndx].exop;
 
@@ -107,11 +107,11 @@ namespace Xceed.Compression.CompressionEngine.Managed
           {// length
             e &= 31;
             InfBlock.GRABBITS(e, ref k, ref b, ref n, ref p, z);
-            c = tp[tp_ndx]._base + (((uint)b) & InfBlock.inflate_mask[e]);
+            c = tp[tp_ndx]._base + (b & InfBlock.inflate_mask[e]);
             InfBlock.DUMPBITS(e, ref b, ref k);
 
             InfBlock.GRABBITS(15, ref k, ref b, ref n, ref p, z);	// max bits for distance code
-            tp_ndx = td_ndx + (((uint)b) & md);
+            tp_ndx = td_ndx + (b & md);
             tp = td;
             e = tp[tp_ndx].exop;
 
@@ -123,7 +123,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               {
                 e &= 31;
                 InfBlock.GRABBITS(e, ref k, ref b, ref n, ref p, z);
-                d = tp[tp_ndx]._base + (((uint)b) & InfBlock.inflate_mask[e]);
+                d = tp[tp_ndx]._base + (b & InfBlock.inflate_mask[e]);
                 InfBlock.DUMPBITS(e, ref b, ref k);
 
                 m -= c;
@@ -177,7 +177,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               else if ((e & 224) == 0)
               {
                 tp_ndx += tp[tp_ndx]._base;
-                tp_ndx += (((uint)b) & InfBlock.inflate_mask[e]);
+                tp_ndx += (b & InfBlock.inflate_mask[e]);
                 e = tp[tp_ndx].exop;
               }
               else
@@ -199,7 +199,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
           if ((e & 224) == 0)
           {
             tp_ndx += tp[tp_ndx]._base;
-            tp_ndx += (((uint)b) & InfBlock.inflate_mask[e]);
+            tp_ndx += (b & InfBlock.inflate_mask[e]);
             e = tp[tp_ndx].exop;
             if (e == 0)
             {        // literal 
@@ -293,7 +293,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
             if (!InfBlock.NEEDBITS(j, ref k, ref b, ref n, ref p, q, s, z, ref r))
               return r;
 
-            tindex = c.tree_ndx + ((uint)b & InfBlock.inflate_mask[j]);
+            tindex = c.tree_ndx + (b & InfBlock.inflate_mask[j]);
             InfBlock.DUMPBITS(c.tree[tindex].bits, ref b, ref k);
 
             e = c.tree[tindex].exop;
@@ -306,7 +306,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
             if ((e & 32) != 0)
             {		// length
-              c._get = (uint)(e & 31);
+              c._get = e & 31;
               c.len = c.tree[tindex]._base;
               c.mode = InfCodes.inflate_codes_mode.LENEXT;
               break;
@@ -314,7 +314,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
             if ((e & 224) == 0)
             {		// next table
-              c.need = (uint)e;
+              c.need = e;
               c.tree_ndx = tindex + c.tree[tindex]._base;
               break;
             }
@@ -354,22 +354,22 @@ namespace Xceed.Compression.CompressionEngine.Managed
             if (!InfBlock.NEEDBITS(j, ref k, ref b, ref n, ref p, q, s, z, ref r))
               return r;
 
-            tindex = (uint)(c.tree_ndx + ((uint)b & InfBlock.inflate_mask[(int)j]));
+            tindex = c.tree_ndx + (b & InfBlock.inflate_mask[(int)j]);
             InfBlock.DUMPBITS(c.tree[tindex].bits, ref b, ref k);
 
             e = c.tree[tindex].exop;
 
             if ((e & 32) != 0)
             {		// distance
-              c._get = (uint)(e & 31);
+              c._get = e & 31;
               c.dist = c.tree[tindex]._base;
               c.mode = InfCodes.inflate_codes_mode.DISTEXT;
               break;
             }
             else if ((e & 224) == 0)
             {	// next table
-              c.need = (uint)e;
-              c.tree_ndx = (uint)(tindex + c.tree[tindex]._base);
+              c.need = e;
+              c.tree_ndx = tindex + c.tree[tindex]._base;
               break;
             }
 

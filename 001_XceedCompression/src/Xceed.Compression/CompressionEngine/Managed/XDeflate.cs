@@ -411,7 +411,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
           // Write the zlib header
           if (s.status == StreamStatus.INIT_STATE)
           {
-              uint header = (uint)((s.method + ((s.w_bits - 8) << 4)) << 8);
+              uint header = (s.method + ((s.w_bits - 8) << 4)) << 8;
               uint level_flags;
               level_flags = (uint)(((s.level - 1) & 0xff) >> 1);
 
@@ -658,7 +658,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
       // prev_length, match_available, ins_h.
       private static void lm_init(internal_state s)
       {
-          s.window_size = (uint)2 * s.w_size;
+          s.window_size = 2 * s.w_size;
           if (s.method == 9)
           {
               s.window_size += s.min_lookahead;
@@ -783,7 +783,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
               // Flush if we may have to slide, otherwise block_start may become vert far behind and we lose all the last history.
               // The max_dist is a trick for being able to use uint to compare with int.
-              if ((uint)s.strstart - s.block_start >= s.max_dist)
+              if (s.strstart - s.block_start >= s.max_dist)
               {
                   FLUSH_BLOCK_ONLY(s, false);
                   if (s.strm.avail_out == 0)
@@ -839,7 +839,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               /* Find the longest match, discarding those <= prev_length.
               * At this point we have always match_length < MIN_MATCH
               */
-              if (hash_head != 0 && ((uint)s.strstart - hash_head <= s.max_dist) &&
+              if (hash_head != 0 && (s.strstart - hash_head <= s.max_dist) &&
                       (s.strategy != CompressionStrategy.Z_HUFFMAN_ONLY))
               {
 
@@ -853,10 +853,10 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
               if (s.match_length >= (uint)Constant.MIN_MATCH)
               {
-                  _tr_tally_dist(s, (uint)s.strstart - s.match_start,
+                  _tr_tally_dist(s, s.strstart - s.match_start,
                                       s.match_length - (uint)Constant.MIN_MATCH, out bflush);
 
-                  s.lookahead -= (uint)s.match_length;
+                  s.lookahead -= s.match_length;
 
                   // Insert new strings in the hash table only if the match length is not too large.
                   // This saves time but degrades compression.
@@ -874,7 +874,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
                   }
                   else
                   {
-                      s.strstart += (uint)s.match_length;
+                      s.strstart += s.match_length;
                       s.match_length = 0;
                       s.ins_h = s.window[s.strstart];
                       UPDATE_HASH(s, ref s.ins_h, s.window[s.strstart + 1]);
@@ -939,7 +939,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               /* Find the longest match, discarding those <= prev_length.
               * At this point we have always match_length < MIN_MATCH
               */
-              if (hash_head != 0 && ((uint)s.strstart - hash_head <= s.max_dist) &&
+              if (hash_head != 0 && (s.strstart - hash_head <= s.max_dist) &&
                       (s.strategy != CompressionStrategy.Z_HUFFMAN_ONLY))
               {
 
@@ -953,10 +953,10 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
               if (s.match_length >= (uint)Constant.MIN_MATCH)
               {
-                  _tr_tally_dist(s, (uint)s.strstart - s.match_start,
+                  _tr_tally_dist(s, s.strstart - s.match_start,
                                       s.match_length - (uint)Constant.MIN_MATCH, out bflush);
 
-                  s.lookahead -= (uint)s.match_length;
+                  s.lookahead -= s.match_length;
 
                   // Insert new strings in the hash table only if the match length is not too large.
                   // This saves time but degrades compression.
@@ -974,7 +974,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
                   }
                   else
                   {
-                      s.strstart += (uint)s.match_length;
+                      s.strstart += s.match_length;
                       s.match_length = 0;
                       s.ins_h = s.window[s.strstart];
                       UPDATE_HASH(s, ref s.ins_h, s.window[s.strstart + 1]);
@@ -1047,7 +1047,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               s.match_length = (uint)Constant.MIN_MATCH - 1;
 
               if (hash_head != 0 && s.prev_length < s.max_lazy_match &&
-                      ((uint)s.strstart - hash_head <= s.max_dist))
+                      (s.strstart - hash_head <= s.max_dist))
               {
                   // To simplify the code, we prevent matches with the string of window index 0 (in particular we have to avoid
                   // a match of the string with itself at the start of the input file).
@@ -1073,7 +1073,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               {
                   uint max_match_bound = s.strstart + s.lookahead - (uint)Constant.MIN_MATCH;
 
-                  _tr_tally_dist(s, (uint)s.strstart - 1 - s.prev_match,
+                  _tr_tally_dist(s, s.strstart - 1 - s.prev_match,
                                       s.prev_length - (uint)Constant.MIN_MATCH, out bflush);
 
                   // Insert in hash table all strings up to the end of the match.
@@ -1179,7 +1179,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               s.match_length = (uint)Constant.MIN_MATCH - 1;
 
               if (hash_head != 0 && s.prev_length < s.max_lazy_match &&
-                      ((uint)s.strstart - hash_head <= s.max_dist))
+                      (s.strstart - hash_head <= s.max_dist))
               {
                   // To simplify the code, we prevent matches with the string of window index 0 (in particular we have to avoid
                   // a match of the string with itself at the start of the input file).
@@ -1205,7 +1205,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               {
                   uint max_match_bound = s.strstart + s.lookahead - (uint)Constant.MIN_MATCH;
 
-                  _tr_tally_dist(s, (uint)s.strstart - 1 - s.prev_match,
+                  _tr_tally_dist(s, s.strstart - 1 - s.prev_match,
                                       s.prev_length - (uint)Constant.MIN_MATCH, out bflush);
 
                   // Insert in hash table all strings up to the end of the match.
@@ -1280,7 +1280,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
           do
           {
-              uint more = (uint)(s.window_size - s.lookahead - s.strstart);
+              uint more = s.window_size - s.lookahead - s.strstart;
               uint n;
 
               // Deal with local Compiler restrictions
@@ -1328,7 +1328,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               if (s.strm.avail_in == 0)
                   return;
 
-              n = (uint)read_buf(s.strm, s.window, (uint)s.strstart + s.lookahead, more);
+              n = (uint)read_buf(s.strm, s.window, s.strstart + s.lookahead, more);
               s.lookahead += n;
 
               // Initialize the hash value now that we have some input:
@@ -1351,7 +1351,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
           do
           {
-              uint more = (uint)(s.window_size - s.lookahead - s.strstart);
+              uint more = s.window_size - s.lookahead - s.strstart;
 
               // Deal with local Compiler restrictions
               if ((more == 0) && (s.strstart == 0) && (s.lookahead == 0))
@@ -1376,14 +1376,14 @@ namespace Xceed.Compression.CompressionEngine.Managed
                       do
                       {
                           uint m = s.head64[--n];
-                          s.head64[n] = (m >= wsize) ? (m - wsize) : (ushort)0;
+                          s.head64[n] = (m >= wsize) ? (m - wsize) : 0;
                       } while (n != 0);
 
                       n = wsize;
                       do
                       {
                           uint m = s.prev64[--n];
-                          s.prev64[n] = (uint)((m >= wsize) ? (m - wsize) : 0);
+                          s.prev64[n] = (m >= wsize) ? (m - wsize) : 0;
                       } while (n != 0);
                   }
 
@@ -1434,24 +1434,24 @@ namespace Xceed.Compression.CompressionEngine.Managed
       /* Set head to NIL. */
       private static void CLEAR_HASH(internal_state s)
       {
-          s.head[s.hash_size - 1] = (ushort)0;
+          s.head[s.hash_size - 1] = 0;
           unchecked
           {
               for (int loop = 0; loop < s.head.Length; ++loop)
               {
-                  s.head[loop] = (ushort)0;
+                  s.head[loop] = 0;
               }
           }
       }
 
       private static void CLEAR_HASH64(internal_state s)
       {
-          s.head64[s.hash_size - 1] = (uint)0;
+          s.head64[s.hash_size - 1] = 0;
           unchecked
           {
               for (int loop = 0; loop < s.head64.Length; ++loop)
               {
-                  s.head64[loop] = (uint)0;
+                  s.head64[loop] = 0;
               }
           }
       }
@@ -1468,7 +1468,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
                                      s.window :
                                      null),
                        s.block_start,
-                       (uint)((long)(uint)s.strstart - s.block_start),
+                       (uint)(s.strstart - s.block_start),
                        eof);
           s.block_start = (int)s.strstart;
           flush_pending(s.strm);
@@ -1517,7 +1517,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
           match_head = s.head64[s.ins_h];
           s.prev64[str & s.w_mask] = s.head64[s.ins_h];
-          return (s.head64[s.ins_h] = (uint)str);
+          return (s.head64[s.ins_h] = str);
       }
       #endregion Macros
 
