@@ -204,16 +204,16 @@ namespace Xceed.Compression.CompressionEngine.Managed
 		{
 			int lo = 0;
 			int hi = 0;
-			int[] stackLo = new int[100];
-			int[] stackHi = new int[100];
+			int[] stackLo = new int[FALLBACK_QSORT_STACK_SIZE];
+			int[] stackHi = new int[FALLBACK_QSORT_STACK_SIZE];
 			uint r = 0U;
 			int sp = 0;
 			BlockSort.fpush(loSt, hiSt, ref sp, ref stackLo, ref stackHi);
 			while (sp > 0)
 			{
-				BZLibCommon.AssertH(sp < 100, 1004);
+				BZLibCommon.AssertH(sp < FALLBACK_QSORT_STACK_SIZE, 1004);
 				BlockSort.fpop(ref lo, ref hi, ref sp, ref stackLo, ref stackHi);
-				if (hi - lo < 10)
+				if (hi - lo < FALLBACK_QSORT_SMALL_THRESH)
 				{
 					BlockSort.fallbackSimpleSort(ref fmap, ref eclass, lo, hi);
 				}
@@ -778,9 +778,9 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			int lo = 0;
 			int hi = 0;
 			int d = 0;
-			int[] stackLo = new int[100];
-			int[] stackHi = new int[100];
-			int[] stackD = new int[100];
+			int[] stackLo = new int[MAIN_QSORT_STACK_SIZE];
+			int[] stackHi = new int[MAIN_QSORT_STACK_SIZE];
+			int[] stackD = new int[MAIN_QSORT_STACK_SIZE];
 			int[] nextLo = new int[3];
 			int[] nextHi = new int[3];
 			int[] nextD = new int[3];
@@ -788,9 +788,9 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			BlockSort.mpush(loSt, hiSt, dSt, ref stackLo, ref stackHi, ref stackD, ref sp);
 			while (sp > 0)
 			{
-				BZLibCommon.AssertH(sp < 100, 1001);
+				BZLibCommon.AssertH(sp < MAIN_QSORT_STACK_SIZE, 1001);
 				BlockSort.mpop(ref lo, ref hi, ref d, ref sp, stackLo, stackHi, stackD);
-				if (hi - lo < 20 || d > 14)
+				if (hi - lo < MAIN_QSORT_SMALL_THRESH || d > MAIN_QSORT_DEPTH_THRESH)
 				{
 					BlockSort.mainSimpleSort(ref ptr, ref block, ref quadrantPos, nblock, lo, hi, d, ref budget);
 					if (budget < 0)
@@ -935,7 +935,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 				ftab[j]++;
 				i--;
 			}
-			for (i = 0; i < 34; i++)
+			for (i = 0; i < BZ_N_OVERSHOOT; i++)
 			{
 				block.WriteByte(nblock + i, block.ReadByte(i));
 				block.WriteUInt16(nblock + i + quadrantPos, 0);
@@ -1017,7 +1017,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					if (j != ss)
 					{
 						int sb = (ss << 8) + j;
-						if ((ftab[sb] & 2097152U) == 0U)
+						if ((ftab[sb] & SETMASK) == 0U)
 						{
 							int lo = (int)(ftab[sb] & CLEARMASK);
 							int hi = (int)((ftab[sb + 1] & CLEARMASK) - 1);
@@ -1041,7 +1041,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 								}
 							}
 						}
-						ftab[sb] |= 2097152U;
+						ftab[sb] |= SETMASK;
 					}
 					j++;
 				}
@@ -1098,7 +1098,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 				j = 0;
 				while (j <= 255)
 				{
-					ftab[(j << 8) + ss] |= 2097152U;
+					ftab[(j << 8) + ss] |= SETMASK;
 					j++;
 				}
 				bigDone[ss] = true;
@@ -1119,7 +1119,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 							int a2update = (int)ptr[bbStart + j];
 							ushort qVal = (ushort)(j >> shifts);
 							block.WriteUInt16(a2update + quadrantPos, qVal);
-							if (a2update < 34)
+							if (a2update < BZ_N_OVERSHOOT)
 							{
 								block.WriteUInt16(a2update + nblock + quadrantPos, qVal);
 							}
@@ -1154,7 +1154,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			}
 			else
 			{
-				int i = nblock + 34;
+				int i = nblock + BZ_N_OVERSHOOT;
 				if ((i & 1) != 0)
 				{
 					i++;
