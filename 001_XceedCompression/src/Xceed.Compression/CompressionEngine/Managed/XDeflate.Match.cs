@@ -43,7 +43,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
           if( len >= nice_match )
             break;
         }
-      } while( ( cur_match = ( s.method == 9 ? s.prev64[ cur_match & s.w_mask ] : s.prev[ cur_match & s.w_mask ] ) ) > limit
+      } while( ( cur_match = ( s.method == InfTrees.DEFLATE64 ? s.prev64[ cur_match & s.w_mask ] : s.prev[ cur_match & s.w_mask ] ) ) > limit
                && --chain_length != 0 );
 
       return best_len <= s.lookahead ? best_len : s.lookahead;
@@ -79,7 +79,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
       // The block output overlays the symbol buffers: Deflate64 symbols can take up to 60 bits, so its
       // blocks are cut at a quarter of the buffer to keep the output behind the symbols still to be read.
-      return s.last_lit == ( s.method == 9 ? s.lit_bufsize / 4 : s.lit_bufsize ) - 1;
+      return s.last_lit == ( s.method == InfTrees.DEFLATE64 ? s.lit_bufsize / 4 : s.lit_bufsize ) - 1;
     }
   }
 }

@@ -270,12 +270,12 @@ namespace Xceed.Compression.CompressionEngine.Managed
               return ReturnCode.Z_STREAM_ERROR;
           }
 
-          if (method == 8) // Deflate
+          if (method == InfTrees.DEFLATE)
           {
               if (windowBits < 8 || windowBits > 15)
                   return ReturnCode.Z_STREAM_ERROR;
           }
-          else if (method == 9) // Deflate64
+          else if (method == InfTrees.DEFLATE64)
           {
               if (windowBits < 8 || windowBits > 16)
                   return ReturnCode.Z_STREAM_ERROR;
@@ -295,7 +295,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
           s.max_match = (uint)Constant.MAX_MATCH;
           s.min_lookahead = (uint)Constant.MIN_LOOKAHEAD;
 
-          if (method == 9)
+          if (method == InfTrees.DEFLATE64)
           {
               s.max_dist = s.w_size - 1;
               s.max_match = s.w_size - 14;
@@ -307,7 +307,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
           s.hash_mask = s.hash_size - 1;
           s.hash_shift = ((s.hash_bits + (uint)Constant.MIN_MATCH - 1) / (uint)Constant.MIN_MATCH);
 
-          if (method != 8)
+          if (method != InfTrees.DEFLATE)
           {
               s.window = new byte[s.w_size * 2 + s.min_lookahead];
           }
@@ -316,7 +316,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               s.window = new byte[s.w_size * 2];
           }
 
-          if (method == 9)
+          if (method == InfTrees.DEFLATE64)
           {
               s.prev64 = new uint[s.w_size];
               s.head64 = new uint[s.hash_size];
@@ -478,7 +478,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
                       bstate = deflate_stored(s, flush);
                       break;
                   case Compress_func.deflate_fast:
-                      if (s.method == 9)
+                      if (s.method == InfTrees.DEFLATE64)
                       {
                           bstate = deflate_fast64(s, flush);
                       }
@@ -488,7 +488,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
                       }
                       break;
                   case Compress_func.deflate_slow:
-                      if (s.method == 9)
+                      if (s.method == InfTrees.DEFLATE64)
                       {
                           bstate = deflate_slow64(s, flush);
                       }
@@ -531,7 +531,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
                       // FULL_FLUSH: also clear the dictionary
                       if (flush == FlushValue.Z_FULL_FLUSH)
                       {
-                          if (s.method == 9)
+                          if (s.method == InfTrees.DEFLATE64)
                           {
                               CLEAR_HASH64(s);
                           }
@@ -659,7 +659,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
       private static void lm_init(internal_state s)
       {
           s.window_size = 2 * s.w_size;
-          if (s.method == 9)
+          if (s.method == InfTrees.DEFLATE64)
           {
               s.window_size += s.min_lookahead;
               CLEAR_HASH64(s);
@@ -748,7 +748,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
               //Need more input?
               if (s.lookahead <= 1)
               {
-                  if (s.method == 9)
+                  if (s.method == InfTrees.DEFLATE64)
                   {
                       fill_window64(s);
                   }
