@@ -74,8 +74,8 @@ namespace Xceed.Compression.CompressionEngine.Managed
       internal Int32 nMTF;
 
       internal Int32[] mtfFreq = new Int32[ BZConstants.BZ_MAX_ALPHA_SIZE ];
-      internal byte[] selector = new byte[ 18002 ];
-      internal byte[] selectorMtf = new byte[ 18002 ];
+      internal byte[] selector = new byte[ BZConstants.BZ_MAX_SELECTORS ];
+      internal byte[] selectorMtf = new byte[ BZConstants.BZ_MAX_SELECTORS ];
       internal byte[][] len;
       internal Int32[][] code;
       internal Int32[][] rfreq;
@@ -85,10 +85,10 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
       internal EState()
       {
-        len = new byte[ 6 ][];
-        code = new Int32[ 6 ][];
-        rfreq = new Int32[ 6 ][];
-        for( Int32 i = 0; i < 6; i++ )
+        len = new byte[ BZConstants.BZ_N_GROUPS ][];
+        code = new Int32[ BZConstants.BZ_N_GROUPS ][];
+        rfreq = new Int32[ BZConstants.BZ_N_GROUPS ][];
+        for( Int32 i = 0; i < BZConstants.BZ_N_GROUPS; i++ )
         {
           len[ i ] = new byte[ BZConstants.BZ_MAX_ALPHA_SIZE ];
           code[ i ] = new Int32[ BZConstants.BZ_MAX_ALPHA_SIZE ];

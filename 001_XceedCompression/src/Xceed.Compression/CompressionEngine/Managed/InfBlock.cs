@@ -526,7 +526,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
         {
             inflate_blocks_state s = new inflate_blocks_state();
 
-            s.hufts = new InfTrees.inflate_huft[1440];
+            s.hufts = new InfTrees.inflate_huft[(int)InfTrees.Constant.MANY];
 
             s.window = new byte[w];
             s.end = w;

@@ -78,7 +78,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
       ml = InfBlock.inflate_mask[bl];
       md = InfBlock.inflate_mask[bd];
 
-      max_lookahead = 258;
+      max_lookahead = (uint)XDeflate.Constant.MAX_MATCH;
       if (((XInflate.internal_state)z.state).compMethod == InfTrees.DEFLATE64)
         max_lookahead = 65538;
 
@@ -258,7 +258,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
       uint max_lookahead;
 
-      max_lookahead = 258;
+      max_lookahead = (uint)XDeflate.Constant.MAX_MATCH;
       if (((XInflate.internal_state)z.state).compMethod == InfTrees.DEFLATE64)
         max_lookahead = 65538;
 

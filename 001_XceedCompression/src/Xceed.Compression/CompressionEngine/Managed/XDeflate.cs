@@ -1476,7 +1476,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
       private static uint MAX_DIST(internal_state s)
       {
-          return (s.w_size - 262U);
+          return (s.w_size - (uint)Constant.MIN_LOOKAHEAD);
       }
 
       private static void UPDATE_HASH(internal_state s, ref uint h, byte c)
