@@ -77,7 +77,7 @@ namespace Xceed.Compression
       {
         props = new Byte[ LzmaZipHeaderSize ];
         Read( coderInputStream, props, 0, LzmaZipHeaderSize );
-        totalSize += 4;
+        totalSize += LzmaZipHeaderSize;
 
         version = props[ 0 ];
         revision = props[ 1 ];

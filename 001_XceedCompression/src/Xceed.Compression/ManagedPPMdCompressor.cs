@@ -107,8 +107,8 @@ namespace Xceed.Compression
       method = ModelRestorationMethod.Restart;
       if( level <= 0 )
       {
-        allocatorSize = 1;
-        modelOrder = 2;
+        allocatorSize = MinAllocatorSize;
+        modelOrder = MinModelOrder;
         return;
       }
       else if( level > CompressionLevel.Highest )
@@ -119,21 +119,21 @@ namespace Xceed.Compression
       int baseAllocatorSize, allocatorSizeStartValue;
       Byte baseModelOrder, modelOrderStartValue;
 
-      if( ( Int32 )level <= 6 )
+      if( level <= CompressionLevel.Normal )
       {
-        compressionFactor = 6 - 1;//compressionlevel 6
+        compressionFactor = ( Int32 )CompressionLevel.Normal - 1;//compressionlevel 6
         baseAllocatorSize = 49;
-        allocatorSizeStartValue = 1;
+        allocatorSizeStartValue = MinAllocatorSize;
         baseModelOrder = 6;
-        modelOrderStartValue = 2;
+        modelOrderStartValue = MinModelOrder;
       }
       else
       {
         compressionFactor = ( Int32 )CompressionLevel.Highest - 1;//compressionlevel 9
         baseAllocatorSize = 255;
-        allocatorSizeStartValue = 1;
+        allocatorSizeStartValue = MinAllocatorSize;
         baseModelOrder = 14;
-        modelOrderStartValue = 2;
+        modelOrderStartValue = MinModelOrder;
       }
 
       double factorRatio = factor / compressionFactor;
