@@ -64,8 +64,8 @@ namespace Xceed.Compression
         coderOutputStream.WriteByte( 9 );
         coderOutputStream.WriteByte( 20 );
 
-        UInt16 propertieSize = LzmaPropertiesSize;
-        coderOutputStream.Write( ( BitConverter.GetBytes( propertieSize ) ), 0, 2 );
+        UInt16 propertiesSize = LzmaPropertiesSize;
+        coderOutputStream.Write( ( BitConverter.GetBytes( propertiesSize ) ), 0, 2 );
       }
 
       // Writes the LZMA properties, if required.

@@ -261,7 +261,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
         byte[] c_next_out = s.strm.next_out;
         uint c_next_out_index = s.strm.next_out_index;
         uint c_avail_out = s.strm.avail_out;
-        uint ro_blockSize100k = s.strm.avail_out;
+        uint avail_out_INIT = s.strm.avail_out;
 
         int c_save_nblock_pp = s.save_nblock + 1;
         bool stop = false;
@@ -344,7 +344,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
           c_nblock_used++;
         }
 
-        s.strm.total_out += ro_blockSize100k - c_avail_out;
+        s.strm.total_out += avail_out_INIT - c_avail_out;
 
         s.calculatedBlockCRC = c_calculatedBlockCRC;
         s.state_out_ch = c_state_out_ch;

@@ -183,20 +183,20 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					fmap[j - 4] = (uint)tmp;
 				}
 			}
-			for (int k = hi - 1; k >= lo; k--)
+			for (int i = hi - 1; i >= lo; i--)
 			{
-				int tmp2 = (int)fmap[k];
-				uint ecTmp2 = eclass[tmp2];
-				int l;
-				for (l = k + 1; l <= hi; l++)
+				int tmp = (int)fmap[i];
+				uint ecTmp = eclass[tmp];
+				int j;
+				for (j = i + 1; j <= hi; j++)
 				{
-					if (ecTmp2 <= eclass[(int)fmap[l]])
+					if (ecTmp <= eclass[(int)fmap[j]])
 					{
 						break;
 					}
-					fmap[l - 1] = fmap[l];
+					fmap[j - 1] = fmap[j];
 				}
-				fmap[l - 1] = (uint)tmp2;
+				fmap[j - 1] = (uint)tmp;
 			}
 		}
 
