@@ -114,16 +114,12 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
     internal static UInt32 GET_LL( ref DState s, UInt32 i )
     {
-      uint retVal = s.ll16[ (int)i ];
-
-      return ( retVal | ( GET_LL4( ref s, i ) << 16 ) );
+      return ( s.ll16[ (int)i ] | ( GET_LL4( ref s, i ) << 16 ) );
     }
 
     private static UInt32 GET_LL4( ref DState s, UInt32 i )
     {
-      uint retVal = s.ll4[ i >> 1 ];
-
-      return ( ( retVal >> ( ( ( int )i << 2 ) & 0x4 ) ) & 0xF );
+      return ( ( ( uint )s.ll4[ i >> 1 ] >> ( ( ( int )i << 2 ) & 0x4 ) ) & 0xF );
     }
 
     private static void SET_LL4( ref DState s, Int32 i, Int32 n )

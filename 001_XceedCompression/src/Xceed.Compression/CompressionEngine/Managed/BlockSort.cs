@@ -234,12 +234,10 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					{
 						med = eclass[(int)fmap[hi]];
 					}
-					int start = lo;
-					int ltLo = start;
-					int unLo = start;
-					int end = hi;
-					int gtHi = end;
-					int unHi = end;
+					int ltLo = lo;
+					int unLo = lo;
+					int gtHi = hi;
+					int unHi = hi;
 					int n;
 					while (true)
 					{
@@ -461,8 +459,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					bucket++;
 				}
 				ftabCopy[bucket]--;
-				int index = (int)fmap[i];
-				eclass8.WriteByte(index, (byte)bucket);
+				eclass8.WriteByte((int)fmap[i], (byte)bucket);
 			}
 			BZLibCommon.AssertH(bucket < 256, 1005);
 		}
@@ -804,12 +801,10 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					byte c2 = block.ReadByte((int)ptr[hi] + d);
 					byte c3 = block.ReadByte((int)ptr[lo + hi >> 1] + d);
 					byte med = BlockSort.mmed3(c1, c2, c3);
-					int start = lo;
-					int ltLo = start;
-					int unLo = start;
-					int end = hi;
-					int gtHi = end;
-					int unHi = end;
+					int ltLo = lo;
+					int unLo = lo;
+					int gtHi = hi;
+					int unHi = hi;
 					int n;
 					while (true)
 					{

@@ -107,7 +107,6 @@ namespace Xceed.Compression.CompressionEngine.Managed
       
       bl = 9; // literal/length code bits
 
-      uint[] c2 = c;
       int start_ndx = 0;
       int num_codes = 288;
       uint maxSymbol = 257;	    // literal codes
@@ -127,7 +126,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
       }
 
       // make tables
-      huft_build(c2,				// code lengths
+      huft_build(c,				// code lengths
           (uint)start_ndx,				//starting index into array of code lengths
           (uint)num_codes,	// number of codes
           maxSymbol,			// number of "simple" codes
@@ -171,14 +170,13 @@ namespace Xceed.Compression.CompressionEngine.Managed
     {
       uint hn = 0;
       uint[] v = new uint[19];
-      uint[] c2 = c;
       int start_ndx = 0;
       int num_codes = 19;
       uint num_simple_codes = 19;
 
       // build code tree for decoding the extra bits
       ReturnCode r = huft_build(
-                                c2,     // lengths
+                                c,      // lengths
                                 (uint)start_ndx,// starting index
                                 (uint)num_codes,// number of bit lengths = number of symbols
                                 num_simple_codes, // number of "simple" codes
@@ -217,7 +215,6 @@ namespace Xceed.Compression.CompressionEngine.Managed
       uint hn = 0;
       uint[] v = null;
       v = new uint[288];
-      uint[] c2 = c;
       int lengths_offset = 0;
       uint num_literal_codes = nl;
       uint max_symbol = 257; // number of "simple" codes
@@ -237,7 +234,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
       }
 
       // literal/length tree
-      r = huft_build(c2,      // code lengths
+      r = huft_build(c,      // code lengths
           (uint)lengths_offset, // index start in code length array
           num_literal_codes,   // number of symbols
           max_symbol,   // number of "simple" codes
