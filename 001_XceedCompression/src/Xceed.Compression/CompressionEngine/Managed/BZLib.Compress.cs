@@ -342,7 +342,6 @@ namespace Xceed.Compression.CompressionEngine.Managed
       s.ftab = null;
 
       strm.state = null;
-      strm.state = null;
 
       return BZReturnValue.BZ_OK;
     }
