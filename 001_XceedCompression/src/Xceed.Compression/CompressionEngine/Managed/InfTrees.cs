@@ -68,7 +68,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
     internal enum Constant
     {
-      MANY  =1440,  // MANY in ORG
+      MANY  =1440,  // maximum size of a dynamic tree
       FIXEDH=544,
       BMAX  =15			// maximum bit length of any code
     }
