@@ -4,7 +4,7 @@
 namespace Xceed.Compression.CompressionEngine.Managed
 {
   /// <summary>
-  /// Class is used for compressing using the bzip2 algorithm.
+  /// Class is used for compressing and decompressing using the bzip2 algorithm.
   /// </summary>
   internal partial class BZLib
   {

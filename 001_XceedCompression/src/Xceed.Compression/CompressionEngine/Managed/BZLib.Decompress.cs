@@ -6,7 +6,7 @@ using Xceed.Compression.CompressionEngine.Managed;
 namespace Xceed.Compression.CompressionEngine.Managed
 {
   /// <summary>
-  /// Class is used for compressing using the bzip2 algorithm.
+  /// Class is used for decompressing using the bzip2 algorithm.
   /// </summary>
   internal partial class BZLib
   {
