@@ -85,10 +85,8 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
       uint MaxTableElements = 30;
       uint hn = 0;
-      uint[] c = null;
-      uint[] v = null;
-      c = new uint[288];
-      v = new uint[288];
+      uint[] c = new uint[288];
+      uint[] v = new uint[288];
 
       fixed_mem = new inflate_huft[(int)InfTrees.Constant.FIXEDH]; //new fixed_mem[0] to new fixed_mem[543]
       
@@ -213,8 +211,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
       ReturnCode r;
 
       uint hn = 0;
-      uint[] v = null;
-      v = new uint[288];
+      uint[] v = new uint[288];
       int lengths_offset = 0;
       uint num_literal_codes = nl;
       uint max_symbol = 257; // number of "simple" codes
