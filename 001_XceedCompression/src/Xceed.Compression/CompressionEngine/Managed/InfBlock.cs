@@ -103,7 +103,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
             ReturnCode rs;
             // copy input/output information to locals UPDATE macro restores
 
-            LOAD(ref p, ref n, ref b, ref k, ref q, ref m, z, s);			//CLOADED
+            LOAD(ref p, ref n, ref b, ref k, ref q, ref m, z, s);
             // process input based on current state
             while (true)
             {
@@ -205,7 +205,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
                                 if (m == 0)
                                 {
-                                    UPDATE(s, z, b, k, n, p, q);  //CUPDATE
+                                    UPDATE(s, z, b, k, n, p, q);
 
 
                                     return inflate_flush(s, z, r);
@@ -437,7 +437,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
                         break;
 
                     case inflate_block_mode.CODES:
-                        UPDATE(s, z, b, k, n, p, q);      //CUPDATE
+                        UPDATE(s, z, b, k, n, p, q);
 
                         if ((rs = InfCodes.inflate_codes(s, z, r)) != ReturnCode.Z_STREAM_END)
                         {
@@ -448,7 +448,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
                         r = ReturnCode.Z_OK;
                         InfCodes.inflate_codes_free(ref s.codes);
 
-                        LOAD(ref p, ref n, ref b, ref k, ref q, ref m, z, s);               //CLOADED
+                        LOAD(ref p, ref n, ref b, ref k, ref q, ref m, z, s);
 
                         if (s.last == 0)
                         {
@@ -616,7 +616,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
         internal static ReturnCode LEAVE(uint b, uint k, uint n, uint p, uint q, inflate_blocks_state s, z_stream_s z, ReturnCode r)
         {
-            UPDATE(s, z, b, k, n, p, q);        //CUPDATE
+            UPDATE(s, z, b, k, n, p, q);
             return inflate_flush(s, z, r);
         }
 

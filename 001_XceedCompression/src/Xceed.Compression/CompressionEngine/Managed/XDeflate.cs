@@ -131,12 +131,10 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
           internal ushort[] bl_count = new ushort[(int)XDeflate.Constant.MAX_BITS + 1];
 
-          // DYNAMIC: didn't add the letter d in front of heap because it is local to the build_tree method in the zlib implementation.
           internal int[] heap = new int[(int)XDeflate.Constant.HEAP_SIZE];  /* heap used to build the Huffman trees */
           internal int heap_len;               /* number of elements in the heap */
           internal int heap_max;               /* element of largest frequency */
 
-          // DYNAMIC: didn't add the letter d in front of depth because it is local to the build_tree method in the zlib implementation.
           internal byte[] depth = new byte[(int)XDeflate.Constant.HEAP_SIZE]; /* Depth of each subtree used as tie breaker for trees of
                                                         * equal frequency
                                                         */
