@@ -183,20 +183,20 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					fmap[j - 4] = (uint)tmp;
 				}
 			}
-			for (int k = hi - 1; k >= lo; k--)
+			for (int i = hi - 1; i >= lo; i--)
 			{
-				int tmp2 = (int)fmap[k];
-				uint ecTmp2 = eclass[tmp2];
-				int l;
-				for (l = k + 1; l <= hi; l++)
+				int tmp = (int)fmap[i];
+				uint ecTmp = eclass[tmp];
+				int j;
+				for (j = i + 1; j <= hi; j++)
 				{
-					if (ecTmp2 <= eclass[(int)fmap[l]])
+					if (ecTmp <= eclass[(int)fmap[j]])
 					{
 						break;
 					}
-					fmap[l - 1] = fmap[l];
+					fmap[j - 1] = fmap[j];
 				}
-				fmap[l - 1] = (uint)tmp2;
+				fmap[j - 1] = (uint)tmp;
 			}
 		}
 
@@ -204,16 +204,16 @@ namespace Xceed.Compression.CompressionEngine.Managed
 		{
 			int lo = 0;
 			int hi = 0;
-			int[] stackLo = new int[100];
-			int[] stackHi = new int[100];
+			int[] stackLo = new int[FALLBACK_QSORT_STACK_SIZE];
+			int[] stackHi = new int[FALLBACK_QSORT_STACK_SIZE];
 			uint r = 0U;
 			int sp = 0;
 			BlockSort.fpush(loSt, hiSt, ref sp, ref stackLo, ref stackHi);
 			while (sp > 0)
 			{
-				BZLibCommon.AssertH(sp < 100, 1004);
+				BZLibCommon.AssertH(sp < FALLBACK_QSORT_STACK_SIZE, 1004);
 				BlockSort.fpop(ref lo, ref hi, ref sp, ref stackLo, ref stackHi);
-				if (hi - lo < 10)
+				if (hi - lo < FALLBACK_QSORT_SMALL_THRESH)
 				{
 					BlockSort.fallbackSimpleSort(ref fmap, ref eclass, lo, hi);
 				}
@@ -234,12 +234,10 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					{
 						med = eclass[(int)fmap[hi]];
 					}
-					int start = lo;
-					int ltLo = start;
-					int unLo = start;
-					int end = hi;
-					int gtHi = end;
-					int unHi = end;
+					int ltLo = lo;
+					int unLo = lo;
+					int gtHi = hi;
+					int unHi = hi;
 					int n;
 					while (true)
 					{
@@ -322,7 +320,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			}
 			for (int i = 0; i < nblock; i++)
 			{
-				ftab[(int)eclass8.ReadByte(i)]++;
+				ftab[eclass8.ReadByte(i)]++;
 			}
 			for (int i = 0; i < 256; i++)
 			{
@@ -461,8 +459,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					bucket++;
 				}
 				ftabCopy[bucket]--;
-				int index = (int)fmap[i];
-				eclass8.WriteByte(index, (byte)bucket);
+				eclass8.WriteByte((int)fmap[i], (byte)bucket);
 			}
 			BZLibCommon.AssertH(bucket < 256, 1005);
 		}
@@ -778,9 +775,9 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			int lo = 0;
 			int hi = 0;
 			int d = 0;
-			int[] stackLo = new int[100];
-			int[] stackHi = new int[100];
-			int[] stackD = new int[100];
+			int[] stackLo = new int[MAIN_QSORT_STACK_SIZE];
+			int[] stackHi = new int[MAIN_QSORT_STACK_SIZE];
+			int[] stackD = new int[MAIN_QSORT_STACK_SIZE];
 			int[] nextLo = new int[3];
 			int[] nextHi = new int[3];
 			int[] nextD = new int[3];
@@ -788,9 +785,9 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			BlockSort.mpush(loSt, hiSt, dSt, ref stackLo, ref stackHi, ref stackD, ref sp);
 			while (sp > 0)
 			{
-				BZLibCommon.AssertH(sp < 100, 1001);
+				BZLibCommon.AssertH(sp < MAIN_QSORT_STACK_SIZE, 1001);
 				BlockSort.mpop(ref lo, ref hi, ref d, ref sp, stackLo, stackHi, stackD);
-				if (hi - lo < 20 || d > 14)
+				if (hi - lo < MAIN_QSORT_SMALL_THRESH || d > MAIN_QSORT_DEPTH_THRESH)
 				{
 					BlockSort.mainSimpleSort(ref ptr, ref block, ref quadrantPos, nblock, lo, hi, d, ref budget);
 					if (budget < 0)
@@ -804,12 +801,10 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					byte c2 = block.ReadByte((int)ptr[hi] + d);
 					byte c3 = block.ReadByte((int)ptr[lo + hi >> 1] + d);
 					byte med = BlockSort.mmed3(c1, c2, c3);
-					int start = lo;
-					int ltLo = start;
-					int unLo = start;
-					int end = hi;
-					int gtHi = end;
-					int unHi = end;
+					int ltLo = lo;
+					int unLo = lo;
+					int gtHi = hi;
+					int unHi = hi;
 					int n;
 					while (true)
 					{
@@ -912,30 +907,30 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			{
 				ftab[i] = 0U;
 			}
-			int j = (int)block.ReadByte(0) << 8;
+			int j = block.ReadByte(0) << 8;
 			for (i = nblock - 1; i >= 3; i -= 4)
 			{
 				block.WriteUInt16(i + quadrantPos, 0);
-				j = (j >> 8 | (int)block.ReadByte(i) << 8);
+				j = (j >> 8 | block.ReadByte(i) << 8);
 				ftab[j]++;
 				block.WriteUInt16(i - 1 + quadrantPos, 0);
-				j = (j >> 8 | (int)block.ReadByte(i - 1) << 8);
+				j = (j >> 8 | block.ReadByte(i - 1) << 8);
 				ftab[j]++;
 				block.WriteUInt16(i - 2 + quadrantPos, 0);
-				j = (j >> 8 | (int)block.ReadByte(i - 2) << 8);
+				j = (j >> 8 | block.ReadByte(i - 2) << 8);
 				ftab[j]++;
 				block.WriteUInt16(i - 3 + quadrantPos, 0);
-				j = (j >> 8 | (int)block.ReadByte(i - 3) << 8);
+				j = (j >> 8 | block.ReadByte(i - 3) << 8);
 				ftab[j]++;
 			}
 			while (i >= 0)
 			{
 				block.WriteUInt16(i + quadrantPos, 0);
-				j = (j >> 8 | (int)block.ReadByte(i) << 8);
+				j = (j >> 8 | block.ReadByte(i) << 8);
 				ftab[j]++;
 				i--;
 			}
-			for (i = 0; i < 34; i++)
+			for (i = 0; i < BZ_N_OVERSHOOT; i++)
 			{
 				block.WriteByte(nblock + i, block.ReadByte(i));
 				block.WriteUInt16(nblock + i + quadrantPos, 0);
@@ -948,31 +943,31 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			{
 				ftab[i] += ftab[i - 1];
 			}
-			ushort s = (ushort)((int)block.ReadByte(0) << 8);
+			ushort s = (ushort)(block.ReadByte(0) << 8);
 			for (i = nblock - 1; i >= 3; i -= 4)
 			{
-				s = (ushort)((int)(s >> 8) | (int)block.ReadByte(i) << 8);
-				j = (int)(ftab[(int)s] - 1U);
-				ftab[(int)s] = (uint)j;
+				s = (ushort)(s >> 8 | block.ReadByte(i) << 8);
+				j = (int)(ftab[s] - 1U);
+				ftab[s] = (uint)j;
 				ptr[j] = (uint)i;
-				s = (ushort)((int)(s >> 8) | (int)block.ReadByte(i - 1) << 8);
-				j = (int)(ftab[(int)s] - 1U);
-				ftab[(int)s] = (uint)j;
+				s = (ushort)(s >> 8 | block.ReadByte(i - 1) << 8);
+				j = (int)(ftab[s] - 1U);
+				ftab[s] = (uint)j;
 				ptr[j] = (uint)(i - 1);
-				s = (ushort)((int)(s >> 8) | (int)block.ReadByte(i - 2) << 8);
-				j = (int)(ftab[(int)s] - 1U);
-				ftab[(int)s] = (uint)j;
+				s = (ushort)(s >> 8 | block.ReadByte(i - 2) << 8);
+				j = (int)(ftab[s] - 1U);
+				ftab[s] = (uint)j;
 				ptr[j] = (uint)(i - 2);
-				s = (ushort)((int)(s >> 8) | (int)block.ReadByte(i - 3) << 8);
-				j = (int)(ftab[(int)s] - 1U);
-				ftab[(int)s] = (uint)j;
+				s = (ushort)(s >> 8 | block.ReadByte(i - 3) << 8);
+				j = (int)(ftab[s] - 1U);
+				ftab[s] = (uint)j;
 				ptr[j] = (uint)(i - 3);
 			}
 			while (i >= 0)
 			{
-				s = (ushort)((int)(s >> 8) | (int)block.ReadByte(i) << 8);
-				j = (int)(ftab[(int)s] - 1U);
-				ftab[(int)s] = (uint)j;
+				s = (ushort)(s >> 8 | block.ReadByte(i) << 8);
+				j = (int)(ftab[s] - 1U);
+				ftab[s] = (uint)j;
 				ptr[j] = (uint)i;
 				i--;
 			}
@@ -1017,7 +1012,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					if (j != ss)
 					{
 						int sb = (ss << 8) + j;
-						if ((ftab[sb] & 2097152U) == 0U)
+						if ((ftab[sb] & SETMASK) == 0U)
 						{
 							int lo = (int)(ftab[sb] & CLEARMASK);
 							int hi = (int)((ftab[sb + 1] & CLEARMASK) - 1);
@@ -1041,7 +1036,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 								}
 							}
 						}
-						ftab[sb] |= 2097152U;
+						ftab[sb] |= SETMASK;
 					}
 					j++;
 				}
@@ -1098,7 +1093,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 				j = 0;
 				while (j <= 255)
 				{
-					ftab[(j << 8) + ss] |= 2097152U;
+					ftab[(j << 8) + ss] |= SETMASK;
 					j++;
 				}
 				bigDone[ss] = true;
@@ -1119,7 +1114,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 							int a2update = (int)ptr[bbStart + j];
 							ushort qVal = (ushort)(j >> shifts);
 							block.WriteUInt16(a2update + quadrantPos, qVal);
-							if (a2update < 34)
+							if (a2update < BZ_N_OVERSHOOT)
 							{
 								block.WriteUInt16(a2update + nblock + quadrantPos, qVal);
 							}
@@ -1154,7 +1149,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 			}
 			else
 			{
-				int i = nblock + 34;
+				int i = nblock + BZ_N_OVERSHOOT;
 				if ((i & 1) != 0)
 				{
 					i++;
@@ -1177,7 +1172,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 					{
 						budgetInit - budget,
 						nblock,
-						(float)(budgetInit - budget) / ((float)((nblock != 0) ? nblock : 1))
+						(budgetInit - budget) / ((float)((nblock != 0) ? nblock : 1))
 					});
 				}
 				if (budget < 0)

@@ -68,7 +68,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
     internal enum Constant
     {
-      MANY  =1440,  // MANY in ORG
+      MANY  =1440,  // maximum size of a dynamic tree
       FIXEDH=544,
       BMAX  =15			// maximum bit length of any code
     }
@@ -85,10 +85,8 @@ namespace Xceed.Compression.CompressionEngine.Managed
 
       uint MaxTableElements = 30;
       uint hn = 0;
-      uint[] c = null;
-      uint[] v = null;
-      c = new uint[288];
-      v = new uint[288];
+      uint[] c = new uint[288];
+      uint[] v = new uint[288];
 
       fixed_mem = new inflate_huft[(int)InfTrees.Constant.FIXEDH]; //new fixed_mem[0] to new fixed_mem[543]
       
@@ -107,7 +105,6 @@ namespace Xceed.Compression.CompressionEngine.Managed
       
       bl = 9; // literal/length code bits
 
-      uint[] c2 = c;
       int start_ndx = 0;
       int num_codes = 288;
       uint maxSymbol = 257;	    // literal codes
@@ -127,7 +124,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
       }
 
       // make tables
-      huft_build(c2,				// code lengths
+      huft_build(c,				// code lengths
           (uint)start_ndx,				//starting index into array of code lengths
           (uint)num_codes,	// number of codes
           maxSymbol,			// number of "simple" codes
@@ -171,14 +168,13 @@ namespace Xceed.Compression.CompressionEngine.Managed
     {
       uint hn = 0;
       uint[] v = new uint[19];
-      uint[] c2 = c;
       int start_ndx = 0;
       int num_codes = 19;
       uint num_simple_codes = 19;
 
       // build code tree for decoding the extra bits
       ReturnCode r = huft_build(
-                                c2,     // lengths
+                                c,      // lengths
                                 (uint)start_ndx,// starting index
                                 (uint)num_codes,// number of bit lengths = number of symbols
                                 num_simple_codes, // number of "simple" codes
@@ -215,9 +211,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
       ReturnCode r;
 
       uint hn = 0;
-      uint[] v = null;
-      v = new uint[288];
-      uint[] c2 = c;
+      uint[] v = new uint[288];
       int lengths_offset = 0;
       uint num_literal_codes = nl;
       uint max_symbol = 257; // number of "simple" codes
@@ -237,7 +231,7 @@ namespace Xceed.Compression.CompressionEngine.Managed
       }
 
       // literal/length tree
-      r = huft_build(c2,      // code lengths
+      r = huft_build(c,      // code lengths
           (uint)lengths_offset, // index start in code length array
           num_literal_codes,   // number of symbols
           max_symbol,   // number of "simple" codes
