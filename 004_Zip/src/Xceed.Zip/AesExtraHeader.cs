@@ -81,8 +81,8 @@ namespace Xceed.Zip
 
       writer.Write( Signature );
       writer.Write( ( short )7 );
-      writer.Write( ( short )AesExtraHeader.VendorVersion );
-      writer.Write( ( short )AesExtraHeader.VendorID );
+      writer.Write( AesExtraHeader.VendorVersion );
+      writer.Write( AesExtraHeader.VendorID );
 
       int integerMode = ( header.EncryptionStrength - 64 ) / 64;
 

@@ -169,12 +169,12 @@ namespace Xceed.Zip
 
       m_currentOffset = reader.BaseStream.Position;
 
-      m_currentDiskNumber = (uint)reader.ReadUInt16();
-      m_centralDiskNumber = (uint)reader.ReadUInt16();
-      m_nbCentralOnCurrDisk = (ulong)reader.ReadUInt16();
-      m_nbCentralHeaders = (ulong)reader.ReadUInt16();
-      m_centralDirSize = (ulong)reader.ReadUInt32();
-      m_centralDirOffset = (long)reader.ReadUInt32();
+      m_currentDiskNumber = reader.ReadUInt16();
+      m_centralDiskNumber = reader.ReadUInt16();
+      m_nbCentralOnCurrDisk = reader.ReadUInt16();
+      m_nbCentralHeaders = reader.ReadUInt16();
+      m_centralDirSize = reader.ReadUInt32();
+      m_centralDirOffset = reader.ReadUInt32();
 
       m_zipCommentLength = reader.ReadUInt16();
       if( m_zipCommentLength > 0 )

@@ -1073,7 +1073,7 @@ namespace Xceed.Zip
         if( rawFileName.Length != fileNameLength )
           throw new EndOfStreamException( "Unexpected end of stream while reading a central header from a zip file." );
 
-        string fileName = textEncoding.GetString( rawFileName, 0, ( int )rawFileName.Length ).Replace( '/', Xceed.Utils.Paths.Path.DirectorySeparatorChar );
+        string fileName = textEncoding.GetString( rawFileName, 0, rawFileName.Length ).Replace( '/', Xceed.Utils.Paths.Path.DirectorySeparatorChar );
 
         fileName = ItemHeader.FixFilename( fileName );
         if( fileName.EndsWith( Xceed.Utils.Paths.Path.DirectorySeparatorString ) )
@@ -1087,7 +1087,7 @@ namespace Xceed.Zip
 
       if( extraFieldLength > 0 )
       {
-        byte[] extraField = reader.ReadBytes( ( int )extraFieldLength );
+        byte[] extraField = reader.ReadBytes( extraFieldLength );
 
         if( extraField.Length != extraFieldLength )
           throw new EndOfStreamException( "Unexpected end of stream while reading a central header from a zip file." );
@@ -1112,7 +1112,7 @@ namespace Xceed.Zip
             int rawfileCommentCrc32 = Xceed.Compression.ChecksumStream.CalculateCrc32( textData.RawFileComment, 0, textData.RawFileComment.Length, 0 );
 
             if( rawfileCommentCrc32 != ( int )textData.FileCommentCrc32 )
-              this.FileComment = textEncoding.GetString( rawFileComment, 0, (int)rawFileComment.Length );
+              this.FileComment = textEncoding.GetString( rawFileComment, 0, rawFileComment.Length );
           }
         }
       }
@@ -1612,8 +1612,8 @@ namespace Xceed.Zip
 
         if( this.CompressedSizeUnsigned >= 0xffffffff || this.UncompressedSizeUnsigned >= 0xffffffff || this.HasZip64ExtraHeader )
         {
-          tempWriter.Write( ( ulong )this.CompressedSizeUnsigned );
-          tempWriter.Write( ( ulong )this.UncompressedSizeUnsigned );
+          tempWriter.Write( this.CompressedSizeUnsigned );
+          tempWriter.Write( this.UncompressedSizeUnsigned );
         }
         else
         {

@@ -45,7 +45,7 @@ namespace Xceed.Zip {
                 }
                 ZipArchive zipArchive = new ZipArchive(new ZipEvents(), null, zipFile);
                 zipArchive.DefaultDecryptionPassword = decryptionPassword;
-                returnValue = ((QuickZipItem[])(Array.ConvertAll(QuickZip.mg_quickZipCompression.GetFolderContents(zipArchive, recursive, fileMasks), new Converter<Xceed.FileSystem.Quick.AbstractQuickActionItem, QuickZipItem>(ConvertToQuickZipItem))));
+                returnValue = Array.ConvertAll(QuickZip.mg_quickZipCompression.GetFolderContents(zipArchive, recursive, fileMasks), new Converter<Xceed.FileSystem.Quick.AbstractQuickActionItem, QuickZipItem>(ConvertToQuickZipItem));
             }
             catch (Xceed.FileSystem.FileSystemException fsEx) {
                 throw new QuickZipException("An error occurred while listing the contents of the zip file.", fsEx);
@@ -280,7 +280,7 @@ namespace Xceed.Zip {
                             folderName = System.IO.Path.GetDirectoryName(currFile);
                         }
                         catch (System.IO.PathTooLongException pathTooLongException) {
-                            throw new FileSystemIOException(("The parent\'s full name is too long for item : " + currFile), ((FileSystemItem)(null)), pathTooLongException);
+                            throw new FileSystemIOException(("The parent\'s full name is too long for item : " + currFile), null, pathTooLongException);
                         }
                         string fileName = System.IO.Path.GetFileName(currFile);
                         if (string.IsNullOrEmpty(folderName)) {

@@ -914,7 +914,7 @@ namespace Xceed.Zip
       SplitNameFormat splitNameFormat = DeduceSplitNameFormat( ref zipFile );
 
       // must not be a MarshalByRefObject, since we don't want the handler to be transparantly cross-appdomain!
-      object hashKey = (object)zipFile;
+      object hashKey = zipFile;
 
       lock( mg_zipHandlerTable.SyncRoot )
       {
@@ -951,7 +951,7 @@ namespace Xceed.Zip
       if( handler == null )
         throw new ArgumentNullException( "handler" );
 
-      object hashKey = (object)handler.LastZipFile;
+      object hashKey = handler.LastZipFile;
 
       lock( mg_zipHandlerTable.SyncRoot )
       {
@@ -979,7 +979,7 @@ namespace Xceed.Zip
       if( newZipFile == null )
         throw new ArgumentNullException( "newZipFile" );
 
-      object hashKey = (object)oldZipFile;
+      object hashKey = oldZipFile;
 
       lock( mg_zipHandlerTable.SyncRoot )
       {
@@ -995,7 +995,7 @@ namespace Xceed.Zip
 
         mg_zipHandlerTable.Remove( hashKey );
 
-        hashKey = (object)newZipFile;
+        hashKey = newZipFile;
         mg_zipHandlerTable.Add( hashKey, handler );
       }
     }
@@ -1010,7 +1010,7 @@ namespace Xceed.Zip
 
       // no need for synchronization here, as long as mg_zipHandlerTable is synchronized,
       // since handler will always be tied to a single hashKey at any time.
-      object hashKey = (object)handler.LastZipFile;
+      object hashKey = handler.LastZipFile;
 
       lock( mg_zipHandlerTable.SyncRoot )
       {
@@ -1541,7 +1541,7 @@ namespace Xceed.Zip
 
     private void ClearSfxPrefix()
     {
-      Xceed.Zip.Sfx.INotifyChanges previousSfxPrefix = m_sfxPrefix as Xceed.Zip.Sfx.INotifyChanges;
+      Xceed.Zip.Sfx.INotifyChanges previousSfxPrefix = m_sfxPrefix;
 
       // Remove event to detach from previous context.
       if( previousSfxPrefix != null )
@@ -1560,7 +1560,7 @@ namespace Xceed.Zip
 
     internal void SetSfxPrefix( Xceed.Zip.Sfx.SfxPrefix prefix )
     {
-      Xceed.Zip.Sfx.INotifyChanges notifyChanges = prefix as Xceed.Zip.Sfx.INotifyChanges;
+      Xceed.Zip.Sfx.INotifyChanges notifyChanges = prefix;
 
       if( notifyChanges != null )
       {

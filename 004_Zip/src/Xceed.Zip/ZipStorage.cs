@@ -202,7 +202,7 @@ namespace Xceed.Zip
     {
       readStream = base.OnPreparingReadStream( session, item, readStream, context );
 
-      if( (int)item.State != (int)StorageItemState.UpToDate )
+      if( item.State != StorageItemState.UpToDate )
         return readStream;
 
       ItemHeader itemHeader = (ItemHeader)item;

@@ -39,8 +39,8 @@ namespace Xceed.Utils.Dates
         // so return the minimum allowed date and time
         if( dateTime.Year < 1980 )
         {
-          dosDate = (ushort)DosDateMinValue;
-          dosTime = (ushort)DosTimeMinValue;
+          dosDate = DosDateMinValue;
+          dosTime = DosTimeMinValue;
           return;
         }
 
@@ -82,7 +82,7 @@ namespace Xceed.Utils.Dates
       // Set some limits values if the calculated value is too low
       if( lLongDateTime < 116444736000000000 )
       {
-        return (uint)0;
+        return 0;
       }
 
       // Subtract the time to convert from FromFileTime to FromFileTimeUTC value.

@@ -360,7 +360,7 @@ namespace Xceed.Utils.Storage
         // an item to the exact same capitalization as the deleted item, which isn't really deleted.
 
         if( m_itemHandlers[ newFullName ].Exists )
-          throw new ItemAlreadyExistsException( "The new filename already exists.", ( FileSystemItem )null );
+          throw new ItemAlreadyExistsException( "The new filename already exists.", null );
         else
           m_itemHandlers.Remove( newFullName );
       }

@@ -13,7 +13,7 @@ namespace Xceed.Utils.Threading
     const int MaxWaitObjects = 64;
 
     // Additional
-    public const int MinMemoryPerThread = ((int)1 << 20);
+    public const int MinMemoryPerThread = (1 << 20);
     public const int DefaultMemoryPerThread = 32 * MinMemoryPerThread;
     public const int MaxMemoryPerThread = 1024 * MinMemoryPerThread;
     const int BlockSize = 65536;

@@ -105,7 +105,7 @@ namespace Xceed.Zip.ReaderWriter
           try
           {
             if( this.m_compressedStream != null )
-              ( ( Stream )this.m_compressedStream ).Close();
+              this.m_compressedStream.Close();
           }
           catch
           {
@@ -1079,7 +1079,7 @@ namespace Xceed.Zip.ReaderWriter
 
       if( endHeader.m_zipCommentLength > 0 )
       {
-        byte[] zipComment = this.ReadBytes( ( int )endHeader.m_zipCommentLength );
+        byte[] zipComment = this.ReadBytes( endHeader.m_zipCommentLength );
         if( zipComment.Length != endHeader.m_zipCommentLength )
           throw new EndOfStreamException( "Unexpected end of stream while reading an ending header from a zip file." );
 

@@ -525,7 +525,7 @@ namespace Xceed.Zip.ReaderWriter
         ulong val;
 
         currentItemInfo.CompressedSizeUnsigned = val = ( ulong ) ( zipItemLocalHeader.UncompressedSize ?? 0 );
-        currentItemInfo.UncompressedSizeUnsigned = ( ulong ) val;
+        currentItemInfo.UncompressedSizeUnsigned = val;
 
         // The compressed size counts the encryption header (and the AES authentication code) written with the data.
         if( ( zipItemLocalHeader.UncompressedSize != null ) && !String.IsNullOrEmpty( encryptionPassword ) )
@@ -1052,7 +1052,7 @@ namespace Xceed.Zip.ReaderWriter
           case EncryptionMethod.Compatible:
             ushort msdos_time, msdos_date;
             Xceed.Utils.Dates.Dates.ToDosDateTime( itemInfo.LastModifiedDateTime, out msdos_date, out msdos_time );
-            itemStream = new ZCryptStream( itemStream, encryptionPassword, m_defaultPasswordTextEncoding, ( long )msdos_time, true, true );
+            itemStream = new ZCryptStream( itemStream, encryptionPassword, m_defaultPasswordTextEncoding, msdos_time, true, true );
             break;
 
           case EncryptionMethod.WinZipAes:
@@ -1164,7 +1164,7 @@ namespace Xceed.Zip.ReaderWriter
           writer.Write( ( UInt32 )0x07064b50 ); // zip64 end of central directory locator signature
           writer.Write( ( UInt32 )0 ); // disk number containing the start of the entry
 
-          writer.Write( ( ulong )zip64EndHeaderOffset );
+          writer.Write( zip64EndHeaderOffset );
           writer.Write( ( UInt32 )1 ); // this field shall always be set to 1
         }
         finally
@@ -1203,8 +1203,8 @@ namespace Xceed.Zip.ReaderWriter
           writer.Write( checked( ( ulong )m_itemInfoList.Count ) );
           writer.Write( checked( ( ulong )m_itemInfoList.Count ) );
 
-          writer.Write( ( ulong )m_centralDirectorySize );
-          writer.Write( ( ulong )m_centralDirectoryOffset );
+          writer.Write( m_centralDirectorySize );
+          writer.Write( m_centralDirectoryOffset );
         }
         finally
         {
@@ -1240,7 +1240,7 @@ namespace Xceed.Zip.ReaderWriter
 
           writer.Write( endHeader.m_zipCommentLength );
 
-          if( endHeader.m_zipCommentLength > ( UInt16 )0 )
+          if( endHeader.m_zipCommentLength > 0 )
           {
             // encode it in Ansi
             System.Text.Encoding ansiEncoding = Encoding.Default;

@@ -14,7 +14,7 @@ namespace Xceed.Zip.Sfx
     }
 
     internal ButtonCaptionList( ButtonCaptionList template )
-      : base( (NotifyListBase)template )
+      : base( template )
     {
     }
 

@@ -14,7 +14,7 @@ namespace Xceed.Zip.Sfx
     }
 
     internal DialogMessageList( DialogMessageList template )
-      : base( (NotifyListBase)template )
+      : base( template )
     {
     }
 

@@ -18,7 +18,7 @@ namespace Xceed.Zip.Sfx
     }
 
     internal DialogStringList( DialogStringList template )
-      : base( (NotifyListBase)template )
+      : base( template )
     {
     }
 

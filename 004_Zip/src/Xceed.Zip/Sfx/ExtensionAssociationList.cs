@@ -15,7 +15,7 @@ namespace Xceed.Zip.Sfx
     }
 
     internal ExtensionAssociationList( ExtensionAssociationList template )
-      : base( (NotifyListBase)template )
+      : base( template )
     {
     }
 
@@ -30,7 +30,7 @@ namespace Xceed.Zip.Sfx
     /// <returns>Returns true if the ExtensionAssociation is in the list. Otherwise, false.</returns>
     public bool Contains( ExtensionAssociation value )
     {
-      return this.ListContains( (object)value );
+      return this.ListContains( value );
     }
 
     /// <summary>
@@ -40,7 +40,7 @@ namespace Xceed.Zip.Sfx
     /// <returns>Return the index of the given ExtensionAssociation. If the given ExtensionAssociation does not exist in the list, the method return -1.</returns>
     public int IndexOf( ExtensionAssociation value )
     {
-      return (int)this.ListIndexOf( (object)value );
+      return this.ListIndexOf( value );
     }
 
     /// <summary>
@@ -50,7 +50,7 @@ namespace Xceed.Zip.Sfx
     {
       get
       {
-        return (ExtensionAssociation)this.ListGetItem( (int)index );
+        return (ExtensionAssociation)this.ListGetItem( index );
       }
     }
 
@@ -59,7 +59,7 @@ namespace Xceed.Zip.Sfx
     /// </summary>
     public new void RemoveAt( int index )
     {
-      this.ListRemoveAt( (int)index );
+      this.ListRemoveAt( index );
     }
 
     /// <summary>
@@ -67,7 +67,7 @@ namespace Xceed.Zip.Sfx
     /// </summary>
     public void Insert( int index, ExtensionAssociation value )
     {
-      this.ListInsert( (int)index, (object)value );
+      this.ListInsert( index, value );
     }
 
     /// <summary>
@@ -75,7 +75,7 @@ namespace Xceed.Zip.Sfx
     /// </summary>
     public void Remove( ExtensionAssociation value )
     {
-      this.ListRemove( (object)value );
+      this.ListRemove( value );
     }
 
     /// <summary>
@@ -91,7 +91,7 @@ namespace Xceed.Zip.Sfx
     /// </summary>
     public int Add( ExtensionAssociation value )
     {
-      return this.ListAdd( (object)value );
+      return this.ListAdd( value );
     }
 
     /// <summary>
