@@ -15,7 +15,7 @@ namespace Xceed.Zip
     public const short VendorID = 0x4541;
 
     public AesExtraHeader()
-      : base( unchecked( ( short )0x9901 ) )
+      : base( unchecked( ( short )AesSignature ) )
     {
     }
 

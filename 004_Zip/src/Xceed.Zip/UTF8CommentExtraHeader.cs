@@ -12,7 +12,7 @@ namespace Xceed.Zip
     public const short UTF8CommentSignature = 0x6375; // "UC"
 
     public UTF8CommentExtraHeader()
-      : base( 0x6375 )
+      : base( UTF8CommentSignature )
     {
     }
 

@@ -1309,7 +1309,7 @@ namespace Xceed.Zip
 
           stream.Seek( m_endHeader.Offset - 4, SeekOrigin.Begin );
 
-          if( searcher.ReverseFind( 0x07064b50, true ) )
+          if( searcher.ReverseFind( EndHeader.Zip64LocatorSignature, true ) )
           {
             m_endHeader.ReadZip64EndLocator( reader );
 
@@ -1329,7 +1329,7 @@ namespace Xceed.Zip
               if( buffer.Length != 4 )
                 throw new InvalidZipStructureException( "Could not find a Zip64 End Header where one was expected.", this.MainFile );
 
-              if( BitConverter.ToInt32( buffer, 0 ) != 0x06064b50 )
+              if( BitConverter.ToInt32( buffer, 0 ) != EndHeader.Zip64Signature )
                 throw new InvalidZipStructureException( "Could not find a Zip64 End Header where one was expected.", this.MainFile );
 
               m_endHeader.ReadZip64EndHeader( reader );

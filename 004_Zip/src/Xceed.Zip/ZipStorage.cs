@@ -167,7 +167,7 @@ namespace Xceed.Zip
       readStream.Read( data, 0, data.Length );
 
       // verify if the localHeaderOffset is valid...  
-      if( BitConverter.ToInt32( data, 0 ) != 0x04034B50 )
+      if( BitConverter.ToInt32( data, 0 ) != ItemHeader.LocalSignature )
         throw new InvalidZipStructureException( "Could not find a local header where one was expected in the zip file.", this.ZipHandler.LastZipFile );
 
       BinaryReader localReader = new BinaryReader( new TransientStream( readStream ) );
@@ -215,7 +215,7 @@ namespace Xceed.Zip
 
       uint magicNumber = BitConverter.ToUInt32( data, 0 );
 
-      if( magicNumber != 0x04034B50u )
+      if( magicNumber != ItemHeader.LocalSignature )
       {
         throw new InvalidZipStructureException( string.Format( CultureInfo.InvariantCulture, "Could not find a local header where one was expected in the zip file. Expected 0x{0:x8} but got 0x{1:x8}", 0x04034B50u, magicNumber ), this.ZipHandler.LastZipFile );
       }
@@ -363,7 +363,7 @@ namespace Xceed.Zip
         throw new InvalidZipStructureException( "Could not find a central header where one was expected in the zip file.", this.StorageFile );
       }
 
-      if( BitConverter.ToInt32( data, 0 ) != 0x02014B50 )
+      if( BitConverter.ToInt32( data, 0 ) != ItemHeader.CentralSignature )
       {
         throw new InvalidZipStructureException( "Could not find a central header where one was expected in the zip file.", this.StorageFile );
       }

@@ -248,7 +248,7 @@ namespace Xceed.Zip
           {
             var item = zipItemHandlerToken.ItemHandler;
 
-            var header = item.ExtraHeaders.Find( 21838 );
+            var header = item.ExtraHeaders.Find( 0x554E );
             if( ( value & ExtraHeaders.Unicode ) == ExtraHeaders.Unicode )
             {
               // Add header if needed.
@@ -271,7 +271,7 @@ namespace Xceed.Zip
               }
             }
 
-            header = item.ExtraHeaders.Find( 10 );
+            header = item.ExtraHeaders.Find( 0x000A );
             if( ( value & ExtraHeaders.FileTimes ) == ExtraHeaders.FileTimes )
             {
               // Add header if needed.
@@ -294,7 +294,7 @@ namespace Xceed.Zip
               }
             }
 
-            header = item.ExtraHeaders.Find( 21589 );
+            header = item.ExtraHeaders.Find( 0x5455 );
             if( ( value & ExtraHeaders.ExtendedTimeStamp ) == ExtraHeaders.ExtendedTimeStamp )
             {
               // Add header if needed.

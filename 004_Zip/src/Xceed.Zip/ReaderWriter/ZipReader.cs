@@ -226,7 +226,7 @@ namespace Xceed.Zip.ReaderWriter
             this.m_defaultExtraHeaders.Add( new UTF8FilenameExtraHeader() );
 
           // UTF-8 comment extra header
-          index = this.m_defaultExtraHeaders.FindIndex( 0x6375 );
+          index = this.m_defaultExtraHeaders.FindIndex( UTF8CommentExtraHeader.UTF8CommentSignature );
 
           if( ( value & ExtraHeaders.UTF8Comment ) != 0 )
           {
@@ -899,7 +899,7 @@ namespace Xceed.Zip.ReaderWriter
       // 0x18 (Deflate64 stream format), the data maybe empty. In the case of LZMA and BZip2, we can't know based on the first 
       // 2 bytes and the items also support using a descriptor header, which requires us to continue looking for an empty file (there
       // will be no descriptor header to validate, since the file is empty, so we must account for that in the IsEmptyFile() method.
-      if( ( isEmptyFile == false ) && ( ( ushort )itemInfo.CompressionMethod != 0 ) )
+      if( ( isEmptyFile == false ) && ( itemInfo.CompressionMethod != ZipCompressionMethod.Stored ) )
       {
         currentPosition = this.m_slidingWindowStream.AddRelativePosition();
         this.m_slidingWindowStream.SeekFromCurrentPosition( extraOffset );
@@ -949,37 +949,37 @@ namespace Xceed.Zip.ReaderWriter
 
       switch( headerSignature )
       {
-        case 0x02014B50: // central header
+        case ItemHeader.CentralSignature: // central header
           {
             signatureType = ZipSignatureType.CentralHeader;
             break;
           }
-        case 0x08074B50: // data descriptor
+        case ItemHeader.DescriptorSignature: // data descriptor
           {
             signatureType = ZipSignatureType.DataDescriptor;
             break;
           }
 
-        case 0x04034B50: // local header
+        case ItemHeader.LocalSignature: // local header
           {
             signatureType = ZipSignatureType.LocalHeader;
             break;
           }
 
-        case 0x06064B50: // Zip64 end header
+        case ZipEndHeader.Zip64Signature: // Zip64 end header
           {
             signatureType = ZipSignatureType.Zip64EndHeader;
             break;
           }
 
 
-        case 0x07064B50: // Zip64 end header locator
+        case ZipEndHeader.Zip64LocatorSignature: // Zip64 end header locator
           {
             signatureType = ZipSignatureType.Zip64EndHeaderLocator;
             break;
           }
 
-        case 0x06054B50: // end header
+        case ZipEndHeader.Signature: // end header
           {
             signatureType = ZipSignatureType.EndHeader;
             break;
@@ -1033,7 +1033,7 @@ namespace Xceed.Zip.ReaderWriter
       itemInfo.ReadDescriptorHeader( this.m_binaryReader );
 
       // emtpy items lacking descriptor
-      if( ( ( ushort )itemInfo.CompressionMethod == 0 ) && ( originalCompressedSize != 0 ) && ( originalCompressedSize != itemInfo.CompressedSizeUnsigned ) )
+      if( ( itemInfo.CompressionMethod == ZipCompressionMethod.Stored ) && ( originalCompressedSize != 0 ) && ( originalCompressedSize != itemInfo.CompressedSizeUnsigned ) )
       {
         // item is uncompressed (stored) and has a size, so a size mismatch between local header and descriptor header is indicative of corruption
         throw new InvalidZipStructureException( string.Format( "Compressed size mismatch on uncompressed item {0}. Local header stated {1} bytes while descriptor header states {2} bytes", itemInfo.FileName, originalCompressedSize, itemInfo.CompressedSizeUnsigned ) );
@@ -1145,17 +1145,17 @@ namespace Xceed.Zip.ReaderWriter
       }
       else
       {
-        signatureFound = 0x02014B50;
+        signatureFound = ItemHeader.CentralSignature;
         // Find the central header signature or ZIP32 end header signature in the sliding window
         if( ( result = this.FindSignatureInBuffer( currentPosition, searcher, out signatureIndexFound, signatureFound ) ) <= -1 )
         {
-          signatureFound = 0x06064B50;
+          signatureFound = ZipEndHeader.Zip64Signature;
           if( ( result = this.FindSignatureInBuffer( currentPosition, searcher, out signatureIndexFound, signatureFound ) ) <= -1 )
           {
-            signatureFound = 0x07064B50;
+            signatureFound = ZipEndHeader.Zip64LocatorSignature;
             if( ( result = this.FindSignatureInBuffer( currentPosition, searcher, out signatureIndexFound, signatureFound ) ) <= -1 )
             {
-              signatureFound = 0x06054B50;
+              signatureFound = ZipEndHeader.Signature;
               result = this.FindSignatureInBuffer( currentPosition, searcher, out signatureIndexFound, signatureFound );
             }
           }
@@ -1207,13 +1207,13 @@ namespace Xceed.Zip.ReaderWriter
       // If the itemFileInfo has a decriptor header, we can avoid looking into the following local or central headers
       if( itemInfo.HasDescriptorHeader )
       {
-        signatureExpected = 0x08074B50;
+        signatureExpected = ItemHeader.DescriptorSignature;
         result = this.FindSignatureInBuffer( out signatureFound, signatureExpected );
       }
       else
       {
-        signatureExpected = 0x04034B50;
-        result = this.FindSignatureInBuffer( out signatureFound, signatureExpected, 0x02014B50 );
+        signatureExpected = ItemHeader.LocalSignature;
+        result = this.FindSignatureInBuffer( out signatureFound, signatureExpected, ItemHeader.CentralSignature );
       }
 
       if( result > -1 )
@@ -1225,27 +1225,27 @@ namespace Xceed.Zip.ReaderWriter
       // Find the latest zip reader state
       switch( signatureFound )
       {
-        case 0x02014B50: // central header
+        case ItemHeader.CentralSignature: // central header
           this.m_zipReaderState = ZipReaderState.READ_CENTRAL_HEADER;
           break;
 
-        case 0x06064B50: // Zip64 end header
+        case ZipEndHeader.Zip64Signature: // Zip64 end header
           this.m_zipReaderState = ZipReaderState.READ_ZIP64_ENDHEADER;
           break;
 
-        case 0x07064B50: // Zip64 end header locator
+        case ZipEndHeader.Zip64LocatorSignature: // Zip64 end header locator
           this.m_zipReaderState = ZipReaderState.READ_ZIP64_ENDHEADER_LOCATOR;
           break;
 
-        case 0x06054B50: // end header
+        case ZipEndHeader.Signature: // end header
           this.m_zipReaderState = ZipReaderState.READ_ENDHEADER;
           break;
 
-        case 0x08074B50: // data descriptor
+        case ItemHeader.DescriptorSignature: // data descriptor
           this.m_zipReaderState = ZipReaderState.READ_DATA_DESCRIPTOR;
           break;
 
-        case 0x04034B50: // local header
+        case ItemHeader.LocalSignature: // local header
           this.m_zipReaderState = ZipReaderState.READ_LOCAL_HEADER;
           break;
 
@@ -1272,7 +1272,7 @@ namespace Xceed.Zip.ReaderWriter
       // uncompressed size even when no data associated. if no descriptor header but the local header has a compressed
       // size, we need to slap in a window stream.
 
-      if( !itemInfo.HasDescriptorHeader || ( ( ( ushort )itemInfo.CompressionMethod == 0 ) && ( compressedSize != 0 ) ) )
+      if( !itemInfo.HasDescriptorHeader || ( ( itemInfo.CompressionMethod == ZipCompressionMethod.Stored ) && ( compressedSize != 0 ) ) )
       {
         if( itemInfo.Encrypted && ( itemInfo.EncryptionMethod == EncryptionMethod.WinZipAes ) )
         {

@@ -1161,7 +1161,7 @@ namespace Xceed.Zip.ReaderWriter
         BinaryWriter writer = new BinaryWriter( ms );
         try
         {
-          writer.Write( ( UInt32 )0x07064b50 ); // zip64 end of central directory locator signature
+          writer.Write( ZipEndHeader.Zip64LocatorSignature ); // zip64 end of central directory locator signature
           writer.Write( ( UInt32 )0 ); // disk number containing the start of the entry
 
           writer.Write( zip64EndHeaderOffset );
@@ -1191,7 +1191,7 @@ namespace Xceed.Zip.ReaderWriter
         {
           zip64EndHeaderOffset = checked( ( ulong )m_innerStream.Position );
 
-          writer.Write( ( UInt32 )0x06064b50 ); // zip64 end of central directory record signature
+          writer.Write( ZipEndHeader.Zip64Signature ); // zip64 end of central directory record signature
           writer.Write( ( ulong )44 ); // The size of the ZIP64 end of central directory record
 
           writer.Write( ( UInt16 )45 );
@@ -1228,7 +1228,7 @@ namespace Xceed.Zip.ReaderWriter
         BinaryWriter writer = new BinaryWriter( ms );
         try
         {
-          writer.Write( ( UInt32 )0x06054b50 ); // end of central directory signature
+          writer.Write( ZipEndHeader.Signature ); // end of central directory signature
           writer.Write( ( UInt16 )0 ); // number of this disk
           writer.Write( ( UInt16 )0 ); // number of the disk with the start of the central directory
 
