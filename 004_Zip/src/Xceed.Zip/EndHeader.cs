@@ -194,9 +194,9 @@ namespace Xceed.Zip
 
       m_currentOffset = reader.BaseStream.Position;
 
-      UInt64 unused64bits = reader.ReadUInt64(); // Size of zip64 end of central directory record
-      UInt16 unused16bits = reader.ReadUInt16();  // Verison made by
-      UInt16 unused16bits2 = reader.ReadUInt16(); // Version needed to extract.
+      UInt64 recordSize = reader.ReadUInt64(); // Size of zip64 end of central directory record
+      UInt16 versionMadeBy = reader.ReadUInt16();  // Verison made by
+      UInt16 versionNeeded = reader.ReadUInt16(); // Version needed to extract.
 
       m_currentDiskNumber = reader.ReadUInt32();
       m_centralDiskNumber = reader.ReadUInt32();

@@ -1660,7 +1660,7 @@ namespace Xceed.Zip
 						return;
 					}
 
-          bool isTemporyHeader = false;
+          bool keepHeader = false;
           ExtraHeader extraHeader = null;
 
           if( !fromCentralHeader )
@@ -1673,14 +1673,14 @@ namespace Xceed.Zip
             if( extraHeader != null )
             {
               extraHeader = extraHeader.CreateInstance( this );
-              isTemporyHeader = !extraHeader.Volatile;
+              keepHeader = !extraHeader.Volatile;
             }
           }
 
           if( extraHeader == null )
           {
             extraHeader = new UnknownExtraHeader( headerId );
-            isTemporyHeader = true;
+            keepHeader = true;
           }
 
           try
@@ -1696,7 +1696,7 @@ namespace Xceed.Zip
 
           i += headerSize;
 
-          if( ( isTemporyHeader && fromCentralHeader )
+          if( ( keepHeader && fromCentralHeader )
             || this.Streaming )
           {
             this.ExtraHeaders.Add( extraHeader );

@@ -927,13 +927,13 @@ namespace Xceed.Zip
           return zipHandler;
         }
 
-        ZipHandler zipHandler1 = new ZipHandler( session, zipFile, splitNameFormat );
+        ZipHandler newZipHandler = new ZipHandler( session, zipFile, splitNameFormat );
 
-        mg_zipHandlerTable.Add( hashKey, zipHandler1 );
+        mg_zipHandlerTable.Add( hashKey, newZipHandler );
 
         try
         {
-          zipHandler1.Refresh( session );
+          newZipHandler.Refresh( session );
         }
         catch
         {
@@ -942,7 +942,7 @@ namespace Xceed.Zip
           throw;
         }
 
-        return zipHandler1;
+        return newZipHandler;
       }
     }
 

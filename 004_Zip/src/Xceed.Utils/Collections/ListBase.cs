@@ -552,12 +552,12 @@ namespace Xceed.Utils.Collections
       {
         return;
       }
-      int num2 = ( ( length == 0 ) ? DefaultCapacity : ( length * 2 ) );
-      if( ( num2 < min ) )
+      int newCapacity = ( ( length == 0 ) ? DefaultCapacity : ( length * 2 ) );
+      if( ( newCapacity < min ) )
       {
-        num2 = min;
+        newCapacity = min;
       }
-      object[] destinationArray = new object[ num2 ];
+      object[] destinationArray = new object[ newCapacity ];
       Array.Copy( this.m_array, 0, destinationArray, 0, length );
       this.m_array = destinationArray;
     }

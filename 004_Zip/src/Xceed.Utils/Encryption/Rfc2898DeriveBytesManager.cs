@@ -59,21 +59,21 @@ namespace Xceed.Utils.Encryption
         m_saltFullCompare = saltFullCompare;
       }
 
-      private static int ArraysEqual(byte[] a1, byte[] a2)
+      private static int CompareArrays(byte[] left, byte[] right)
       {
-        if (a1 == a2)
+        if (left == right)
           return 0;
 
-        if (a1 == null || a2 == null)
+        if (left == null || right == null)
           return -1;
 
-        int result = (a1.Length - a2.Length);
+        int result = (left.Length - right.Length);
         if (result != 0)
           return result;
 
-        for (int i = 0; i < a1.Length; ++i)
+        for (int i = 0; i < left.Length; ++i)
         {
-          result = (a1[i] - a2[i]);
+          result = (left[i] - right[i]);
           if (result != 0)
             return result;
         }
@@ -85,7 +85,7 @@ namespace Xceed.Utils.Encryption
 
       public int Compare(Rfc2898DeriveBytesRecord x, Rfc2898DeriveBytesRecord y)
       {
-        int result = ArraysEqual(x.Password, y.Password);
+        int result = CompareArrays(x.Password, y.Password);
         if (result == 0)
         {
           // The salt can be null, so null salts are ordered before non-null ones.

@@ -253,12 +253,12 @@ namespace Xceed.Utils.Storage
 
           if( m_itemHandlers.ContainsKey( checkName ) )
           {
-            StorageItemHandler folderItentifierHandler = m_itemHandlers[ checkName ];
+            StorageItemHandler folderHandler = m_itemHandlers[ checkName ];
 
-            if( folderItentifierHandler.Persistent )
+            if( folderHandler.Persistent )
             {
               DuplicateItemAction action = this
-                  .OnDuplicateItem( folderItentifierHandler, newItemHandler, false );
+                  .OnDuplicateItem( folderHandler, newItemHandler, false );
 
               switch( action )
               {

@@ -49,21 +49,21 @@ namespace Xceed.Utils.Streams
         if( loadFooter == true )
         {
           int offset = 0;
-          int totalRead = reservedFooterLength;
+          int remaining = reservedFooterLength;
 
-          while( totalRead > 0 )
+          while( remaining > 0 )
           {
-            int readThisTime = m_innerStream.Read( m_bufferedFooter, offset, totalRead );
+            int readThisTime = m_innerStream.Read( m_bufferedFooter, offset, remaining );
             if( readThisTime == 0 )
             {
               break;
             }
 
             offset += readThisTime;
-            totalRead -= readThisTime;
+            remaining -= readThisTime;
           }
 
-          if( totalRead > 0 )
+          if( remaining > 0 )
             throw new IOException( "There is not enough data in the stream to fill the footer." );
 
           m_bufferedFooterSize = reservedFooterLength;
@@ -217,13 +217,13 @@ namespace Xceed.Utils.Streams
         byte[] newbuf = buffer;
         int newOffset = offset;
         int newCount = count;
-        bool useMemoryStream = false;
+        bool ownBuffer = false;
         if( count <= m_reservedFooter )
         {
           newbuf = new byte[m_reservedFooter + count];
           newOffset = 0;
           newCount = m_reservedFooter + count;
-          useMemoryStream = true;
+          ownBuffer = true;
         }
 
         /////
@@ -272,7 +272,7 @@ namespace Xceed.Utils.Streams
         /////
         //if newbuf was an allocated buffer, copy off the bytes we asked for into the caller's buffer.
         //
-        if( useMemoryStream == true )
+        if( ownBuffer == true )
         {
           Array.Copy( newbuf, 0, buffer, offset, totalRead );
         }

@@ -247,11 +247,11 @@ namespace Xceed.Utils.Streams
 
     protected virtual void OnReadingFromStream( byte[] buffer, int offset, int count )
     {
-      ReadingFromStreamEventHandler sfe = ReadingFromStream;
-      if( sfe != null )
+      ReadingFromStreamEventHandler handler = ReadingFromStream;
+      if( handler != null )
       {
         m_notifyStreamArgs.SetBuffer( buffer, offset, count );
-        sfe( this, m_notifyStreamArgs );
+        handler( this, m_notifyStreamArgs );
         m_notifyStreamArgs.ResetBuffer();
       }
 
@@ -259,21 +259,21 @@ namespace Xceed.Utils.Streams
 
     protected virtual void OnWritingToStream( byte[] buffer, int offset, int count )
     {
-      WritingToStreamEventHandler sfe = WritingToStream;
-      if( sfe != null )
+      WritingToStreamEventHandler handler = WritingToStream;
+      if( handler != null )
       {
         m_notifyStreamArgs.SetBuffer( buffer, offset, count );
-        sfe( this, m_notifyStreamArgs );
+        handler( this, m_notifyStreamArgs );
         m_notifyStreamArgs.ResetBuffer();
       }
     }
 
     protected virtual void OnClosingStream()
     {
-      ClosingStreamEventHandler cse = ClosingStream;
-      if( cse != null )
+      ClosingStreamEventHandler handler = ClosingStream;
+      if( handler != null )
       {
-        cse( this, m_notifyStreamArgs );
+        handler( this, m_notifyStreamArgs );
       }
     }
 

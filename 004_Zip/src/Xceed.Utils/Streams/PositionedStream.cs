@@ -142,14 +142,14 @@ namespace Xceed.Utils.Streams
 
     public override int ReadByte()
     {
-      int bytesRead = m_innerStream.ReadByte();
+      int value = m_innerStream.ReadByte();
 
-      if( bytesRead != -1 )
+      if( value != -1 )
       {
         m_position += 1;
       }
 
-      return bytesRead;
+      return value;
     }
 
     public override long Seek( long offset, SeekOrigin origin )

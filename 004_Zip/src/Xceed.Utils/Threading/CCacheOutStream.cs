@@ -199,10 +199,10 @@ namespace Xceed.Utils.Threading
         {
           MyWriteBlock();
         }
-        uint tempPos = (uint)_cachedPos & kCacheMask;
-        if (tempPos > pos)
+        uint startPos = (uint)_cachedPos & kCacheMask;
+        if (startPos > pos)
         {
-          size = (int)Math.Min((uint)size, tempPos - pos);
+          size = (int)Math.Min((uint)size, startPos - pos);
         }
         _cachedSize += (uint)size;
       }

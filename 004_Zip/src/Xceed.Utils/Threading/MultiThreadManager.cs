@@ -271,15 +271,15 @@ namespace Xceed.Utils.Threading
         compressingCompletedEvents.RemoveAt( waitResult );
 
         IMultiThreadItem waitItem = completedInfo.Item;
-        Exception ex2 = waitItem.Exception;
+        Exception exception = waitItem.Exception;
         if( waitResult == 0 ) // firstCompressingItem
         {
-          if (ex2 == null)
+          if (exception == null)
           {
             completedInfo.OutStreamSpec.WriteToRealStream();
             completedInfo.OutStreamSpec.ReleaseOutStream();
           }
-          waitItem.Complete(ex2);
+          waitItem.Complete(exception);
           ++mtItemIndex;
         }
         else

@@ -522,10 +522,10 @@ namespace Xceed.Zip.ReaderWriter
 
       if( compressionMethod == CompressionMethod.Stored )
       {
-        ulong val;
+        ulong storedSize;
 
-        currentItemInfo.CompressedSizeUnsigned = val = ( ulong ) ( zipItemLocalHeader.UncompressedSize ?? 0 );
-        currentItemInfo.UncompressedSizeUnsigned = val;
+        currentItemInfo.CompressedSizeUnsigned = storedSize = ( ulong ) ( zipItemLocalHeader.UncompressedSize ?? 0 );
+        currentItemInfo.UncompressedSizeUnsigned = storedSize;
 
         // The compressed size counts the encryption header (and the AES authentication code) written with the data.
         if( ( zipItemLocalHeader.UncompressedSize != null ) && !String.IsNullOrEmpty( encryptionPassword ) )
