@@ -468,7 +468,7 @@ namespace Xceed.Zip.ReaderWriter
               this.m_sha1Stream = null;
 
               //Reading the Authentication code contained in the Zip
-              byte[] originalAuthenticationCode = new byte[10];
+              byte[] originalAuthenticationCode = new byte[AesEncryptionStream.AuthenticationCodeLength];
 
               if( this.m_slidingWindowStream.Read( originalAuthenticationCode, 0, originalAuthenticationCode.Length ) < originalAuthenticationCode.Length )
                 throw new ZipReaderException( string.Format( "'{0}': Could not read the AES authentication code.", this.m_currentItemInfo.FileName ) );
@@ -1276,10 +1276,10 @@ namespace Xceed.Zip.ReaderWriter
       {
         if( itemInfo.Encrypted && ( itemInfo.EncryptionMethod == EncryptionMethod.WinZipAes ) )
         {
-          if( compressedSize < 10 )
+          if( compressedSize < AesEncryptionStream.AuthenticationCodeLength )
             throw new ZipReaderException( "Compressed size of " + compressedSize.ToString() + "is invalid for item " + itemInfo.FileName + "." );
 
-          compressedSize -= 10; // AES authentication code is not stored in compressed
+          compressedSize -= AesEncryptionStream.AuthenticationCodeLength; // AES authentication code is not stored in compressed
         }
 
         rawStream = new WindowStream( rawStream, ( long )compressedSize );
