@@ -102,12 +102,11 @@ namespace Xceed.Utils.Encryption
               // A partial comparison only compares the salt lengths, so a record
               // can be found by password and salt size alone.
               int xSaltLength = xSalt.Length;
-              int xSaltLengthBackup = xSaltLength;
 
               result = checked(xSaltLength - ySalt.Length);
               if (result == 0 && m_saltFullCompare)
               {
-                for (int i = 0; i < xSaltLengthBackup; i++)
+                for (int i = 0; i < xSaltLength; i++)
                 {
                   result = (xSalt[i] - ySalt[i]);
                   if (result != 0)

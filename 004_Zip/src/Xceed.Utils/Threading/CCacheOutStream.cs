@@ -110,7 +110,7 @@ namespace Xceed.Utils.Threading
 
           if (_virtPos != _phyPos)
           {
-            ulong tempVar = (UInt64)_stream.Seek((long)_virtPos, SeekOrigin.Begin);
+            _stream.Seek((long)_virtPos, SeekOrigin.Begin);
           }
         }
         _cache = null;
