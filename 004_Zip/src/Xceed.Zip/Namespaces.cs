@@ -1,4 +1,4 @@
-// Namespaces the first-commit files import but that hold none of the types this port needed.
+// Namespaces that using directives in this assembly import, though no type of this assembly lies in them.
 namespace Xceed.Compression.Formats { }
 namespace Xceed.Cryptography { }
 namespace Xceed.Utils.Diagnostics { }
