@@ -21,7 +21,6 @@ namespace Xceed.Zip
       if( handler == null )
         throw new System.ArgumentNullException( "handler" );
 
-      SfxPrefixStorageItem.Key key = (SfxPrefixStorageItem.Key)( this.Location );
       this.Handler = handler;
       this.State = StorageItemState.UpToDate;
     }

@@ -292,7 +292,6 @@ namespace Xceed.Zip
     {
       if (item.Location.HeaderSize < 26)
       {
-        ZipHandler zipHandler = this.ZipHandler;
         ItemHeader itemHeader = item as ItemHeader;
         long offset = sourceStream.Seek(item.Location.Offset, SeekOrigin.Begin);
 

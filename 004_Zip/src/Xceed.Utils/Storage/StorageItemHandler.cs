@@ -255,7 +255,6 @@ namespace Xceed.Utils.Storage
 
     public string GetNextUniqueFullName()
     {
-      string path;
       string name;
       string extension;
       string newName;

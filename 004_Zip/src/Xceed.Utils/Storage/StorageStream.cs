@@ -431,7 +431,6 @@ namespace Xceed.Utils.Storage
 
       if( m_writing )
       {
-        var tmpStorageFile = m_storage.StorageFile;
         m_innerStream = m_storage.OpenStorageFileForWriting();
 
         if( m_position != -1 )
