@@ -104,18 +104,18 @@ namespace Xceed.FileSystem.Quick
         if( folderContainingFiles.Exists == false )
           throw new ApplicationException( "The source parent folder does not exist: " + folderName );
 
-        AbstractFile[] afsDirectories = null;
+        AbstractFile[] files = null;
 
         if( notFilter != null )
         {
-          afsDirectories = folderContainingFiles.GetFiles( recursive, nameFilter, notFilter );
+          files = folderContainingFiles.GetFiles( recursive, nameFilter, notFilter );
         }
         else
         {
-          afsDirectories = folderContainingFiles.GetFiles( recursive, nameFilter );
+          files = folderContainingFiles.GetFiles( recursive, nameFilter );
         }
 
-        fileSystemItems.AddRange( afsDirectories );
+        fileSystemItems.AddRange( files );
       }
       return fileSystemItems;
     }
@@ -168,9 +168,9 @@ namespace Xceed.FileSystem.Quick
           if( zipFolder.Exists == false )
             throw new Exception( "The folder does not exist : " + parent );
 
-          AbstractFile[] fileToDelete = zipFolder.GetFiles( recursive, nameFilter );
+          AbstractFile[] filesToDelete = zipFolder.GetFiles( recursive, nameFilter );
 
-          foreach( AbstractFile file in fileToDelete )
+          foreach( AbstractFile file in filesToDelete )
           {
             if( file.Exists == true )
               file.Delete();

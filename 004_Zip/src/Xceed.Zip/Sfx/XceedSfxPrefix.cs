@@ -336,12 +336,12 @@ namespace Xceed.Zip.Sfx
 
     protected internal override void WriteSfxPrefix( Stream stream )
     {
-      MemoryFile tempFile = null;
+      MemoryFile originalModule = null;
       if( m_icon != null )
       {
-        tempFile = m_sourceModule;
+        originalModule = m_sourceModule;
         m_sourceModule = new MemoryFile();
-        tempFile.CopyTo( m_sourceModule, true );
+        originalModule.CopyTo( m_sourceModule, true );
         MemoryStream iconStream = new MemoryStream();
         try
         {
@@ -383,10 +383,10 @@ namespace Xceed.Zip.Sfx
 
       base.WriteSfxPrefix( stream );
 
-      if( tempFile != null )
+      if( originalModule != null )
       {
         m_sourceModule.Delete();
-        m_sourceModule = tempFile;
+        m_sourceModule = originalModule;
       }
 
       if( m_configuration == null )
