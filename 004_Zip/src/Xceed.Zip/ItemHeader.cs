@@ -832,7 +832,7 @@ namespace Xceed.Zip
 
       set
       {
-        m_flags &= unchecked( ( uint )~0x000000ff );
+        m_flags &= ~MaskUnknownCharacterFallback;
         m_flags |= value;
       }
     }
