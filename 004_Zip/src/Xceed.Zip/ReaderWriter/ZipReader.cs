@@ -921,15 +921,15 @@ namespace Xceed.Zip.ReaderWriter
 
     internal void OnInvalidPassword( ref string newPassword, ref bool abort )
     {
-      EventHandler<ZipReaderInvalidPasswordEventArgs> e = this.InvalidPassword;
+      EventHandler<ZipReaderInvalidPasswordEventArgs> handler = this.InvalidPassword;
 
       ZipReaderInvalidPasswordEventArgs eventArgs = new ZipReaderInvalidPasswordEventArgs( this.m_currentZipItemLocalHeader );
       eventArgs.NewPassword = newPassword;
       eventArgs.Abort = abort;
 
-      if( e != null )
+      if( handler != null )
       {
-        e( this, eventArgs );
+        handler( this, eventArgs );
         newPassword = eventArgs.NewPassword;
         abort = eventArgs.Abort;
       }
