@@ -260,10 +260,10 @@ namespace Xceed.FileSystem
         {
           // Creating the parent if necessary.
           session.OnNewItemToProcess( null, null );
-          AbstractFolder list = this.ParentFolder;
+          AbstractFolder parentFolder = this.ParentFolder;
 
-          if( !list.Exists )
-            list.BuildAndListCreate( session );
+          if( !parentFolder.Exists )
+            parentFolder.BuildAndListCreate( session );
 
           // Notify that we are about to create the item.
           session.OnProcessingNewItem( this, null, false );

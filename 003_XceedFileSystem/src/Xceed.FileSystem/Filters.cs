@@ -59,11 +59,11 @@ namespace Xceed.FileSystem
 
                 if(array != null)
                 {
-                    Filter[] filter = array as Filter[];
+                    Filter[] filterArray = array as Filter[];
 
-                    if(filter != null)
+                    if(filterArray != null)
                     {
-                        filtersList.AddRange(filter);
+                        filtersList.AddRange(filterArray);
                     }
                     else
                     {

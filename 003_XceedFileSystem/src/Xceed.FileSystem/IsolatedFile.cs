@@ -281,8 +281,8 @@ namespace Xceed.FileSystem
 
             try
             {
-                IsolatedStorageFile file = IsolatedFolder.m_domainStore;
-                new IsolatedStorageFileStream(FullName, FileMode.CreateNew, file).Close();
+                IsolatedStorageFile store = IsolatedFolder.m_domainStore;
+                new IsolatedStorageFileStream(FullName, FileMode.CreateNew, store).Close();
                 m_size = 0;
             }
             catch(IsolatedStorageException ex)
@@ -307,8 +307,8 @@ namespace Xceed.FileSystem
             // only pass FileShare on to the file system
             try
             {
-                IsolatedStorageFile file = IsolatedFolder.m_domainStore;
-                return new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, share, file);
+                IsolatedStorageFile store = IsolatedFolder.m_domainStore;
+                return new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, share, store);
             }
             catch(IsolatedStorageException ex)
             {
@@ -323,15 +323,15 @@ namespace Xceed.FileSystem
 
             try
             {
-                IsolatedStorageFile file = IsolatedFolder.m_domainStore;
+                IsolatedStorageFile store = IsolatedFolder.m_domainStore;
 
                 if(overwrite)
                 {
-                    return new IsolatedStorageFileStream(FullName, FileMode.Create, FileAccess.Write, share, file);
+                    return new IsolatedStorageFileStream(FullName, FileMode.Create, FileAccess.Write, share, store);
                 }
                 else
                 {
-                    return new IsolatedStorageFileStream(FullName, FileMode.Append, FileAccess.Write, share, file);
+                    return new IsolatedStorageFileStream(FullName, FileMode.Append, FileAccess.Write, share, store);
                 }
             }
             catch(IsolatedStorageException ex)
@@ -373,9 +373,9 @@ namespace Xceed.FileSystem
         {
             try
             {
-                IsolatedStorageFile file = IsolatedFolder.m_domainStore;
+                IsolatedStorageFile store = IsolatedFolder.m_domainStore;
 
-                using(IsolatedStorageFileStream iss = new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, file))
+                using(IsolatedStorageFileStream iss = new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, store))
                 {
                     m_size = iss.Length;
                 }

@@ -45,20 +45,20 @@ namespace Xceed.FileSystem
 			lock( m_folders.SyncRoot )
 				foreach( DictionaryEntry ent in m_folders )
 				{
-					MemoryHandler fh = (MemoryHandler) ent.Value;
-					if( fh.Exists )
+					MemoryHandler handler = (MemoryHandler) ent.Value;
+					if( handler.Exists )
 					{
-						res.Add( fh );
+						res.Add( handler );
 					}
 				}
 
 			lock( m_files.SyncRoot )
 				foreach( DictionaryEntry ent in m_files )
 				{
-					MemoryHandler fh = (MemoryHandler) ent.Value;
-					if( fh.Exists )
+					MemoryHandler handler = (MemoryHandler) ent.Value;
+					if( handler.Exists )
 					{
-						res.Add( fh );
+						res.Add( handler );
 					}
 				}
 
