@@ -189,12 +189,12 @@ namespace Xceed.FileSystem
       {
         var path = ( diskFile != null ) ? diskFile.Path : diskFolder.Path;
 
-        var sInitialPath = e.Path;
+        var initialPath = e.Path;
         var action = e.Action;
 
         try
         {
-          string path_ = e.Path;
+          string failedPath = e.Path;
           var exception = e.Exception;
           if( exception is ArgumentException )
           {
@@ -202,18 +202,18 @@ namespace Xceed.FileSystem
 
             if( exception is NotSupportedException )
             {
-              if( path.IsPathRooted( path_ ) )
+              if( path.IsPathRooted( failedPath ) )
               {
                 // Keep the root and replace ':' with an underscore in the rest of the path.
-                string root = path.GetPathRoot( path_ );
-                int index = path_.IndexOf( root );
-                string sTemp = path_.Replace( ':', '_' );
-                e.Path = root + sTemp.Substring( root.Length );
+                string root = path.GetPathRoot( failedPath );
+                int index = failedPath.IndexOf( root );
+                string underscoredPath = failedPath.Replace( ':', '_' );
+                e.Path = root + underscoredPath.Substring( root.Length );
               }
               else
               {
                 // Replace ':' with an underscore.
-                e.Path = path_.Replace( ':', '_' );
+                e.Path = failedPath.Replace( ':', '_' );
               }
 
               e.Action = ItemExceptionAction.Retry;
@@ -231,7 +231,7 @@ namespace Xceed.FileSystem
               if( invalidCharException != null )
               {
                 // Send path with invalid char replaced with an underscore (ex: "C:\a*b" will be "C:\a_b").
-                e.Path = path_.Replace( invalidCharException.InvalidChar, '_' );
+                e.Path = failedPath.Replace( invalidCharException.InvalidChar, '_' );
 
                 e.Action = ItemExceptionAction.Retry;
                 return;
@@ -242,7 +242,7 @@ namespace Xceed.FileSystem
         catch( Exception )
         {
           e.Action = action;
-          e.Path = sInitialPath;
+          e.Path = initialPath;
         }
       }
     }

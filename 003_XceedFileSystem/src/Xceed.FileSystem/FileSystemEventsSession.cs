@@ -263,13 +263,13 @@ namespace Xceed.FileSystem
       {
         checked
         {
-          int die = (int)(m_currentFileBytes.Processed / RAISE_BYTE_PROGRESSION_THRESHOLD);
+          int previousSteps = (int)(m_currentFileBytes.Processed / RAISE_BYTE_PROGRESSION_THRESHOLD);
 
           m_currentFileBytes.Processed += increment;
           m_allFilesBytes.Processed    += increment;
           m_byteProgressionArgs.UserData = m_userData;
 
-          if( ( (m_currentFileBytes.Processed / RAISE_BYTE_PROGRESSION_THRESHOLD) > die ) 
+          if( ( (m_currentFileBytes.Processed / RAISE_BYTE_PROGRESSION_THRESHOLD) > previousSteps ) 
             || ( m_currentFileBytes.Percent == 100 ) )
           {
             try

@@ -172,7 +172,7 @@ namespace Xceed.FileSystem
     /// </summary>
     protected virtual void BuildListForCreate( FileSystemEventsSession session )
     {
-      List<FileSystemItem> tempList = new List<FileSystemItem>();
+      List<FileSystemItem> itemsToCreate = new List<FileSystemItem>();
 
       FileSystemItem current = this;
 
@@ -185,13 +185,13 @@ namespace Xceed.FileSystem
         }
 
         // Insert the item at the beginning (root folders first).
-        tempList.Insert( 0, current );
+        itemsToCreate.Insert( 0, current );
 
         current = current.ParentFolder;
       }
       while( !current.Exists );
 
-      foreach( FileSystemItem item in tempList )
+      foreach( FileSystemItem item in itemsToCreate )
       {
         session.OnNewItemToProcess( item, null );
       }

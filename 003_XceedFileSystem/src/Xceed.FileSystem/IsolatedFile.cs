@@ -375,9 +375,9 @@ namespace Xceed.FileSystem
             {
                 IsolatedStorageFile store = IsolatedFolder.m_domainStore;
 
-                using(IsolatedStorageFileStream iss = new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, store))
+                using(IsolatedStorageFileStream stream = new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, store))
                 {
-                    m_size = iss.Length;
+                    m_size = stream.Length;
                 }
             }
             catch(Exception ex)

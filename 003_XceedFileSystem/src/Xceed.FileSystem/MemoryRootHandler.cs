@@ -111,12 +111,12 @@ namespace Xceed.FileSystem
 
 		public static MemoryRootHandler GetRoot( ref string fullName )
 		{
-			string[] splt = fullName.Split( new char[] { ':' }, 2 );
-			if( splt.Length != 2 || splt[ 0 ].Length == 0 || splt[ 1 ].Length == 0 )
+			string[] parts = fullName.Split( new char[] { ':' }, 2 );
+			if( parts.Length != 2 || parts[ 0 ].Length == 0 || parts[ 1 ].Length == 0 )
 				throw new ArgumentException( "The memory file name must contain a root part and a file name.", "fullName" );
 
-			MemoryRootHandler ret = GetRoot( splt[ 0 ] );
-			fullName = splt[ 1 ];
+			MemoryRootHandler ret = GetRoot( parts[ 0 ] );
+			fullName = parts[ 1 ];
 			return ret;
 		}
 
