@@ -418,8 +418,7 @@ namespace Xceed.FileSystem
         public void CopyFilesTo(AbstractFolder destinationFolder, Boolean recursive,
                                                     Boolean replaceExistingFiles, params object[] filters)
         {
-            FileSystemEvents events = FileSystemEvents.Empty;
-            CopyItemsTo(events, null, destinationFolder, recursive, false, replaceExistingFiles, filters);
+            CopyItemsTo(FileSystemEvents.Empty, null, destinationFolder, recursive, false, replaceExistingFiles, filters);
         }
 
         public void CopyFilesTo(FileSystemEvents events, object userData, AbstractFolder destinationFolder, Boolean recursive,
@@ -431,8 +430,7 @@ namespace Xceed.FileSystem
         public void CopyItemsTo(AbstractFolder destinationFolder, Boolean recursive,
                                                     Boolean replaceExistingFiles, params object[] filters)
         {
-            FileSystemEvents events = FileSystemEvents.Empty;
-            CopyItemsTo(events, null, destinationFolder, recursive, true, replaceExistingFiles, filters);
+            CopyItemsTo(FileSystemEvents.Empty, null, destinationFolder, recursive, true, replaceExistingFiles, filters);
         }
 
         public void CopyItemsTo(FileSystemEvents events, object userData, AbstractFolder destinationFolder, Boolean recursive,
@@ -476,8 +474,7 @@ namespace Xceed.FileSystem
         public void MoveFilesTo(AbstractFolder destinationFolder, Boolean recursive,
                                                     Boolean replaceExistingFiles, params object[] filters)
         {
-            FileSystemEvents events = FileSystemEvents.Empty;
-            MoveItemsTo(events, null, destinationFolder, recursive, false, replaceExistingFiles, filters);
+            MoveItemsTo(FileSystemEvents.Empty, null, destinationFolder, recursive, false, replaceExistingFiles, filters);
         }
 
         public void MoveFilesTo(FileSystemEvents events, object userData, AbstractFolder destinationFolder, Boolean recursive,
@@ -489,8 +486,7 @@ namespace Xceed.FileSystem
         public void MoveItemsTo(AbstractFolder destinationFolder, Boolean recursive,
                                                     Boolean replaceExistingFiles, params object[] filters)
         {
-            FileSystemEvents events = FileSystemEvents.Empty;
-            MoveItemsTo(events, null, destinationFolder, recursive, true, replaceExistingFiles, filters);
+            MoveItemsTo(FileSystemEvents.Empty, null, destinationFolder, recursive, true, replaceExistingFiles, filters);
         }
 
         public void MoveItemsTo(FileSystemEvents events, object userData, AbstractFolder destinationFolder, Boolean recursive,
@@ -677,8 +673,7 @@ namespace Xceed.FileSystem
             //	b) Subfolders with an optional filename at the end: the subsequent folders
             //     or files are found on the subfolder recursively.
 
-            string subItemName = String.Empty;
-            subItemName = Path.GetDirectoryNameSimple(relativeName);
+            string subItemName = Path.GetDirectoryNameSimple(relativeName);
 
             if (subItemName.Length > 0)
             {
@@ -864,8 +859,7 @@ namespace Xceed.FileSystem
                     {
                         if (destination != null)
                         {
-                            string childName = childItem.Name;
-                            var newFile = destFolder.GetFile(events, userData, childName);
+                            var newFile = destFolder.GetFile(events, userData, childItem.Name);
 
                             if (newFile != null)
                                 childItem.BuildList(session, newFile, false, false, false, filters);
@@ -887,8 +881,7 @@ namespace Xceed.FileSystem
                             {
                                 if (destination != null)
                                 {
-                                    string childName = childItem.Name;
-                                    var newFolder = destFolder.GetFolder(events, userData, childName);
+                                    var newFolder = destFolder.GetFolder(events, userData, childItem.Name);
 
                                     if (newFolder != null)
                                         childItem.BuildList(session, newFolder, true, true, includeFolders, filters);
@@ -903,8 +896,7 @@ namespace Xceed.FileSystem
                         {
                             if (destination != null)
                             {
-                                string childName = childItem.Name;
-                                var newFolder = destFolder.GetFolder(events, userData, childName);
+                                var newFolder = destFolder.GetFolder(events, userData, childItem.Name);
                                 if (newFolder != null)
                                     session.OnNewItemToProcess(childItem, newFolder);
                             }
@@ -929,8 +921,7 @@ namespace Xceed.FileSystem
 
                             if (destination != null)
                             {
-                                string childName = childItem.Name;
-                                var newFolder = destFolder.GetFolder(events, userData, childName);
+                                var newFolder = destFolder.GetFolder(events, userData, childItem.Name);
 
                                 if (newFolder != null)
                                     childItem.BuildList(session, newFolder, false, true, includeFolders, filters);
@@ -944,8 +935,7 @@ namespace Xceed.FileSystem
                         {
                             if (destination != null)
                             {
-                                string childName = childItem.Name;
-                                var newFolder = destFolder.GetFolder(events, userData, childName);
+                                var newFolder = destFolder.GetFolder(events, userData, childItem.Name);
                                 if (newFolder != null)
                                     session.OnNewItemToProcess(childItem, newFolder);
                             }
@@ -963,8 +953,7 @@ namespace Xceed.FileSystem
                     {
                         if (destination != null)
                         {
-                            string childName = childItem.Name;
-                            var newFile = destFolder.GetFile(events, userData, childName);
+                            var newFile = destFolder.GetFile(events, userData, childItem.Name);
 
                             if (newFile != null)
                                 childItem.BuildList(session, newFile, false, false, false, filters);

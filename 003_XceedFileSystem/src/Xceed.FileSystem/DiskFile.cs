@@ -206,7 +206,6 @@ namespace Xceed.FileSystem
               {
                 // Keep the root and replace ':' with an underscore in the rest of the path.
                 string root = path.GetPathRoot( failedPath );
-                int index = failedPath.IndexOf( root );
                 string underscoredPath = failedPath.Replace( ':', '_' );
                 e.Path = root + underscoredPath.Substring( root.Length );
               }

@@ -327,15 +327,14 @@ namespace Xceed.FileSystem
 
     public ItemExceptionAction OnException( System.Exception except )
     {
-      System.Exception ex = null;
+      System.Exception wrapper = null;
 
       if( !( except is FileSystemException ) &&
         !Xceed.Utils.Exceptions.ExceptionFilter.IsPublicException( except ) )
       {
-        var wrapper = new FileSystemInternalException( except );
+        wrapper = new FileSystemInternalException( except );
 
         except = wrapper;
-        ex = wrapper;
       }
       
       if( m_events.WantsItemException )
@@ -361,8 +360,8 @@ namespace Xceed.FileSystem
         {
           if( except == m_itemExceptionArgs.Exception )
           {
-            if( ex != null )
-              throw ex;
+            if( wrapper != null )
+              throw wrapper;
           }
           else
           {
@@ -375,8 +374,8 @@ namespace Xceed.FileSystem
       }
       else
       {
-        if( ex != null )
-          throw ex;
+        if( wrapper != null )
+          throw wrapper;
 
         return ItemExceptionAction.Abort;
       }

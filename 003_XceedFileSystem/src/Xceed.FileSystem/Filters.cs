@@ -387,9 +387,7 @@ namespace Xceed.FileSystem
 
         public override bool IsItemMatching(FileSystemItem item)
         {
-            ReparsePointTags reparsePointTags = ObtainReparsePointTags(item);
-
-            return ApplyReparsePointTagMask(reparsePointTags);
+            return ApplyReparsePointTagMask(ObtainReparsePointTags(item));
         }
 
         protected virtual ReparsePointTags ObtainReparsePointTags(FileSystemItem item)
