@@ -465,7 +465,7 @@ namespace Xceed.FileSystem
       if( m_itemPairList != null )
       {
         // if the comparer is different
-        if( (object) m_itemPairListComparer != (object) comparer )
+        if( m_itemPairListComparer != comparer )
           throw new FileSystemInternalException( "Already using a different comparer." );
 
         return false;

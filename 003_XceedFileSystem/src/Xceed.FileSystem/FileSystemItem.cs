@@ -1171,7 +1171,7 @@ namespace Xceed.FileSystem
 
         // If this is a folder, get the target folder item.
         FileSystemItem targetItemPath =
-          this is AbstractFolder ? ( FileSystemItem )destinationFolder.GetFolder( this.Name )
+          this is AbstractFolder ? destinationFolder.GetFolder( this.Name )
           : destinationFolder;
 
         // All the items in this, including this will be copied to the
@@ -1305,7 +1305,7 @@ namespace Xceed.FileSystem
 
         // If this is a folder, get the target folder item.
         FileSystemItem targetItemPath =
-          this is AbstractFolder ? ( FileSystemItem )destinationFolder.GetFolder( this.Name )
+          this is AbstractFolder ? destinationFolder.GetFolder( this.Name )
           : destinationFolder;
 
         // All the items in this, including this will be moved to the

@@ -24,7 +24,7 @@ namespace Xceed.FileSystem
 			get
 			{
 				if( m_total == 0L || m_processed >= m_total )
-					return (byte) 100;
+					return 100;
 
 				return (byte) ( m_processed * 100 / m_total );
 			}
