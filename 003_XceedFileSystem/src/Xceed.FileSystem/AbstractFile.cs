@@ -9,7 +9,7 @@ namespace Xceed.FileSystem
      public const FileShare DefaultReadFileShare = FileShare.Read;
      public const FileShare DefaultWriteFileShare = FileShare.None;
 
-    public new long Size
+    public long Size
     {
       get
       {
