@@ -249,7 +249,7 @@ namespace Xceed.FileSystem
             {
                 try
                 {
-                    return IsolatedFolder.m_domainStore.GetFileNames(FullName.TrimStart(Path.DirectorySeparatorChar)).Length != 0;
+                    return IsolatedFolder.mg_domainStore.GetFileNames(FullName.TrimStart(Path.DirectorySeparatorChar)).Length != 0;
                 }
                 catch(DirectoryNotFoundException)
                 {
@@ -281,7 +281,7 @@ namespace Xceed.FileSystem
 
             try
             {
-                IsolatedStorageFile store = IsolatedFolder.m_domainStore;
+                IsolatedStorageFile store = IsolatedFolder.mg_domainStore;
                 new IsolatedStorageFileStream(FullName, FileMode.CreateNew, store).Close();
                 m_size = 0;
             }
@@ -307,7 +307,7 @@ namespace Xceed.FileSystem
             // only pass FileShare on to the file system
             try
             {
-                IsolatedStorageFile store = IsolatedFolder.m_domainStore;
+                IsolatedStorageFile store = IsolatedFolder.mg_domainStore;
                 return new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, share, store);
             }
             catch(IsolatedStorageException ex)
@@ -323,7 +323,7 @@ namespace Xceed.FileSystem
 
             try
             {
-                IsolatedStorageFile store = IsolatedFolder.m_domainStore;
+                IsolatedStorageFile store = IsolatedFolder.mg_domainStore;
 
                 if(overwrite)
                 {
@@ -360,7 +360,7 @@ namespace Xceed.FileSystem
 
             try
             {
-                IsolatedFolder.m_domainStore.DeleteFile(FullName);
+                IsolatedFolder.mg_domainStore.DeleteFile(FullName);
                 m_size = 0;
             }
             catch(IsolatedStorageException ex)
@@ -373,7 +373,7 @@ namespace Xceed.FileSystem
         {
             try
             {
-                IsolatedStorageFile store = IsolatedFolder.m_domainStore;
+                IsolatedStorageFile store = IsolatedFolder.mg_domainStore;
 
                 using(IsolatedStorageFileStream stream = new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, store))
                 {

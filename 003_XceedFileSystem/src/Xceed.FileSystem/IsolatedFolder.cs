@@ -12,7 +12,7 @@ namespace Xceed.FileSystem
   {
     #region Statics
 
-    internal static IsolatedStorageFile m_domainStore
+    internal static IsolatedStorageFile mg_domainStore
       = IsolatedStorageFile.GetUserStoreForDomain();
 
     #endregion
@@ -63,7 +63,7 @@ namespace Xceed.FileSystem
     {
       try
       {
-        IsolatedStorageFile store = IsolatedFolder.m_domainStore;
+        IsolatedStorageFile store = IsolatedFolder.mg_domainStore;
         FileSystemItem[] children;
 
         string[] fileNames = store.GetFileNames( this.FullName.TrimStart( Path.DirectorySeparatorChar ) + "*" );
@@ -263,7 +263,7 @@ namespace Xceed.FileSystem
         try
         {
           string folderName = this.FullName.TrimEnd( Path.DirectorySeparatorChar );
-          return ( IsolatedFolder.m_domainStore.GetDirectoryNames( folderName.TrimStart( Path.DirectorySeparatorChar ) ).Length != 0 );
+          return ( IsolatedFolder.mg_domainStore.GetDirectoryNames( folderName.TrimStart( Path.DirectorySeparatorChar ) ).Length != 0 );
         }
         catch( DirectoryNotFoundException )
         {
@@ -300,7 +300,7 @@ namespace Xceed.FileSystem
       try
       {
         string folderName = this.FullName.TrimEnd( Path.DirectorySeparatorChar );
-        IsolatedFolder.m_domainStore.CreateDirectory( folderName );
+        IsolatedFolder.mg_domainStore.CreateDirectory( folderName );
       }
       catch( IsolatedStorageException caught )
       {
@@ -353,7 +353,7 @@ namespace Xceed.FileSystem
       try
       {
         string folderName = this.FullName.TrimEnd( Path.DirectorySeparatorChar );
-        IsolatedFolder.m_domainStore.DeleteDirectory( folderName );
+        IsolatedFolder.mg_domainStore.DeleteDirectory( folderName );
       }
       catch( IsolatedStorageException caught )
       {
