@@ -120,9 +120,6 @@ namespace Xceed.FileSystem
     protected virtual void DoMoveTo( FileSystemEventsSession session
       , FileSystemItem destination, bool replaceExistingFiles )
     {
-      //Get the current item
-      FileSystemItem current = this;
-
       //To avoid renaming the destination and physically deleting the
       //files as a result, we just copy and then explicitely delete the
       //source item here. This is done to make sure the exception are
@@ -132,7 +129,7 @@ namespace Xceed.FileSystem
       //If the current item is a folder, check if it is empty
       bool deleteItem = true;
       if( this is AbstractFolder
-        && ( ( AbstractFolder )current ).GetItems( false ).Length != 0 )
+        && ( ( AbstractFolder )this ).GetItems( false ).Length != 0 )
       {
         //Don't delete the folder unless it is empty
         deleteItem = false;
