@@ -59,11 +59,11 @@ namespace Xceed.FileSystem
 
                 if(array != null)
                 {
-                    Filter[] filter = array as Filter[];
+                    Filter[] filterArray = array as Filter[];
 
-                    if(filter != null)
+                    if(filterArray != null)
                     {
-                        filtersList.AddRange(filter);
+                        filtersList.AddRange(filterArray);
                     }
                     else
                     {
@@ -387,9 +387,7 @@ namespace Xceed.FileSystem
 
         public override bool IsItemMatching(FileSystemItem item)
         {
-            ReparsePointTags reparsePointTags = ObtainReparsePointTags(item);
-
-            return ApplyReparsePointTagMask(reparsePointTags);
+            return ApplyReparsePointTagMask(ObtainReparsePointTags(item));
         }
 
         protected virtual ReparsePointTags ObtainReparsePointTags(FileSystemItem item)

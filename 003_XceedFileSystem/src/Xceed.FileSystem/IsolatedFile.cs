@@ -249,7 +249,7 @@ namespace Xceed.FileSystem
             {
                 try
                 {
-                    return IsolatedFolder.m_domainStore.GetFileNames(FullName.TrimStart(Path.DirectorySeparatorChar)).Length != 0;
+                    return IsolatedFolder.mg_domainStore.GetFileNames(FullName.TrimStart(Path.DirectorySeparatorChar)).Length != 0;
                 }
                 catch(DirectoryNotFoundException)
                 {
@@ -281,8 +281,8 @@ namespace Xceed.FileSystem
 
             try
             {
-                IsolatedStorageFile file = IsolatedFolder.m_domainStore;
-                new IsolatedStorageFileStream(FullName, FileMode.CreateNew, file).Close();
+                IsolatedStorageFile store = IsolatedFolder.mg_domainStore;
+                new IsolatedStorageFileStream(FullName, FileMode.CreateNew, store).Close();
                 m_size = 0;
             }
             catch(IsolatedStorageException ex)
@@ -307,8 +307,8 @@ namespace Xceed.FileSystem
             // only pass FileShare on to the file system
             try
             {
-                IsolatedStorageFile file = IsolatedFolder.m_domainStore;
-                return new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, share, file);
+                IsolatedStorageFile store = IsolatedFolder.mg_domainStore;
+                return new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, share, store);
             }
             catch(IsolatedStorageException ex)
             {
@@ -323,15 +323,15 @@ namespace Xceed.FileSystem
 
             try
             {
-                IsolatedStorageFile file = IsolatedFolder.m_domainStore;
+                IsolatedStorageFile store = IsolatedFolder.mg_domainStore;
 
                 if(overwrite)
                 {
-                    return new IsolatedStorageFileStream(FullName, FileMode.Create, FileAccess.Write, share, file);
+                    return new IsolatedStorageFileStream(FullName, FileMode.Create, FileAccess.Write, share, store);
                 }
                 else
                 {
-                    return new IsolatedStorageFileStream(FullName, FileMode.Append, FileAccess.Write, share, file);
+                    return new IsolatedStorageFileStream(FullName, FileMode.Append, FileAccess.Write, share, store);
                 }
             }
             catch(IsolatedStorageException ex)
@@ -360,7 +360,7 @@ namespace Xceed.FileSystem
 
             try
             {
-                IsolatedFolder.m_domainStore.DeleteFile(FullName);
+                IsolatedFolder.mg_domainStore.DeleteFile(FullName);
                 m_size = 0;
             }
             catch(IsolatedStorageException ex)
@@ -373,11 +373,11 @@ namespace Xceed.FileSystem
         {
             try
             {
-                IsolatedStorageFile file = IsolatedFolder.m_domainStore;
+                IsolatedStorageFile store = IsolatedFolder.mg_domainStore;
 
-                using(IsolatedStorageFileStream iss = new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, file))
+                using(IsolatedStorageFileStream stream = new IsolatedStorageFileStream(FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, store))
                 {
-                    m_size = iss.Length;
+                    m_size = stream.Length;
                 }
             }
             catch(Exception ex)

@@ -263,13 +263,13 @@ namespace Xceed.FileSystem
       {
         checked
         {
-          int die = (int)(m_currentFileBytes.Processed / RAISE_BYTE_PROGRESSION_THRESHOLD);
+          int previousSteps = (int)(m_currentFileBytes.Processed / RAISE_BYTE_PROGRESSION_THRESHOLD);
 
           m_currentFileBytes.Processed += increment;
           m_allFilesBytes.Processed    += increment;
           m_byteProgressionArgs.UserData = m_userData;
 
-          if( ( (m_currentFileBytes.Processed / RAISE_BYTE_PROGRESSION_THRESHOLD) > die ) 
+          if( ( (m_currentFileBytes.Processed / RAISE_BYTE_PROGRESSION_THRESHOLD) > previousSteps ) 
             || ( m_currentFileBytes.Percent == 100 ) )
           {
             try
@@ -327,15 +327,14 @@ namespace Xceed.FileSystem
 
     public ItemExceptionAction OnException( System.Exception except )
     {
-      System.Exception ex = null;
+      System.Exception wrapper = null;
 
       if( !( except is FileSystemException ) &&
         !Xceed.Utils.Exceptions.ExceptionFilter.IsPublicException( except ) )
       {
-        var wrapper = new FileSystemInternalException( except );
+        wrapper = new FileSystemInternalException( except );
 
         except = wrapper;
-        ex = wrapper;
       }
       
       if( m_events.WantsItemException )
@@ -361,8 +360,8 @@ namespace Xceed.FileSystem
         {
           if( except == m_itemExceptionArgs.Exception )
           {
-            if( ex != null )
-              throw ex;
+            if( wrapper != null )
+              throw wrapper;
           }
           else
           {
@@ -375,8 +374,8 @@ namespace Xceed.FileSystem
       }
       else
       {
-        if( ex != null )
-          throw ex;
+        if( wrapper != null )
+          throw wrapper;
 
         return ItemExceptionAction.Abort;
       }
@@ -466,7 +465,7 @@ namespace Xceed.FileSystem
       if( m_itemPairList != null )
       {
         // if the comparer is different
-        if( (object) m_itemPairListComparer != (object) comparer )
+        if( m_itemPairListComparer != comparer )
           throw new FileSystemInternalException( "Already using a different comparer." );
 
         return false;

@@ -120,9 +120,6 @@ namespace Xceed.FileSystem
     protected virtual void DoMoveTo( FileSystemEventsSession session
       , FileSystemItem destination, bool replaceExistingFiles )
     {
-      //Get the current item
-      FileSystemItem current = this;
-
       //To avoid renaming the destination and physically deleting the
       //files as a result, we just copy and then explicitely delete the
       //source item here. This is done to make sure the exception are
@@ -132,7 +129,7 @@ namespace Xceed.FileSystem
       //If the current item is a folder, check if it is empty
       bool deleteItem = true;
       if( this is AbstractFolder
-        && ( ( AbstractFolder )current ).GetItems( false ).Length != 0 )
+        && ( ( AbstractFolder )this ).GetItems( false ).Length != 0 )
       {
         //Don't delete the folder unless it is empty
         deleteItem = false;
@@ -172,7 +169,7 @@ namespace Xceed.FileSystem
     /// </summary>
     protected virtual void BuildListForCreate( FileSystemEventsSession session )
     {
-      List<FileSystemItem> tempList = new List<FileSystemItem>();
+      List<FileSystemItem> itemsToCreate = new List<FileSystemItem>();
 
       FileSystemItem current = this;
 
@@ -185,13 +182,13 @@ namespace Xceed.FileSystem
         }
 
         // Insert the item at the beginning (root folders first).
-        tempList.Insert( 0, current );
+        itemsToCreate.Insert( 0, current );
 
         current = current.ParentFolder;
       }
       while( !current.Exists );
 
-      foreach( FileSystemItem item in tempList )
+      foreach( FileSystemItem item in itemsToCreate )
       {
         session.OnNewItemToProcess( item, null );
       }
@@ -1171,7 +1168,7 @@ namespace Xceed.FileSystem
 
         // If this is a folder, get the target folder item.
         FileSystemItem targetItemPath =
-          this is AbstractFolder ? ( FileSystemItem )destinationFolder.GetFolder( this.Name )
+          this is AbstractFolder ? destinationFolder.GetFolder( this.Name )
           : destinationFolder;
 
         // All the items in this, including this will be copied to the
@@ -1305,7 +1302,7 @@ namespace Xceed.FileSystem
 
         // If this is a folder, get the target folder item.
         FileSystemItem targetItemPath =
-          this is AbstractFolder ? ( FileSystemItem )destinationFolder.GetFolder( this.Name )
+          this is AbstractFolder ? destinationFolder.GetFolder( this.Name )
           : destinationFolder;
 
         // All the items in this, including this will be moved to the
