@@ -217,7 +217,7 @@ namespace Xceed.Zip
 
       if( magicNumber != ItemHeader.LocalSignature )
       {
-        throw new InvalidZipStructureException( string.Format( CultureInfo.InvariantCulture, "Could not find a local header where one was expected in the zip file. Expected 0x{0:x8} but got 0x{1:x8}", 0x04034B50u, magicNumber ), this.ZipHandler.LastZipFile );
+        throw new InvalidZipStructureException( string.Format( CultureInfo.InvariantCulture, "Could not find a local header where one was expected in the zip file. Expected 0x{0:x8} but got 0x{1:x8}", ItemHeader.LocalSignature, magicNumber ), this.ZipHandler.LastZipFile );
       }
 
       BinaryReader localReader = new BinaryReader( new TransientStream( readStream ) );

@@ -222,13 +222,13 @@ namespace Xceed.Zip
           {
             switch( header.Signature )
             {
-              case 10:
+              case 0x000A:
                 extraHeaders |= Zip.ExtraHeaders.FileTimes;
                 break;
-              case 21589:
+              case 0x5455:
                 extraHeaders |= Zip.ExtraHeaders.ExtendedTimeStamp;
                 break;
-              case 21838:
+              case 0x554E:
                 extraHeaders |= Zip.ExtraHeaders.Unicode;
                 break;
             }
